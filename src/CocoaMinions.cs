@@ -1,5 +1,4 @@
 using CocoaBoss.States;
-using CocoaMultiverse;
 using EntityStates;
 using R2API;
 using RoR2;

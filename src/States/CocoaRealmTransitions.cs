@@ -1,5 +1,4 @@
 using System;
-using CocoaMultiverse;
 using EntityStates;
 using RoR2;
 using UnityEngine;
