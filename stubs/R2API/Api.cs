@@ -1,4 +1,5 @@
-// Stand-in for the mod API library (not the real library): declarations to be filled from the mod's callers.
+// Stand-in for the mod API library (language tokens, prefab clones, stat hooks) (not the real one).
+using UnityEngine;
 namespace R2API
 {
     public static class LanguageAPI { }

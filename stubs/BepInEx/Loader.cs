@@ -1,4 +1,5 @@
-// Stand-in for the mod loader (not the real loader): declarations to be filled from the mod's callers.
+// Stand-in for the mod loader (plugins, config files, logging) (not the real one).
+using UnityEngine;
 namespace BepInEx
 {
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour { }
@@ -18,5 +19,11 @@ namespace BepInEx.Configuration
     public class ConfigFile { }
     public class ConfigEntry<T> { }
 }
-namespace BepInEx.Logging { public class ManualLogSource { } }
-namespace BepInEx.Bootstrap { internal static class NamespaceAnchor { } }
+namespace BepInEx.Logging
+{
+    public class ManualLogSource { }
+}
+namespace BepInEx.Bootstrap
+{
+    internal static class NamespaceAnchor { }
+}

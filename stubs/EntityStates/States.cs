@@ -1,4 +1,5 @@
-// Stand-in for the game's entity-state framework (not the real game): declarations to be filled from the mod's callers.
+// Stand-in for the game's entity-state machines and AI (not the real one).
+using UnityEngine;
 namespace EntityStates
 {
     public class EntityState
@@ -17,4 +18,18 @@ namespace EntityStates
     public struct SerializableEntityStateType { }
     public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
 }
-namespace EntityStates.Captain.Weapon { internal static class NamespaceAnchor { } }
+namespace EntityStates.Captain.Weapon
+{
+    internal static class NamespaceAnchor { }
+}
+namespace RoR2
+{
+    public class InputBankTest : MonoBehaviour { }
+    public class EntityStateMachine : MonoBehaviour { }
+    public class NetworkStateMachine : MonoBehaviour { }
+}
+namespace RoR2.CharacterAI
+{
+    public class BaseAI : MonoBehaviour { }
+    public class AISkillDriver : MonoBehaviour { }
+}
