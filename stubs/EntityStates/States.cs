@@ -2,7 +2,7 @@
 using UnityEngine;
 namespace EntityStates
 {
-    public class EntityState
+    public partial class EntityState
     {
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -12,10 +12,10 @@ namespace EntityStates
         public virtual void OnSerialize(UnityEngine.Networking.NetworkWriter writer) { }
         public virtual void OnDeserialize(UnityEngine.Networking.NetworkReader reader) { }
     }
-    public class BaseState : EntityState { }
-    public class GenericCharacterMain : BaseState { }
-    public class Idle : EntityState { }
-    public struct SerializableEntityStateType { }
+    public partial class BaseState : EntityState { }
+    public partial class GenericCharacterMain : BaseState { }
+    public partial class Idle : EntityState { }
+    public partial struct SerializableEntityStateType { }
     public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
 }
 namespace EntityStates.Captain.Weapon
@@ -24,12 +24,12 @@ namespace EntityStates.Captain.Weapon
 }
 namespace RoR2
 {
-    public class InputBankTest : MonoBehaviour { }
-    public class EntityStateMachine : MonoBehaviour { }
-    public class NetworkStateMachine : MonoBehaviour { }
+    public partial class InputBankTest : MonoBehaviour { }
+    public partial class EntityStateMachine : MonoBehaviour { }
+    public partial class NetworkStateMachine : MonoBehaviour { }
 }
 namespace RoR2.CharacterAI
 {
-    public class BaseAI : MonoBehaviour { }
-    public class AISkillDriver : MonoBehaviour { }
+    public partial class BaseAI : MonoBehaviour { }
+    public partial class AISkillDriver : MonoBehaviour { }
 }

@@ -2,62 +2,62 @@
 using UnityEngine;
 namespace RoR2
 {
-    public class Interactor : MonoBehaviour { }
-    public class TeleporterInteraction : MonoBehaviour { }
-    public class Stage : MonoBehaviour { }
-    public class ItemDef : ScriptableObject { }
-    public class BuffDef : ScriptableObject { }
-    public class SceneDef : ScriptableObject { }
+    public partial class Interactor : MonoBehaviour { }
+    public partial class TeleporterInteraction : MonoBehaviour { }
+    public partial class Stage : MonoBehaviour { }
+    public partial class ItemDef : ScriptableObject { }
+    public partial class BuffDef : ScriptableObject { }
+    public partial class SceneDef : ScriptableObject { }
     public enum ItemIndex { None = -1 }
     public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss }
     public enum Interactability { Disabled, ConditionsNotMet, Available }
     public interface IInteractable { }
-    public static class Chat { }
-    public static class RoR2Content { }
-    public static class Language { }
-    public static class BodyCatalog { }
-    public static class PickupCatalog { }
-    public static class ItemCatalog { }
-    public static class ItemTierCatalog { }
-    public static class ColorCatalog { }
-    public static class RoR2Application { }
-    public static class LocalUserManager { }
-    public static class PauseManager { }
-    public static class SceneCatalog { }
-    public class Console : MonoBehaviour { }
-    public class PlayerCharacterMasterController : MonoBehaviour { }
-    public class BossGroup : MonoBehaviour { }
-    public class CombatSquad : MonoBehaviour { }
-    public class SceneExitController : MonoBehaviour { }
-    public class SceneInfo : MonoBehaviour { }
-    public class PreGameController : MonoBehaviour { }
-    public class GenericInteraction : MonoBehaviour { }
-    public class Inventory : MonoBehaviour { }
-    public class DirectorCore : MonoBehaviour { }
-    public class CameraRigController : MonoBehaviour { }
-    public class PickupDropletController : MonoBehaviour { }
-    public class Run : MonoBehaviour { }
-    public class InfiniteTowerRun : Run { }
-    public class RampFog { }
+    public static partial class Chat { }
+    public static partial class RoR2Content { }
+    public static partial class Language { }
+    public static partial class BodyCatalog { }
+    public static partial class PickupCatalog { }
+    public static partial class ItemCatalog { }
+    public static partial class ItemTierCatalog { }
+    public static partial class ColorCatalog { }
+    public static partial class RoR2Application { }
+    public static partial class LocalUserManager { }
+    public static partial class PauseManager { }
+    public static partial class SceneCatalog { }
+    public partial class Console : MonoBehaviour { }
+    public partial class PlayerCharacterMasterController : MonoBehaviour { }
+    public partial class BossGroup : MonoBehaviour { }
+    public partial class CombatSquad : MonoBehaviour { }
+    public partial class SceneExitController : MonoBehaviour { }
+    public partial class SceneInfo : MonoBehaviour { }
+    public partial class PreGameController : MonoBehaviour { }
+    public partial class GenericInteraction : MonoBehaviour { }
+    public partial class Inventory : MonoBehaviour { }
+    public partial class DirectorCore : MonoBehaviour { }
+    public partial class CameraRigController : MonoBehaviour { }
+    public partial class PickupDropletController : MonoBehaviour { }
+    public partial class Run : MonoBehaviour { }
+    public partial class InfiniteTowerRun : Run { }
+    public partial class RampFog { }
     public enum BodyIndex { None = -1 }
     public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard }
     public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission, UntitledStage }
 }
 namespace RoR2.ContentManagement
 {
-    public class ContentPack { }
+    public partial class ContentPack { }
     public interface IContentPackProvider { }
-    public class LoadStaticContentAsyncArgs { }
-    public class GetContentPackAsyncArgs { }
-    public class FinalizeAsyncArgs { }
-    public static class ContentManager { }
+    public partial class LoadStaticContentAsyncArgs { }
+    public partial class GetContentPackAsyncArgs { }
+    public partial class FinalizeAsyncArgs { }
+    public static partial class ContentManager { }
 }
 namespace RoR2.Navigation
 {
-    public class NodeGraph : ScriptableObject { }
-    public class MapNode : MonoBehaviour { }
-    public class MapNodeGroup : MonoBehaviour { }
-    public class SpawnPoint : MonoBehaviour { }
+    public partial class NodeGraph : ScriptableObject { }
+    public partial class MapNode : MonoBehaviour { }
+    public partial class MapNodeGroup : MonoBehaviour { }
+    public partial class SpawnPoint : MonoBehaviour { }
     [System.Flags] public enum NodeFlags : byte { None = 0 }
     [System.Flags] public enum HullMask { None = 0 }
 }
@@ -79,7 +79,7 @@ namespace RoR2.EntityLogic
 }
 namespace RoR2.EntitlementManagement
 {
-    public static class EntitlementManager { }
+    public static partial class EntitlementManager { }
 }
 namespace RoR2.CharacterSpeech
 {
@@ -99,7 +99,7 @@ namespace RoR2.Artifacts
 }
 namespace RoR2.UI
 {
-    public class LanguageTextMeshController : MonoBehaviour { }
-    public class DifficultyBarController : MonoBehaviour { }
-    public class HGButton : UnityEngine.UI.Button { }
+    public partial class LanguageTextMeshController : MonoBehaviour { }
+    public partial class DifficultyBarController : MonoBehaviour { }
+    public partial class HGButton : UnityEngine.UI.Button { }
 }

@@ -1,31 +1,31 @@
 // Stand-in for the game engine's rendering data (meshes, materials, lights, particles); nothing is drawn (not the real one).
 namespace UnityEngine
 {
-    public class Material : Object { }
-    public class Shader : Object { }
-    public class Mesh : Object { }
-    public class Texture : Object { }
-    public class Texture2D : Texture { }
-    public class Sprite : Object { }
-    public class Font : Object { }
-    public class Renderer : Component { }
-    public class MeshRenderer : Renderer { }
-    public class LineRenderer : Renderer { }
-    public class Light : Behaviour { }
-    public class Camera : Behaviour { }
-    public class ParticleSystem : Component
+    public partial class Material : Object { }
+    public partial class Shader : Object { }
+    public partial class Mesh : Object { }
+    public partial class Texture : Object { }
+    public partial class Texture2D : Texture { }
+    public partial class Sprite : Object { }
+    public partial class Font : Object { }
+    public partial class Renderer : Component { }
+    public partial class MeshRenderer : Renderer { }
+    public partial class LineRenderer : Renderer { }
+    public partial class Light : Behaviour { }
+    public partial class Camera : Behaviour { }
+    public partial class ParticleSystem : Component
     {
         public struct MinMaxCurve { }
         public struct MinMaxGradient { }
         public struct Burst { }
         public struct MainModule { }
     }
-    public class TextMesh : Component { }
-    public class AssetBundle : Object { }
+    public partial class TextMesh : Component { }
+    public partial class AssetBundle : Object { }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
-    public static class RenderSettings { }
-    public static class ImageConversion { }
+    public static partial class RenderSettings { }
+    public static partial class ImageConversion { }
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
@@ -38,13 +38,13 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextAlignment { Left, Center, Right }
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public class ParticleSystemRenderer : Renderer { }
-    public class SpriteRenderer : Renderer { }
-    public class MeshFilter : Component { }
+    public partial class ParticleSystemRenderer : Renderer { }
+    public partial class SpriteRenderer : Renderer { }
+    public partial class MeshFilter : Component { }
 }
 namespace UnityEngine.Rendering
 {
-    public struct SphericalHarmonicsL2 { }
+    public partial struct SphericalHarmonicsL2 { }
     public enum AmbientMode { Skybox, Trilight, Flat = 3, Custom }
     public enum DefaultReflectionMode { Skybox, Custom }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
@@ -52,8 +52,8 @@ namespace UnityEngine.Rendering
 }
 namespace UnityEngine.AddressableAssets
 {
-    public static class Addressables { }
-    public class AssetReference { }
+    public static partial class Addressables { }
+    public partial class AssetReference { }
 }
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
@@ -61,6 +61,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 }
 namespace UnityEngine.Rendering.PostProcessing
 {
-    public class PostProcessVolume : MonoBehaviour { }
-    public class PostProcessProfile : ScriptableObject { }
+    public partial class PostProcessVolume : MonoBehaviour { }
+    public partial class PostProcessProfile : ScriptableObject { }
 }

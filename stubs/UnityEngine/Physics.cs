@@ -1,12 +1,12 @@
 // Stand-in for the game engine's colliders and physics queries (not the real one).
 namespace UnityEngine
 {
-    public struct RaycastHit { }
-    public class Collider : Component { }
-    public class BoxCollider : Collider { }
-    public class SphereCollider : Collider { }
-    public class MeshCollider : Collider { }
-    public static class Physics { }
+    public partial struct RaycastHit { }
+    public partial class Collider : Component { }
+    public partial class BoxCollider : Collider { }
+    public partial class SphereCollider : Collider { }
+    public partial class MeshCollider : Collider { }
+    public static partial class Physics { }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public class CapsuleCollider : Collider { }
+    public partial class CapsuleCollider : Collider { }
 }
