@@ -1,65 +1,371 @@
-// Stand-in for the game's content, catalogs, runs, stages, scenes and interaction (not the real one).
+// Stand-in for the game's content (not the real game): item, buff, expansion and pickup definitions,
+// content packs collected from their providers, the catalogs built from them, entitlements,
+// language tokens and chat lines (printed to standard output as "[Chat] text").
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using RoR2.ContentManagement;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 namespace RoR2
 {
-    public partial class Interactor : MonoBehaviour { }
-    public partial class TeleporterInteraction : MonoBehaviour { }
-    public partial class Stage : MonoBehaviour { }
-    public partial class ItemDef : ScriptableObject { }
-    public partial class BuffDef : ScriptableObject { }
-    public partial class SceneDef : ScriptableObject { }
     public enum ItemIndex { None = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss }
-    public enum Interactability { Disabled, ConditionsNotMet, Available }
-    public interface IInteractable { }
-    public static partial class Chat { }
-    public static partial class RoR2Content { }
-    public static partial class Language { }
-    public static partial class BodyCatalog { }
-    public static partial class PickupCatalog { }
-    public static partial class ItemCatalog { }
-    public static partial class ItemTierCatalog { }
-    public static partial class ColorCatalog { }
-    public static partial class RoR2Application { }
-    public static partial class LocalUserManager { }
-    public static partial class PauseManager { }
-    public static partial class SceneCatalog { }
-    public partial class Console : MonoBehaviour { }
-    public partial class PlayerCharacterMasterController : MonoBehaviour { }
-    public partial class BossGroup : MonoBehaviour { }
-    public partial class CombatSquad : MonoBehaviour { }
-    public partial class SceneExitController : MonoBehaviour { }
-    public partial class SceneInfo : MonoBehaviour { }
-    public partial class PreGameController : MonoBehaviour { }
-    public partial class GenericInteraction : MonoBehaviour { }
-    public partial class Inventory : MonoBehaviour { }
-    public partial class DirectorCore : MonoBehaviour { }
-    public partial class CameraRigController : MonoBehaviour { }
-    public partial class PickupDropletController : MonoBehaviour { }
-    public partial class Run : MonoBehaviour { }
-    public partial class InfiniteTowerRun : Run { }
-    public partial class RampFog { }
+    public enum BuffIndex { None = -1 }
     public enum BodyIndex { None = -1 }
-    public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard }
-    public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission, UntitledStage }
+    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss }
+
+    public partial class ItemDef : ScriptableObject
+    {
+        public ItemTier tier = ItemTier.NoTier;
+        public string nameToken, pickupToken, descriptionToken;
+        public bool hidden;
+        public Sprite pickupIconSprite;
+        public AssetReference pickupIconSpriteReference;
+        public ExpansionDef requiredExpansion;
+        public ItemIndex itemIndex { get; internal set; } = ItemIndex.None;
+    }
+
+    public partial class BuffDef : ScriptableObject
+    {
+        public Color buffColor = Color.white;
+        public bool canStack = true, isDebuff, isHidden;
+        public Sprite iconSprite;
+        public BuffIndex buffIndex { get; internal set; } = BuffIndex.None;
+    }
+
+    public partial class EntitlementDef : ScriptableObject { }
+
+    public partial class ExpansionDef : ScriptableObject
+    {
+        public string nameToken;
+        public EntitlementDef requiredEntitlement;
+    }
+
+    public partial class ItemTierDef : ScriptableObject
+    {
+        public ItemTier tier;
+        public ColorCatalog.ColorIndex colorIndex;
+    }
+
+    public partial class GameEndingDef : ScriptableObject
+    {
+        public string endingTextToken;
+        public bool isWin;
+    }
+
+    public struct PickupIndex : IEquatable<PickupIndex>
+    {
+        public readonly int value;
+        public PickupIndex(int value) { this.value = value; }
+        public static readonly PickupIndex none = new PickupIndex(-1);
+        public bool isValid => value >= 0 && value < PickupCatalog.pickupCount;
+        public bool Equals(PickupIndex other) => value == other.value;
+        public override bool Equals(object o) => o is PickupIndex p && Equals(p);
+        public override int GetHashCode() => value;
+        public static bool operator ==(PickupIndex a, PickupIndex b) => a.value == b.value;
+        public static bool operator !=(PickupIndex a, PickupIndex b) => a.value != b.value;
+    }
+
+    public partial class PickupDef
+    {
+        public PickupIndex pickupIndex;
+        public ItemIndex itemIndex = ItemIndex.None;
+        public string nameToken;
+        public Sprite iconSprite;
+        public Color baseColor;
+    }
+
+    public static partial class ColorCatalog
+    {
+        public enum ColorIndex { None, Tier1Item, Tier2Item, Tier3Item, LunarItem, BossItem, VoidItem }
+        private static readonly Color[] colors =
+        {
+            Color.white, new Color(1f, 1f, 1f), new Color(0.47f, 0.8f, 0.31f), new Color(0.89f, 0.27f, 0.22f),
+            new Color(0.19f, 0.55f, 1f), new Color(1f, 0.89f, 0.17f), new Color(0.93f, 0.5f, 0.76f),
+        };
+        public static Color GetColor(ColorIndex i) => (int)i >= 0 && (int)i < colors.Length ? colors[(int)i] : Color.white;
+    }
+
+    public static partial class ItemTierCatalog
+    {
+        internal static readonly List<ItemTierDef> tierDefs = new List<ItemTierDef>();
+        public static ItemTierDef GetItemTierDef(ItemTier tier) => tierDefs.FirstOrDefault(d => d && d.tier == tier);
+    }
+
+    public static partial class ItemCatalog
+    {
+        private static ItemDef[] defs = new ItemDef[0];
+        public static ItemDef[] allItemDefs => defs;
+        public static int itemCount => defs.Length;
+        public static ItemDef GetItemDef(ItemIndex i) => (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
+        public static ItemIndex FindItemIndex(string name) => defs.FirstOrDefault(d => d.name == name)?.itemIndex ?? ItemIndex.None;
+        internal static void SetItemDefs(IEnumerable<ItemDef> items)
+        {
+            defs = items.Where(d => d).Distinct().ToArray();
+            for (int i = 0; i < defs.Length; i++) defs[i].itemIndex = (ItemIndex)i;
+        }
+    }
+
+    public static partial class BuffCatalog
+    {
+        private static BuffDef[] defs = new BuffDef[0];
+        public static int buffCount => defs.Length;
+        public static BuffDef GetBuffDef(BuffIndex i) => (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
+        internal static void SetBuffDefs(IEnumerable<BuffDef> buffs)
+        {
+            defs = buffs.Where(d => d).Distinct().ToArray();
+            for (int i = 0; i < defs.Length; i++) defs[i].buffIndex = (BuffIndex)i;
+        }
+    }
+
+    public static partial class PickupCatalog
+    {
+        private static PickupDef[] defs = new PickupDef[0];
+        public static int pickupCount => defs.Length;
+        public static PickupDef GetPickupDef(PickupIndex i) => i.value >= 0 && i.value < defs.Length ? defs[i.value] : null;
+        public static PickupIndex FindPickupIndex(ItemIndex item) => defs.FirstOrDefault(d => d.itemIndex == item && item != ItemIndex.None)?.pickupIndex ?? PickupIndex.none;
+        internal static void Build()
+        {
+            defs = ItemCatalog.allItemDefs.Select((d, i) => new PickupDef
+            {
+                pickupIndex = new PickupIndex(i),
+                itemIndex = d.itemIndex,
+                nameToken = d.nameToken,
+                iconSprite = d.pickupIconSprite,
+                baseColor = ColorCatalog.GetColor(ItemTierCatalog.GetItemTierDef(d.tier)?.colorIndex ?? ColorCatalog.ColorIndex.None),
+            }).ToArray();
+        }
+    }
+
+    // Body prefabs by index; a body instance is found through the prefab it was cloned from (by name).
+    public static partial class BodyCatalog
+    {
+        private static GameObject[] prefabs = new GameObject[0];
+        public static int bodyCount => prefabs.Length;
+        public static GameObject GetBodyPrefab(BodyIndex i) => (int)i >= 0 && (int)i < prefabs.Length ? prefabs[(int)i] : null;
+        public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)Array.FindIndex(prefabs, p => p && p.name == bodyName);
+        public static BodyIndex FindBodyIndex(GameObject body)
+        {
+            if (!body) return BodyIndex.None;
+            int i = Array.IndexOf(prefabs, body);
+            if (i >= 0) return (BodyIndex)i;
+            string n = body.name;
+            while (n.EndsWith("(Clone)")) n = n.Substring(0, n.Length - 7);
+            return FindBodyIndex(n);
+        }
+        internal static void SetBodyPrefabs(IEnumerable<GameObject> bodies) => prefabs = bodies.Where(b => b).Distinct().ToArray();
+    }
+
+    public static partial class MasterCatalog
+    {
+        private static GameObject[] prefabs = new GameObject[0];
+        public static GameObject FindMasterPrefab(string name) => prefabs.FirstOrDefault(p => p && p.name == name);
+        internal static void SetMasterPrefabs(IEnumerable<GameObject> masters) => prefabs = masters.Where(m => m).Distinct().ToArray();
+    }
+
+    // Stock content of the stand-in game, filled by RoR2Application.Create (see FlowStock.cs).
+    public static partial class RoR2Content
+    {
+        public static partial class Items
+        {
+            public static ItemDef BoostHp, Syringe, Hoof, Crowbar, Feather, Missile, Behemoth, Clover, LunarDagger, Knurl;
+        }
+        public static partial class Buffs
+        {
+            public static BuffDef ArmorBoost, CloakSpeed, Energized, Entangle, FullCrit, HiddenInvincibility, OnFire, Overheat,
+                Poisoned, Slow50, Slow80, WarCryBuff, Weak;
+        }
+        public static partial class GameEndings
+        {
+            public static GameEndingDef MainEnding, StandardLoss;
+        }
+    }
+
+    public static partial class Language
+    {
+        internal static readonly Dictionary<string, string> stockStrings = new Dictionary<string, string>();
+        private static readonly System.Reflection.MethodInfo modLookup = typeof(R2API.LanguageAPI).GetMethod("Lookup",
+            System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+        public static string GetString(string token)
+        {
+            if (string.IsNullOrEmpty(token)) return token ?? "";
+            string s = modLookup?.Invoke(null, new object[] { token }) as string;
+            if (s != null) return s;
+            return stockStrings.TryGetValue(token, out s) ? s : token;
+        }
+        public static string GetStringFormatted(string token, params object[] args)
+        {
+            string format = GetString(token);
+            if (args == null || args.Length == 0) return format;
+            try { return string.Format(format, args); }
+            catch (FormatException) { return format; }
+        }
+    }
+
+    public static partial class Chat
+    {
+        private static readonly List<string> log = new List<string>();
+        public static IReadOnlyList<string> readOnlyLog => log;
+        public static event Action onChatChanged;
+
+        public abstract class ChatMessageBase
+        {
+            public abstract string ConstructChatString();
+        }
+        public class SimpleChatMessage : ChatMessageBase
+        {
+            public string baseToken;
+            public string[] paramTokens;
+            public override string ConstructChatString() =>
+                Language.GetStringFormatted(baseToken, (paramTokens ?? new string[0]).Select(p => (object)Language.GetString(p)).ToArray());
+        }
+
+        public static void SendBroadcastChat(ChatMessageBase message)
+        {
+            if (message != null) AddMessage(message.ConstructChatString());
+        }
+        public static void AddMessage(string message)
+        {
+            log.Add(message);
+            System.Console.WriteLine("[Chat] " + message);
+            onChatChanged?.Invoke();
+        }
+    }
 }
 namespace RoR2.ContentManagement
 {
-    public partial class ContentPack { }
-    public interface IContentPackProvider { }
-    public partial class LoadStaticContentAsyncArgs { }
-    public partial class GetContentPackAsyncArgs { }
-    public partial class FinalizeAsyncArgs { }
-    public static partial class ContentManager { }
+    public class NamedAssetCollection<T> : IEnumerable<T>
+    {
+        private readonly List<T> items = new List<T>();
+        public int Count => items.Count;
+        public T this[int i] => items[i];
+        public void Add(T[] assets) => items.AddRange(assets ?? new T[0]);
+        internal void CopyFrom(NamedAssetCollection<T> other) { items.Clear(); items.AddRange(other.items); }
+        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
+    }
+
+    public partial class ContentPack
+    {
+        public string identifier;
+        public readonly NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
+        public readonly NamedAssetCollection<ItemDef> itemDefs = new NamedAssetCollection<ItemDef>();
+        public readonly NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
+        public readonly NamedAssetCollection<SceneDef> sceneDefs = new NamedAssetCollection<SceneDef>();
+        public readonly NamedAssetCollection<ItemTierDef> itemTierDefs = new NamedAssetCollection<ItemTierDef>();
+
+        public static void Copy(ContentPack src, ContentPack dest)
+        {
+            dest.identifier = src.identifier;
+            dest.bodyPrefabs.CopyFrom(src.bodyPrefabs);
+            dest.masterPrefabs.CopyFrom(src.masterPrefabs);
+            dest.entityStateTypes.CopyFrom(src.entityStateTypes);
+            dest.itemDefs.CopyFrom(src.itemDefs);
+            dest.buffDefs.CopyFrom(src.buffDefs);
+            dest.sceneDefs.CopyFrom(src.sceneDefs);
+            dest.itemTierDefs.CopyFrom(src.itemTierDefs);
+        }
+    }
+
+    public interface IContentPackProvider
+    {
+        string identifier { get; }
+        IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
+        IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
+        IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
+    }
+
+    public abstract class ContentLoadArgs
+    {
+        public float progress { get; private set; }
+        public void ReportProgress(float fraction) => progress = Mathf.Clamp01(fraction);
+    }
+    public partial class LoadStaticContentAsyncArgs : ContentLoadArgs { }
+    public partial class GetContentPackAsyncArgs : ContentLoadArgs
+    {
+        public readonly ContentPack output = new ContentPack();
+    }
+    public partial class FinalizeAsyncArgs : ContentLoadArgs { }
+
+    // Collects the providers (stock first, then those added through collectContentPackProviders),
+    // runs each step of each provider to its end, then builds the catalogs from the packs.
+    public static partial class ContentManager
+    {
+        public delegate void AddContentPackProviderDelegate(IContentPackProvider provider);
+        public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
+        private static readonly List<ContentPack> packs = new List<ContentPack>();
+        public static IReadOnlyList<ContentPack> allLoadedContentPacks => packs;
+        public static IEnumerable<Type> entityStateTypes => packs.SelectMany(p => p.entityStateTypes);
+
+        internal static void LoadContentPacks(IContentPackProvider stock)
+        {
+            var providers = new List<IContentPackProvider> { stock };
+            collectContentPackProviders?.Invoke(p => { if (p != null) providers.Add(p); });
+            foreach (var p in providers) Step(p, "LoadStaticContentAsync", () => p.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()));
+            packs.Clear();
+            foreach (var p in providers)
+            {
+                var args = new GetContentPackAsyncArgs();
+                if (Step(p, "GenerateContentPackAsync", () => p.GenerateContentPackAsync(args)))
+                {
+                    if (string.IsNullOrEmpty(args.output.identifier)) args.output.identifier = p.identifier;
+                    packs.Add(args.output);
+                }
+            }
+            foreach (var p in providers) Step(p, "FinalizeAsync", () => p.FinalizeAsync(new FinalizeAsyncArgs()));
+
+            ItemTierCatalog.tierDefs.Clear();
+            ItemTierCatalog.tierDefs.AddRange(packs.SelectMany(x => x.itemTierDefs).Where(d => d));
+            ItemCatalog.SetItemDefs(packs.SelectMany(x => x.itemDefs));
+            BuffCatalog.SetBuffDefs(packs.SelectMany(x => x.buffDefs));
+            PickupCatalog.Build();
+            BodyCatalog.SetBodyPrefabs(packs.SelectMany(x => x.bodyPrefabs));
+            MasterCatalog.SetMasterPrefabs(packs.SelectMany(x => x.masterPrefabs));
+            SceneCatalog.SetSceneDefs(packs.SelectMany(x => x.sceneDefs));
+            Debug.Log("Content loaded: " + string.Join(", ", packs.Select(x => x.identifier)) + $" ({ItemCatalog.itemCount} items, "
+                + $"{BuffCatalog.buffCount} buffs, {BodyCatalog.bodyCount} bodies, {SceneCatalog.allSceneDefs.Count()} scenes)");
+        }
+
+        private static bool Step(IContentPackProvider p, string what, Func<IEnumerator> start)
+        {
+            try
+            {
+                var stack = new Stack<IEnumerator>();
+                stack.Push(start());
+                while (stack.Count > 0)
+                {
+                    IEnumerator top = stack.Peek();
+                    if (top == null || !top.MoveNext()) { stack.Pop(); continue; }
+                    if (top.Current is IEnumerator nested) stack.Push(nested);
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                Debug.LogError($"Content pack provider {p.identifier} failed in {what}: {e}");
+                return false;
+            }
+        }
+    }
 }
-namespace RoR2.Navigation
+namespace RoR2.EntitlementManagement
 {
-    public partial class NodeGraph : ScriptableObject { }
-    public partial class MapNode : MonoBehaviour { }
-    public partial class MapNodeGroup : MonoBehaviour { }
-    public partial class SpawnPoint : MonoBehaviour { }
-    [System.Flags] public enum NodeFlags : byte { None = 0 }
-    [System.Flags] public enum HullMask { None = 0 }
+    // The local user's entitlements: the stand-in owns no expansion unless one is granted.
+    public class LocalUserEntitlementTracker
+    {
+        private readonly HashSet<string> owned = new HashSet<string>();
+        public bool AnyUserHasEntitlement(EntitlementDef entitlement) => entitlement && owned.Contains(entitlement.name);
+        public void Grant(string entitlementName) => owned.Add(entitlementName);
+        public void Revoke(string entitlementName) => owned.Remove(entitlementName);
+    }
+
+    public static partial class EntitlementManager
+    {
+        public static LocalUserEntitlementTracker localUserEntitlementTracker { get; } = new LocalUserEntitlementTracker();
+    }
 }
 namespace RoR2.Networking
 {
@@ -77,10 +383,6 @@ namespace RoR2.EntityLogic
 {
     internal static class NamespaceAnchor { }
 }
-namespace RoR2.EntitlementManagement
-{
-    public static partial class EntitlementManager { }
-}
 namespace RoR2.CharacterSpeech
 {
     internal static class NamespaceAnchor { }
@@ -96,10 +398,4 @@ namespace RoR2.Audio
 namespace RoR2.Artifacts
 {
     internal static class NamespaceAnchor { }
-}
-namespace RoR2.UI
-{
-    public partial class LanguageTextMeshController : MonoBehaviour { }
-    public partial class DifficultyBarController : MonoBehaviour { }
-    public partial class HGButton : UnityEngine.UI.Button { }
 }
