@@ -209,7 +209,7 @@ namespace CocoaBoss
             else top.Fan(RegionRing(zMin, zMax, 0f, IslandRadius), Vector3.up, Sand);
 
             MeshBuilder rim = new MeshBuilder().Cylinder(new Vector3(0, -0.6f, 0), Quaternion.identity,
-                IslandRadius + 0.6f, IslandRadius, 0.62f, WetSand, 72, capTop: false);
+                IslandRadius + 0.6f, IslandRadius, 0.62f, WetSand, 72, caps: false);
             if (!full) rim = rim.Clip((Vector3 p) => p.z >= zMin && p.z <= zMax);
             pieces.Add(top.Spawn("IslandTop" + suffix, island, false));
             pieces.Add(rim.Spawn("IslandRim" + suffix, island, false));
@@ -234,7 +234,7 @@ namespace CocoaBoss
                     // whole island does, or its tufts would land in different places from the ones
                     // the player saw.
                     if (!InRegion(p)) continue;
-                    deco.Cylinder(p, rot, 0.12f, 0.01f, s, Grass, 4, capTop: false);
+                    deco.Cylinder(p, rot, 0.12f, 0.01f, s, Grass, 4, caps: false);
                 }
             }
             for (int i = 0; i < 14; i++)
@@ -561,14 +561,14 @@ namespace CocoaBoss
                 tower.Box(td + new Vector3(0, 2.6f, -6.5f), new Vector3(2.2f, 0.3f, 9), Quaternion.Euler(-32, 0, 0), Wood);
             }
             for (int i = 0; i < 6; i++)
-                tower.Cylinder(new Vector3(-150 + i * 45f, y, -170f), Quaternion.identity, 2f, 2f, 0.8f, Concrete, 14, capTop: false);
+                tower.Cylinder(new Vector3(-150 + i * 45f, y, -170f), Quaternion.identity, 2f, 2f, 0.8f, Concrete, 14, caps: false);
 
             // Umbrellas along the strand
             Color[] cols = { new Color(0.9f, 0.2f, 0.2f), new Color(0.2f, 0.5f, 0.9f), new Color(1f, 0.8f, 0.2f), new Color(0.3f, 0.75f, 0.4f) };
             for (int i = 0; i < 10; i++)
             {
                 Vector3 u = new Vector3(-260 + i * 52f + (float)rng.NextDouble() * 20f, y, -95f - (float)rng.NextDouble() * 60f);
-                tower.Cylinder(u, Quaternion.identity, 0.15f, 0.15f, 5f, White, 6, capTop: false);
+                tower.Cylinder(u, Quaternion.identity, 0.15f, 0.15f, 5f, White, 6, caps: false);
                 tower.Cylinder(u + Vector3.up * 4.3f, Quaternion.identity, 4.2f, 0.15f, 1.4f,
                     Assets.Mat("Umbrella" + (i % 4), cols[i % 4], 0.2f), 10, capTop: true);
             }

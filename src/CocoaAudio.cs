@@ -45,9 +45,12 @@ namespace CocoaBoss
             Log.Info($"Cocoa bark clips loaded: {barks.Length}");
         }
 
+        /// <summary>Who barks: Cocoa herself or one of her pups.</summary>
+        public enum Voice { Cocoa, Pup }
+
         /// <summary>Plays a bark panned towards a world position (camera-relative).</summary>
         public static void Bark(Vector3 at, float loudness = 1f, int clip = -1, float pitch = 1f,
-            bool fullRange = false, bool distort = false)
+            bool fullRange = false, bool distort = false, Voice voice = Voice.Cocoa)
         {
             // While muted even the fallback sound is skipped.
             if (muted) return;

@@ -83,7 +83,7 @@ namespace CocoaBoss
         /// here, so walking parents from any part ends at Root. The back legs hang from Root rather
         /// than Torso, so moving the torso does not carry them.
         /// </summary>
-        public static readonly Dictionary<P, (P, Vector3)> Pivots = new Dictionary<P, (P, Vector3)>
+        public static readonly Dictionary<P, (P parent, Vector3 pos)> Pivots = new Dictionary<P, (P parent, Vector3 pos)>
         {
             { P.Root, (P.None,  new Vector3(0f, 0f, 0f)) },
             { P.Torso, (P.Root,  new Vector3(0f, 2.8f, -3.6f)) },
@@ -105,7 +105,7 @@ namespace CocoaBoss
         /// The float beside each colour is its glossiness. The fur colours all share 0.05, while
         /// the nose, eyes, glints and tongue run from 0.5 to 0.95, so only they look wet or shiny.
         /// </summary>
-        public static readonly Dictionary<M, (Color, float)> Materials = new Dictionary<M, (Color, float)>
+        public static readonly Dictionary<M, (Color color, float smooth)> Materials = new Dictionary<M, (Color color, float smooth)>
         {
             { M.White,     (new Color(0.97f, 0.96f, 0.93f), 0.05f) },
             { M.Cream,     (new Color(0.965f, 0.94f, 0.88f), 0.05f) },

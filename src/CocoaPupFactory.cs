@@ -115,18 +115,18 @@ namespace CocoaBoss
             // The offset is given in root space, so the torso's rest pivot is taken off and the
             // root's added back; the core then sits at the same spot while the torso moves.
             coreT.localPosition = new Vector3(0f, 4.3f, -0.4f)
-                                   - CocoaModelData.Pivots[CocoaModelData.P.Torso].rest
-                                   + CocoaModelData.Pivots[CocoaModelData.P.Root].rest;
+                                   - CocoaModelData.Pivots[CocoaModelData.P.Torso].pos
+                                   + CocoaModelData.Pivots[CocoaModelData.P.Root].pos;
             body.coreTransform = coreT;
 
             // hurtboxes: torso + head
             var healthComponent = prefab.GetComponent<HealthComponent>();
             var hbGroup = model.AddComponent<HurtBoxGroup>();
             var torsoHB = CocoaBodyFactory.MakeHurtBox("HurtboxBody", rig.parts[CocoaModelData.P.Torso], healthComponent, hbGroup, 0, true,
-                new Vector3(0f, 4.3f, -0.4f) - CocoaModelData.Pivots[CocoaModelData.P.Torso].rest,
+                new Vector3(0f, 4.3f, -0.4f) - CocoaModelData.Pivots[CocoaModelData.P.Torso].pos,
                 new Vector3(3.3f, 11f, 0f), true);
             var headHB = CocoaBodyFactory.MakeHurtBox("HurtboxHead", rig.parts[CocoaModelData.P.Head], healthComponent, hbGroup, 1, false,
-                new Vector3(0f, 8.4f, TurretHeight) - CocoaModelData.Pivots[CocoaModelData.P.Head].rest,
+                new Vector3(0f, 8.4f, TurretHeight) - CocoaModelData.Pivots[CocoaModelData.P.Head].pos,
                 new Vector3(3.2f, 0f, 0f), false);
             hbGroup.hurtBoxes = new[] { torsoHB, headHB };
             hbGroup.mainHurtBox = torsoHB;

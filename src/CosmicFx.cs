@@ -18,7 +18,7 @@ static class CosmicFx {
     // ------------------------------------------------------------------
     // Expanding shockwave: a flat bright ring racing across the floor, a domed
     // shell over it, and an innocuous flash + burst at the epicentre.
-    public static void Shockwave(Vector3 at, Color c, float radius, float duration) {
+    public static void Shockwave(Vector3 at, Color c, float radius, float duration = 1f) {
         // The root owns every piece of the effect; destroying it after duration + 0.2 s also runs
         // WaveGrow.OnDestroy, which destroys the tinted materials.
         var root = new GameObject("CocoaShockwave");
@@ -98,7 +98,7 @@ static class CosmicFx {
 
     // ------------------------------------------------------------------
     // Persistent glowing ring at `at` (world-space, on the floor plane).
-    public static GameObject Ring(Vector3 at, float radius, Color c, float life) {
+    public static GameObject Ring(Vector3 at, float radius, Color c, float life = 0f) {
         var root = new GameObject("CosmicRing");
         // Lifted 0.15 units so the disc doesn't z-fight with the floor.
         root.transform.position = at + Vector3.up * 0.15f;
@@ -178,8 +178,8 @@ static class CosmicFx {
         // The particle system is parented to the root, so it moves with the orb and is destroyed
         // with it.
         var swirl = Vfx.Smoke(root.transform, Vector3.zero, new Color(1f, 0.85f, 1f, 0.9f),
-            rate: 120, size: new Vector2(0.2f, 0.6f), speed: new Vector2(0.4f, 0.9f),
-            emission: 1.0f, noise: 0.2f);
+            rate: 120, size: new Vector2(0.2f, 0.6f), life: new Vector2(0.4f, 0.9f),
+            shapeRadius: 1.0f, speed: 0.2f);
         var light = root.AddComponent<Light>();
         light.type = LightType.Point; light.color = new Color(0.85f, 0.75f, 1f);
         light.range = 30f; light.intensity = 4f; light.shadows = LightShadows.None;

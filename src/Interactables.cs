@@ -53,7 +53,7 @@ namespace CocoaBoss
             var root = NewNetworked("CocoaDogTreat");
             var vis = new GameObject("Visual").transform;
             vis.SetParent(root.transform, false);
-            var m = Assets.Mat("Treat", new Color(0.78f, 0.52f, 0.28f), 0.15f, glow: new Color(1f, 0.7f, 0.35f), glowStrength: 0.6f);
+            var m = Assets.Mat("Treat", new Color(0.78f, 0.52f, 0.28f), 0.15f, emission: new Color(1f, 0.7f, 0.35f), emissionPower: 0.6f);
             var mb = new MeshBuilder()
                 .Ellipsoid(Vector3.zero, new Vector3(0.95f, 0.32f, 0.32f), Quaternion.identity, m, 8, 12);
             // Adds four knobs at the ends of the ellipsoid, one for each sign combination of x and
@@ -383,7 +383,7 @@ namespace CocoaBoss
             try
             {
                 var grey = Assets.Mat("CosmicStoneA", new Color(0.56f, 0.56f, 0.6f), 0.18f);
-                var red = Assets.Mat("PedestalRed", new Color(1f, 0.2f, 0.15f), 0.8f, glow: new Color(1f, 0.15f, 0.1f), glowStrength: 5f);
+                var red = Assets.Mat("PedestalRed", new Color(1f, 0.2f, 0.15f), 0.8f, emission: new Color(1f, 0.15f, 0.1f), emissionPower: 5f);
                 new MeshBuilder()
                     .Cylinder(Vector3.zero, Quaternion.identity, 1.7f, 1.4f, 0.6f, grey)
                     .Cylinder(new Vector3(0f, 0.6f, 0f), Quaternion.identity, 0.9f, 0.75f, 2.2f, grey)
@@ -486,6 +486,32 @@ namespace CocoaBoss
 
     internal static class NoFear
     {
+        public static void Init()
+        {
+            var item = ScriptableObject.CreateInstance<ItemDef>();
+            item.name = "CocoaNoFear";
+            item.nameToken = Tokens.ItemName;
+            item.pickupToken = Tokens.ItemPickup;
+            item.descriptionToken = Tokens.ItemDesc;
+            item.loreToken = Tokens.ItemLore;
+            item.tier = ItemTier.Boss;
+            item.pickupModelPrefab = BuildPickupModel();
+            CocoaContent.NoFearItem = item;
+
+            var buff = ScriptableObject.CreateInstance<BuffDef>();
+            buff.name = "bdCocoaNoFear";
+            buff.canStack = true;
+            buff.isDebuff = false;
+            buff.buffColor = new Color(1f, 0.6f, 0.1f);
+            CocoaContent.NoFearBuff = buff;
+
+            CharacterBody.onBodyInventoryChangedGlobal += OnInventoryChanged;
+            RecalculateStatsAPI.GetStatCoefficients += (body, args) =>
+            {
+                if (body) args.damageMultAdd += body.GetBuffCount(buff) * ModConfig.NoFearDamagePerStack.Value / 100f;
+            };
+        }
+
         private static void OnInventoryChanged(CharacterBody body)
         {
             // Item behaviours are only added on the server; clients get the resulting buff through
@@ -500,7 +526,7 @@ namespace CocoaBoss
             var p = new GameObject("NoFearPickup");
             var rub = Assets.Mat("Collar", new Color(0.12f, 0.1f, 0.1f), 0.4f);
             var met = Assets.Mat("CollarSteel", new Color(0.8f, 0.8f, 0.82f), 0.85f);
-            var tag = Assets.Mat("TagGold", new Color(1f, 0.78f, 0.25f), 0.8f, glow: new Color(1f, 0.6f, 0.1f), glowStrength: 0.4f);
+            var tag = Assets.Mat("TagGold", new Color(1f, 0.78f, 0.25f), 0.8f, emission: new Color(1f, 0.6f, 0.1f), emissionPower: 0.4f);
             var mb = new MeshBuilder();
             for (int i = 0; i < 16; i++)
             {

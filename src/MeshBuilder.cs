@@ -317,7 +317,7 @@ namespace CocoaBoss
             return outs;
         }
 
-        public GameObject Spawn(string name, Transform parent, bool collider = false, int layer = -1)
+        public GameObject Spawn(string name, Transform parent = null, bool collider = false, int layer = -1)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);

@@ -72,7 +72,7 @@ namespace CocoaBoss
             {
                 var p = Polar(i * 36f + 10f, 76f);
                 var set = new GameObject("Lamp").transform; set.SetParent(root, false); set.position = p;
-                Fx.Cyl(set, Vector3.zero, 0.5f, 0.4f, 0.8f, iron, 8, null, true, collider: true);
+                Fx.Cyl(set, Vector3.zero, 0.5f, 0.4f, 0.8f, iron, 8, null, true);
                 Fx.Cyl(set, new Vector3(0, 0.8f, 0), 0.18f, 0.14f, 7f, iron, 8, collider: true);
                 Fx.Box(set, new Vector3(0, 8.3f, 0), new Vector3(0.9f, 1.2f, 0.9f), glassMat);
                 Fx.Cyl(set, new Vector3(0, 8.9f, 0), 0.75f, 0.05f, 0.9f, iron, 4, Quaternion.Euler(0, 45f, 0), collider: true);
@@ -98,7 +98,7 @@ namespace CocoaBoss
             for (int i = 0; i < 5; i++)
             {
                 var p = Polar(i * 72f, 60f, 1.2f);
-                var ps = Vfx.Smoke(root, p, new Color(0.7f, 0.08f, 0.12f, 0.16f), 3f, new Vector2(9, 16), new Vector2(6, 10), 36f, 0.35f, rise: true).main;
+                var ps = Vfx.Smoke(root, p, new Color(0.7f, 0.08f, 0.12f, 0.16f), 3f, new Vector2(9, 16), new Vector2(6, 10), 36f, 0.35f, world: true).main;
                 ps.gravityModifier = 0f;
             }
         }
@@ -152,7 +152,7 @@ namespace CocoaBoss
             OnPart(parts.Torso, mane, parts.BodyCenter + new Vector3(0, 2.6f, 0));
             // Drool
             var drool = new GameObject("Drool"); OnPart(parts.Head, drool, parts.HeadCenter + new Vector3(0, -1.7f, 2.4f));
-            var ds = Vfx.Smoke(drool.transform, Vector3.zero, new Color(0.6f, 0.02f, 0.05f, 0.95f), 9f, new Vector2(0.15f, 0.35f), new Vector2(0.6f, 1.1f), 0.6f, 0.2f, rise: true).main;
+            var ds = Vfx.Smoke(drool.transform, Vector3.zero, new Color(0.6f, 0.02f, 0.05f, 0.95f), 9f, new Vector2(0.15f, 0.35f), new Vector2(0.6f, 1.1f), 0.6f, 0.2f, world: true).main;
             ds.gravityModifier = 1.2f;
             Fx.Light(extras, new Vector3(0f, 8f, 4f), Crimson, 18f, 1.5f);
         }
@@ -211,7 +211,7 @@ namespace CocoaBoss
                         aura.transform.position = cocoa.transform.position;
                         Fx.Ball(aura.transform, Vector3.zero, 9f, Fx.Glow(new Color(1f, 0.08f, 0.1f, 0.12f)), 10, 14);
                         Fx.Light(aura.transform, Vector3.zero, Crimson, 35f, 4f);
-                        Vfx.Smoke(aura.transform, Vector3.zero, new Color(0.9f, 0.08f, 0.1f, 0.6f), 30f, new Vector2(1f, 2.5f), new Vector2(0.6f, 1.2f), 5f, 2f, rise: true);
+                        Vfx.Smoke(aura.transform, Vector3.zero, new Color(0.9f, 0.08f, 0.1f, 0.6f), 30f, new Vector2(1f, 2.5f), new Vector2(0.6f, 1.2f), 5f, 2f, world: true);
                         var follow = aura.AddComponent<Follow>();
                         follow.target = cocoa.transform;
                         follow.offset = Vector3.zero;
@@ -554,11 +554,11 @@ namespace CocoaBoss
                         Visual = () => Fx.Orb(Crimson, 0.9f), From = B + Vector3.up * 8f + dir * 4f, Travel = 0.5f, Arc = 5f, OnImpact = q =>
                         {
                             Vfx.Burst(q + Vector3.up, Crimson, BloodDark, 40, new Vector2(4, 10), new Vector2(0.4f, 1f), new Vector2(0.5f, 1f));
-                            RealmZones.Add(q, 5f, 8f, new Color(0.7f, 0.03f, 0.08f), seconds: 2f, burn: true, kind: 3, effect: () =>
+                            RealmZones.Add(q, 5f, 8f, new Color(0.7f, 0.03f, 0.08f), pctPerSecond: 2f, tag: 3, visual: () =>
                             {
                                 var go = new GameObject("BloodPool");
                                 Fx.Egg(go.transform, Vector3.up * 0.06f, new Vector3(5, 0.12f, 5), Fx.Mat(new Color(0.45f, 0.02f, 0.05f), 0.95f, 0.3f), null, 6, 16, 0.15f, 3);
-                                Vfx.Smoke(go.transform, Vector3.up * 0.6f, new Color(0.6f, 0.05f, 0.08f, 0.35f), 6f, new Vector2(1.5f, 3f), new Vector2(1f, 2f), 3.5f, 0.3f, rise: true);
+                                Vfx.Smoke(go.transform, Vector3.up * 0.6f, new Color(0.6f, 0.05f, 0.08f, 0.35f), 6f, new Vector2(1.5f, 3f), new Vector2(1f, 2f), 3.5f, 0.3f, world: true);
                                 Fx.Light(go.transform, Vector3.up * 1.5f, Crimson, 10f, 1f);
                                 return go;
                             });

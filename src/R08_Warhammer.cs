@@ -763,7 +763,7 @@ namespace CocoaBoss
                             // MaxPups (12) are alive, and nothing spawns if the active realm has
                             // changed before impact.
                             if (hc == null || hc.Realm != Realm) return; if (hc.SummonBodies().Count >= MaxPups) return;
-                            hc.Summon(idx % 3 == 2 ? MinionKind.Ranged : MinionKind.Fighter, q + Vector3.forward * 2f);
+                            hc.Summon(idx % 3 == 2 ? MinionKind.Ranged : MinionKind.Melee, q + Vector3.forward * 2f);
                             hc.Event(EvPodOpen, q); } });
                 }
                 if (Server) Gauntlet.Say("<color=#8CA0FF>Cocoa, Primarch of the Good Boys:</color> \"BROTHERS! FOR THE TREAT BAG!\"");

@@ -30,7 +30,7 @@ namespace CocoaBoss
         public override RealmPalette Palette => RealmPalette.Make(
             new Color(0.42f, 0.62f, 1.00f), new Color(0.74f, 0.86f, 1.00f), // bright blue sky
             new Color(0.50f, 0.68f, 0.45f), new Color(1f, 1f, 0.97f), 1.1f, // light grass-green fog
-            fog: new Color(1f, 0.98f, 0.90f));
+            sunTint: new Color(1f, 0.98f, 0.90f));
         const int F_Clock = 0;              // seconds until the current cycle flips
         const int I_Diamonds = 0, I_Swords = 1, I_Ores = 2, I_Mined = 3;
         const int StepDay = 0, StepNight = 1;
@@ -214,9 +214,9 @@ namespace CocoaBoss
             nightTint = tintGo.AddComponent<Image>();
             nightTint.raycastTarget = false;
             nightTint.color = Color.clear;
-            var r = nightTint.rectTransform;
-            r.anchorMin = Vector2.zero; r.anchorMax = Vector2.one;
-            r.offsetMin = Vector2.zero; r.offsetMax = Vector2.zero;
+            var rt = nightTint.rectTransform;
+            rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one;
+            rt.offsetMin = Vector2.zero; rt.offsetMax = Vector2.zero;
         }
 
         static float Rf(System.Random r, float lo, float hi) => lo + (float)r.NextDouble() * (hi - lo);
@@ -659,7 +659,7 @@ namespace CocoaBoss
             {
                 Vector3 pos = Realm.Polar((float)ctx.Rng.NextDouble() * 360f, 86f, 0f);
                 ctx.Event(EvMob, pos);
-                ctx.Summon(i % 2 == 0 ? MinionKind.Zombie : MinionKind.Ranged, pos);
+                ctx.Summon(i % 2 == 0 ? MinionKind.Melee : MinionKind.Ranged, pos);
             }
             ctx.AttackRateMul = 0.9f;
             net.Dirty();

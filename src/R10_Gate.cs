@@ -294,7 +294,7 @@ namespace CocoaBoss
             Fx.Egg(ship, Vector3.zero, new Vector3(R * 0.06f, R * 0.02f, R * 0.03f), m, Quaternion.Euler(0f, 30f, 8f));
             for (int t = 0; t < 6; t++)
                 Fx.Cyl(ship, new Vector3((t - 2.5f) * R * 0.015f, -R * 0.01f, 0f),
-                    R * 0.003f, R * 0.001f, R * (0.03f + 0.01f * (t % 3)), m, 6, rotate: Quaternion.Euler(180f + (t - 2.5f) * 6f, 0, 0));
+                    R * 0.003f, R * 0.001f, R * (0.03f + 0.01f * (t % 3)), m, 6, rot: Quaternion.Euler(180f + (t - 2.5f) * 6f, 0, 0));
             ship.gameObject.AddComponent<Bob>().amplitude = R * 0.008f;
             // low clouds
             var rf = new System.Random(10);
@@ -902,7 +902,7 @@ namespace CocoaBoss
                     for (int i = 0; i < 7; i++)
                         Fx.Cyl(gameObject.transform,
                             new Vector3((i - 3) * r * 0.25f, -dir * 0.6f, r * 0.45f),
-                            0.45f, 0.05f, 1.6f, tooth, 6, rotate: dir > 0 ? Quaternion.Euler(180, 0, 0) : (Quaternion?)null);
+                            0.45f, 0.05f, 1.6f, tooth, 6, rot: dir > 0 ? Quaternion.Euler(180, 0, 0) : (Quaternion?)null);
                     Fx.NoShadows(gameObject);
                 }
                 Strikes.Add(new Strike { At = biteAt, Pos = spot, Radius = r, Coef = 4.5f * Mul, Color = Purple, Shown = 0f });

@@ -86,7 +86,7 @@ namespace CocoaBoss
         public override void BuildSet(Transform root, System.Random rng)
         {
             // comic-book halftone floor; the mesh UVs are scaled up so the dot pattern stays small
-            Transform floor = Fx.Disc(root, Vector3.up * 0.05f, R - 0.4f, Fx.Tex("R13_Halftone", Halftone(), Color.white, 0.35f), 72);
+            Transform floor = Fx.Disc(root, Vector3.up * 0.05f, R - 0.4f, Fx.Tex("R13_Halftone", Halftone(), Color.white, 0.35f), 72).transform;
             // Tiles the 64px texture 36 times across the disc. This rewrites the shared mesh's UVs
             // in place, so it relies on Disc building a new mesh each time.
             Mesh m = floor.GetComponent<MeshFilter>().sharedMesh; m.uv = ScaleUVs(m.uv, 36f);

@@ -615,7 +615,7 @@ namespace CocoaBoss
                         // PA holds each player's grenade count as a float, from 0 to 2.
                         if (net.PA(p) < 1f) continue;
                         if ((p.footPosition - ctx.BossFoot).magnitude > ThrowRange) continue;
-                        net.SetP(p, net.PA(p) - 1f);
+                        net.SetP(p, net.PA(p) - 1f, net.PB(p));
                         ctx.Event(EvThrow, p.corePosition);
                         // The stick lands after ThrowFlight, matching the length of the visual
                         // throw on clients.
@@ -735,7 +735,7 @@ namespace CocoaBoss
             // A player holding 1.5 or more grenades cannot take another; PropAvailable uses the
             // same threshold, and the sum is capped at 2.
             if (prop.slot > SlotCrateB || net.PA(who) >= 1.5f) return;
-            net.SetP(who, Mathf.Min(2f, net.PA(who) + 1f));
+            net.SetP(who, Mathf.Min(2f, net.PA(who) + 1f), net.PB(who));
             // A crate is empty for CrateCooldown seconds and restocks in ServerUpdate.
             crateCd[prop.slot] = ctx.Time + CrateCooldown;
             ctx.SetPropState(prop.slot, 1);
@@ -763,7 +763,7 @@ namespace CocoaBoss
             }
             if (t > 5f && t < 9f && net.PA(player) >= 1f && stickAt < 0f && boomAt < 0f)
             {
-                net.SetP(player, net.PA(player) - 1f);
+                net.SetP(player, net.PA(player) - 1f, net.PB(player));
                 stickAt = ctx.Time;
             }
             if (t > 9f && t < 12f)

@@ -163,7 +163,7 @@ namespace CocoaBoss
                 Fx.Cyl(root, tp, 0.25f, 0.18f, 5f, iron, 6);
                 Fx.Cyl(root, tp + Vector3.up * 5f, 0.45f, 0.6f, 0.6f, iron, 6);
                 Fx.Ball(root, tp + Vector3.up * 5.9f, 0.45f, flame, 5, 6);
-                Vfx.Smoke(root, tp + Vector3.up * 6.2f, new Color(1f, 0.6f, 0.2f, 0.8f), 14f, new Vector2(0.3f, 0.7f), new Vector2(0.3f, 0.6f));
+                Vfx.Smoke(root, tp + Vector3.up * 6.2f, new Color(1f, 0.6f, 0.2f, 0.8f), 14f, new Vector2(0.3f, 0.7f), new Vector2(0.3f, 0.6f), 0.5f);
                 torches.Add(Fx.Light(root, tp + Vector3.up * 6.2f, Torch, 18f, 2.5f));
             }
 

@@ -170,7 +170,7 @@ namespace CocoaBoss
             if (m) summons.Add(m);
             return m;
         }
-        public List<CharacterBody> SummonBodies(bool allies)
+        public List<CharacterBody> SummonBodies(bool allies = false)
         {
             var list = new List<CharacterBody>();
             foreach (var m in summons)

@@ -196,7 +196,7 @@ namespace CocoaBoss
             inst.Apply(realm);
         }
 
-        public static void Hide(bool instant)
+        public static void Hide(bool instant = false)
         {
             if (!inst) { Cover = 0f; return; }
             inst.target = 0f;

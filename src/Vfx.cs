@@ -795,7 +795,7 @@ namespace CocoaBoss
             UnityEngine.Object.Destroy(go, duration + 1.5f);
         }
 
-        public static void Flash(Vector3 pos, Color c, float range, float intensity, float duration)
+        public static void Flash(Vector3 pos, Color c, float range, float intensity, float duration = 0.7f)
         {
             GameObject go = new GameObject("Flash");
             go.transform.position = pos;

@@ -91,7 +91,7 @@ public abstract class CocoaBaseState : EntityStates.BaseState
         if (characterDirection) characterDirection.moveVector = Vector3.zero;
     }
 
-    protected void FaceTowards(Vector3 point, float degPerSec)
+    protected void FaceTowards(Vector3 point, float degPerSec = 360f)
     {
         if (!characterDirection) return;
         Vector3 to = point - transform.position;
