@@ -1,0 +1,107 @@
+// The launcher: plays the host's part for the mod. It lays out a game folder, has the stand-in mod
+// loader load the built plugin, runs the stand-in game's frame loop and takes console commands
+// from standard input (or from a file given as argument).
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using RoR2;
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace CocoaLauncher
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string script = null, gameRoot = Path.Combine(Directory.GetCurrentDirectory(), "game");
+            float maxSeconds = 3600f;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--game") gameRoot = Path.GetFullPath(args[++i]);
+                else if (args[i] == "--max-seconds") maxSeconds = float.Parse(args[++i], CultureInfo.InvariantCulture);
+                else script = args[i];
+            }
+            Boot(gameRoot);
+            TextReader input = script != null ? new StreamReader(script) : Console.In;
+            string line;
+            while (!Application.isQuitting && (line = input.ReadLine()) != null)
+            {
+                if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
+                Console.WriteLine("> " + line.Trim());
+                try { Execute(line.Trim()); }
+                catch (Exception e) { Console.WriteLine("Command failed: " + e.Message); }
+                if (!Application.isQuitting) EngineLoop.Step();
+            }
+            // Once the input ends the game keeps running until it quits by itself (the mod's
+            // automatic test run does) or the time limit passes.
+            if (!Application.isQuitting) EngineLoop.Run(maxSeconds);
+            Console.Out.Flush();
+            return 0;
+        }
+
+        /// <summary>Lays out the game folder, loads the plugin and starts the game at its title screen.</summary>
+        public static void Boot(string gameRoot)
+        {
+            string pluginDir = Path.Combine(gameRoot, "BepInEx", "plugins", "CocoaMultiverse");
+            Directory.CreateDirectory(pluginDir);
+            Directory.CreateDirectory(Path.Combine(gameRoot, "BepInEx", "config"));
+            foreach (string f in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "plugin")))
+                File.Copy(f, Path.Combine(pluginDir, Path.GetFileName(f)), true);
+            RoR2Application.Create();
+            Chainloader.LoadPlugins(Path.Combine(pluginDir, "CocoaMultiverse.dll"), gameRoot);
+            RoR2Application.StartGame();
+            EngineLoop.Step();
+        }
+
+        public static void Execute(string line)
+        {
+            string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            float F(int i) => float.Parse(w[i], CultureInfo.InvariantCulture);
+            switch (w[0])
+            {
+                case "wait": EngineLoop.Run(F(1)); break;
+                case "click":
+                    if (!UIInput.Click(w[1], w.Length > 2 && w[2] == "right")) Console.WriteLine("Nothing to click named " + w[1]);
+                    break;
+                case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true)); break;
+                case "screen": foreach (string t in UIInput.ScreenTexts()) Console.WriteLine("[Screen] " + t); break;
+                case "goto": TeleportHelper.TeleportBody(Player(), new Vector3(F(1), F(2), F(3)), false); break;
+                case "interact": Interact(w[1]); break;
+                case "hit": Hit(w[1], F(2)); break;
+                case "quit": Application.Quit(); break;
+                default: RoR2.Console.Submit(line); break;
+            }
+        }
+
+        private static CharacterBody Player() =>
+            LocalUserManager.GetFirstLocalUser()?.cachedBody ?? throw new InvalidOperationException("no player body");
+
+        private static string Bare(string name) => name.Replace("(Clone)", "");
+
+        private static void Interact(string name)
+        {
+            CharacterBody p = Player();
+            GameObject target = UnityEngine.Object.FindObjectsOfType<GameObject>()
+                .Where(g => Bare(g.name) == name && g.GetComponent<IInteractable>() != null)
+                .OrderBy(g => (g.transform.position - p.transform.position).sqrMagnitude).FirstOrDefault();
+            if (!target) { Console.WriteLine("Nothing to interact with named " + name); return; }
+            p.GetComponent<Interactor>().AttemptInteraction(target);
+        }
+
+        private static void Hit(string name, float damage)
+        {
+            CharacterBody p = Player();
+            CharacterBody target = CharacterBody.readOnlyInstancesList.Where(b => b && Bare(b.name) == name)
+                .OrderBy(b => (b.transform.position - p.transform.position).sqrMagnitude).FirstOrDefault();
+            if (!target) { Console.WriteLine("No body named " + name); return; }
+            target.healthComponent.TakeDamage(new DamageInfo
+            {
+                attacker = p.gameObject, inflictor = p.gameObject, damage = damage,
+                position = target.corePosition, procCoefficient = 1f,
+            });
+        }
+    }
+}
