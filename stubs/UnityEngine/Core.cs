@@ -56,11 +56,13 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)EngineLoop.Clone(original, parent, position, rotation, false);
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
-            if (typeof(T) == typeof(GameObject)) return EngineLoop.SceneObjects().Where(g => g.activeInHierarchy).Cast<T>().ToArray();
-            return EngineLoop.SceneObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>()
-                .Where(c => !(c is Behaviour b) || b.enabled).ToArray();
+            var objects = EngineLoop.SceneObjects().Where(g => includeInactive || g.activeInHierarchy);
+            if (typeof(T) == typeof(GameObject)) return objects.Cast<T>().ToArray();
+            return objects.SelectMany(g => g.components).OfType<T>()
+                .Where(c => includeInactive || !(c is Behaviour b) || b.enabled).ToArray();
         }
     }
 
@@ -128,10 +130,11 @@ namespace UnityEngine
             list.AddRange(t.gameObject.GetComponents<T>());
             foreach (Transform child in t.children.ToArray()) Collect(child, list, includeInactive);
         }
-        public T GetComponentInParent<T>()
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (Transform t = transform; t != null; t = t.parent)
             {
+                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
                 T c = t.gameObject.GetComponent<T>();
                 if (c != null) return c;
             }
@@ -159,7 +162,7 @@ namespace UnityEngine
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
     }
 
     public enum Space { World, Self }
