@@ -126,12 +126,13 @@ namespace UnityEngine
     public partial class Texture : Object
     {
         internal int w, h;
-        public TextureWrapMode wrapModeU, wrapModeV;
+        private TextureWrapMode wrapU;
+        public TextureWrapMode wrapModeV;
         public FilterMode filterMode = FilterMode.Bilinear;
         public int anisoLevel = 1;
         public int width => w;
         public int height => h;
-        public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = value; wrapModeV = value; } }
+        public TextureWrapMode wrapMode { get => wrapU; set { wrapU = value; wrapModeV = value; } }
     }
 
     public partial class Texture2D : Texture
@@ -334,8 +335,12 @@ namespace UnityEngine
             get => points.Length;
             set { var p = new Vector3[Math.Max(0, value)]; Array.Copy(points, p, Math.Min(points.Length, p.Length)); points = p; }
         }
-        public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
+        public void SetPosition(int index, Vector3 position)
+        {
+            if (index >= 0 && index < points.Length) points[index] = position;
+            else Debug.LogError($"LineRenderer.SetPosition index {index} is out of bounds (positionCount {points.Length}).");
+        }
+        public Vector3 GetPosition(int index) => index >= 0 && index < points.Length ? points[index] : Vector3.zero;
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
 
         private Bounds PointBounds()
