@@ -17,8 +17,8 @@ namespace UnityEngine
         public Shader shader;
         public int renderQueue = 2000;
 
-        public Material() { }
-        public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
+        private Material() { }
+        public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
             shader = source.shader;
@@ -190,6 +190,7 @@ namespace UnityEngine
 
     public partial class Sprite : Object
     {
+        private Sprite() { }
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }

@@ -16,6 +16,8 @@ namespace UnityEngine
     {
         private string[] scenePaths = new string[0];
 
+        private AssetBundle() { }
+
         public static AssetBundle LoadFromFile(string path)
         {
             if (!File.Exists(path))
