@@ -497,9 +497,9 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
-                foreach (Component c in Enumerable.Reverse(go.components.ToArray())) DestroyNow(c);
+                foreach (Component c in Enumerable.Reverse(go.components.ToArray())) if (!(c is Transform)) DestroyNow(c);
                 go.transform.parentRef?.children.Remove(go.transform);
-                go.destroyed = true;
+                go.destroyed = go.transform.destroyed = true;
                 Objects.Remove(go);
             }
             else if (o is Transform t) { if (!t.gameObject.destroyed) DestroyNow(t.gameObject); }
