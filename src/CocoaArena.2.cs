@@ -570,7 +570,7 @@ namespace CocoaBoss
                 Vector3 u = new Vector3(-260 + i * 52f + (float)rng.NextDouble() * 20f, y, -95f - (float)rng.NextDouble() * 60f);
                 tower.Cylinder(u, Quaternion.identity, 0.15f, 0.15f, 5f, White, 6, caps: false);
                 tower.Cylinder(u + Vector3.up * 4.3f, Quaternion.identity, 4.2f, 0.15f, 1.4f,
-                    Assets.Mat("Umbrella" + (i % 4), cols[i % 4], 0.2f), 10, capTop: true);
+                    Assets.Mat("Umbrella" + (i % 4), cols[i % 4], 0.2f), 10, caps: true);
             }
             tower.Spawn("BeachProps", magic, false);
         }
