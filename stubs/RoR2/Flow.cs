@@ -18,8 +18,9 @@ namespace RoR2
     public partial class ItemDef : ScriptableObject
     {
         public ItemTier tier = ItemTier.NoTier;
-        public string nameToken, pickupToken, descriptionToken;
+        public string nameToken, pickupToken, descriptionToken, loreToken;
         public bool hidden;
+        public GameObject pickupModelPrefab;
         public Sprite pickupIconSprite;
         public AssetReference pickupIconSpriteReference;
         public ExpansionDef requiredExpansion;
@@ -154,7 +155,15 @@ namespace RoR2
             while (n.EndsWith("(Clone)")) n = n.Substring(0, n.Length - 7);
             return FindBodyIndex(n);
         }
-        internal static void SetBodyPrefabs(IEnumerable<GameObject> bodies) => prefabs = bodies.Where(b => b).Distinct().ToArray();
+        internal static void SetBodyPrefabs(IEnumerable<GameObject> bodies)
+        {
+            prefabs = bodies.Where(b => b).Distinct().ToArray();
+            for (int i = 0; i < prefabs.Length; i++)
+            {
+                CharacterBody body = prefabs[i].GetComponent<CharacterBody>();
+                if (body) body.bodyIndex = (BodyIndex)i;
+            }
+        }
     }
 
     public static partial class MasterCatalog
@@ -185,12 +194,10 @@ namespace RoR2
     public static partial class Language
     {
         internal static readonly Dictionary<string, string> stockStrings = new Dictionary<string, string>();
-        private static readonly System.Reflection.MethodInfo modLookup = typeof(R2API.LanguageAPI).GetMethod("Lookup",
-            System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
         public static string GetString(string token)
         {
             if (string.IsNullOrEmpty(token)) return token ?? "";
-            string s = modLookup?.Invoke(null, new object[] { token }) as string;
+            string s = R2API.LanguageAPI.Lookup(token);
             if (s != null) return s;
             return stockStrings.TryGetValue(token, out s) ? s : token;
         }

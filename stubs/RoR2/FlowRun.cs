@@ -289,9 +289,11 @@ namespace RoR2
             return options.Length == 0 ? null : options[stageRng.Next(options.Length)];
         }
 
-        // The next stage: one of the current scene's destinations, else a stage of the next order.
+        // The next stage: one of the current scene's destinations, else a stage of the next order; an
+        // intermission keeps the next stage picked before it.
         internal void PickNextStageScene(SceneDef current)
         {
+            if (current && current.sceneType == SceneType.Intermission && nextStageScene) return;
             SceneDef[] group = current && current.destinationsGroup ? current.destinationsGroup.sceneDefs : new SceneDef[0];
             int order = current ? current.stageOrder % StagesPerLoop + 1 : 1;
             nextStageScene = PickStage(group) ?? PickStage(SceneCatalog.allSceneDefs.Where(d => d.sceneType == SceneType.Stage && d.stageOrder == order && d.validForRandomSelection));
