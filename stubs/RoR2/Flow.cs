@@ -49,18 +49,13 @@ namespace RoR2
         public ColorCatalog.ColorIndex colorIndex;
     }
 
-    public partial class GameEndingDef : ScriptableObject
-    {
-        public string endingTextToken;
-        public bool isWin;
-    }
+    public partial class GameEndingDef : ScriptableObject { }
 
     public struct PickupIndex : IEquatable<PickupIndex>
     {
         public readonly int value;
         public PickupIndex(int value) { this.value = value; }
         public static readonly PickupIndex none = new PickupIndex(-1);
-        public bool isValid => value >= 0 && value < PickupCatalog.pickupCount;
         public bool Equals(PickupIndex other) => value == other.value;
         public override bool Equals(object o) => o is PickupIndex p && Equals(p);
         public override int GetHashCode() => value;
@@ -74,7 +69,6 @@ namespace RoR2
         public ItemIndex itemIndex = ItemIndex.None;
         public string nameToken;
         public Sprite iconSprite;
-        public Color baseColor;
     }
 
     public static partial class ColorCatalog
@@ -98,7 +92,7 @@ namespace RoR2
     {
         private static ItemDef[] defs = new ItemDef[0];
         public static ItemDef[] allItemDefs => defs;
-        public static int itemCount => defs.Length;
+        internal static int itemCount => defs.Length;
         public static ItemDef GetItemDef(ItemIndex i) => (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
         public static ItemIndex FindItemIndex(string name) => defs.FirstOrDefault(d => d.name == name)?.itemIndex ?? ItemIndex.None;
         internal static void SetItemDefs(IEnumerable<ItemDef> items)
@@ -111,7 +105,7 @@ namespace RoR2
     public static partial class BuffCatalog
     {
         private static BuffDef[] defs = new BuffDef[0];
-        public static int buffCount => defs.Length;
+        internal static int buffCount => defs.Length;
         public static BuffDef GetBuffDef(BuffIndex i) => (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
         internal static void SetBuffDefs(IEnumerable<BuffDef> buffs)
         {
@@ -123,7 +117,6 @@ namespace RoR2
     public static partial class PickupCatalog
     {
         private static PickupDef[] defs = new PickupDef[0];
-        public static int pickupCount => defs.Length;
         public static PickupDef GetPickupDef(PickupIndex i) => i.value >= 0 && i.value < defs.Length ? defs[i.value] : null;
         public static PickupIndex FindPickupIndex(ItemIndex item) => defs.FirstOrDefault(d => d.itemIndex == item && item != ItemIndex.None)?.pickupIndex ?? PickupIndex.none;
         internal static void Build()
@@ -134,7 +127,6 @@ namespace RoR2
                 itemIndex = d.itemIndex,
                 nameToken = d.nameToken,
                 iconSprite = d.pickupIconSprite,
-                baseColor = ColorCatalog.GetColor(ItemTierCatalog.GetItemTierDef(d.tier)?.colorIndex ?? ColorCatalog.ColorIndex.None),
             }).ToArray();
         }
     }
@@ -143,8 +135,7 @@ namespace RoR2
     public static partial class BodyCatalog
     {
         private static GameObject[] prefabs = new GameObject[0];
-        public static int bodyCount => prefabs.Length;
-        public static GameObject GetBodyPrefab(BodyIndex i) => (int)i >= 0 && (int)i < prefabs.Length ? prefabs[(int)i] : null;
+        internal static int bodyCount => prefabs.Length;
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)Array.FindIndex(prefabs, p => p && p.name == bodyName);
         public static BodyIndex FindBodyIndex(GameObject body)
         {
@@ -166,13 +157,6 @@ namespace RoR2
         }
     }
 
-    public static partial class MasterCatalog
-    {
-        private static GameObject[] prefabs = new GameObject[0];
-        public static GameObject FindMasterPrefab(string name) => prefabs.FirstOrDefault(p => p && p.name == name);
-        internal static void SetMasterPrefabs(IEnumerable<GameObject> masters) => prefabs = masters.Where(m => m).Distinct().ToArray();
-    }
-
     // Stock content of the stand-in game, filled by RoR2Application.Create (see FlowStock.cs).
     public static partial class RoR2Content
     {
@@ -187,7 +171,7 @@ namespace RoR2
         }
         public static partial class GameEndings
         {
-            public static GameEndingDef MainEnding, StandardLoss;
+            public static GameEndingDef MainEnding;
         }
     }
 
@@ -214,7 +198,6 @@ namespace RoR2
     {
         private static readonly List<string> log = new List<string>();
         public static IReadOnlyList<string> readOnlyLog => log;
-        public static event Action onChatChanged;
 
         public abstract class ChatMessageBase
         {
@@ -236,7 +219,6 @@ namespace RoR2
         {
             log.Add(message);
             System.Console.WriteLine("[Chat] " + message);
-            onChatChanged?.Invoke();
         }
     }
 }
@@ -304,8 +286,6 @@ namespace RoR2.ContentManagement
         public delegate void AddContentPackProviderDelegate(IContentPackProvider provider);
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
         private static readonly List<ContentPack> packs = new List<ContentPack>();
-        public static IReadOnlyList<ContentPack> allLoadedContentPacks => packs;
-        public static IEnumerable<Type> entityStateTypes => packs.SelectMany(p => p.entityStateTypes);
 
         internal static void LoadContentPacks(IContentPackProvider stock)
         {
@@ -330,7 +310,6 @@ namespace RoR2.ContentManagement
             BuffCatalog.SetBuffDefs(packs.SelectMany(x => x.buffDefs));
             PickupCatalog.Build();
             BodyCatalog.SetBodyPrefabs(packs.SelectMany(x => x.bodyPrefabs));
-            MasterCatalog.SetMasterPrefabs(packs.SelectMany(x => x.masterPrefabs));
             SceneCatalog.SetSceneDefs(packs.SelectMany(x => x.sceneDefs));
             Debug.Log("Content loaded: " + string.Join(", ", packs.Select(x => x.identifier)) + $" ({ItemCatalog.itemCount} items, "
                 + $"{BuffCatalog.buffCount} buffs, {BodyCatalog.bodyCount} bodies, {SceneCatalog.allSceneDefs.Count()} scenes)");

@@ -44,6 +44,12 @@ namespace RoR2
             StockContent.Register();
         }
 
+        private void Update()
+        {
+            if (Input.GetKeyDown(KeyCode.Escape) && Run.instance) PauseManager.SetPaused(!PauseManager.isPaused);
+            else if (PauseManager.isPaused && !Run.instance) PauseManager.SetPaused(false);
+        }
+
         // Boot, second half (after plugins load): content packs collected, catalogs built, onLoad
         // raised, then the title scene loads.
         public static void StartGame()
@@ -56,9 +62,17 @@ namespace RoR2
         }
     }
 
+    // Escape pauses a run (the clock stops) and resumes it.
     public static partial class PauseManager
     {
-        public static bool isPaused { get; internal set; }
+        public static bool isPaused { get; private set; }
+        internal static void SetPaused(bool paused)
+        {
+            if (paused == isPaused) return;
+            isPaused = paused;
+            Time.timeScale = paused ? 0f : 1f;
+            Debug.Log(paused ? "Game paused." : "Game resumed.");
+        }
     }
 
     // The developer console: command lines with ';'-separated commands and quoted arguments.
@@ -90,7 +104,6 @@ namespace RoR2
                 if (PreGameController.instance) PreGameController.instance.StartRun();
                 else Debug.LogWarning("pregame_start_run: not in the lobby.");
             };
-            commands["set_scene"] = args => { if (args.Count > 0) SceneManager.LoadScene(args[0]); };
         }
         private void OnDestroy() { if (instance == this) instance = null; }
 
@@ -215,7 +228,6 @@ namespace RoR2
         public int loopClearCount => stageClearCount / StagesPerLoop;
         public float difficultyScaling => selectedDifficulty == DifficultyIndex.Easy ? 1f : selectedDifficulty == DifficultyIndex.Hard ? 3f : 2f;
         public float difficultyCoefficient => (1f + 0.0506f * difficultyScaling * runStopwatch / 60f) * Mathf.Pow(1.15f, stageClearCount);
-        public float compensatedDifficultyCoefficient => difficultyCoefficient;
         public float ambientLevel => Mathf.Min(1f + (difficultyCoefficient - 1f) / 0.33f, 99f);
         public int ambientLevelFloor => Mathf.FloorToInt(ambientLevel);
         public int participatingPlayerCount => PlayerCharacterMasterController.instances.Count(p => p);
@@ -346,17 +358,15 @@ namespace RoR2
 
     public partial class LocalUser
     {
-        public string userName = "Player";
         public CharacterMaster cachedMaster { get; internal set; }
-        public PlayerCharacterMasterController cachedMasterController => cachedMaster ? cachedMaster.GetComponent<PlayerCharacterMasterController>() : null;
         public CameraRigController cameraRigController { get; internal set; }
     }
 
+    // The one local user of this single-player stand-in.
     public static partial class LocalUserManager
     {
-        private static readonly List<LocalUser> users = new List<LocalUser> { new LocalUser() };
-        public static IReadOnlyList<LocalUser> readOnlyLocalUsersList => users;
-        public static LocalUser GetFirstLocalUser() => users[0];
+        private static readonly LocalUser user = new LocalUser();
+        public static LocalUser GetFirstLocalUser() => user;
     }
 
     public partial class PlayerCharacterMasterController : MonoBehaviour

@@ -167,11 +167,6 @@ namespace RoR2
             RoR2Content.Buffs.Weak = Buff("Weak", new Color(0.5f, 0.4f, 0.6f), debuff: true);
 
             RoR2Content.GameEndings.MainEnding = Def<GameEndingDef>("MainEnding");
-            RoR2Content.GameEndings.MainEnding.endingTextToken = "GAME_RESULT_WIN";
-            RoR2Content.GameEndings.MainEnding.isWin = true;
-            RoR2Content.GameEndings.StandardLoss = Def<GameEndingDef>("StandardLoss");
-            RoR2Content.GameEndings.StandardLoss.endingTextToken = "GAME_RESULT_LOSS";
-            Strings("GAME_RESULT_WIN", "You escaped.", "GAME_RESULT_LOSS", "You died.");
             Strings("TITLE_SINGLEPLAYER", "Singleplayer", "TITLE_SINGLEPLAYER_DESC", "Play alone.");
             Strings("DIFFICULTY_BAR_0", "Easy", "DIFFICULTY_BAR_1", "Medium", "DIFFICULTY_BAR_2", "Hard", "DIFFICULTY_BAR_3", "Very Hard",
                 "DIFFICULTY_BAR_4", "Insane", "DIFFICULTY_BAR_5", "Impossible", "DIFFICULTY_BAR_6", "I SEE YOU",

@@ -25,9 +25,6 @@ namespace RoR2
     // A player's hands: uses the interactable on an object (or on the entity its EntityLocator names).
     public partial class Interactor : MonoBehaviour
     {
-        public float maxInteractionDistance = 1000f;
-        public event Action<Interactor, IInteractable, GameObject> onInteractionBegin;
-
         public bool AttemptInteraction(GameObject interactableObject)
         {
             if (!interactableObject) return false;
@@ -40,7 +37,6 @@ namespace RoR2
                 Debug.Log($"{target.name} can't be interacted with.");
                 return false;
             }
-            if ((target.transform.position - transform.position).magnitude > maxInteractionDistance) return false;
             Interactability state = interactable.GetInteractability(this);
             if (state != Interactability.Available)
             {
@@ -48,7 +44,6 @@ namespace RoR2
                 return false;
             }
             interactable.OnInteractionBegin(this);
-            onInteractionBegin?.Invoke(this, interactable, target);
             return true;
         }
     }
@@ -99,13 +94,10 @@ namespace RoR2
         public SceneDef destinationScene;
         public bool useRunNextStageScene;
         public ExitState exitState { get; private set; }
-        public static event Action<SceneExitController> onBeginExit;
 
         public void Begin()
         {
-            if (exitState != ExitState.Idle) return;
-            FlowEvents.Raise(onBeginExit, this);
-            SetState(ExitState.Finished);
+            if (exitState == ExitState.Idle) SetState(ExitState.Finished);
         }
 
         public void SetState(ExitState newState)
@@ -127,14 +119,12 @@ namespace RoR2
     {
         public enum ActivationState { Idle, Charging, Charged, Finished }
         public static TeleporterInteraction instance { get; private set; }
-        public static event Action<TeleporterInteraction> onTeleporterBeginChargingGlobal, onTeleporterChargedGlobal;
+        public static event Action<TeleporterInteraction> onTeleporterChargedGlobal;
 
         public float chargeDuration = 90f, holdoutRadius = 60f, activationRadius = 8f;
         [NonSerialized] private float charge;
         public ActivationState activationState { get; private set; }
         public float chargeFraction => charge;
-        public bool isIdle => activationState == ActivationState.Idle;
-        public bool isCharging => activationState == ActivationState.Charging;
         public bool isCharged => activationState >= ActivationState.Charged;
 
         private void OnEnable() => instance = this;
@@ -159,7 +149,6 @@ namespace RoR2
         {
             activationState = ActivationState.Charging;
             Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "PLAYER_ACTIVATED_TELEPORTER", paramTokens = new[] { by ? by.GetUserName() : "Someone" } });
-            FlowEvents.Raise(onTeleporterBeginChargingGlobal, this);
         }
 
         private void FixedUpdate()
@@ -189,16 +178,12 @@ namespace RoR2
         [NonSerialized] private readonly List<CharacterMaster> members = new List<CharacterMaster>();
         [NonSerialized] private readonly HashSet<CharacterMaster> hadBody = new HashSet<CharacterMaster>();
         public ReadOnlyCollection<CharacterMaster> readOnlyMembersList => members.AsReadOnly();
-        public int memberCount => members.Count;
         public bool defeatedServer { get; private set; }
         public event Action onDefeatedServer;
-        public event Action<CharacterMaster> onMemberAddedServer, onMemberDefeatedServer;
 
         public void AddMember(CharacterMaster master)
         {
-            if (!master || members.Contains(master)) return;
-            members.Add(master);
-            onMemberAddedServer?.Invoke(master);
+            if (master && !members.Contains(master)) members.Add(master);
         }
 
         private void FixedUpdate()
@@ -209,9 +194,7 @@ namespace RoR2
                 CharacterBody body = m ? m.GetBody() : null;
                 bool alive = body && body.healthComponent && body.healthComponent.alive;
                 if (alive) { hadBody.Add(m); continue; }
-                if (m && !hadBody.Contains(m)) continue;
-                members.Remove(m);
-                onMemberDefeatedServer?.Invoke(m);
+                if (!m || hadBody.Contains(m)) members.Remove(m);
             }
             if (members.Count > 0) return;
             defeatedServer = true;
@@ -265,21 +248,17 @@ namespace RoR2
         }
     }
 
+    // Item stacks; a change is passed on to the master on the same object (and so to its body).
     public partial class Inventory : MonoBehaviour
     {
         [NonSerialized] private readonly Dictionary<ItemIndex, int> stacks = new Dictionary<ItemIndex, int>();
-        [NonSerialized] private readonly List<ItemIndex> order = new List<ItemIndex>();
-        public ReadOnlyCollection<ItemIndex> itemAcquisitionOrder => order.AsReadOnly();
-        public event Action onInventoryChanged;
-        public static event Action<Inventory> onInventoryChangedGlobal;
 
         public int GetItemCount(ItemIndex item) => stacks.TryGetValue(item, out int n) ? n : 0;
         public int GetItemCount(ItemDef item) => item ? GetItemCount(item.itemIndex) : 0;
         public void GiveItem(ItemDef item, int count = 1) { if (item) GiveItem(item.itemIndex, count); }
         public void GiveItem(ItemIndex item, int count = 1)
         {
-            if (item == ItemIndex.None || count <= 0 || !ItemCatalog.GetItemDef(item)) return;
-            if (!order.Contains(item)) order.Add(item);
+            if (count <= 0 || !ItemCatalog.GetItemDef(item)) return;
             stacks[item] = GetItemCount(item) + count;
             Changed();
         }
@@ -288,14 +267,14 @@ namespace RoR2
         {
             int have = GetItemCount(item);
             if (have <= 0 || count <= 0) return;
-            if (have <= count) { stacks.Remove(item); order.Remove(item); }
+            if (have <= count) stacks.Remove(item);
             else stacks[item] = have - count;
             Changed();
         }
         private void Changed()
         {
-            FlowEvents.Raise(onInventoryChanged);
-            FlowEvents.Raise(onInventoryChangedGlobal, this);
+            CharacterMaster master = GetComponent<CharacterMaster>();
+            if (master) master.OnInventoryChanged();
         }
     }
 }
@@ -318,7 +297,6 @@ namespace RoR2.Navigation
         {
             public int nodeIndex;
             public NodeIndex(int i) { nodeIndex = i; }
-            public static readonly NodeIndex invalid = new NodeIndex(-1);
             public bool Equals(NodeIndex o) => nodeIndex == o.nodeIndex;
             public override bool Equals(object o) => o is NodeIndex n && Equals(n);
             public override int GetHashCode() => nodeIndex;
@@ -390,18 +368,11 @@ namespace RoR2
         public static SceneInfo instance { get; private set; }
         public NodeGraph groundNodesAsset, airNodesAsset;
         public NodeGraph groundNodes => groundNodesAsset;
-        public NodeGraph airNodes => airNodesAsset;
-        public SceneDef sceneDef => SceneCatalog.FindSceneDef(gameObject.scene.name);
         private void OnEnable() => instance = this;
         private void OnDisable() { if (instance == this) instance = null; }
     }
 
-    public partial class DirectorCore : MonoBehaviour
-    {
-        public static DirectorCore instance { get; private set; }
-        private void OnEnable() => instance = this;
-        private void OnDisable() { if (instance == this) instance = null; }
-    }
+    public partial class DirectorCore : MonoBehaviour { }
 
     // Fog settings for the game's post-processing: stored, nothing drawn.
     public partial class RampFog : PostProcessEffectSettings
