@@ -138,7 +138,7 @@ namespace CocoaBoss
             foreach (float s in new[] { -1f, 1f })
             {
                 var a = new Vector3(1.5f * s, 2f, -0.3f);
-                var b = a + new Vector3(1.4f * s, 2.2f, -0.8f), c = b + new Vector3(0.8f * s, 2.4f, -1.2f), d = c + new Vector3(0.2f * s, 1.6f, -1.2f);
+                Vector3 b = a + new Vector3(1.4f * s, 2.2f, -0.8f), c = b + new Vector3(0.8f * s, 2.4f, -1.2f), d = c + new Vector3(0.2f * s, 1.6f, -1.2f);
                 hm.Limb(a, b, 0.45f, 0.36f, bone, 8).Limb(b, c, 0.36f, 0.26f, bone, 8).Limb(c, d, 0.26f, 0.1f, bone, 8);
                 hm.Limb(b, b + new Vector3(1.3f * s, 1.1f, 0.6f), 0.24f, 0.08f, bone, 6);
                 hm.Limb(c, c + new Vector3(1.2f * s, 0.9f, 0.4f), 0.2f, 0.06f, bone, 6);

@@ -344,7 +344,7 @@ namespace CocoaBoss
             Fx.FlatRing(visual, Vector3.up * 0.52f, ButtonR + 0.3f, 0.4f, Fx.Mat(pressed ? Orange : new Color(0.35f, 0.35f, 0.38f), 0.5f, pressed ? 2f : 0f), 24);
             Fx.Text(visual, new(0, ButtonR + 1.2f, 0), pressed ? "PRESSED" : slot == ButtonA ? "BUTTON A" : "BUTTON B", pressed ? Orange : new Color(0.3f, 0.3f, 0.32f), 0.8f, true);
             if (pressed) { Fx.Light(visual, Vector3.up * 1.5f, Orange, 12f, 3f); Vfx.LightPillar(visual.position, ButtonR - 0.4f, 0.8f); }
-            Fx.Box(visual, new(0, 0.06f, 0) + Vector3.right * 6f, new(9f, 0.08f, 0.35f), Fx.Mat(pressed ? Orange : Blue, 0.4f, 1f));
+            Fx.Box(visual, new Vector3(0, 0.06f, 0) + Vector3.right * 6f, new(9f, 0.08f, 0.35f), Fx.Mat(pressed ? Orange : Blue, 0.4f, 1f));
         }
 
         public override void UpdateProp(Transform prop, int slot, int state, GauntletNet net)
