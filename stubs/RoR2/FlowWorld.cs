@@ -248,10 +248,11 @@ namespace RoR2
         }
     }
 
-    // Item stacks; a change is passed on to the master on the same object (and so to its body).
+    // Item stacks; onInventoryChanged is raised on every change (the master passes it on to its body).
     public partial class Inventory : MonoBehaviour
     {
         [NonSerialized] private readonly Dictionary<ItemIndex, int> stacks = new Dictionary<ItemIndex, int>();
+        public event Action onInventoryChanged;
 
         public int GetItemCount(ItemIndex item) => stacks.TryGetValue(item, out int n) ? n : 0;
         public int GetItemCount(ItemDef item) => item ? GetItemCount(item.itemIndex) : 0;
@@ -271,11 +272,7 @@ namespace RoR2
             else stacks[item] = have - count;
             Changed();
         }
-        private void Changed()
-        {
-            CharacterMaster master = GetComponent<CharacterMaster>();
-            if (master) master.OnInventoryChanged();
-        }
+        private void Changed() => FlowEvents.Raise(onInventoryChanged);
     }
 }
 namespace RoR2.Navigation
