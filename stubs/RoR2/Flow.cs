@@ -136,7 +136,7 @@ namespace RoR2
     {
         private static GameObject[] prefabs = new GameObject[0];
         internal static int bodyCount => prefabs.Length;
-        public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)Array.FindIndex(prefabs, p => p && p.name == bodyName);
+        private static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)Array.FindIndex(prefabs, p => p && p.name == bodyName);
         public static BodyIndex FindBodyIndex(GameObject body)
         {
             if (!body) return BodyIndex.None;
@@ -227,8 +227,6 @@ namespace RoR2.ContentManagement
     public class NamedAssetCollection<T> : IEnumerable<T>
     {
         private readonly List<T> items = new List<T>();
-        public int Count => items.Count;
-        public T this[int i] => items[i];
         public void Add(T[] assets) => items.AddRange(assets ?? new T[0]);
         internal void CopyFrom(NamedAssetCollection<T> other) { items.Clear(); items.AddRange(other.items); }
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();

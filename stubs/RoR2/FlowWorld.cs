@@ -65,7 +65,6 @@ namespace RoR2
             public List<PersistentCall> persistentCalls = new List<PersistentCall>();
             [NonSerialized] private List<UnityAction<Interactor>> listeners = new List<UnityAction<Interactor>>();
             public void AddListener(UnityAction<Interactor> call) { if (call != null) listeners.Add(call); }
-            public void RemoveListener(UnityAction<Interactor> call) => listeners.Remove(call);
             public void Invoke(Interactor activator)
             {
                 foreach (PersistentCall call in persistentCalls.ToArray())
@@ -124,7 +123,6 @@ namespace RoR2
         public float chargeDuration = 90f, holdoutRadius = 60f, activationRadius = 8f;
         [NonSerialized] private float charge;
         public ActivationState activationState { get; private set; }
-        public float chargeFraction => charge;
         public bool isCharged => activationState >= ActivationState.Charged;
 
         private void OnEnable() => instance = this;
@@ -290,13 +288,10 @@ namespace RoR2.Navigation
             public HullMask forbiddenHulls;
         }
 
-        public struct NodeIndex : IEquatable<NodeIndex>
+        public struct NodeIndex
         {
             public int nodeIndex;
             public NodeIndex(int i) { nodeIndex = i; }
-            public bool Equals(NodeIndex o) => nodeIndex == o.nodeIndex;
-            public override bool Equals(object o) => o is NodeIndex n && Equals(n);
-            public override int GetHashCode() => nodeIndex;
         }
 
         public Node[] nodes = new Node[0];
