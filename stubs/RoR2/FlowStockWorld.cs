@@ -173,7 +173,7 @@ namespace RoR2
             var sfx = root.AddComponent<SfxLocator>();
             sfx.deathSound = "Play_" + name.Replace("Body", "").ToLowerInvariant() + "_death";
             root.AddComponent<DeathRewards>();
-            root.AddComponent<Interactor>();
+            if (name == "CommandoBody") root.AddComponent<Interactor>();
             return root;
         }
 
