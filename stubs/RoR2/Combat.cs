@@ -21,7 +21,7 @@ namespace RoR2
         BypassBlock = 1u << 3,
         ClayGoo = 1u << 4,
     }
-    public enum DamageColorIndex : byte { Default, Poison, WeakPoint }
+    public enum DamageColorIndex : byte { Default, Poison, WeakPoint, Item }
     public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, NeverHit }
 
     public partial struct DamageTypeCombo
@@ -37,7 +37,10 @@ namespace RoR2
     // Which procs have already fired along a chain of hits; stored and handed on.
     public partial struct ProcChainMask
     {
+        internal const int Missile = 0;
         public uint mask;
+        internal bool HasProc(int proc) => (mask & (1u << proc)) != 0;
+        internal void AddProc(int proc) => mask |= 1u << proc;
     }
 
     public interface IOnIncomingDamageServerReceiver
@@ -155,6 +158,9 @@ namespace RoR2
             CharacterBody attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             float damage = damageInfo.damage;
             if (damageInfo.crit) damage *= 2f;
+            Inventory attackerItems = attackerBody ? attackerBody.inventory : null;
+            int crowbars = attackerItems ? attackerItems.GetItemCount(RoR2Content.Items.Crowbar) : 0;
+            if (crowbars > 0 && combinedHealth >= fullCombinedHealth * 0.9f) damage *= 1f + 0.75f * crowbars;
             if (!damageInfo.damageType.Has(DamageType.BypassArmor) && victim)
             {
                 float armor = victim.armor;
@@ -249,8 +255,9 @@ namespace RoR2
         }
     }
 
-    // Raises the game-wide damage and death events; its on-hit calls proc the items that have on-hit
-    // effects (none of the stand-in's stock items do).
+    // Raises the game-wide damage and death events; its on-hit calls proc the attacker's on-hit items:
+    // AtG Missile (10% chance: a hit for 300% of the damage per stack) and Brilliant Behemoth (a blast of
+    // 60% of the damage, radius 1.5 + 2.5 per stack).
     public partial class GlobalEventManager : MonoBehaviour
     {
         public static GlobalEventManager instance { get; private set; }
@@ -260,8 +267,49 @@ namespace RoR2
         private void OnEnable() { if (!instance) instance = this; }
         private void OnDisable() { if (instance == this) instance = null; }
 
-        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
-        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
+        private static Inventory ProcItems(DamageInfo damageInfo, out CharacterBody attackerBody)
+        {
+            attackerBody = damageInfo != null && damageInfo.procCoefficient > 0f && !damageInfo.rejected && damageInfo.attacker
+                ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
+            return attackerBody ? attackerBody.inventory : null;
+        }
+
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
+        {
+            Inventory items = ProcItems(damageInfo, out CharacterBody attackerBody);
+            HealthComponent hc = victim ? victim.GetComponent<HealthComponent>() : null;
+            if (!items || !hc || !hc.alive) return;
+            int missiles = items.GetItemCount(RoR2Content.Items.Missile);
+            if (missiles <= 0 || damageInfo.procChainMask.HasProc(ProcChainMask.Missile)) return;
+            if (!Util.CheckRoll(10f * damageInfo.procCoefficient, attackerBody.master)) return;
+            ProcChainMask chain = damageInfo.procChainMask;
+            chain.AddProc(ProcChainMask.Missile);
+            var missile = new DamageInfo
+            {
+                attacker = damageInfo.attacker, inflictor = damageInfo.attacker, damage = damageInfo.damage * 3f * missiles,
+                crit = damageInfo.crit, procCoefficient = 1f, position = hc.body ? hc.body.corePosition : victim.transform.position,
+                procChainMask = chain,
+            };
+            hc.TakeDamage(missile);
+            if (missile.rejected) return;
+            OnHitEnemy(missile, victim);
+            OnHitAll(missile, victim);
+        }
+
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
+        {
+            Inventory items = ProcItems(damageInfo, out CharacterBody attackerBody);
+            int behemoths = items ? items.GetItemCount(RoR2Content.Items.Behemoth) : 0;
+            if (behemoths <= 0) return;
+            new BlastAttack
+            {
+                attacker = damageInfo.attacker, inflictor = damageInfo.attacker,
+                teamIndex = attackerBody.teamComponent ? attackerBody.teamComponent.teamIndex : TeamIndex.None,
+                position = damageInfo.position, radius = 1.5f + 2.5f * behemoths, baseDamage = damageInfo.damage * 0.6f,
+                crit = damageInfo.crit, procCoefficient = 0f, falloffModel = BlastAttack.FalloffModel.None,
+                procChainMask = damageInfo.procChainMask, damageColorIndex = DamageColorIndex.Item,
+            }.Fire();
+        }
 
         internal static void ServerDamageDealt(DamageReport report) => Raise(onServerDamageDealt, report);
         internal static void OnCharacterDeath(DamageReport report) => Raise(onCharacterDeathGlobal, report);
@@ -291,9 +339,16 @@ namespace RoR2
             return id;
         }
 
-        // A percent roll; luck is not stood in.
-        public static bool CheckRoll(float percentChance, CharacterMaster effectiveMaster = null) =>
-            percentChance >= 100f || (percentChance > 0f && UnityEngine.Random.value * 100f < percentChance);
+        // A percent roll; each 57 Leaf Clover the master holds gives one more try.
+        public static bool CheckRoll(float percentChance, CharacterMaster effectiveMaster = null)
+        {
+            if (percentChance <= 0f) return false;
+            if (percentChance >= 100f) return true;
+            Inventory items = effectiveMaster ? effectiveMaster.inventory : null;
+            int tries = 1 + (items ? items.GetItemCount(RoR2Content.Items.Clover) : 0);
+            for (int i = 0; i < tries; i++) if (UnityEngine.Random.value * 100f < percentChance) return true;
+            return false;
+        }
     }
 
     public partial class SfxLocator : MonoBehaviour

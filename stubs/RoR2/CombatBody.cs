@@ -165,17 +165,18 @@ namespace RoR2
             var fx = new BuffStats(this);
 
             float oldMaxHealth = maxHealth, oldMaxShield = maxShield;
-            maxHealth = Mathf.Max(1f, (baseMaxHealth + levelMaxHealth * lv) * (1f + args.healthMultAdd + items.healthMultAdd));
+            maxHealth = Mathf.Max(1f, (baseMaxHealth + levelMaxHealth * lv + items.healthAdd)
+                * (1f + args.healthMultAdd + items.healthMultAdd) / items.healthDivisor);
             maxShield = Mathf.Max(0f, baseMaxShield + levelMaxShield * lv);
-            regen = baseRegen + levelRegen * lv;
-            float speedMult = 1f + args.moveSpeedMultAdd + fx.moveSpeedMultAdd;
+            regen = baseRegen + levelRegen * lv + items.regenAdd;
+            float speedMult = 1f + args.moveSpeedMultAdd + fx.moveSpeedMultAdd + items.moveSpeedMultAdd;
             float speedDiv = 1f + args.moveSpeedReductionMultAdd + fx.moveSpeedReductionMultAdd;
-            moveSpeed = fx.rooted ? 0f : Mathf.Max(0f, (baseMoveSpeed + levelMoveSpeed * lv) * speedMult / Mathf.Max(0.01f, speedDiv));
+            moveSpeed = fx.rooted ? 0f : Mathf.Max(0f, (baseMoveSpeed + levelMoveSpeed * lv) * speedMult / speedDiv);
             acceleration = baseMoveSpeed > 0f ? baseAcceleration * moveSpeed / baseMoveSpeed : baseAcceleration;
             jumpPower = baseJumpPower + levelJumpPower * lv;
-            maxJumpCount = baseJumpCount;
-            damage = (baseDamage + levelDamage * lv) * Mathf.Max(0f, 1f + fx.damageMultAdd);
-            attackSpeed = (baseAttackSpeed + levelAttackSpeed * lv) * (1f + fx.attackSpeedMultAdd);
+            maxJumpCount = baseJumpCount + items.jumpAdd;
+            damage = (baseDamage + levelDamage * lv) * items.damageMult * Mathf.Max(0f, 1f + fx.damageMultAdd);
+            attackSpeed = (baseAttackSpeed + levelAttackSpeed * lv) * (1f + fx.attackSpeedMultAdd + items.attackSpeedMultAdd);
             crit = baseCrit + levelCrit * lv + fx.critAdd;
             armor = baseArmor + levelArmor * lv + fx.armorAdd;
 
@@ -227,10 +228,20 @@ namespace RoR2
         // Item effects on stats (the stand-in's stock items that change stats).
         private struct ItemStats
         {
-            public float healthMultAdd;
+            public float healthAdd, healthMultAdd, healthDivisor, regenAdd, moveSpeedMultAdd, attackSpeedMultAdd, damageMult;
+            public int jumpAdd;
             public ItemStats(Inventory inv)
             {
-                healthMultAdd = inv ? 0.1f * inv.GetItemCount(RoR2Content.Items.BoostHp) : 0f;
+                int Count(ItemDef item) => inv ? inv.GetItemCount(item) : 0;
+                int knurl = Count(RoR2Content.Items.Knurl), glass = Count(RoR2Content.Items.LunarDagger);
+                healthAdd = 40f * knurl;
+                regenAdd = 1.6f * knurl;
+                healthMultAdd = 0.1f * Count(RoR2Content.Items.BoostHp);
+                healthDivisor = Mathf.Pow(2f, glass);
+                damageMult = Mathf.Pow(2f, glass);
+                moveSpeedMultAdd = 0.14f * Count(RoR2Content.Items.Hoof);
+                attackSpeedMultAdd = 0.15f * Count(RoR2Content.Items.Syringe);
+                jumpAdd = Count(RoR2Content.Items.Feather);
             }
         }
 
@@ -343,8 +354,8 @@ namespace RoR2
             return body;
         }
 
-        // The inventory calls this when its items change: the body's stats and item behaviours follow.
-        internal void OnInventoryChanged()
+        // When the inventory's items change, the body's stats and item behaviours follow.
+        private void OnInventoryChanged()
         {
             CharacterBody body = GetBody();
             if (body) body.OnInventoryChanged();
@@ -352,11 +363,23 @@ namespace RoR2
 
         internal void OnBodyDeath(CharacterBody body)
         {
-            if (destroyOnBodyDeath) Destroy(gameObject, 1f);
+            // A player's master outlives its body (the run may revive it).
+            if (destroyOnBodyDeath && !playerCharacterMasterController) Destroy(gameObject, 1f);
         }
 
-        private void OnEnable() { if (!instancesList.Contains(this)) instancesList.Add(this); }
-        private void OnDisable() => instancesList.Remove(this);
+        [NonSerialized] private Inventory watched;
+        private void OnEnable()
+        {
+            if (!instancesList.Contains(this)) instancesList.Add(this);
+            watched = inventory;
+            if (watched) watched.onInventoryChanged += OnInventoryChanged;
+        }
+        private void OnDisable()
+        {
+            instancesList.Remove(this);
+            if (watched) watched.onInventoryChanged -= OnInventoryChanged;
+            watched = null;
+        }
     }
 
     // Links a summoned master to the master of the body that summoned it.
