@@ -9,6 +9,7 @@ using BepInEx.Bootstrap;
 using RoR2;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using Console = System.Console;
 
 namespace CocoaLauncher
 {
@@ -68,7 +69,7 @@ namespace CocoaLauncher
                     break;
                 case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true)); break;
                 case "screen": foreach (string t in UIInput.ScreenTexts()) Console.WriteLine("[Screen] " + t); break;
-                case "goto": TeleportHelper.TeleportBody(Player(), new Vector3(F(1), F(2), F(3)), false); break;
+                case "goto": TeleportHelper.TeleportBody(Player(), new Vector3(F(1), F(2), F(3))); break;
                 case "interact": Interact(w[1]); break;
                 case "hit": Hit(w[1], F(2)); break;
                 case "quit": Application.Quit(); break;
