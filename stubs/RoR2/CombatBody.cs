@@ -350,7 +350,7 @@ namespace RoR2
             var direction = bodyObject.GetComponent<CharacterDirection>();
             if (direction) direction.forward = rotation * Vector3.forward;
             if (body) body.SetMaster(this);
-            NetworkServer.Spawn(bodyObject);
+            if (bodyObject.GetComponent<NetworkIdentity>()) NetworkServer.Spawn(bodyObject);
             return body;
         }
 
@@ -411,7 +411,7 @@ namespace RoR2
             if (summoner && summoner.master)
                 (master.minionOwnership ? master.minionOwnership : masterObject.AddComponent<MinionOwnership>()).ownerMaster = summoner.master;
             if (useAmbientLevel && Run.instance) master.level = Mathf.Max(1, Run.instance.ambientLevelFloor);
-            NetworkServer.Spawn(masterObject);
+            if (masterObject.GetComponent<NetworkIdentity>()) NetworkServer.Spawn(masterObject);
             master.SpawnBody(position, rotation);
             return master;
         }

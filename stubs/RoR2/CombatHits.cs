@@ -49,8 +49,41 @@ namespace RoR2
             }
         }
 
-        // Distance from a point to this hurtbox (its position; the collider's extent is not measured).
-        internal float DistanceTo(Vector3 point) => Vector3.Distance(transform.position, point);
+        // The point of this hurtbox's collider (sphere, capsule or box) nearest to a point; its position without one.
+        internal Vector3 ClosestPoint(Vector3 point)
+        {
+            Transform t = transform;
+            Vector3 s = t.lossyScale;
+            float scale = Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+            switch (GetComponent<Collider>())
+            {
+                case SphereCollider sphere:
+                    return Toward(t.TransformPoint(sphere.center), point, sphere.radius * scale);
+                case CapsuleCollider capsule:
+                {
+                    Vector3 axis = Vector3.zero;
+                    axis[Mathf.Clamp(capsule.direction, 0, 2)] = 1f;
+                    float half = Mathf.Max(0f, capsule.height * 0.5f - capsule.radius);
+                    Vector3 a = t.TransformPoint(capsule.center - axis * half), b = t.TransformPoint(capsule.center + axis * half);
+                    Vector3 ab = b - a;
+                    float k = ab.sqrMagnitude > 1e-8f ? Mathf.Clamp01(Vector3.Dot(point - a, ab) / ab.sqrMagnitude) : 0f;
+                    return Toward(a + ab * k, point, capsule.radius * scale);
+                }
+                case BoxCollider box:
+                {
+                    Vector3 local = t.InverseTransformPoint(point) - box.center, h = box.size * 0.5f;
+                    local = new Vector3(Mathf.Clamp(local.x, -h.x, h.x), Mathf.Clamp(local.y, -h.y, h.y), Mathf.Clamp(local.z, -h.z, h.z));
+                    return t.TransformPoint(local + box.center);
+                }
+                default:
+                    return t.position;
+            }
+        }
+        private static Vector3 Toward(Vector3 centre, Vector3 point, float radius)
+        {
+            Vector3 d = point - centre;
+            return d.magnitude <= radius ? point : centre + d.normalized * radius;
+        }
 
         private void OnEnable() { if (!enabledList.Contains(this)) enabledList.Add(this); }
         private void OnDisable() => enabledList.Remove(this);
@@ -88,7 +121,7 @@ namespace RoR2
             {
                 HealthComponent hc = box ? box.healthComponent : null;
                 if (!hc || !hc.alive) continue;
-                float d = box.DistanceTo(position);
+                float d = Vector3.Distance(box.ClosestPoint(position), position);
                 if (d > radius) continue;
                 if (!nearest.TryGetValue(hc, out var best) || d < best.distance) nearest[hc] = (box, d);
             }

@@ -21,6 +21,8 @@ namespace RoR2
         [NonSerialized] public Vector3 moveDirection;
         [NonSerialized] public Vector3 rootMotion;
         public bool isGrounded { get; private set; }
+        [NonSerialized] private float nextGroundCheck;
+        [NonSerialized] private Vector3 lastPosition;
 
         public KinematicCharacterMotor Motor => GetComponent<KinematicCharacterMotor>();
         public CapsuleCollider capsuleCollider => GetComponent<CapsuleCollider>();
@@ -56,8 +58,14 @@ namespace RoR2
 
             bool mayLand = useGravity && velocity.y <= 0f && !(motor && motor.MustUnground);
             bool grounded = false;
-            if (mayLand)
+            if (mayLand && isGrounded && position == transform.position && position == lastPosition && Time.fixedTime < nextGroundCheck)
             {
+                velocity.y = 0f;
+                grounded = true;
+            }
+            else if (mayLand)
+            {
+                nextGroundCheck = Time.fixedTime + 0.25f;
                 Vector3 foot = position - footOffset;
                 float drop = Mathf.Max(0f, oldFoot.y - foot.y);
                 float reach = 0.5f + drop + (isGrounded ? 0.3f : 0.05f);
@@ -72,6 +80,7 @@ namespace RoR2
             isGrounded = grounded;
             if (motor) motor.SetPosition(position);
             else transform.position = position;
+            lastPosition = transform.position;
         }
     }
 
