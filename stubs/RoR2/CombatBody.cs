@@ -143,11 +143,8 @@ namespace RoR2
         }
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
-        public string GetUserName()
-        {
-            CharacterMaster m = master;
-            return m && !string.IsNullOrEmpty(m.userName) ? m.userName : GetDisplayName();
-        }
+        // A player has no user name of their own in the stand-in, so it is the body's name.
+        public string GetUserName() => GetDisplayName();
 
         public bool RollCrit() => Util.CheckRoll(crit, master);
 
@@ -327,8 +324,6 @@ namespace RoR2
         public TeamIndex teamIndex = TeamIndex.Monster;
         public bool destroyOnBodyDeath = true;
         [NonSerialized] internal float level = 1f;
-        // The player's name for a player's master (set by whoever makes the player).
-        [NonSerialized] internal string userName;
         [NonSerialized] private GameObject bodyInstanceObject;
 
         public Inventory inventory => GetComponent<Inventory>();
