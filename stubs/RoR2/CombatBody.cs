@@ -172,7 +172,7 @@ namespace RoR2
             acceleration = baseMoveSpeed > 0f ? baseAcceleration * moveSpeed / baseMoveSpeed : baseAcceleration;
             jumpPower = baseJumpPower + levelJumpPower * lv;
             maxJumpCount = baseJumpCount + items.jumpAdd;
-            damage = (baseDamage + levelDamage * lv) * items.damageMult * Mathf.Max(0f, 1f + fx.damageMultAdd);
+            damage = (baseDamage + levelDamage * lv) * items.damageMult * Mathf.Max(0f, 1f + args.damageMultAdd + fx.damageMultAdd);
             attackSpeed = (baseAttackSpeed + levelAttackSpeed * lv) * (1f + fx.attackSpeedMultAdd + items.attackSpeedMultAdd);
             crit = baseCrit + levelCrit * lv + fx.critAdd;
             armor = baseArmor + levelArmor * lv + fx.armorAdd;

@@ -1,6 +1,7 @@
 // Stand-in for the game's hit detection (not the real one): hurtboxes registered while enabled,
 // BlastAttack hitting every body with a hurtbox inside its radius that its team may hit, BullseyeSearch
 // finding bullseye hurtboxes by team, distance and angle, and the fixed layer numbers.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -24,6 +25,20 @@ namespace RoR2
         public HurtBox[] hurtBoxes = new HurtBox[0];
         public HurtBox mainHurtBox;
         public int bullseyeCount;
+        [NonSerialized] private int deactivators;
+
+        // While above zero the hurtboxes' objects are inactive, so nothing can hit them.
+        public int hurtBoxesDeactivatorCounter
+        {
+            get => deactivators;
+            set
+            {
+                bool wasActive = deactivators <= 0;
+                deactivators = value;
+                if (wasActive == deactivators <= 0 || hurtBoxes == null) return;
+                foreach (HurtBox box in hurtBoxes) if (box) box.gameObject.SetActive(deactivators <= 0);
+            }
+        }
     }
 
     public partial class HurtBox : MonoBehaviour
