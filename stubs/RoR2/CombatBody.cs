@@ -17,10 +17,7 @@ namespace RoR2
         {
             None = 0,
             IgnoreFallDamage = 1u << 0,
-            Mechanical = 1u << 1,
-            Masterless = 1u << 2,
-            ImmuneToGoo = 1u << 3,
-            HasBackstabPassive = 1u << 4,
+            HasBackstabPassive = 1u << 1,
         }
 
         // A component an item adds to its holder's body; stack is the item count.
@@ -33,7 +30,6 @@ namespace RoR2
         private static readonly List<CharacterBody> instancesList = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = instancesList.AsReadOnly();
         public static event Action<CharacterBody> onBodyStartGlobal;
-        public static event Action<CharacterBody> onBodyDestroyGlobal;
         public static event Action<CharacterBody> onBodyInventoryChangedGlobal;
 
         public string baseNameToken = "";
@@ -52,7 +48,6 @@ namespace RoR2
         public float baseMaxShield, levelMaxShield;
         public float baseMoveSpeed = 7f, levelMoveSpeed;
         public float baseAcceleration = 80f;
-        public float baseJumpPower = 15f, levelJumpPower;
         public int baseJumpCount = 1;
         public float baseDamage = 12f, levelDamage = 2.4f;
         public float baseAttackSpeed = 1f, levelAttackSpeed;
@@ -65,8 +60,6 @@ namespace RoR2
         public float regen { get; private set; }
         public float moveSpeed { get; private set; }
         public float acceleration { get; private set; }
-        public float jumpPower { get; private set; }
-        public int maxJumpCount { get; private set; }
         public float damage { get; private set; }
         public float attackSpeed { get; private set; }
         public float crit { get; private set; }
@@ -80,24 +73,14 @@ namespace RoR2
         [NonSerialized] private HealthComponent hcRef;
         [NonSerialized] private TeamComponent teamRef;
         [NonSerialized] private CharacterMotor motorRef;
-        [NonSerialized] private CharacterDirection directionRef;
         [NonSerialized] private InputBankTest inputRef;
         [NonSerialized] private ModelLocator modelLocatorRef;
 
         public HealthComponent healthComponent => hcRef ? hcRef : (hcRef = GetComponent<HealthComponent>());
         public TeamComponent teamComponent => teamRef ? teamRef : (teamRef = GetComponent<TeamComponent>());
         public CharacterMotor characterMotor => motorRef ? motorRef : (motorRef = GetComponent<CharacterMotor>());
-        public CharacterDirection characterDirection => directionRef ? directionRef : (directionRef = GetComponent<CharacterDirection>());
         public InputBankTest inputBank => inputRef ? inputRef : (inputRef = GetComponent<InputBankTest>());
         public ModelLocator modelLocator => modelLocatorRef ? modelLocatorRef : (modelLocatorRef = GetComponent<ModelLocator>());
-        public HurtBoxGroup hurtBoxGroup
-        {
-            get
-            {
-                Transform model = modelLocator ? modelLocator.modelTransform : null;
-                return model ? model.GetComponent<HurtBoxGroup>() : GetComponentInChildren<HurtBoxGroup>();
-            }
-        }
 
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
         public Inventory inventory => master ? master.inventory : null;
@@ -124,7 +107,7 @@ namespace RoR2
         }
 
         public bool outOfCombat => outOfCombatStopwatch >= 5f;
-        public bool outOfDanger => outOfDangerStopwatch >= 7f;
+        internal bool outOfDanger => outOfDangerStopwatch >= 7f;
         internal void OnTookDamage() { outOfDangerStopwatch = 0f; outOfCombatStopwatch = 0f; }
         internal void OnDealtDamage() => outOfCombatStopwatch = 0f;
 
@@ -142,11 +125,9 @@ namespace RoR2
             catch (Exception e) { Debug.LogException(e); }
         }
 
-        public string GetDisplayName() => Language.GetString(baseNameToken);
+        private string GetDisplayName() => Language.GetString(baseNameToken);
         // A player has no user name of their own in the stand-in, so it is the body's name.
         public string GetUserName() => GetDisplayName();
-
-        public bool RollCrit() => Util.CheckRoll(crit, master);
 
         public void MarkAllStatsDirty() => statsDirty = true;
 
@@ -170,8 +151,6 @@ namespace RoR2
             float speedDiv = 1f + args.moveSpeedReductionMultAdd + fx.moveSpeedReductionMultAdd;
             moveSpeed = fx.rooted ? 0f : Mathf.Max(0f, (baseMoveSpeed + levelMoveSpeed * lv) * speedMult / speedDiv);
             acceleration = baseMoveSpeed > 0f ? baseAcceleration * moveSpeed / baseMoveSpeed : baseAcceleration;
-            jumpPower = baseJumpPower + levelJumpPower * lv;
-            maxJumpCount = baseJumpCount + items.jumpAdd;
             damage = (baseDamage + levelDamage * lv) * items.damageMult * Mathf.Max(0f, 1f + args.damageMultAdd + fx.damageMultAdd);
             attackSpeed = (baseAttackSpeed + levelAttackSpeed * lv) * (1f + fx.attackSpeedMultAdd + items.attackSpeedMultAdd);
             crit = baseCrit + levelCrit * lv + fx.critAdd;
@@ -226,7 +205,6 @@ namespace RoR2
         private struct ItemStats
         {
             public float healthAdd, healthMultAdd, healthDivisor, regenAdd, moveSpeedMultAdd, attackSpeedMultAdd, damageMult;
-            public int jumpAdd;
             public ItemStats(Inventory inv)
             {
                 int Count(ItemDef item) => inv ? inv.GetItemCount(item) : 0;
@@ -238,7 +216,6 @@ namespace RoR2
                 damageMult = Mathf.Pow(2f, glass);
                 moveSpeedMultAdd = 0.14f * Count(RoR2Content.Items.Hoof);
                 attackSpeedMultAdd = 0.15f * Count(RoR2Content.Items.Syringe);
-                jumpAdd = Count(RoR2Content.Items.Feather);
             }
         }
 
@@ -258,7 +235,7 @@ namespace RoR2
                 if (b.HasBuff(RoR2Content.Buffs.Energized)) attackSpeedMultAdd += 0.7f;
                 if (b.HasBuff(RoR2Content.Buffs.FullCrit)) critAdd += 100f;
                 if (b.HasBuff(RoR2Content.Buffs.ArmorBoost)) armorAdd += 200f;
-                if (b.HasBuff(RoR2Content.Buffs.Weak)) { armorAdd -= 30f; damageMultAdd -= 0.4f; }
+                if (b.HasBuff(RoR2Content.Buffs.Weak)) { armorAdd -= 30f; damageMultAdd -= 0.4f; moveSpeedReductionMultAdd += 0.4f; }
             }
         }
 
@@ -307,12 +284,7 @@ namespace RoR2
             }
             if (statsDirty) RecalculateStats();
         }
-        private void OnDestroy()
-        {
-            instancesList.Remove(this);
-            try { onBodyDestroyGlobal?.Invoke(this); }
-            catch (Exception e) { Debug.LogException(e); }
-        }
+        private void OnDestroy() => instancesList.Remove(this);
     }
 
     public partial class CharacterMaster : NetworkBehaviour
@@ -331,7 +303,6 @@ namespace RoR2
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstanceObject ? bodyInstanceObject : null;
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {

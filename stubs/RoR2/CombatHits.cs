@@ -54,7 +54,6 @@ namespace RoR2
         public bool isBullseye;
         public DamageModifier damageModifier;
 
-        public Collider collider => GetComponent<Collider>();
         public TeamIndex teamIndex
         {
             get
