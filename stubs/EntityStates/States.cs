@@ -14,8 +14,8 @@ namespace EntityStates
         protected float fixedAge { get; set; }
         protected float age { get; set; }
         protected bool isAuthority => true;
-        protected GameObject gameObject => outer ? outer.gameObject : null;
-        protected Transform transform => outer ? outer.transform : null;
+        public GameObject gameObject => outer ? outer.gameObject : null;
+        public Transform transform => outer ? outer.transform : null;
         protected CharacterBody characterBody => Common<CharacterBody>();
         protected CharacterMotor characterMotor => Common<CharacterMotor>();
         protected CharacterDirection characterDirection => Common<CharacterDirection>();
