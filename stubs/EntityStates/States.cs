@@ -103,19 +103,21 @@ namespace RoR2
         [NonSerialized] public Vector3 moveVector;
         [NonSerialized] public ButtonState jump, sprint;
         [NonSerialized] private Vector3 aim = Vector3.forward;
-        [NonSerialized] private CharacterBody body;
         public Vector3 aimDirection
         {
             get => aim;
             set { if (value.sqrMagnitude > 1e-8f) aim = value.normalized; }
         }
-        public Vector3 aimOrigin => body ? body.corePosition : transform.position;
-
-        private void Awake()
+        public Vector3 aimOrigin
         {
-            body = GetComponent<CharacterBody>();
-            aim = transform.forward;
+            get
+            {
+                CharacterBody body = GetComponent<CharacterBody>();
+                return body ? body.corePosition : transform.position;
+            }
         }
+
+        private void Awake() => aim = transform.forward;
     }
 
     public partial class EntityStateMachine : MonoBehaviour
@@ -144,7 +146,7 @@ namespace RoR2
             return found;
         }
 
-        private static EntityState Make(SerializableEntityStateType t) =>
+        internal static EntityState Make(SerializableEntityStateType t) =>
             t.stateType != null ? (EntityState)Activator.CreateInstance(t.stateType) : new Idle();
 
         public void SetNextState(EntityState newState) => next = newState;
