@@ -53,6 +53,7 @@ namespace R2API
         {
             public float healthMultAdd;
             public float moveSpeedMultAdd;
+            public float damageMultAdd;
             public float moveSpeedReductionMultAdd;
         }
 
