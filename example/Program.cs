@@ -65,7 +65,10 @@ namespace CocoaLauncher
             {
                 case "wait": EngineLoop.Run(F(1)); break;
                 case "click":
-                    if (!UIInput.Click(w[1], w.Length > 2 && w[2] == "right")) Console.WriteLine("Nothing to click named " + w[1]);
+                    // A name may hold spaces; a last word "right" makes it a right click.
+                    bool right = w.Length > 2 && w[w.Length - 1] == "right";
+                    string name = string.Join(" ", w.Skip(1).Take(w.Length - (right ? 2 : 1)));
+                    if (!UIInput.Click(name, right)) Console.WriteLine("Nothing to click named " + name);
                     break;
                 case "key": Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true)); break;
                 case "screen": foreach (string t in UIInput.ScreenTexts()) Console.WriteLine("[Screen] " + t); break;

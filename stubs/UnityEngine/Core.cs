@@ -658,13 +658,14 @@ namespace UnityEngine
             Time.unscaledTime += Time.unscaledDeltaTime;
             foreach (Behaviour b in live.ToArray())
                 if (!b.started && b.enabledCalled && !b.destroyed) { b.started = true; Send(b, "Start"); }
-            foreach (Behaviour b in live.ToArray()) if (b.enabledCalled && !b.destroyed) Send(b, "FixedUpdate");
+            // Behaviours added during this frame get their Start next frame, before their first update.
+            foreach (Behaviour b in live.ToArray()) if (b.started && b.enabledCalled && !b.destroyed) Send(b, "FixedUpdate");
             OnFrame?.Invoke();
-            foreach (Behaviour b in live.ToArray()) if (b.enabledCalled && !b.destroyed) Send(b, "Update");
+            foreach (Behaviour b in live.ToArray()) if (b.started && b.enabledCalled && !b.destroyed) Send(b, "Update");
             foreach (Behaviour b in live.ToArray())
                 if (b is MonoBehaviour mb && b.enabledCalled && !b.destroyed)
                     foreach (Coroutine co in mb.coroutines.ToArray()) Advance(co);
-            foreach (Behaviour b in live.ToArray()) if (b.enabledCalled && !b.destroyed) Send(b, "LateUpdate");
+            foreach (Behaviour b in live.ToArray()) if (b.started && b.enabledCalled && !b.destroyed) Send(b, "LateUpdate");
             Input.EndFrame();
             foreach (var d in DelayedDestroys.Where(d => d.at <= Time.time).ToList()) { DelayedDestroys.Remove(d); Object.Destroy(d.obj); }
             while (DestroyQueue.Count > 0)
