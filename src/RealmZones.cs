@@ -148,7 +148,9 @@ namespace CocoaBoss
             void OnDestroy() { if (runner == this) { runner = null; zones.Clear(); } }
         }
 
-        internal static void ClearServer() { }
+        /// <summary>Server, at a realm's end: every zone ends now, so none hurts or slows any more;
+        /// the runner fades out and removes their visuals on its next update.</summary>
+        internal static void ClearServer() { foreach (var z in zones) z.Ends = Mathf.Min(z.Ends, Time.time); }
 
         private static void EnsureRunner()
         {
