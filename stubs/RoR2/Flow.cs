@@ -311,6 +311,11 @@ namespace RoR2.ContentManagement
             SceneCatalog.SetSceneDefs(packs.SelectMany(x => x.sceneDefs));
             Debug.Log("Content loaded: " + string.Join(", ", packs.Select(x => x.identifier)) + $" ({ItemCatalog.itemCount} items, "
                 + $"{BuffCatalog.buffCount} buffs, {BodyCatalog.bodyCount} bodies, {SceneCatalog.allSceneDefs.Count()} scenes)");
+            string Names(IEnumerable<UnityEngine.Object> all) => string.Join(" ", all.Where(o => o).Select(o => o.name));
+            foreach (ContentPack pk in packs.Where(x => x.identifier != stock.identifier))
+                Debug.Log($"Pack {pk.identifier}: bodies {Names(pk.bodyPrefabs)}; masters {Names(pk.masterPrefabs)}; "
+                    + $"entity states {string.Join(" ", pk.entityStateTypes.Select(t => t.Name))}; items {Names(pk.itemDefs)}; "
+                    + $"buffs {Names(pk.buffDefs)}; scenes {Names(pk.sceneDefs)}");
         }
 
         private static bool Step(IContentPackProvider p, string what, Func<IEnumerator> start)
