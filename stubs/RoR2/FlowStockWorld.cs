@@ -283,6 +283,11 @@ namespace RoR2
             var bar = new GameObject("DifficultyBar", typeof(RectTransform));
             bar.transform.SetParent(hud.transform, false);
             bar.AddComponent<DifficultyBarController>().label = Label(bar.transform, "Label", "");
+            var bars = new GameObject("HealthBars", typeof(RectTransform));
+            bars.transform.SetParent(hud.transform, false);
+            var health = bars.AddComponent<HudHealthBars>();
+            health.player = Label(bars.transform, "PlayerHealth", "");
+            health.boss = Label(bars.transform, "BossHealth", "");
         }
 
         // The title menu: a Singleplayer button (its label a token) that takes the game to the lobby.

@@ -219,6 +219,25 @@ namespace RoR2
         }
     }
 
+    // The HUD's health bars: the local player's, and the boss's while a boss group shows its bar.
+    public class HudHealthBars : MonoBehaviour
+    {
+        public UnityEngine.UI.Text player, boss;
+
+        private static string Bar(CharacterBody b) =>
+            $"{Language.GetString(b.baseNameToken)}: {Mathf.CeilToInt(b.healthComponent.health)} / {Mathf.CeilToInt(b.healthComponent.fullHealth)}";
+
+        private void Update()
+        {
+            CharacterBody me = LocalUserManager.GetFirstLocalUser()?.cachedBody;
+            player.text = me && me.healthComponent ? Bar(me) : "";
+            CharacterBody top = FindObjectsOfType<BossGroup>().Where(g => g.shouldDisplayHealthBarOnHud && g.combatSquad)
+                .SelectMany(g => g.combatSquad.readOnlyMembersList).Where(m => m).Select(m => m.GetBody())
+                .FirstOrDefault(b => b && b.healthComponent && b.healthComponent.alive);
+            boss.text = top ? "Boss " + Bar(top) : "";
+        }
+    }
+
     // A pickup flung from a point: it lands at once in the inventory of the nearest living player.
     public partial class PickupDropletController : MonoBehaviour
     {
