@@ -1,0 +1,41 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+public class FightTests
+{
+    private static (int health, int full) Boss(string screen)
+    {
+        Match m = Regex.Match(screen, @"Boss [^\n]*?: (\d+) / (\d+)");
+        Assert.True(m.Success, "no boss bar on screen");
+        return (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value));
+    }
+
+    [Fact]
+    public void CocoaIsSummonedWithHerBossGroup()
+    {
+        var (log, _) = Game.Play("", Game.ToIsland + "screen\nwait 6\nscreen\nquit\n");
+        string[] screens = log.Split("> screen").Skip(1).ToArray();
+        Assert.DoesNotContain("Boss ", screens[0]);
+        var (health, full) = Boss(screens[1]);
+        Assert.Equal(full, health);
+    }
+
+    [Fact]
+    public void HitFarPastTheFloorStopsAtItAndStartsTheNextTransform()
+    {
+        var (log, _) = Game.Play("", Game.ToIsland + "wait 6\nhit CocoaBody 100000000\nwait 1\nscreen\nquit\n");
+        var (health, full) = Boss(log.Substring(log.LastIndexOf("> screen")));
+        Assert.InRange(health, 1, full - 1);
+        Assert.Contains("Cocoa rises into the sky", log);
+    }
+
+    [Fact]
+    public void AutomaticRunWithoutTheGauntletReachesTheDefeatAndQuits()
+    {
+        var (log, _) = Game.Play("[Testing]\nAutomatic Test Run = true\n[Multiverse]\nEnabled = false\n", "", runOnSeconds: 3600f);
+        Assert.Contains("[autotest] Cocoa defeated - the fight completed. Quitting in 25 s.", log);
+        Assert.Contains("picked up No Fear", log);
+        Assert.Contains("[autotest] quitting (complete).", log);
+        Assert.DoesNotContain("Realm 1/", log);
+    }
+}
