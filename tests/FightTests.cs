@@ -30,6 +30,15 @@ public class FightTests
     }
 
     [Fact]
+    public void PettingStopsTheBark()
+    {
+        var (log, _) = Game.Play("", Game.ToIsland + "wait 6\nhit CocoaBody 2500\nwait 0.5\nhit CocoaBody 2500\nwait 3\n"
+            + "interact CocoaPetZone\nwait 1\nquit\n");
+        Assert.Contains("Cocoa is barking!", log);
+        Assert.Contains("Commando pet Cocoa.", log);
+    }
+
+    [Fact]
     public void AutomaticRunWithoutTheGauntletReachesTheDefeatAndQuits()
     {
         var (log, _) = Game.Play("[Testing]\nAutomatic Test Run = true\n[Multiverse]\nEnabled = false\n", "", runOnSeconds: 3600f);
