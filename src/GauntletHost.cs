@@ -250,14 +250,15 @@ namespace CocoaBoss
         }
 
         // ------------------------------------------------------------------
-        // Cocoa is free when this is true.
+        // Cocoa is free when this is true: in her main state with no next
+        // state (a stun or attack just set) waiting to replace it.
         // ------------------------------------------------------------------
         public bool BossFree
         {
             get
             {
                 if (!bodyMachine) return false;
-                return bodyMachine.state is CocoaMain;
+                return bodyMachine.state is CocoaMain && !bodyMachine.HasPendingState();
             }
         }
         public bool BossStunned
