@@ -89,7 +89,7 @@ namespace CocoaBoss
                 // signs go, points at the arena.
                 tw.rotation = Quaternion.LookRotation(FlatV(pos - Center));
 
-                Fx.Box(tw, new Vector3(0f, h * 0.5f, 0f), new Vector3(w, h, d), towerMat);
+                Fx.Box(tw, new Vector3(0f, h * 0.5f, 0f), new Vector3(w, h, d), towerMat, null, true);
                 // Horizontal floor seams on the facing side and two vertical corner stripes,
                 // merged into one mesh.
                 Color band = stripC[t % 3];
@@ -123,7 +123,7 @@ namespace CocoaBoss
                 sh.SetParent(root, false);
                 sh.position = pos;
                 sh.rotation = Quaternion.LookRotation(FlatV(pos - Center));
-                Fx.Box(sh, new Vector3(0f, h * 0.5f, 0f), new Vector3(13f, h, 13f), shopMat);
+                Fx.Box(sh, new Vector3(0f, h * 0.5f, 0f), new Vector3(13f, h, 13f), shopMat, null, true);
                 Color c = stripC[(s + 2) % 3];
                 Fx.Box(sh, new Vector3(0f, 2.6f, -6.6f), new Vector3(8f, 0.3f, 0.3f), Fx.Mat(c, 0.5f, c, 3f), null, false);
                 Fx.Box(sh, new Vector3(0f, h + 0.2f, -6.6f), new Vector3(13.2f, 0.3f, 0.3f), Fx.Mat(c, 0.5f, c, 3f), null, false);
@@ -145,7 +145,7 @@ namespace CocoaBoss
                 kk.position = pos;
                 kk.rotation = Quaternion.LookRotation(FlatV(pos - Center));
                 Color c = stripC[k % 3];
-                Fx.Box(kk, new Vector3(0f, 3.5f, 0f), new Vector3(8f, 7f, 5f), shopMat);
+                Fx.Box(kk, new Vector3(0f, 3.5f, 0f), new Vector3(8f, 7f, 5f), shopMat, null, true);
                 Fx.Box(kk, new Vector3(0f, 7.2f, -0.6f), new Vector3(9f, 0.4f, 6.4f), Fx.Mat(new Color(0.15f, 0.12f, 0.2f), 0.5f, 0f), null, false);
                 Fx.Box(kk, new Vector3(0f, 6.9f, -3.2f), new Vector3(9f, 0.25f, 0.25f), Fx.Mat(c, 0.5f, c, 3f), null, false);
                 Fx.Box(kk, new Vector3(0f, 0.3f, 0f), new Vector3(8.2f, 0.2f, 5.2f), Fx.Mat(c, 0.5f, c, 2f), null, false);
