@@ -127,7 +127,7 @@ namespace CocoaBoss
                 p.SetParent(root, false);
                 p.localPosition = PlatTop(i);
                 p.localRotation = PlatRot(i);
-                Fx.Box(p, new Vector3(0f, -PlatThick * 0.5f, 0f), new Vector3(9f, PlatThick, PlatLen), i % 2 == 0 ? surface : side);
+                Fx.Box(p, new Vector3(0f, -PlatThick * 0.5f, 0f), new Vector3(9f, PlatThick, PlatLen), i % 2 == 0 ? surface : side, null, true);
                 // long-axis edge stripes
                 Fx.Box(p, new Vector3(0f, 0.02f, PlatLen * 0.475f), new Vector3(PlatWidth, 0.1f, 0.6f), tape, null, false);
                 Fx.Box(p, new Vector3(0f, 0.02f, -PlatLen * 0.475f), new Vector3(PlatWidth, 0.1f, 0.6f), tape, null, false);
@@ -147,7 +147,7 @@ namespace CocoaBoss
             fin.localRotation = PlatRot(Platforms);     // long axis along the ring
             // The slab is 1.5 thick with its top at local zero. The legs run from the ground to
             // FinishTop-1.5, the underside of the slab.
-            Fx.Box(fin, new Vector3(0f, -FinishSize * 0.0375f, 0f), new Vector3(FinishSize, FinishSize * 0.075f, FinishSize), surface);
+            Fx.Box(fin, new Vector3(0f, -FinishSize * 0.0375f, 0f), new Vector3(FinishSize, FinishSize * 0.075f, FinishSize), surface, null, true);
             Material checker = Fx.Tex("CourseFinish", Fx.Checker(Color.white, new Color(0.08f, 0.08f, 0.08f), 8, 64), Color.white, 0.3f);
             Fx.Box(fin, new Vector3(0f, 0.02f, 0f), new Vector3(FinishSize - 1f, 0.06f, FinishSize - 1f), checker, null, false);
             // platform legs down to the ground
