@@ -2,6 +2,7 @@ using BepInEx.Configuration;
 using CocoaBoss;
 using Xunit;
 
+[Collection("ModConfig")]
 public class ConfigTests
 {
     [Fact]
