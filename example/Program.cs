@@ -34,7 +34,9 @@ namespace CocoaLauncher
                 Console.WriteLine("> " + line.Trim());
                 try { Execute(line.Trim()); }
                 catch (Exception e) { Console.WriteLine("Command failed: " + e.Message); }
-                if (!Application.isQuitting) EngineLoop.Step();
+                // A pressed key stays down until the frame after the next command (so `key LeftShift`
+                // then `click ...` is a shift-click).
+                if (!Application.isQuitting && !line.TrimStart().StartsWith("key ")) EngineLoop.Step();
             }
             // Once the input ends the game keeps running until it quits by itself (the mod's
             // automatic test run does) or the time limit passes.

@@ -19,10 +19,10 @@ public class RouteTests
     {
         var (log, _) = Game.Play("[Fight Cocoa]\nItem Limit = 2\n", "click CocoaQuickFightButton\n"
             + "click Item_Crowbar\nclick Item_Hoof\nclick Item_Crowbar\nscreen\n"
-            + "click Item_Hoof right\nclick Item_Hoof right\nscreen\nclick Button_Clear\nscreen\nquit\n");
+            + "click Item_Hoof right\nkey LeftShift\nclick Item_Crowbar\nclick Item_Hoof right\nscreen\nclick Button_Clear\nscreen\nquit\n");
         string[] screens = log.Split("> screen").Skip(1).ToArray();
         Assert.Contains("Items: 2 / 2", screens[0]);
-        Assert.Contains("Items: 1 / 2", screens[1]);
+        Assert.Contains("Items: 0 / 2", screens[1]);
         Assert.Contains("Items: 0 / 2", screens[2]);
     }
 
