@@ -769,7 +769,7 @@ namespace CocoaBoss
                 ctx.SetPropState(F_NukeT + 0, StepHunt);
                 // While the nuke is in flight the boss is slowed to 55 % speed, but attacks 40 %
                 // more often.
-                ctx.SpeedMul = 0.55f; ctx.AttackRateMul = 1.4f;
+                ctx.SpeedMul = 0.55f; ctx.AttackRateMul = 1f / 1.4f;
                 net.Dirty();
                 ctx.Event(EvLaunch, SiloPos);
                 ctx.Say($"<color=#FF5030><size=120%>{name} LAUNCHED THE NUKE!</size></color> <style=cIsHealth>It lands on Cocoa in {NukeTime:0} seconds - get {NukeRadius:0} m away from him!</style>");
