@@ -250,15 +250,14 @@ namespace CocoaBoss
         }
 
         // ------------------------------------------------------------------
-        // Cocoa is free when this is true: in her main state with no next
-        // state (a stun or attack just set) waiting to replace it.
+        // Cocoa is free when this is true.
         // ------------------------------------------------------------------
         public bool BossFree
         {
             get
             {
                 if (!bodyMachine) return false;
-                return bodyMachine.state is CocoaMain && !bodyMachine.HasPendingState();
+                return bodyMachine.state is CocoaMain;
             }
         }
         public bool BossStunned
