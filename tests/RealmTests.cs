@@ -26,3 +26,15 @@ public class RealmTests2 { [Theory, InlineData(8), InlineData(9), InlineData(10)
 public class RealmTests7 { [Fact] public void OverwatchPointIsCapturedByThePlayer() => RealmRun.Check(7, "goto 0 0 -6\n"); }
 public class RealmTests3 { [Theory, InlineData(13), InlineData(14), InlineData(15), InlineData(16), InlineData(18)] public void RealmRuns(int realm) => RealmRun.Check(realm); }
 public class RealmTests4 { [Theory, InlineData(19), InlineData(20), InlineData(21), InlineData(22), InlineData(23), InlineData(24)] public void RealmRuns(int realm) => RealmRun.Check(realm); }
+
+public class RealmTimeLimitTests
+{
+    [Fact]
+    public void RealmEndsAtItsTimeLimit()
+    {
+        var (log, _) = Game.Play("[Testing]\nAutomatic Test Run = true\nSkip To Phase = 8\n[Multiverse]\nRealms = 17\nRealm Time Limit = 12\n", "", runOnSeconds: 3600f);
+        Assert.Contains("Realm Phasmofurbia reached its time limit; moving on.", log);
+        Assert.DoesNotContain("[autotest] finishing realm", log);
+        Assert.Contains("[autotest] Cocoa defeated - the fight completed.", log);
+    }
+}
