@@ -288,6 +288,7 @@ namespace RoR2
             var health = bars.AddComponent<HudHealthBars>();
             health.player = Label(bars.transform, "PlayerHealth", "");
             health.boss = Label(bars.transform, "BossHealth", "");
+            health.buffs = Label(bars.transform, "PlayerBuffs", "");
         }
 
         // The title menu: a Singleplayer button (its label a token) that takes the game to the lobby.

@@ -219,10 +219,11 @@ namespace RoR2
         }
     }
 
-    // The HUD's health bars: the local player's, and the boss's while a boss group shows its bar.
+    // The HUD's health bars: the local player's with the player's buffs, and the boss's while a boss
+    // group shows its bar.
     public class HudHealthBars : MonoBehaviour
     {
-        public UnityEngine.UI.Text player, boss;
+        public UnityEngine.UI.Text player, boss, buffs;
 
         private static string Bar(CharacterBody b) =>
             $"{Language.GetString(b.baseNameToken)}: {Mathf.CeilToInt(b.healthComponent.health)} / {Mathf.CeilToInt(b.healthComponent.fullHealth)}";
@@ -231,6 +232,11 @@ namespace RoR2
         {
             CharacterBody me = LocalUserManager.GetFirstLocalUser()?.cachedBody;
             player.text = me && me.healthComponent ? Bar(me) : "";
+            // The local player's buffs with their stack counts, as the buff row under the health bar.
+            string shown = me ? string.Join("  ", Enumerable.Range(0, BuffCatalog.buffCount)
+                .Select(i => BuffCatalog.GetBuffDef((BuffIndex)i)).Where(d => me.GetBuffCount(d) > 0)
+                .Select(d => $"{d.name} x{me.GetBuffCount(d)}")) : "";
+            if (buffs) buffs.text = shown.Length > 0 ? "Buffs: " + shown : "";
             CharacterBody top = FindObjectsOfType<BossGroup>().Where(g => g.shouldDisplayHealthBarOnHud && g.combatSquad)
                 .SelectMany(g => g.combatSquad.readOnlyMembersList).Where(m => m).Select(m => m.GetBody())
                 .FirstOrDefault(b => b && b.healthComponent && b.healthComponent.alive);
