@@ -29,13 +29,22 @@ public class FightTests
         Assert.Contains("Cocoa rises into the sky", log);
     }
 
-    [Fact]
-    public void PettingStopsTheBark()
+    // The treats lie 22-45 m around the island's centre; the player walks a 3 m grid over that
+    // ring until one is under foot.
+    private static readonly string SearchForTreats = string.Concat(
+        from x in Enumerable.Range(-16, 33) from z in Enumerable.Range(-16, 33)
+        let r = Math.Sqrt(x * x + z * z) * 3 where r >= 20 && r <= 47
+        select $"goto {x * 3} 0.5 {z * 3}\n");
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void PettingOrATreatStopsTheBark(bool treat)
     {
         var (log, _) = Game.Play("", Game.ToIsland + "wait 6\nhit CocoaBody 2500\nwait 0.5\nhit CocoaBody 2500\nwait 3\n"
-            + "interact CocoaPetZone\nwait 1\nquit\n");
+            + (treat ? SearchForTreats : "interact CocoaPetZone\n") + "wait 1\nquit\n");
         Assert.Contains("Cocoa is barking!", log);
-        Assert.Contains("Commando pet Cocoa.", log);
+        Assert.Contains(treat ? "Commando found a treat! Cocoa stops barking." : "Commando pet Cocoa.", log);
     }
 
     [Fact]
