@@ -39,7 +39,6 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => props[property] = value;
         public Texture GetTexture(string property) => props.TryGetValue(property, out object v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     // Shader.Find gives one shader per name, made on first request.
@@ -158,13 +157,11 @@ namespace UnityEngine
         {
             if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = color;
         }
-        public Color GetPixel(int x, int y) => pixels.Length == 0 ? Color.clear : pixels[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
         public void SetPixels32(Color32[] colors)
         {
             for (int i = 0; i < Math.Min(colors.Length, pixels.Length); i++) pixels[i] = colors[i];
         }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
         // Uploading to a graphics device: there is none, the pixels stay as stored.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
@@ -341,7 +338,6 @@ namespace UnityEngine
             if (index >= 0 && index < points.Length) points[index] = position;
             else Debug.LogError($"LineRenderer.SetPosition index {index} is out of bounds (positionCount {points.Length}).");
         }
-        public Vector3 GetPosition(int index) => index >= 0 && index < points.Length ? points[index] : Vector3.zero;
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
 
         private Bounds PointBounds()

@@ -33,7 +33,6 @@ namespace UnityEngine
             return bundle;
         }
 
-        public string[] GetAllScenePaths() => (string[])scenePaths.Clone();
     }
 }
 
@@ -118,12 +117,6 @@ namespace UnityEngine.Rendering.PostProcessing
             s.name = typeof(T).Name;
             settings.Add(s);
             return s;
-        }
-
-        public bool TryGetSettings<T>(out T outSetting) where T : PostProcessEffectSettings
-        {
-            outSetting = settings.OfType<T>().FirstOrDefault();
-            return outSetting != null;
         }
     }
 

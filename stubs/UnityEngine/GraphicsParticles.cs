@@ -71,7 +71,6 @@ namespace UnityEngine
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
-        public bool isPlaying => playing;
         public void Play(bool withChildren = true)
         {
             foreach (ParticleSystem ps in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this }) ps.playing = true;
@@ -143,9 +142,7 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
             public bool enabled { get => ps.emissionData.enabled; set => ps.emissionData.enabled = value; }
             public MinMaxCurve rateOverTime { get => ps.emissionData.rateOverTime; set => ps.emissionData.rateOverTime = value; }
-            public int burstCount => ps.emissionData.bursts.Length;
             public void SetBursts(Burst[] bursts) => ps.emissionData.bursts = (Burst[])bursts.Clone();
-            public Burst GetBurst(int index) => ps.emissionData.bursts[index];
         }
 
         public struct ShapeModule
