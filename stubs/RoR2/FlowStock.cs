@@ -167,7 +167,7 @@ namespace RoR2
             RoR2Content.Buffs.Weak = Buff("Weak", new Color(0.5f, 0.4f, 0.6f), debuff: true);
 
             RoR2Content.GameEndings.MainEnding = Def<GameEndingDef>("MainEnding");
-            Strings("TITLE_SINGLEPLAYER", "Singleplayer", "TITLE_SINGLEPLAYER_DESC", "Play alone.");
+            Strings("TITLE_SINGLEPLAYER", "Singleplayer", "TITLE_SINGLEPLAYER_DESC", "Play alone.", "TITLE_QUIT", "Quit");
             Strings("DIFFICULTY_BAR_0", "Easy", "DIFFICULTY_BAR_1", "Medium", "DIFFICULTY_BAR_2", "Hard", "DIFFICULTY_BAR_3", "Very Hard",
                 "DIFFICULTY_BAR_4", "Insane", "DIFFICULTY_BAR_5", "Impossible", "DIFFICULTY_BAR_6", "I SEE YOU",
                 "DIFFICULTY_BAR_7", "I'M COMING FOR YOU", "DIFFICULTY_BAR_8", "HAHAHAHA");

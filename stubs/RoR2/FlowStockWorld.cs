@@ -311,7 +311,6 @@ namespace RoR2
             quit.AddComponent<UnityEngine.UI.Image>();
             quit.AddComponent<HGButton>().onClick.AddListener(Application.Quit);
             Label(quit.transform, "Text", "").gameObject.AddComponent<LanguageTextMeshController>().token = "TITLE_QUIT";
-            Strings("TITLE_QUIT", "Quit");
         }
 
         // A stage: wide ground with a covered corner, a grid of ground nodes, spawn points, the
