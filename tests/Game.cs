@@ -10,19 +10,55 @@ public static class Game
 
     public static (string Log, string Settings) Play(string settings, string script, float runOnSeconds = 0f, int timeoutSeconds = 600)
     {
-        string root = Path.Combine(Path.GetTempPath(), "cocoa-game-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.selrora.cocoamultiverse.cfg"), settings);
+        string root = Folder(settings);
         string scriptPath = Path.Combine(root, "script.txt");
         File.WriteAllText(scriptPath, script);
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (string a in new[] { Launcher, "--game", root, "--max-seconds", runOnSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), scriptPath })
-            psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
+        using var p = Start(root, runOnSeconds, scriptPath);
         var err = p.StandardError.ReadToEndAsync();
         string output = p.StandardOutput.ReadToEnd();
         if (!p.WaitForExit(timeoutSeconds * 1000)) p.Kill(true);
         return (output + err.Result, File.ReadAllText(Path.Combine(root, "BepInEx", "config", "com.selrora.cocoamultiverse.cfg")));
+    }
+
+    /// <summary>Plays as a player who reacts to what they see: <paramref name="play"/> is handed a
+    /// <c>type</c> that types console commands and returns what they printed. Once it returns the input
+    /// ends and the game runs on; the whole log is returned.</summary>
+    public static string PlayLive(string settings, Action<Func<string, string>> play, float runOnSeconds = 0f, int timeoutSeconds = 600)
+    {
+        using var p = Start(Folder(settings), runOnSeconds, null);
+        var err = p.StandardError.ReadToEndAsync();
+        var log = new System.Text.StringBuilder();
+        play(commands =>
+        {
+            // "wait 0" after the commands marks where their output ends; at the end of the output
+            // (the game quit) what there is is returned.
+            var said = new System.Text.StringBuilder();
+            try { p.StandardInput.Write(commands.TrimEnd('\n') + "\nwait 0\n"); p.StandardInput.Flush(); } catch (IOException) { }
+            for (string line; (line = p.StandardOutput.ReadLine()) != null && line != "> wait 0";) said.AppendLine(line);
+            log.Append(said);
+            return said.ToString();
+        });
+        p.StandardInput.Close();
+        log.Append(p.StandardOutput.ReadToEnd());
+        if (!p.WaitForExit(timeoutSeconds * 1000)) p.Kill(true);
+        return log + err.Result;
+    }
+
+    private static string Folder(string settings)
+    {
+        string root = Path.Combine(Path.GetTempPath(), "cocoa-game-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.selrora.cocoamultiverse.cfg"), settings);
+        return root;
+    }
+
+    private static Process Start(string root, float runOnSeconds, string scriptPath)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = scriptPath == null, UseShellExecute = false };
+        foreach (string a in new[] { Launcher, "--game", root, "--max-seconds", runOnSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture) })
+            psi.ArgumentList.Add(a);
+        if (scriptPath != null) psi.ArgumentList.Add(scriptPath);
+        return Process.Start(psi)!;
     }
 
     /// <summary>Console commands that take the player from the title to Cocoa's Island through the Fight Cocoa button.</summary>
