@@ -62,8 +62,27 @@ public class RealmTests17
 public class RealmTests3 { [Theory, InlineData(13), InlineData(14), InlineData(15), InlineData(16), InlineData(18)] public void RealmRuns(int realm) => RealmRun.Check(realm); }
 public class RealmTests4 { [Theory, InlineData(19), InlineData(20), InlineData(21), InlineData(22), InlineData(23), InlineData(24)] public void RealmRuns(int realm) => RealmRun.Check(realm); }
 
-public class RealmTimeLimitTests
+public class GauntletRuleTests
 {
+    // The player hits Cocoa each second for far more than her health while R17's own mechanic
+    // leaves her alone: only what the damage budget allows gets through (none at a rate of 0).
+    [Theory]
+    [InlineData(0f)]
+    [InlineData(1f)]
+    public void DamageBudgetCapsThePlayersHits(float ratePercent)
+    {
+        var (log, _) = Game.Play(RealmRun.Settings(17) + $"Damage Limit (% per second) = {ratePercent}\n",
+            string.Concat(Enumerable.Repeat("wait 1\nscreen\nhit CocoaBody 100000000\n", 150)));
+        int start = log.IndexOf("Realm 1/1: ", StringComparison.Ordinal), end = log.IndexOf("[autotest] stage 900", StringComparison.Ordinal);
+        var bars = Regex.Matches(log.Substring(start, end - start), @"\[Screen\] Boss [^\n]*?: (\d+) / (\d+)")
+            .Select(m => (health: int.Parse(m.Groups[1].Value), full: int.Parse(m.Groups[2].Value))).ToList();
+        var after = bars.Skip(bars.FindIndex(b => b.health == b.full)).ToList();
+        float[] drops = after.Zip(after.Skip(1), (a, b) => (float)(a.health - b.health) / a.full).ToArray();
+        Assert.True(drops.Length > 5);
+        Assert.All(drops, d => Assert.True(d <= 0.015f));
+        Assert.Equal(ratePercent > 0f, drops.Count(d => d > 0f) > 5);
+    }
+
     [Fact]
     public void RealmEndsAtItsTimeLimit()
     {
