@@ -48,6 +48,14 @@ public class FightTests
     }
 
     [Fact]
+    public void CoughGasInfectsThePlayer()
+    {
+        var (log, _) = Game.Play("[Testing]\nSkip To Phase = 3\nAutomatic Test Run = true\n", string.Concat(Enumerable.Repeat("wait 1\nscreen\n", 90)));
+        Assert.Contains("[autotest] CocoaCough", log);
+        Assert.Contains("bdCocoaInfection", log.Substring(log.IndexOf("[autotest] CocoaCough", StringComparison.Ordinal)));
+    }
+
+    [Fact]
     public void AutomaticRunWithoutTheGauntletReachesTheDefeatAndQuits()
     {
         var (log, _) = Game.Play("[Testing]\nAutomatic Test Run = true\n[Multiverse]\nEnabled = false\n", "", runOnSeconds: 3600f);
