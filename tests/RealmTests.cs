@@ -12,12 +12,18 @@ public static class RealmRun
     public static void Check(int realm, string eachSecond = "") =>
         Verify(Game.Play(Settings(realm), string.Concat(Enumerable.Repeat("wait 1\nscreen\n" + eachSecond, 200))).Log);
 
-    public static void Verify(string log)
+    /// <summary>The boss bar's readings on screen from the realm's start to its end.</summary>
+    public static List<(int health, int full)> Bars(string log)
     {
         int start = log.IndexOf("Realm 1/1: ", StringComparison.Ordinal), end = log.IndexOf("[autotest] stage 900", StringComparison.Ordinal);
         Assert.True(start >= 0 && end > start, "the realm did not start and end");
-        var bars = Regex.Matches(log.Substring(start, end - start), @"\[Screen\] Boss [^\n]*?: (\d+) / (\d+)")
-            .Select(m => (health: int.Parse(m.Groups[1].Value), full: int.Parse(m.Groups[2].Value))).ToList();
+        return Regex.Matches(log.Substring(start, end - start), @"\[Screen\] Boss [^\n]*?: (\d+) / (\d+)")
+            .Select(m => (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value))).ToList();
+    }
+
+    public static void Verify(string log)
+    {
+        var bars = Bars(log);
         int landed = bars.FindIndex(b => b.health == b.full);
         Assert.True(landed >= 0 && bars.Skip(landed + 1).Any(b => b.health < b.full), "the realm's mechanic took no health from Cocoa");
         Assert.Contains("[autotest] Cocoa defeated - the fight completed.", log);
@@ -73,9 +79,7 @@ public class GauntletRuleTests
     {
         var (log, _) = Game.Play(RealmRun.Settings(17) + $"Damage Limit (% per second) = {ratePercent}\n",
             string.Concat(Enumerable.Repeat("wait 1\nscreen\nhit CocoaBody 100000000\n", 150)));
-        int start = log.IndexOf("Realm 1/1: ", StringComparison.Ordinal), end = log.IndexOf("[autotest] stage 900", StringComparison.Ordinal);
-        var bars = Regex.Matches(log.Substring(start, end - start), @"\[Screen\] Boss [^\n]*?: (\d+) / (\d+)")
-            .Select(m => (health: int.Parse(m.Groups[1].Value), full: int.Parse(m.Groups[2].Value))).ToList();
+        var bars = RealmRun.Bars(log);
         var after = bars.Skip(bars.FindIndex(b => b.health == b.full)).ToList();
         float[] drops = after.Zip(after.Skip(1), (a, b) => (float)(a.health - b.health) / a.full).ToArray();
         Assert.True(drops.Length > 5);

@@ -81,7 +81,6 @@ namespace EntityStates
         private Type type;
         public SerializableEntityStateType(Type stateType) { type = stateType; }
         public Type stateType { get => type; set => type = value; }
-        public string typeName => type?.AssemblyQualifiedName ?? "";
     }
 
     public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
@@ -128,7 +127,6 @@ namespace RoR2
         [NonSerialized] private readonly Dictionary<Type, Component> common = new Dictionary<Type, Component>();
 
         public EntityState state => current;
-        public bool HasPendingState() => next != null;
 
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
         {
@@ -151,16 +149,6 @@ namespace RoR2
 
         public void SetNextState(EntityState newState) => next = newState;
         public void SetNextStateToMain() => SetNextState(Make(mainStateType));
-
-        public bool CanInterruptState(InterruptPriority priority) =>
-            (next ?? current) == null || (next ?? current).GetMinimumInterruptPriority() <= priority;
-
-        public bool SetInterruptState(EntityState newState, InterruptPriority priority)
-        {
-            if (!CanInterruptState(priority)) return false;
-            SetNextState(newState);
-            return true;
-        }
 
         // Switches at once: the old state's OnExit, then the new state's OnEnter. A failing state is
         // logged so the machine still ends up in the new state.

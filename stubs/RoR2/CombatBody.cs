@@ -435,7 +435,6 @@ namespace RoR2
     {
         public byte a;
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
-        public void AddTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a |= (byte)(1 << (int)teamIndex); }
         public void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= (byte)~(1 << (int)teamIndex); }
         internal static TeamMask All => new TeamMask { a = (byte)((1 << (int)TeamIndex.Count) - 1) };
         // Every team but the given one and the neutral team.

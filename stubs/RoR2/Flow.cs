@@ -196,8 +196,6 @@ namespace RoR2
 
     public static partial class Chat
     {
-        private static readonly List<string> log = new List<string>();
-        public static IReadOnlyList<string> readOnlyLog => log;
 
         public abstract class ChatMessageBase
         {
@@ -217,7 +215,6 @@ namespace RoR2
         }
         public static void AddMessage(string message)
         {
-            log.Add(message);
             System.Console.WriteLine("[Chat] " + message);
         }
     }
@@ -342,13 +339,10 @@ namespace RoR2.ContentManagement
 }
 namespace RoR2.EntitlementManagement
 {
-    // The local user's entitlements: the stand-in owns no expansion unless one is granted.
+    // The local user's entitlements: the stand-in owns no expansion.
     public class LocalUserEntitlementTracker
     {
-        private readonly HashSet<string> owned = new HashSet<string>();
-        public bool AnyUserHasEntitlement(EntitlementDef entitlement) => entitlement && owned.Contains(entitlement.name);
-        public void Grant(string entitlementName) => owned.Add(entitlementName);
-        public void Revoke(string entitlementName) => owned.Remove(entitlementName);
+        public bool AnyUserHasEntitlement(EntitlementDef entitlement) => false;
     }
 
     public static partial class EntitlementManager

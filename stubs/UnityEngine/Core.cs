@@ -177,7 +177,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value.normalized; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
         public Transform parent { get => parentRef; set => SetParent(value, true); }
         public Transform root => parentRef == null ? this : parentRef.root;
         public int childCount => children.Count;
@@ -205,8 +204,8 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentRef == null ? localScl : Vector3.Scale(parentRef.lossyScale, localScl);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -222,7 +221,6 @@ namespace UnityEngine
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -246,7 +244,6 @@ namespace UnityEngine
             if (!was && now) EngineLoop.Activate(gameObject);
             else if (was && !now) EngineLoop.Deactivate(gameObject);
         }
-        public void SetPositionAndRotation(Vector3 pos, Quaternion rot) { position = pos; rotation = rot; }
         public Transform Find(string path)
         {
             Transform t = this;
@@ -265,16 +262,8 @@ namespace UnityEngine
             if (space == Space.Self) localRotation = localRot * q;
             else rotation = q * rotation;
         }
-        public void Translate(Vector3 d, Space space = Space.Self) => position += space == Space.Self ? TransformDirection(d) : d;
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 worldUp) { if (target != position) rotation = Quaternion.LookRotation(target - position, worldUp); }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
     }
 
     public class Behaviour : Component
@@ -318,9 +307,7 @@ namespace UnityEngine
             EngineLoop.Advance(co);
             return co;
         }
-        public void StopCoroutine(Coroutine co) { if (co != null) { co.done = true; coroutines.Remove(co); } }
         public void StopAllCoroutines() { foreach (Coroutine co in coroutines) co.done = true; coroutines.Clear(); }
-        public static void print(object message) => Console.WriteLine(message);
     }
 
     public class ScriptableObject : Object
@@ -366,20 +353,16 @@ namespace UnityEngine
         public static float fixedTime => time;
         public static float unscaledTime { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time - EngineLoop.LevelLoadTime;
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledDeltaTime => fixedDeltaTime;
         public static float deltaTime => fixedDeltaTime * timeScale;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static int frameCount { get; internal set; }
     }
 
     public static class Application
     {
         public static bool isQuitting { get; private set; }
-        public static bool isPlaying => true;
-        public static string version => "1.0";
         public static void Quit() { isQuitting = true; Console.Out.Flush(); }
     }
 
@@ -422,12 +405,8 @@ namespace UnityEngine
         internal static readonly List<Object> DestroyQueue = new List<Object>();
         internal static readonly List<(float at, Object obj)> DelayedDestroys = new List<(float, Object)>();
         internal static readonly List<Action> EndOfFrame = new List<Action>();
-        internal static float LevelLoadTime;
         private static readonly List<Behaviour> live = new List<Behaviour>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
-
-        /// <summary>Raised once per frame after FixedUpdate, before Update (the launcher's console hook).</summary>
-        public static event Action OnFrame;
 
         internal static IEnumerable<GameObject> AllObjects() => Objects.Where(g => !g.destroyed);
         internal static IEnumerable<GameObject> SceneObjects() => Objects.Where(g => !g.destroyed && !g.IsPrefab);
@@ -660,7 +639,6 @@ namespace UnityEngine
                 if (!b.started && b.enabledCalled && !b.destroyed) { b.started = true; Send(b, "Start"); }
             // Behaviours added during this frame get their Start next frame, before their first update.
             foreach (Behaviour b in live.ToArray()) if (b.started && b.enabledCalled && !b.destroyed) Send(b, "FixedUpdate");
-            OnFrame?.Invoke();
             foreach (Behaviour b in live.ToArray()) if (b.started && b.enabledCalled && !b.destroyed) Send(b, "Update");
             foreach (Behaviour b in live.ToArray())
                 if (b is MonoBehaviour mb && b.enabledCalled && !b.destroyed)
@@ -686,17 +664,6 @@ namespace UnityEngine
             while (Time.unscaledTime < end && !Application.isQuitting) Step();
         }
 
-        /// <summary>Runs frames until the condition holds, the game quits or the limit passes; true if it held.</summary>
-        public static bool RunUntil(Func<bool> condition, float maxSeconds)
-        {
-            float end = Time.unscaledTime + maxSeconds;
-            while (!condition())
-            {
-                if (Time.unscaledTime >= end || Application.isQuitting) return false;
-                Step();
-            }
-            return true;
-        }
     }
 
     public static class Debug
@@ -724,12 +691,6 @@ namespace UnityEngine.SceneManagement
         internal int handle;
         public string name { get; internal set; }
         public bool isLoaded => handle != 0 && (SceneManager.GetActiveScene().handle == handle || handle == SceneManager.DontDestroyScene.handle);
-        public bool IsValid() => handle != 0;
-        public GameObject[] GetRootGameObjects()
-        {
-            int h = handle;
-            return EngineLoop.SceneObjects().Where(g => g.transform.parent == null && g.sceneRef.handle == h).ToArray();
-        }
     }
 
     // Scenes are built in code: a builder registered under a scene's name makes its objects.
@@ -762,7 +723,6 @@ namespace UnityEngine.SceneManagement
                 foreach (GameObject g in EngineLoop.SceneObjects().Where(g => g.transform.parent == null && g.sceneRef.handle != DontDestroyScene.handle).ToList())
                     EngineLoop.DestroyNow(g);
             active = new Scene { handle = nextHandle++, name = sceneName };
-            EngineLoop.LevelLoadTime = Time.time;
             build?.Invoke();
             sceneLoaded?.Invoke(active, mode);
         }

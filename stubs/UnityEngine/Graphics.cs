@@ -68,7 +68,6 @@ namespace UnityEngine
         public IndexFormat indexFormat = IndexFormat.UInt16;
         public Bounds bounds;
 
-        public int vertexCount => verts.Length;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])uv0.Clone(); set => uv0 = value == null ? new Vector2[0] : (Vector2[])value.Clone(); }
@@ -86,7 +85,6 @@ namespace UnityEngine
                 while (subMeshes.Count < value) subMeshes.Add(new int[0]);
             }
         }
-        public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
 
         public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) => norms = inNormals.ToArray();

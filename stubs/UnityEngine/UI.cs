@@ -84,8 +84,6 @@ namespace UnityEngine.Events
     {
         private List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { if (call != null) listeners.Add(call); }
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (UnityAction call in listeners.ToArray()) call(); }
     }
 }
