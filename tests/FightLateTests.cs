@@ -42,16 +42,17 @@ public class FightLateTests
     }
 
     [Fact]
-    public void NoFearStacksInCombatAndClearsOutOfIt()
+    public void NoFearStacksInCombatAddDamageAndClearOutOfIt()
     {
         int Stacks(string screen)
         {
             Match m = Regex.Match(screen, @"bdCocoaNoFear x(\d+)");
             return m.Success ? int.Parse(m.Groups[1].Value) : 0;
         }
+        float Damage(string screen) => float.Parse(Regex.Match(screen, @"Commando: .*Damage ([\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
         // Cocoa is pet to sit still for a long while; then the player fights her for about 2 s,
         // then 2 s more, then stops.
-        var (log, _) = Game.Play("[Bark Phase]\nPet Stun Duration = 40\n[No Fear]\nSeconds In Combat Per Stack = 0.5\n",
+        var (log, _) = Game.Play("[Bark Phase]\nPet Stun Duration = 40\n[No Fear]\nSeconds In Combat Per Stack = 0.5\nDamage Per Stack (%) = 10\n",
             ToIslandWith("Item_CocoaNoFear", "Item_Knurl", "Item_Knurl")
             + "wait 6\nhit CocoaBody 2500\nwait 0.5\nhit CocoaBody 2500\nwait 3\ninteract CocoaPetZone\nwait 7\nscreen\n"
             + Repeat("hit CocoaBody 1\nwait 0.5\n", 4) + "screen\n" + Repeat("hit CocoaBody 1\nwait 0.5\n", 4) + "screen\n"
@@ -61,7 +62,10 @@ public class FightLateTests
         Assert.Equal(0, Stacks(screens[0]));
         Assert.InRange(Stacks(screens[1]), 3, 5);
         Assert.InRange(Stacks(screens[2]), 7, 9);
+        // Each stack adds 10 % of the damage the player has without them.
+        foreach (string screen in screens[1..3])
+            Assert.Equal(Damage(screens[0]) * (1f + 0.1f * Stacks(screen)), Damage(screen), 0.05f);
         Assert.DoesNotContain("bdCocoaNoFear", screens[3]);
-        Assert.Contains("Commando: ", screens[3]);
+        Assert.Equal(Damage(screens[0]), Damage(screens[3]));
     }
 }

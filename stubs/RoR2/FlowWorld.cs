@@ -219,8 +219,8 @@ namespace RoR2
         }
     }
 
-    // The HUD's health bars: the local player's with the player's buffs, and the boss's while a boss
-    // group shows its bar.
+    // The HUD's health bars: the local player's with the player's damage and buffs, and the boss's
+    // while a boss group shows its bar.
     public class HudHealthBars : MonoBehaviour
     {
         public UnityEngine.UI.Text player, boss, buffs;
@@ -231,7 +231,7 @@ namespace RoR2
         private void Update()
         {
             CharacterBody me = LocalUserManager.GetFirstLocalUser()?.cachedBody;
-            player.text = me && me.healthComponent ? Bar(me) : "";
+            player.text = me && me.healthComponent ? $"{Bar(me)}  Damage {me.damage:0.##}" : "";
             // The local player's buffs with their stack counts, as the buff row under the health bar.
             string shown = me ? string.Join("  ", Enumerable.Range(0, BuffCatalog.buffCount)
                 .Select(i => BuffCatalog.GetBuffDef((BuffIndex)i)).Where(d => me.GetBuffCount(d) > 0)
