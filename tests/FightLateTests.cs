@@ -9,10 +9,6 @@ public class FightLateTests
     private static string Skip(int phase) =>
         $"[Testing]\nSkip To Phase = {phase}\n[Phase 4]\nHorde Time Limit = 1\n[Multiverse]\nEnabled = false\n";
 
-    // Through the Fight Cocoa picker with the given item slots picked, to the island.
-    private static string ToIslandWith(params string[] slots) =>
-        Game.ToIsland.Replace("click Button_START FIGHT\n", string.Concat(slots.Select(s => $"click {s}\n")) + "click Button_START FIGHT\n");
-
     private static string Repeat(string commands, int times) => string.Concat(Enumerable.Repeat(commands, times));
 
     [Fact]
@@ -32,7 +28,7 @@ public class FightLateTests
     public void DefeatDropsNoFearAndOpensBothPortals(string portal, string result)
     {
         // Past the struggle, the player shoots the Mini Cocoa turrets and Cocoa until she falls.
-        var (log, _) = Game.Play(Skip(9), ToIslandWith("Item_Knurl", "Item_Knurl") + "wait 60\n"
+        var (log, _) = Game.Play(Skip(9), Game.ToIslandWith("Item_Knurl", "Item_Knurl") + "wait 60\n"
             + Repeat("hit CocoaTurretBody 10000000\nhit CocoaBody 1000000000\nwait 0.2\n", 300)
             + $"interact {portal}\nwait 1\nquit\n");
         Assert.Contains("Grand Supreme Cocoa explodes", log);
@@ -53,7 +49,7 @@ public class FightLateTests
         // Cocoa is pet to sit still for a long while; then the player fights her for about 2 s,
         // then 2 s more, then stops.
         var (log, _) = Game.Play("[Bark Phase]\nPet Stun Duration = 40\n[No Fear]\nSeconds In Combat Per Stack = 0.5\nDamage Per Stack (%) = 10\n",
-            ToIslandWith("Item_CocoaNoFear", "Item_Knurl", "Item_Knurl")
+            Game.ToIslandWith("Item_CocoaNoFear", "Item_Knurl", "Item_Knurl")
             + "wait 6\nhit CocoaBody 2500\nwait 0.5\nhit CocoaBody 2500\nwait 3\ninteract CocoaPetZone\nwait 7\nscreen\n"
             + Repeat("hit CocoaBody 1\nwait 0.5\n", 4) + "screen\n" + Repeat("hit CocoaBody 1\nwait 0.5\n", 4) + "screen\n"
             + "wait 6\nscreen\nquit\n");

@@ -56,6 +56,20 @@ public class FightTests
     }
 
     [Fact]
+    public void CocoaGrabsThePlayerWhoCannotDiscombobulateHimself()
+    {
+        // In phase 3 the player keeps far from her on either side of the chasm until she lunges,
+        // then tries the Discombobulate zone at once.
+        string away = string.Concat(Enumerable.Repeat("wait 0.5\ninteract CocoaDiscombobulateZone\n", 16));
+        var (log, _) = Game.Play("[Testing]\nSkip To Phase = 3\n[Phase 3]\nGrab Damage (x damage stat per second) = 0.1\n[Multiverse]\nEnabled = false\n",
+            Game.ToIslandWith(Enumerable.Repeat("Item_Knurl", 8).ToArray())
+            + "wait 20\ngoto 16 0.5 40\n" + away + "goto -16 0.5 -40\n" + away + "quit\n");
+        string grabbed = log.Substring(log.IndexOf("Cocoa grabbed Commando!", StringComparison.Ordinal));
+        Assert.Contains("CocoaDiscombobulateZone(Clone) is not available for interaction (Disabled).", grabbed);
+        Assert.DoesNotContain("discombobulated Cocoa", log);
+    }
+
+    [Fact]
     public void AutomaticRunWithoutTheGauntletReachesTheDefeatAndQuits()
     {
         var (log, _) = Game.Play("[Testing]\nAutomatic Test Run = true\n[Multiverse]\nEnabled = false\n", "", runOnSeconds: 3600f);

@@ -63,4 +63,8 @@ public static class Game
 
     /// <summary>Console commands that take the player from the title to Cocoa's Island through the Fight Cocoa button.</summary>
     public const string ToIsland = "click CocoaQuickFightButton\nclick Button_START FIGHT\nwait 1\npregame_start_run\nwait 3\n";
+
+    /// <summary>As <see cref="ToIsland"/>, with the given item slots picked in the picker.</summary>
+    public static string ToIslandWith(params string[] slots) =>
+        ToIsland.Replace("click Button_START FIGHT\n", string.Concat(slots.Select(s => $"click {s}\n")) + "click Button_START FIGHT\n");
 }
