@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using Xunit;
 
-// The late fight, played by typed commands: the beam struggle, Cocoa's defeat with its drops and
+// The late fight, played by typed commands: the finale's banish, the beam struggle, Cocoa's defeat with its drops and
 // portals, and the No Fear item.
 public class FightLateTests
 {
@@ -10,6 +10,15 @@ public class FightLateTests
         $"[Testing]\nSkip To Phase = {phase}\n[Phase 4]\nHorde Time Limit = 1\n[Multiverse]\nEnabled = false\n";
 
     private static string Repeat(string commands, int times) => string.Concat(Enumerable.Repeat(commands, times));
+
+    [Fact]
+    public void TheBanishZoneBanishesHerInTheFinale()
+    {
+        var (log, _) = Game.Play(Skip(5), Game.ToIslandWith(Enumerable.Repeat("Item_Knurl", 8).ToArray())
+            + Repeat("wait 1\ninteract CocoaBanishZone\n", 60) + "quit\n");
+        Assert.Contains("you can FLY!", log);
+        Assert.Contains("Commando banished ??? Cocoa ???!", log);
+    }
 
     [Fact]
     public void BeamStruggleIsWonByPushesAtThePedestals()
