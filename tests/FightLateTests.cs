@@ -1,8 +1,8 @@
 using System.Text.RegularExpressions;
 using Xunit;
 
-// The late fight, played by typed commands: the finale's banish, the beam struggle, Cocoa's defeat with its drops and
-// portals, and the No Fear item.
+// The late fight, played by typed commands: the finale's banish, the beam struggle, Cocoa's defeat
+// with its drops and portals, and the No Fear item.
 public class FightLateTests
 {
     // Fast-forwards to the given phase past the pup horde, with the gauntlet off.
