@@ -23,6 +23,7 @@ namespace CocoaLauncher
             {
                 if (args[i] == "--game") gameRoot = Path.GetFullPath(args[++i]);
                 else if (args[i] == "--max-seconds") maxSeconds = float.Parse(args[++i], CultureInfo.InvariantCulture);
+                else if (args[i] == "--players") LocalUserManager.SetLocalUserCount(Math.Clamp(int.Parse(args[++i]), 1, 4));
                 else script = args[i];
             }
             Boot(gameRoot);
@@ -77,13 +78,21 @@ namespace CocoaLauncher
                 case "goto": TeleportHelper.TeleportBody(Player(), new Vector3(F(1), F(2), F(3))); break;
                 case "interact": Interact(w[1]); break;
                 case "hit": Hit(w[1], F(2)); break;
+                case "player":
+                    int k = int.Parse(w[1]);
+                    if (k < 1 || k > LocalUserManager.readOnlyLocalUsersList.Count) Console.WriteLine("No local player " + k);
+                    else player = k - 1;
+                    break;
                 case "quit": Application.Quit(); break;
                 default: RoR2.Console.Submit(line); break;
             }
         }
 
+        // The local player that goto, interact and hit act as (set by `player K`).
+        private static int player;
+
         private static CharacterBody Player() =>
-            LocalUserManager.GetFirstLocalUser()?.cachedBody ?? throw new InvalidOperationException("no player body");
+            LocalUserManager.readOnlyLocalUsersList[player].cachedBody ?? throw new InvalidOperationException("no player body");
 
         private static string Bare(string name) => name.Replace("(Clone)", "");
 

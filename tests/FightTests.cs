@@ -56,17 +56,29 @@ public class FightTests
     }
 
     [Fact]
-    public void CocoaGrabsThePlayerWhoCannotDiscombobulateHimself()
+    public void AnotherPlayerFreesTheGrabbedOneAndDazesHer()
     {
-        // In phase 3 the player keeps far from her on either side of the chasm until she lunges,
-        // then tries the Discombobulate zone at once.
-        string away = string.Concat(Enumerable.Repeat("wait 0.5\ninteract CocoaDiscombobulateZone\n", 16));
-        var (log, _) = Game.Play("[Testing]\nSkip To Phase = 3\n[Phase 3]\nGrab Damage (x damage stat per second) = 0.1\n[Multiverse]\nEnabled = false\n",
-            Game.ToIslandWith(Enumerable.Repeat("Item_Knurl", 8).ToArray())
-            + "wait 20\ngoto 16 0.5 40\n" + away + "goto -16 0.5 -40\n" + away + "quit\n");
-        string grabbed = log.Substring(log.IndexOf("Cocoa grabbed Commando!", StringComparison.Ordinal));
-        Assert.Contains("CocoaDiscombobulateZone(Clone) is not available for interaction (Disabled).", grabbed);
-        Assert.DoesNotContain("discombobulated Cocoa", log);
+        // Two players keep far from her, side by side, jumping across the chasm every 2 s; each half
+        // second player 1, then player 2, tries the Discombobulate zone. With no grab cooldown she
+        // lunges again as soon as she can act.
+        string play = string.Concat(Enumerable.Range(0, 80).Select(i =>
+        {
+            string at = i / 4 % 2 == 0 ? "16 0.5 40" : "-16 0.5 -40";
+            return $"player 1\ngoto {at}\nplayer 2\ngoto {at}\nwait 0.5\nplayer 1\ninteract CocoaDiscombobulateZone\nplayer 2\ninteract CocoaDiscombobulateZone\n";
+        }));
+        var (log, _) = Game.Play("[Testing]\nSkip To Phase = 3\n[Phase 3]\nGrab Cooldown = 0\nGrab Damage (x damage stat per second) = 0.1\n[Multiverse]\nEnabled = false\n",
+            Game.ToIslandWith(Enumerable.Repeat("Item_Knurl", 8).ToArray()) + "wait 20\n" + play + "quit\n", players: 2);
+        string[] grabs = log.Split("Cocoa grabbed Commando!").Skip(1).ToArray();
+        Assert.True(grabs.Length >= 2, log);
+        foreach (string grab in grabs.Take(2))
+        {
+            // The grabbed player is refused; the other frees him and she is dazed for 10 s.
+            int refused = grab.IndexOf("CocoaDiscombobulateZone(Clone) is not available for interaction (Disabled).", StringComparison.Ordinal);
+            int freed = grab.IndexOf("Commando discombobulated Cocoa!", StringComparison.Ordinal);
+            Assert.InRange(refused, 0, freed);
+            string dazed = grab.Substring(freed).Split("Cocoa is winding up a lunge!")[0];
+            Assert.True(Regex.Matches(dazed, "> wait 0.5").Count >= 14, dazed);
+        }
     }
 
     [Fact]

@@ -8,12 +8,12 @@ public static class Game
     private static readonly string Launcher = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
         "..", "..", "..", "..", "example", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "CocoaLauncher.dll"));
 
-    public static (string Log, string Settings) Play(string settings, string script, float runOnSeconds = 0f, int timeoutSeconds = 600)
+    public static (string Log, string Settings) Play(string settings, string script, float runOnSeconds = 0f, int timeoutSeconds = 600, int players = 1)
     {
         string root = Folder(settings);
         string scriptPath = Path.Combine(root, "script.txt");
         File.WriteAllText(scriptPath, script);
-        using var p = Start(root, runOnSeconds, scriptPath);
+        using var p = Start(root, runOnSeconds, scriptPath, players);
         var err = p.StandardError.ReadToEndAsync();
         string output = p.StandardOutput.ReadToEnd();
         if (!p.WaitForExit(timeoutSeconds * 1000)) p.Kill(true);
@@ -25,7 +25,7 @@ public static class Game
     /// ends and the game runs on; the whole log is returned.</summary>
     public static string PlayLive(string settings, Action<Func<string, string>> play, float runOnSeconds = 0f, int timeoutSeconds = 600)
     {
-        using var p = Start(Folder(settings), runOnSeconds, null);
+        using var p = Start(Folder(settings), runOnSeconds, null, 1);
         var err = p.StandardError.ReadToEndAsync();
         var log = new System.Text.StringBuilder();
         play(commands =>
@@ -52,10 +52,10 @@ public static class Game
         return root;
     }
 
-    private static Process Start(string root, float runOnSeconds, string scriptPath)
+    private static Process Start(string root, float runOnSeconds, string scriptPath, int players)
     {
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = scriptPath == null, UseShellExecute = false };
-        foreach (string a in new[] { Launcher, "--game", root, "--max-seconds", runOnSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture) })
+        foreach (string a in new[] { Launcher, "--game", root, "--max-seconds", runOnSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "--players", players.ToString() })
             psi.ArgumentList.Add(a);
         if (scriptPath != null) psi.ArgumentList.Add(scriptPath);
         return Process.Start(psi)!;

@@ -1,6 +1,6 @@
 // Stand-in for the game's application, console, lobby, runs and stages (not the real game): the boot
 // entry points the launcher calls, console commands, the run (stopwatch, difficulty, stage order,
-// AdvanceStage), the stage begun when a stage scene loads, scenes and their catalog, and the local player.
+// AdvanceStage), the stage begun when a stage scene loads, scenes and their catalog, and the local players.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -362,11 +362,13 @@ namespace RoR2
         public CameraRigController cameraRigController { get; internal set; }
     }
 
-    // The one local user of this single-player stand-in.
+    // The local users at this one machine: one, unless the launcher asks for more (split screen).
     public static partial class LocalUserManager
     {
-        private static readonly LocalUser user = new LocalUser();
-        public static LocalUser GetFirstLocalUser() => user;
+        private static readonly List<LocalUser> users = new List<LocalUser> { new LocalUser() };
+        public static ReadOnlyCollection<LocalUser> readOnlyLocalUsersList { get; } = users.AsReadOnly();
+        public static LocalUser GetFirstLocalUser() => users[0];
+        public static void SetLocalUserCount(int count) { while (users.Count < count) users.Add(new LocalUser()); }
     }
 
     public partial class PlayerCharacterMasterController : MonoBehaviour

@@ -376,30 +376,32 @@ namespace RoR2
     {
         [NonSerialized] private readonly List<GameObject> playerMasters = new List<GameObject>();
 
-        // The local user's master, made from the player master prefab; it lasts the whole run.
+        // Each local user's master, made from the player master prefab; it lasts the whole run.
         partial void SetUpPlayers()
         {
-            LocalUser user = LocalUserManager.GetFirstLocalUser();
             GameObject prefab = StockContent.Load<GameObject>(StockContent.PlayerMasterKey);
             if (!prefab) return;
-            GameObject go = Instantiate(prefab);
-            DontDestroyOnLoad(go);
-            playerMasters.Add(go);
-            user.cachedMaster = go.GetComponent<CharacterMaster>();
+            foreach (LocalUser user in LocalUserManager.readOnlyLocalUsersList)
+            {
+                GameObject go = Instantiate(prefab);
+                DontDestroyOnLoad(go);
+                playerMasters.Add(go);
+                user.cachedMaster = go.GetComponent<CharacterMaster>();
+            }
         }
 
         partial void CleanUpPlayers()
         {
             foreach (GameObject go in playerMasters) if (go) Destroy(go);
             playerMasters.Clear();
-            LocalUserManager.GetFirstLocalUser().cachedMaster = null;
+            foreach (LocalUser user in LocalUserManager.readOnlyLocalUsersList) user.cachedMaster = null;
         }
     }
 
     public partial class Stage
     {
         // Each player's body spawns standing on a free spawn point (else on a ground node, else at the
-        // origin); the local user's camera follows it.
+        // origin); the camera follows the first local user's.
         partial void SpawnPlayers()
         {
             var points = SpawnPoint.readOnlyInstancesList.Where(p => p && !p.consumed).ToList();
