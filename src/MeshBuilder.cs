@@ -168,6 +168,7 @@ namespace CocoaBoss
             for (int i = 0; i < sides; i++) ang0[i] = (float)(rnd.NextDouble() * 2 - 1);
             for (int L = 0; L < profile.Length; L++)
             {
+                float seamRnd = 0f;
                 for (int i = 0; i <= sides; i++)
                 {
                     // The seam vertex i == sides reuses angle slot 0, so both seam columns get the
@@ -176,7 +177,9 @@ namespace CocoaBoss
                     float ang = ki * Mathf.PI * 2f / sides;
                     // Ring L == 0 is multiplied by 0 noise, so it keeps the exact profile radius
                     // and can join other geometry.
-                    float k = 1 + noise * (ang0[ki] * 0.6f + (float)(rnd.NextDouble() * 2 - 1) * 0.4f) * (L == 0 ? 0 : 1);
+                    float ringRnd = (float)(rnd.NextDouble() * 2 - 1);
+                    if (i == 0) seamRnd = ringRnd; else if (i == sides) ringRnd = seamRnd;
+                    float k = 1 + noise * (ang0[ki] * 0.6f + ringRnd * 0.4f) * (L == 0 ? 0 : 1);
                     float rad = profile[L].x * k;
                     Vector3 radial = new Vector3(Mathf.Cos(ang), 0, Mathf.Sin(ang));
                     verts.Add(center + radial * rad + Vector3.up * profile[L].y);
