@@ -557,8 +557,8 @@ namespace CocoaBoss
             di.rejected = true;
             // Each hit soaks by its damage against 6% of his health, at most 40 per hit.
             float soak = Mathf.Min(40f, di.damage / (ctx.BossHealth.fullCombinedHealth * 0.06f) * 100f);
-            net.f[F_Shield] = Mathf.Max(0f, net.f[F_Shield] - soak);
-            if (net.f[F_Shield] <= 0f) PopShield(ctx);
+            if (net.f[F_Shield] <= soak) PopShield(ctx);
+            else net.f[F_Shield] -= soak;
             net.Dirty();
         }
 
@@ -648,7 +648,7 @@ namespace CocoaBoss
                 ctx.Stun(1.5f, CocoaAnimator.Pose.Dazed);
             }
             // Spartan Laser.
-            if (laserUser != null)
+            if ((object)laserUser != null)
             {
                 // The charge is lost if the user is gone, dead or beyond LaserReach of the laser
                 // prop; the prop goes back to state 0 so anyone can start again.

@@ -65,6 +65,22 @@ public class RealmTests17
         RealmRun.Verify(log);
     }
 }
+// Three hits of more than 6 % of her health take 40 points each (the most a hit takes) and wear
+// R14's shield down: the HUD's bar reads SHIELDS DOWN and the pop is announced in the same words.
+public class RealmTests14
+{
+    [Fact]
+    public void ShieldWornDownByHitsIsAnnounced()
+    {
+        string screen = "";
+        Game.PlayLive(RealmRun.Settings(14), type =>
+        {
+            for (int i = 0; i < 150 && !screen.Contains("shield  100%"); i++) screen = type("wait 1\nscreen");
+            screen = type(string.Concat(Enumerable.Repeat("hit CocoaBody 5000\n", 3)) + "wait 0.1\nscreen");
+        });
+        Assert.Equal(2, Regex.Matches(screen, @"^\[Screen\] SHIELDS DOWN$", RegexOptions.Multiline).Count);
+    }
+}
 public class RealmTests3 { [Theory, InlineData(13), InlineData(14), InlineData(15), InlineData(16), InlineData(18)] public void RealmRuns(int realm) => RealmRun.Check(realm); }
 public class RealmTests4 { [Theory, InlineData(19), InlineData(20), InlineData(21), InlineData(22), InlineData(23), InlineData(24)] public void RealmRuns(int realm) => RealmRun.Check(realm); }
 
