@@ -86,14 +86,15 @@ public class RealmTests4 { [Theory, InlineData(19), InlineData(20), InlineData(2
 
 public class GauntletRuleTests
 {
-    // The player hits Cocoa each second for far more than her health while R17's own mechanic
-    // leaves her alone: only what the damage budget allows gets through (none at a rate of 0).
+    // The player hits Cocoa each second for far more than her health while R07's own mechanic
+    // leaves her alone (the automatic run never stands on its point): only what the damage budget
+    // allows gets through (none at a rate of 0).
     [Theory]
     [InlineData(0f)]
     [InlineData(1f)]
     public void DamageBudgetCapsThePlayersHits(float ratePercent)
     {
-        var (log, _) = Game.Play(RealmRun.Settings(17) + $"Damage Limit (% per second) = {ratePercent}\n",
+        var (log, _) = Game.Play(RealmRun.Settings(7) + $"Damage Limit (% per second) = {ratePercent}\n",
             string.Concat(Enumerable.Repeat("wait 1\nscreen\nhit CocoaBody 100000000\n", 150)));
         var bars = RealmRun.Bars(log);
         var after = bars.Skip(bars.FindIndex(b => b.health == b.full)).ToList();

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -58,6 +59,20 @@ namespace CocoaBoss.States
         /// </summary>
         private float cooldown = 0.6f;
         private Vector3? turnTowards;
+        private static readonly ConditionalWeakTable<EntityStateMachine, StrongBox<float>> savedCooldown =
+            new ConditionalWeakTable<EntityStateMachine, StrongBox<float>>();
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            if (outer && savedCooldown.TryGetValue(outer, out var box)) cooldown = box.Value;
+        }
+
+        public override void OnExit()
+        {
+            if (outer) savedCooldown.GetOrCreateValue(outer).Value = cooldown;
+            base.OnExit();
+        }
 
         public override void FixedUpdate()
         {
