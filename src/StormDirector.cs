@@ -640,11 +640,12 @@ namespace CocoaBoss
 
         float UpdateAbsorb()
         {
-            if (absorbAt < 0f || restoreAt >= 0f) return 0f;
-            float k = Mathf.Clamp01((Time.time - absorbAt) / absorbDur);
+            if (absorbAt < 0f) return 0f;
+            float k = Mathf.Clamp01(((restoreAt >= 0f ? restoreAt : Time.time) - absorbAt) / absorbDur);
             // Smoothstep gives slow motion at both ends. For example, k = 0.5 gives e = 0.5, and k
             // = 0.25 gives e ≈ 0.156.
             float e = k * k * (3f - 2f * k);   // ease-in-out
+            if (restoreAt >= 0f) return e;
             foreach (var t in absorbTargets)
             {
                 if (!t.t) continue;
