@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using CocoaBoss.States;
 using EntityStates;
 using R2API;
@@ -20,12 +21,21 @@ namespace CocoaBoss.States
         private Vector3? turnTowards;
         private MinionKind kind;
         private float cooldown = 0.8f;
+        private static readonly ConditionalWeakTable<EntityStateMachine, StrongBox<float>> savedCooldown =
+            new ConditionalWeakTable<EntityStateMachine, StrongBox<float>>();
 
         public override void OnEnter()
         {
             base.OnEnter();
             MinionTag tag = GetComponent<MinionTag>();
             kind = tag ? tag.kind : MinionKind.Melee;
+            if (outer && savedCooldown.TryGetValue(outer, out var box)) cooldown = box.Value;
+        }
+
+        public override void OnExit()
+        {
+            if (outer) savedCooldown.GetOrCreateValue(outer).Value = cooldown;
+            base.OnExit();
         }
 
         public override void FixedUpdate()
