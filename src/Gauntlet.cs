@@ -337,8 +337,8 @@ namespace CocoaBoss
             var phase = CocoaPhaseController.Active;
             if (phase)
             {
-                var bodyBody = phase.Body;
-                var model = bodyBody && bodyBody.modelLocator ? bodyBody.modelLocator.modelTransform : null;
+                var body = phase.Body;
+                var model = body && body.modelLocator ? body.modelLocator.modelTransform : null;
                 var sv = model ? model.GetComponent<CocoaSuperVisuals>() : null;
                 if (sv)
                 {
@@ -346,7 +346,7 @@ namespace CocoaBoss
                     catch (Exception e) { Log.Warning("Realm look failed: " + e.Message); }
                 }
                 // This realm's boss name on the nameplate.
-                CocoaSuperVisuals.SetBossName(bodyBody, BossToken(index));
+                CocoaSuperVisuals.SetBossName(body, BossToken(index));
             }
 
             // Players step onto fresh ground, deterministic ring by roster order.

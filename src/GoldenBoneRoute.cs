@@ -241,20 +241,20 @@ namespace CocoaBoss
             pic.transform.SetParent(portal.transform, false);
             pic.AddComponent<SpriteRenderer>().sprite = CircleCrop(Assets.LoadSprite("CocoaPortrait.png"));
 
-            var ringOuter = new System.Collections.Generic.List<Vector3>();
             var ringInner = new System.Collections.Generic.List<Vector3>();
+            var ringOuter = new System.Collections.Generic.List<Vector3>();
             const int segs = 48;
             for (int i = 0; i <= segs; i++)
             {
                 float ang = i * Mathf.PI * 2f / segs;
                 var dirv = new Vector3(Mathf.Cos(ang), Mathf.Sin(ang), 0f);
-                ringOuter.Add(dirv * 1.18f + Vector3.forward * 0.02f);
+                ringInner.Add(dirv * 1.18f + Vector3.forward * 0.02f);
                 // A ring from radius 1.18 to 1.5 in sprite units; it scales together with the
                 // picture.
-                ringInner.Add(dirv * 1.5f + Vector3.forward * 0.02f);
+                ringOuter.Add(dirv * 1.5f + Vector3.forward * 0.02f);
             }
             new MeshBuilder()
-                .Strip(ringOuter, ringInner,
+                .Strip(ringInner, ringOuter,
                     Assets.Mat("PortalRing", gold, 0.9f, gold, 3f), true)
                 .Spawn("Frame", pic.transform, false);
             pic.AddComponent<PortalPicture>();

@@ -278,9 +278,9 @@ static class SpaceTextures {
                     shade[y * N + x] = new UE.Color32(2, 3, 8, B(a));
                 } else shade[y * N + x] = new UE.Color32(0, 0, 0, 0);
                 // Halo: a soft shell inside the horizon, then a narrow falloff past it.
-                float rr121 = rr * 1.22f;
-                float h = rr121 < 1f ? Smooth(0.85f, 1f, rr121) * 0.6f
-                                     : (float)Math.Exp(-((rr121 - 1f) / 0.07f) * ((rr121 - 1f) / 0.07f));
+                float rrHalo = rr * 1.22f;
+                float h = rrHalo < 1f ? Smooth(0.85f, 1f, rrHalo) * 0.6f
+                                     : (float)Math.Exp(-((rrHalo - 1f) / 0.07f) * ((rrHalo - 1f) / 0.07f));
                 halo[y * N + x] = new UE.Color32(255, 255, 255, B(h));
             }
         }
