@@ -39,7 +39,7 @@ namespace CocoaBoss
             RecalculateStatsAPI.GetStatCoefficients += (b, args) =>
             {
                 var pc = b ? b.GetComponent<CocoaPhaseController>() : null;
-                if (pc && pc.phase == 10)
+                if (pc && pc.phase == CocoaPhaseController.GauntletPhase)
                 {
                     var host = GauntletHost.Instance;
                     // Without a gauntlet host the bonus falls back to 0.6, which is +60% move

@@ -120,7 +120,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 				{
 					return !finale;
 				}
-				return phase == 5 || phase == 10;
+				return phase == 5 || phase == GauntletPhase;
 			}
 			return false;
 		}
@@ -140,7 +140,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 
 	public void RequestRealmEnd()
 	{
-		if (phase == 10 && !transforming)
+		if (phase == GauntletPhase && !transforming)
 		{
 			pendingTransform = true;
 		}
@@ -288,9 +288,9 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			}
 			if (num != 4)
 			{
-				if (num == 10)
+				if (num == GauntletPhase)
 				{
-					return 0.004f;
+					return GauntletFloor;
 				}
 				return ModConfig.BeamStruggleAt.Value / 100f;
 			}
@@ -533,7 +533,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			di.rejected = true;
 			return;
 		}
-		if (phase == 10)
+		if (phase == GauntletPhase)
 		{
 			GauntletHost instance = GauntletHost.Instance;
 			if ((bool)instance)
@@ -593,7 +593,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		}
 		// In the gauntlet phase a health loss is first limited by the budget the host hands out,
 		// then clamped to the floor like other phases.
-		if (active.phase == 10 && value < hc.health)
+		if (active.phase == GauntletPhase && value < hc.health)
 		{
 			GauntletHost instance = GauntletHost.Instance;
 			if ((bool)instance && instance.RealmLive)
@@ -896,7 +896,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		GauntletHost component = GetComponent<GauntletHost>();
 		// Encodes stage times 100 plus the gauntlet step, so each gauntlet step logs as its own
 		// stage.
-		int num = StageIndex * 100 + ((phase == 10 && (bool)component) ? component.Step : 0);
+		int num = StageIndex * 100 + ((phase == GauntletPhase && (bool)component) ? component.Step : 0);
 		if (num != testStage)
 		{
 			testStage = num;
@@ -938,7 +938,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		{
 			pushes.Enqueue(Time.time);
 		}
-		if (phase == 10)
+		if (phase == GauntletPhase)
 		{
 			return;
 		}

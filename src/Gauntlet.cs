@@ -411,7 +411,7 @@ namespace CocoaBoss
             {
                 // Phase must be 10 before the shift starts, because StartRealm rejects any other
                 // phase.
-                phase.phase = 10;
+                phase.phase = CocoaPhaseController.GauntletPhase;
                 return host.NextState();
             }
             return new CocoaSupremeAscend();

@@ -120,7 +120,7 @@ namespace CocoaBoss
             // Guards against a second delayed start doubling the realm setup.
             if (RealmLive) return;                              // already running
             if (!Health || !Health.alive) return;               // never resurrect a dead boss
-            if (!PhaseCtrl || PhaseCtrl.phase != 10) return;    // stale delayed start
+            if (!PhaseCtrl || PhaseCtrl.phase != CocoaPhaseController.GauntletPhase) return;    // stale delayed start
             var realm = Gauntlet.Get(index);
             if (realm == null) return;
 
@@ -140,7 +140,7 @@ namespace CocoaBoss
             nextAttack = Time.time + 3f;
             nextAutoTest = Time.time + 4f;
 
-            PhaseCtrl.EnterPhase(10);
+            PhaseCtrl.EnterPhase(CocoaPhaseController.GauntletPhase);
 
             Gauntlet.Say($"<color=#{ColorUtility.ToHtmlStringRGB(realm.Theme)}><size=120%>REALM {Step + 1}/{Order.Count}: " +
                          $"{realm.Title.ToUpperInvariant()}</size></color> <style=cIsUtility>{realm.Intro}</style>");
@@ -230,7 +230,7 @@ namespace CocoaBoss
             if (frac < 0.99f) frac *= Mathf.Max(0f, ModConfig.GauntletMechanicScale.Value) / 100f;
             // The floor is 0.4% of full health; a drain never kills. With 10000 full health the
             // floor is 40 and the lowest health set is 20.
-            float floor = Full * 0.004f;
+            float floor = Full * CocoaPhaseController.GauntletFloor;
             float want = Mathf.Max(floor * 0.5f, Health.health - Full * frac);
             // Health is written directly and never set below 1, so this path cannot trigger death.
             Health.Networkhealth = Mathf.Max(1f, want);

@@ -42,7 +42,7 @@ namespace CocoaBoss.States
             {
                 cooldown = 0.7f;
             }
-            else if (phase != null && phase.phase == 10)
+            else if (phase != null && phase.phase == CocoaPhaseController.GauntletPhase)
             {
                 cooldown = 0.6f;
             }
@@ -110,7 +110,7 @@ namespace CocoaBoss.States
             float angle = Vector3.Angle(characterDirection ? characterDirection.forward : transform.forward, flat);
 
             // ---- Gauntlet realm ----
-            if (phase != null && phase.phase == 10)
+            if (phase != null && phase.phase == CocoaPhaseController.GauntletPhase)
             {
                 ThinkGauntlet(dist, flat);
                 return;
