@@ -486,7 +486,7 @@ namespace CocoaBoss
         {
             Transform eye = new GameObject("StormEye").transform;
             eye.SetParent(transform, false);
-            eye.position = CocoaArena.Center + Vector3.up * -330f;
+            eye.position = CocoaArena.Center + Vector3.up * ArenaStorm.EyeY;
 
             MeshBuilder b = new MeshBuilder();
             b.Ellipsoid(Vector3.zero, new Vector3(48f, 5f, 48f), Quaternion.identity,
@@ -567,7 +567,7 @@ namespace CocoaBoss
             // Repeat calls are ignored, so the vortex layers and lights are only ever built once.
             if (intense) return;
             intense = true;
-            float y0 = -330f;
+            float y0 = ArenaStorm.EyeY;
             Color corrPurple = new Color(0.75f, 0.2f, 1f, 0.8f);
             Color corrGreen = new Color(0.35f, 1f, 0.3f, 0.75f);
             // New funnel arms spinning under the eye — green at the base blooming purple overhead.
