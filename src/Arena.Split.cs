@@ -201,7 +201,7 @@ namespace CocoaBoss
                 float edgeZ = cz[c];
                 // This is the half chord of a radius-52 circle at edgeZ, pulled in 0.5. Example:
                 // edgeZ 13 gives sqrt(2704 - 169) - 0.5 ≈ 49.85.
-                float rimR = Mathf.Sqrt(52f * 52f - edgeZ * edgeZ) - 0.5f;
+                float rimR = Mathf.Sqrt(CocoaArena.IslandRadius * CocoaArena.IslandRadius - edgeZ * edgeZ) - 0.5f;
                 List<Vector3> pts = new List<Vector3>();
                 for (int i = 0; i <= 40; i++)
                 {
@@ -276,7 +276,7 @@ namespace CocoaBoss
             BuildCliff(nb, ChasmHalf, 1f, 77);
             nb.Spawn("CliffFace", north, false, -1);
             MeshBuilder sb = new MeshBuilder();
-            BuildCliff(sb, -13f, -1f, 78);
+            BuildCliff(sb, -ChasmHalf, -1f, 78);
             sb.Spawn("CliffFace", south, false, -1);
 
             // The band between the two rims breaks off and falls.
@@ -329,7 +329,7 @@ namespace CocoaBoss
             float edgeZ = Mathf.Abs(zPlane);
             // One ring per underside profile point, starting at the rim.
             List<(float halfWidth, float depth)> rings = new List<(float, float)>();
-            rings.Add((Mathf.Sqrt(52f * 52f - edgeZ * edgeZ), -0.02f));
+            rings.Add((Mathf.Sqrt(CocoaArena.IslandRadius * CocoaArena.IslandRadius - edgeZ * edgeZ), -0.02f));
             Vector2[] profile = CocoaArena.UndersideProfile;
 
             // Interpolate the platform's own profile at the crossing depth.
@@ -429,10 +429,10 @@ namespace CocoaBoss
             Transform rise = new GameObject("RisingBand").transform;
             rise.SetParent(CocoaArena.Root, false);
             BuildBandChunks(rise, true);
-            RejoinFinisher fin = ((Component)rise).gameObject.AddComponent<RejoinFinisher>();
+            RejoinFinisher fin = rise.gameObject.AddComponent<RejoinFinisher>();
             // The 3.5 s matches the rise, and 0.15 s is extra margin before the finisher swaps the
             // island back.
-            fin.doneAt = Time.time + 3.5f + 0.15f;
+            fin.doneAt = Time.time + RisingChunk.MaxArrival + 0.15f;
             // The halves and paths are captured now because the finisher destroys exactly these
             // references.
             fin.halves = new[] { northHalf, southHalf };
@@ -511,7 +511,7 @@ namespace CocoaBoss
             dustRoot.SetParent(CocoaArena.Root, false);
 
             System.Random r = new System.Random(1717);
-            const float r1 = 52f;
+            const float r1 = CocoaArena.IslandRadius;
 
             // Platform first: outer bands before inner, so the rim visibly pulls back.
             for (float x = -48f; x <= 48.1f; x += 8f)
@@ -656,7 +656,7 @@ namespace CocoaBoss
         static void BuildBandChunks(Transform root, bool rising)
         {
             System.Random r = new System.Random(909);
-            const float r1 = 52f;
+            const float r1 = CocoaArena.IslandRadius;
             const float rows = 3f;
             // This gives about 8.67 m per row. Row centres fall at z -8.67, 0 and 8.67, across the
             // 26 m band.
@@ -667,7 +667,7 @@ namespace CocoaBoss
                 for (int row = 0; row < (int)rows; row++)
                 {
                     // This z is relative to the arena centre, with rows filling -13 to 13.
-                    float z = -13f + rowZ * (row + 0.5f);
+                    float z = -ChasmHalf + rowZ * (row + 0.5f);
                     float rad = Mathf.Sqrt(x * x + z * z);
                     if (rad > r1 - 2f)
                     {
@@ -859,7 +859,7 @@ namespace CocoaBoss
                     // so the path is ready at split + 9.25. The last path (order 4) is ready at
                     // split + 14.85.
                     pathReadyAt[pathID] = Mathf.Max(pathReadyAt[pathID] == float.MaxValue ? 0f : pathReadyAt[pathID],
-                                                    pc.formAt + 1.6f);
+                                                    pc.formAt + PathChunk.Assemble);
                     pc.col = col;
                     pc.visual = vis.transform;
                     pc.seed = pathID * 31 + cell;
