@@ -146,7 +146,7 @@ namespace CocoaBoss
                 crit = false, procCoefficient = 0f,
                 damage = v.healthComponent.fullCombinedHealth * pct / 100f,
                 force = force, damageColorIndex = DamageColorIndex.Default,
-                damageType = (DamageTypeCombo)(DamageType.BypassArmor | DamageType.BypassOneShotProtection)
+                damageType = DamageType.BypassArmor | DamageType.BypassOneShotProtection
             });
         }
 

@@ -91,8 +91,7 @@ public class RealmProp : NetworkBehaviour, IInteractable
     {
         Realm r = Realm;
         if (r == null) return "";
-        string ctx = r.PropContext(slot, state);
-        return ctx;
+        return r.PropContext(slot, state);
     }
 
     public Interactability GetInteractability(Interactor activator)
