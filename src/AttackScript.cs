@@ -55,7 +55,7 @@ namespace CocoaBoss
         protected CocoaAnimator Anim => S.AnimRef;
         protected CocoaSuperVisuals Visuals => S.VisualsRef;
         protected static Vector3 Center => CocoaArena.Center;
-        protected static float PlatformR => 120f;
+        protected static float PlatformR => CocoaCosmos.PlatformRadius;
         protected Vector3 Mouth() => S.MouthPos();
         protected Vector3 Head() => S.HeadPos();
 

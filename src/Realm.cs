@@ -196,7 +196,7 @@ namespace CocoaBoss
         }
 
         protected static Vector3 Center => CocoaArena.Center;
-        protected static float R => 120f;
+        protected static float R => CocoaCosmos.PlatformRadius;
         protected static Vector3 Polar(float deg, float radius, float y = 0) =>
             CocoaArena.Center + new Vector3(Mathf.Cos(deg * Mathf.Deg2Rad) * radius, y, Mathf.Sin(deg * Mathf.Deg2Rad) * radius);
 

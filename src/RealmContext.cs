@@ -42,7 +42,7 @@ namespace CocoaBoss
         /// </summary>
         public float Time => UnityEngine.Time.time - start;
         public Vector3 Center => CocoaArena.Center;
-        public float R => 120f;
+        public float R => CocoaCosmos.PlatformRadius;
 
         // ---------------- acting
 
