@@ -272,7 +272,7 @@ namespace CocoaBoss
             // When this realm is not the active one, the gates fall back to the start positions
             // ServerStart sets: 0 for the players and 4 (Gates / 2) for Cocoa, the gate opposite
             // START.
-            int nextGate = on ? net.i[0] : 0, cocoaGate = on ? net.i[2] : (int)Gates / 2;
+            int nextGate = on ? net.i[I_PGate] : 0, cocoaGate = on ? net.i[I_CGate] : (int)Gates / 2;
             for (int k = 0; k < litGates.Length; k++)
                 if (litGates[k]) if (litGates[k].activeSelf != (on && k == nextGate)) litGates[k].SetActive(on && k == nextGate);
             if (nextBeam)
@@ -396,33 +396,27 @@ namespace CocoaBoss
 
         public override void UpdateHud(GauntletHud hud, GauntletNet net, CharacterBody me)
         {
-            // The synced ints are used as: i[0] players' next gate, i[1] players' gates this lap,
-            // i[2] Cocoa's next gate, i[3] Cocoa's gates this lap, i[4] player laps won, i[5]
-            // Cocoa laps won, i[6] nitro flag. f[0] is the nitro seconds left.
-            int pLap = net.i[1], cLap = net.i[3];
-            hud.Bar(0, "YOUR LAP  " + pLap + "/" + (int)Gates + " gates   (laps won: " + net.i[4] + ")", pLap / (float)Gates, Cyan);
-            hud.Bar(1, "COCOA'S LAP  " + cLap + "/" + (int)Gates + " gates   (laps won: " + net.i[5] + ")", cLap / (float)Gates, Pink);
+            int pLap = net.i[I_PCount], cLap = net.i[I_CCount];
+            hud.Bar(0, "YOUR LAP  " + pLap + "/" + (int)Gates + " gates   (laps won: " + net.i[I_PLaps] + ")", pLap / Gates, Cyan);
+            hud.Bar(1, "COCOA'S LAP  " + cLap + "/" + (int)Gates + " gates   (laps won: " + net.i[I_CLaps] + ")", cLap / Gates, Pink);
             string dist = "";
             // Horizontal distance only, so a player standing high above the gate still reads how
             // far away it is along the ground.
-            if (me) { float d = Vector3.Distance(Flat(me.footPosition), Flat(GatePos(net.i[0]))); dist = "  ·  " + d.ToString("0") + " m"; }
-            if (net.i[6] == 1) hud.Line("<color=#FF8C26><b>NITRO!</b></color> Speed Demon Cocoa is boosted for " + Mathf.CeilToInt(net.f[0]) + "s  ·  next gate: " + GateName(net.i[0]) + dist);
-            else hud.Line("Run through the <color=#33E6FF>glowing gate</color> (" + GateName(net.i[0]) + ")" + dist + "  ·  hurt Cocoa to make him spin out");
+            if (me) { float d = Vector3.Distance(Flat(me.footPosition), Flat(GatePos(net.i[I_PGate]))); dist = "  ·  " + d.ToString("0") + " m"; }
+            if (net.i[I_Nitro] == 1) hud.Line("<color=#FF8C26><b>NITRO!</b></color> Speed Demon Cocoa is boosted for " + Mathf.CeilToInt(net.f[F_NitroLeft]) + "s  ·  next gate: " + GateName(net.i[I_PGate]) + dist);
+            else hud.Line("Run through the <color=#33E6FF>glowing gate</color> (" + GateName(net.i[I_PGate]) + ")" + dist + "  ·  hurt Cocoa to make him spin out");
         }
 
         public override void OnEvent(int kind, Vector3 pos, float a, int b)
         {
-            // These values must match the Ev constants the server sends: 1 player gate, 2 lap, 3
-            // Cocoa lap, 4 nitro off, 5 Cocoa gate, 6 spin out.
-            const int GateP = 1, GateC = 5, Lap = 2, CocoaLap = 3, SpinOut = 6, NitroOff = 4;
             switch (kind)
             {
-                case GateP:
+                case EvGate:
                     GauntletHud.Say("CHECKPOINT  " + b + "/" + (int)Gates, Cyan, 1.2f);
                     Vfx.Burst(pos + Vector3.up * 6f, Cyan, Color.white, 60, new Vector2(6f, 16f), new Vector2(0.4f, 1f), new Vector2(0.5f, 1f));
                     Vfx.Flash(pos + Vector3.up * 5f, Cyan, 40f, 6f, 0.5f);
                     break;
-                case Lap:
+                case EvLap:
                     GauntletHud.Say("LAP COMPLETE!", Cyan, 3f);
                     CosmicFx.Shockwave(pos + Vector3.up * 2f, Cyan, 40f, 1f);
                     for (int i = 0; i < 5; i++)
@@ -431,18 +425,18 @@ namespace CocoaBoss
                         Vfx.Burst(pos + Vector3.up * (14f + i * 4f) + Vector3.right * (i - 2) * 6f, c, Color.white, 90, new Vector2(8f, 22f), new Vector2(0.6f, 1.6f), new Vector2(0.8f, 1.6f));
                     }
                     break;
-                case CocoaLap:
+                case EvCocoaLap:
                     GauntletHud.Say("COCOA WINS THE LAP - NITRO!", Pink, 3f);
                     Vfx.Burst(pos + Vector3.up * 5f, Nitro, Pink, 160, new Vector2(10f, 30f), new Vector2(0.8f, 2f), new Vector2(0.6f, 1.4f));
                     Vfx.Flash(pos + Vector3.up * 5f, Nitro, 70f, 8f, 1f);
                     break;
-                case NitroOff:
+                case EvNitroOff:
                     GauntletHud.Say("Nitro burnt out.", new Color(0.8f, 0.8f, 0.9f), 1.6f);
                     break;
-                case GateC:
+                case EvCocoaGate:
                     Vfx.Burst(pos + Vector3.up * 6f, Pink, Color.white, 30, new Vector2(4f, 12f), new Vector2(0.4f, 0.9f), new Vector2(0.4f, 0.8f));
                     break;
-                case SpinOut:
+                case EvSpinOut:
                     GauntletHud.Say("SPIN OUT! Cocoa loses a checkpoint", new Color(1f, 0.9f, 0.4f), 1.6f);
                     Vfx.Burst(pos, new Color(0.7f, 0.7f, 0.75f), Color.white, 50, new Vector2(4f, 12f), new Vector2(1.2f, 2.6f), new Vector2(0.6f, 1.2f));
                     break;
@@ -462,7 +456,7 @@ namespace CocoaBoss
             ctx.SpeedMul = 1f; ctx.AttackRateMul = 1f;
             if (!net) return;
             // Cocoa starts half a lap ahead, at gate 4.
-            net.i[0] = 0; net.i[2] = (int)Gates / 2;
+            net.i[I_PGate] = 0; net.i[I_CGate] = (int)Gates / 2;
             net.Dirty();
         }
 
@@ -472,7 +466,7 @@ namespace CocoaBoss
             if (!net) return;
 
             // Player passing the next gate.
-            Vector3 want = GatePos(net.i[0]);
+            Vector3 want = GatePos(net.i[I_PGate]);
             foreach (CharacterBody p in ctx.Players())
             {
                 Vector3 d = p.footPosition - want;
@@ -487,7 +481,7 @@ namespace CocoaBoss
             {
                 // Cocoa's check is flat distance only, with a larger radius than the players'
                 // check.
-                Vector3 dc = ctx.BossFoot - GatePos(net.i[2]); dc.y = 0f;
+                Vector3 dc = ctx.BossFoot - GatePos(net.i[I_CGate]); dc.y = 0f;
                 if (dc.magnitude <= CocoaGateR) CocoaGate(ctx);
             }
             // Cocoa spinning out: lose a checkpoint whenever he's taken enough damage.
@@ -505,7 +499,7 @@ namespace CocoaBoss
                 if (spinAcc >= boss.fullCombinedHealth * SpinOutEvery)
                 {
                     spinAcc = 0f;
-                    if (net.i[3] > 0) { net.i[3]--; net.Dirty(); ctx.Event(EvSpinOut, ctx.Boss ? ctx.Boss.corePosition : ctx.BossFoot); }
+                    if (net.i[I_CCount] > 0) { net.i[I_CCount]--; net.Dirty(); ctx.Event(EvSpinOut, ctx.Boss ? ctx.Boss.corePosition : ctx.BossFoot); }
                 }
             }
             // Nitro countdown
@@ -514,31 +508,30 @@ namespace CocoaBoss
                 float left = Mathf.Max(0f, nitroUntil - ctx.Time);
                 // f[0] is only resynced when it drifts by more than 0.25 s, so the countdown does
                 // not mark the net object dirty every tick.
-                if (Mathf.Abs(left - net.f[0]) > 0.25f) { net.f[0] = left; net.Dirty(); }
-                // Event 4 is the NitroOff event. Speed and attack rate return to 1 here and in
-                // ServerEnd.
-                if (left <= 0f) { nitroUntil = 0f; ctx.SpeedMul = 1f; ctx.AttackRateMul = 1f; net.i[6] = 0; net.Dirty(); ctx.Event(4, ctx.BossFoot); }
+                if (Mathf.Abs(left - net.f[F_NitroLeft]) > 0.25f) { net.f[F_NitroLeft] = left; net.Dirty(); }
+                // Speed and attack rate return to 1 here and in ServerEnd.
+                if (left <= 0f) { nitroUntil = 0f; ctx.SpeedMul = 1f; ctx.AttackRateMul = 1f; net.i[I_Nitro] = 0; net.Dirty(); ctx.Event(EvNitroOff, ctx.BossFoot); }
             }
         }
 
         void PassGate(RealmContext ctx, CharacterBody who)
         {
             GauntletNet net = ctx.Net;
-            Vector3 g = GatePos(net.i[0]);
+            Vector3 g = GatePos(net.i[I_PGate]);
             // The player gate index wraps 7 -> 0. The per-lap count in i[1] counts up to 8
             // separately.
-            net.i[0] = (net.i[0] + 1) % (int)Gates;
-            net.i[1]++;
+            net.i[I_PGate] = (net.i[I_PGate] + 1) % (int)Gates;
+            net.i[I_PCount]++;
             if (who) { ctx.Buff(who, RoR2Content.Buffs.CloakSpeed, 3.5f); ctx.Buff(who, RoR2Content.Buffs.Energized, 3f); }
             // The event carries the gate just passed, not the new target gate. b is the new count
             // that the HUD shows.
-            ctx.Event(1, g, 0f, net.i[1]);
-            if (net.i[1] >= (int)Gates)
+            ctx.Event(EvGate, g, 0f, net.i[I_PCount]);
+            if (net.i[I_PCount] >= (int)Gates)
             {
                 // Finishing a lap also wipes Cocoa's progress, so both laps restart together.
-                net.i[1] = 0; net.i[3] = 0;     // start a fresh lap (and a clean one for Cocoa)
-                net.i[4]++;
-                ctx.Event(2, g);
+                net.i[I_PCount] = 0; net.i[I_CCount] = 0;     // start a fresh lap (and a clean one for Cocoa)
+                net.i[I_PLaps]++;
+                ctx.Event(EvLap, g);
                 string who2 = who ? who.GetUserName() : "The team";
                 ctx.Damage(0.12f, "<color=#33E6FF><size=115%>LAP COMPLETE!</size></color> <style=cIsDamage>" + who2 + " crosses the line - Speed Demon Cocoa takes 12%!</style>");
                 ctx.Stun(3f, CocoaAnimator.Pose.Dazed);
@@ -553,18 +546,18 @@ namespace CocoaBoss
         void CocoaGate(RealmContext ctx)
         {
             GauntletNet net = ctx.Net;
-            Vector3 g = GatePos(net.i[2]);
-            net.i[2] = (net.i[2] + 1) % (int)Gates;
-            net.i[3]++;
-            ctx.Event(5, g);
-            if (net.i[3] >= (int)Gates)
+            Vector3 g = GatePos(net.i[I_CGate]);
+            net.i[I_CGate] = (net.i[I_CGate] + 1) % (int)Gates;
+            net.i[I_CCount]++;
+            ctx.Event(EvCocoaGate, g);
+            if (net.i[I_CCount] >= (int)Gates)
             {
                 // A Cocoa lap likewise wipes the players' progress this lap.
-                net.i[3] = 0; net.i[1] = 0;
-                net.i[5]++;
-                net.i[6] = 1;
+                net.i[I_CCount] = 0; net.i[I_PCount] = 0;
+                net.i[I_CLaps]++;
+                net.i[I_Nitro] = 1;
                 nitroUntil = ctx.Time + NitroTime;
-                net.f[0] = NitroTime;
+                net.f[F_NitroLeft] = NitroTime;
                 // Nitro: 1.5× speed and an attack rate multiplier of 0.7 for NitroTime seconds.
                 // ServerUpdate clears it when nitroUntil runs out.
                 ctx.SpeedMul = 1.5f; ctx.AttackRateMul = 0.7f;
@@ -572,7 +565,7 @@ namespace CocoaBoss
                 // Re-basing after the heal, so the next spin-out is measured from the healed
                 // health.
                 if (ctx.BossHealth) lastHealth = ctx.BossHealth.health;
-                ctx.Event(3, ctx.BossFoot);
+                ctx.Event(EvCocoaLap, ctx.BossFoot);
                 ctx.Say("<color=#FF4D99><size=115%>COCOA WINS THE LAP!</size></color> <style=cIsHealth>NITRO! He's faster and angrier for 15s, and heals a little.</style> <style=cIsUtility>Both laps start over.</style>");
             }
             net.Dirty();
@@ -583,7 +576,7 @@ namespace CocoaBoss
             GauntletNet net = ctx.Net;
             if (!net) return null;
             // Cocoa always heads for his own next gate, not for the target.
-            return GatePos(net.i[2]);
+            return GatePos(net.i[I_CGate]);
         }
 
         public override int PickAttack(RealmContext ctx, CharacterBody target, float dist)
@@ -606,8 +599,8 @@ namespace CocoaBoss
             // Test path: after the first player lap, Cocoa is put one gate short and made to
             // finish a lap. After that, his count is set to 2 and the spin-out total is pushed to
             // the threshold, so the next update spins him out.
-            if (net.i[4] >= 1 && net.i[5] == 0) { net.i[3] = (int)Gates - 1; net.i[2] = 3; CocoaGate(ctx); return; }
-            if (net.i[5] >= 1 && net.i[3] == 0) { net.i[3] = 2; spinAcc = float.MaxValue / 2f; }
+            if (net.i[I_PLaps] >= 1 && net.i[I_CLaps] == 0) { net.i[I_CCount] = (int)Gates - 1; net.i[I_CGate] = 3; CocoaGate(ctx); return; }
+            if (net.i[I_CLaps] >= 1 && net.i[I_CCount] == 0) { net.i[I_CCount] = 2; spinAcc = float.MaxValue / 2f; }
             for (int k = 0; k < 3; k++) PassGate(ctx, player);
         }
 
