@@ -101,9 +101,7 @@ namespace CocoaBoss
             // instead of stretching once over the whole floor.
             disc.GetComponent<MeshFilter>().sharedMesh.uv = ScaleUVs(disc.GetComponent<MeshFilter>().sharedMesh.uv, 26f);
             Fx.FlatRing(root, Vector3.up * 0.07f, 60f, 3f, Fx.Mat(Blossom, 0.3f, 0f), 48);
-            // This ring's radius reuses AskEvery (24), so changing the question interval also
-            // moves this ring.
-            Fx.FlatRing(root, Vector3.up * 0.07f, AskEvery, 2f, Fx.Mat(Pink, 0.3f, 0.6f), 48);
+            Fx.FlatRing(root, Vector3.up * 0.07f, 24f, 2f, Fx.Mat(Pink, 0.3f, 0.6f), 48);
 
             Material cream = Fx.Mat(Cream, 0.2f, 0f);
             Material roof = Fx.Mat(new Color(0.75f, 0.32f, 0.36f), 0.2f, 0f);

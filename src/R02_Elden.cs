@@ -77,7 +77,7 @@ namespace CocoaBoss
 
             // two pale rings on the ground, the inner one at the distance of the Sites of Grace
             Fx.FlatRing(root, Vector3.up * 0.07f, 66f, 2.6f, goldM);
-            Fx.FlatRing(root, Vector3.up * 0.07f, GraceCooldown, 1.2f, goldM);
+            Fx.FlatRing(root, Vector3.up * 0.07f, 40f, 1.2f, goldM);
             // the golden rune ring he orbits, on the ground around the boss
             Fx.FlatRing(root, Vector3.up * 0.08f, 18f, 0.8f, Fx.Mat(Tarnish, 0.4f, 0.5f));
             // old stone roads radiating outward
@@ -87,7 +87,7 @@ namespace CocoaBoss
                     Fx.Mat(Tarnish, 0.4f, 0.4f), Quaternion.Euler(0f, 90f - s * 45f, 0f));
             }
             // ruined stone arches ringing the field, all facing the centre
-            for (int s = 0; s < SlotCrit; s++)
+            for (int s = 0; s < 10; s++)
             {
                 // Ten arches stand 36 degrees apart, offset by 18.
                 float a = s * 36f + 18f;
@@ -96,7 +96,7 @@ namespace CocoaBoss
                 arch.SetParent(root, false);
                 arch.position = at;
                 arch.rotation = Quaternion.LookRotation(Realm.Center - at);
-                float h = CapPerSecond + Rand() * 5f;
+                float h = 14f + Rand() * 5f;
                 // Arches 1, 4 and 7 are the fallen ones.
                 bool short_ = s % 3 == 1;       // every third arch has fallen
                 float h2 = short_ ? h * 0.42f : h;   // its right pillar is broken off
@@ -118,12 +118,12 @@ namespace CocoaBoss
             // broken pillars scattered over the field, kept clear of the Sites of Grace
             for (int k = 0; k < 16; k++)
             {
-                float a = k * 22.5f + Rand() * PoiseLock;
+                float a = k * 22.5f + Rand() * 12f;
                 float r = 62f + Rand() * 28f;
                 Vector3 at = Realm.Polar(a, r, 0f);
                 // Pillars landing within 12 units of either Grace are skipped, so fewer than 16
                 // may appear.
-                if ((at - GracePos(0)).magnitude < PoiseLock || (at - GracePos(1)).magnitude < PoiseLock)
+                if ((at - GracePos(0)).magnitude < 12f || (at - GracePos(1)).magnitude < 12f)
                 {
                     continue;
                 }
@@ -131,14 +131,14 @@ namespace CocoaBoss
                 {
                     // a pillar lying flat on its side
                     float l = Rand() * 180f;
-                    Fx.Cyl(root, at + Vector3.up * 1.3f, 1.3f, 1.3f, 8f + Rand() * 4f, stoneM, SlotCrit,
+                    Fx.Cyl(root, at + Vector3.up * 1.3f, 1.3f, 1.3f, 8f + Rand() * 4f, stoneM, 10,
                         Quaternion.Euler(0f, l, 90f), true, true);
                 }
                 else
                 {
                     float l = 3f + Rand() * 8f;
-                    Fx.Cyl(root, at, PerHit, PerHit, 0.8f, darkM, SlotCrit, null, true, true);           // dark plinth
-                    Fx.Cyl(root, at + Vector3.up * 0.8f, 1.25f, 1.15f, l, stoneM, SlotCrit,
+                    Fx.Cyl(root, at, 1.6f, 1.6f, 0.8f, darkM, 10, null, true, true);           // dark plinth
+                    Fx.Cyl(root, at + Vector3.up * 0.8f, 1.25f, 1.15f, l, stoneM, 10,
                         Quaternion.Euler(Rand() * 6f - 3f, 0f, Rand() * 6f - 3f), true, true);
                     if (l > 7f)
                     {
@@ -174,7 +174,7 @@ namespace CocoaBoss
                 m.gravityModifier = 0f;
             }
             // cinders rising from the broken earth round him
-            var cm = Vfx.Smoke(root, new Vector3(0f, 4f, 0f), new Color(1f, 0.88f, 0.45f, 0.9f), CapPerSecond, new Vector2(0.15f, 0.35f), new Vector2(4f, 7f), 75f, 0.4f, true).main;
+            var cm = Vfx.Smoke(root, new Vector3(0f, 4f, 0f), new Color(1f, 0.88f, 0.45f, 0.9f), 14f, new Vector2(0.15f, 0.35f), new Vector2(4f, 7f), 75f, 0.4f, true).main;
             cm.gravityModifier = -0.03f;
         }
 
@@ -281,7 +281,7 @@ namespace CocoaBoss
             }
             b.Spawn("Ring", haloGo.transform);
             Fx.NoShadows(haloGo);
-            halo = OnPart(parts.Head, haloGo, parts.HeadCenter + new Vector3(0f, PerHit, -2.8f), Quaternion.Euler(-10f, 0f, 0f)).transform;
+            halo = OnPart(parts.Head, haloGo, parts.HeadCenter + new Vector3(0f, 1.6f, -2.8f), Quaternion.Euler(-10f, 0f, 0f)).transform;
 
             // a cape, and the faint gold light around him
             GameObject capeGo = new GameObject("Cape");
@@ -380,17 +380,17 @@ namespace CocoaBoss
                 // the Golden Rune glowing in the dark
                 Fx.FlatRing(visual, Vector3.up * 0.12f, 4.5f, 0.6f, Fx.Glow(new Color(1f, 0.85f, 0.4f, 0.85f)));
                 Fx.Disc(visual, Vector3.up * 0.1f, 4.5f, Fx.Glow(new Color(1f, 0.85f, 0.4f, 0.2f)));
-                Fx.Hoop(visual, new Vector3(0f, 8f, -1.5f), PerHit, 0.18f, Fx.Glow(new Color(1f, 0.9f, 0.5f, 0.95f)),
+                Fx.Hoop(visual, new Vector3(0f, 8f, -1.5f), 1.6f, 0.18f, Fx.Glow(new Color(1f, 0.9f, 0.5f, 0.95f)),
                     null, 40).AddComponent<Spin>().axis = Vector3.forward;
                 Fx.Text(visual, new Vector3(0f, 4.5f, 0f), "CRITICAL STRIKE", PaleGold, 0.9f, true);
-                Fx.Light(visual, new Vector3(0f, 3f, 0f), Gold, CapPerSecond, 3f);
+                Fx.Light(visual, new Vector3(0f, 3f, 0f), Gold, 14f, 3f);
             }
             else
             {
                 Material darkM = Fx.Mat(DarkStone, 0.1f), stoneM = Fx.Mat(new Color(0.5f, 0.48f, 0.45f), 0.7f);
                 for (int c = 0; c < 6; c++)
                 {
-                    Fx.Box(visual, Quaternion.Euler(0f, c * 60f, 0f) * new Vector3(0f, 0.25f, PerHit), new Vector3(0.8f, 0.5f, 0.6f),
+                    Fx.Box(visual, Quaternion.Euler(0f, c * 60f, 0f) * new Vector3(0f, 0.25f, 1.6f), new Vector3(0.8f, 0.5f, 0.6f),
                         darkM, Quaternion.Euler(0f, c * 60f, 0f));     // the ring of rocks
                 }
                 Fx.Box(visual, new Vector3(0.3f, 1.2f, 0f), new Vector3(0.14f, 2.4f, 0.4f), stoneM,
@@ -786,7 +786,7 @@ namespace CocoaBoss
             Material m = Fx.Mat(Gold, 0.85f, Gold, 3f);
             Fx.Cyl(go.transform, Vector3.zero, 0.02f, 0.45f, 2.2f, m, 8, null, false, true);
             Fx.Cyl(go.transform, new Vector3(0f, 2.2f, 0f), 0.2f, 0.2f, 9f, m, 8, null, false, true);
-            Fx.Box(go.transform, new Vector3(0f, 2.4f, 0f), new Vector3(PerHit, 0.25f, 0.25f), m);
+            Fx.Box(go.transform, new Vector3(0f, 2.4f, 0f), new Vector3(1.6f, 0.25f, 0.25f), m);
             Fx.Cyl(go.transform, Vector3.zero, 0.7f, 0.1f, 11f, Fx.Glow(new Color(1f, 0.85f, 0.4f, 0.18f)), 8, null, false, true);
             Fx.Light(go.transform, new Vector3(0f, 2f, 0f), Gold, 12f, 3f);
             Fx.NoShadows(go);
@@ -808,15 +808,10 @@ namespace CocoaBoss
 
             public override float Duration => hitAt + 0.9f;
 
-            private static float Range01(System.Random r, float lo, float hi)
-            {
-                return lo + (float)r.NextDouble() * (hi - lo);
-            }
-
             public override void Enter()
             {
                 // The strike lands between 1.7 and 2.9 s in, and Duration adds 0.9 s after it.
-                hitAt = Rise + Range01(Rng(0), 1.2f, 2.4f);
+                hitAt = Rise + Range(Rng(0), 1.2f, 2.4f);
                 dir = Flat(A - B);
                 // If the target is almost on top of him, the cone points where he is facing.
                 if (dir.sqrMagnitude < 1f)
@@ -928,7 +923,7 @@ namespace CocoaBoss
                         Visual = () => lances[k] = Lance(), FallHeight = 50f, Travel = 0.55f, KeepVisual = true,
                         OnImpact = (Vector3 p) =>
                         {
-                            Vfx.Burst(p + Vector3.up, Gold, Color.white, 30, new Vector2(4f, PoiseLock), new Vector2(0.3f, 0.9f), new Vector2(0.4f, 0.9f));
+                            Vfx.Burst(p + Vector3.up, Gold, Color.white, 30, new Vector2(4f, 12f), new Vector2(0.3f, 0.9f), new Vector2(0.4f, 0.9f));
                         }
                     });
                     Strikes.Add(new Strike()

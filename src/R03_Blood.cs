@@ -22,7 +22,7 @@ namespace CocoaBoss
         // --- parry / rally state (server) ---
         struct Rally { public float pool, rate; }
         readonly Dictionary<CharacterBody, Rally> rally = new Dictionary<CharacterBody, Rally>();
-        readonly float[] vialBackAt = new float[3];
+        readonly float[] vialBackAt = new float[Vials];
         float beast, frenzyUntil, lastBeastHit, nextSync, nextLunge, nextHowl, parryUntil;
         static GameObject frenzyAura;
         const int F_Beast = 0, F_Frenzy = 1;   // f[]
@@ -81,7 +81,7 @@ namespace CocoaBoss
 
             // Tilted sealed coffins with brass lines
             var coffinMat = Fx.Mat(new Color(0.2f, 0.12f, 0.08f), 0.3f);
-            var bloodLine = Fx.Mat(new Color(0.6f, 0.45f, 0.2f), RallyShare);
+            var bloodLine = Fx.Mat(new Color(0.6f, 0.45f, 0.2f), 0.7f);
             for (int i = 0; i < 9; i++)
             {
                 var p = Polar(i * 40f + Rand() * 20f, 50f + Rand() * 40f);
@@ -89,8 +89,8 @@ namespace CocoaBoss
                 bool upright = i % 3 == 0;
                 var set = new GameObject("Coffin").transform; set.SetParent(root, false); set.position = p;
                 set.rotation = Quaternion.Euler(upright ? -75f : 0f, Rand() * 360f, 0f);
-                Fx.Box(set, new Vector3(0, RallyShare, 0.6f), new Vector3(2.4f, 1.4f, 3.6f), coffinMat, collider: !upright);
-                Fx.Box(set, new Vector3(0, RallyShare, -1.9f), new Vector3(1.7f, 1.4f, 1.6f), coffinMat, collider: !upright);
+                Fx.Box(set, new Vector3(0, 0.7f, 0.6f), new Vector3(2.4f, 1.4f, 3.6f), coffinMat, collider: !upright);
+                Fx.Box(set, new Vector3(0, 0.7f, -1.9f), new Vector3(1.7f, 1.4f, 1.6f), coffinMat, collider: !upright);
                 Fx.Box(set, new Vector3(0, 1.45f, 0), new Vector3(0.25f, 0.1f, 3.2f), bloodLine);
                 Fx.Box(set, new Vector3(0, 1.45f, 1f), new Vector3(1.4f, 0.1f, 0.25f), bloodLine);
             }
@@ -106,7 +106,7 @@ namespace CocoaBoss
         public override void BuildSkyDecor(Transform decor, float R)
         {
             // Crimson moon with halo
-            var mpos = new Vector3(0.25f, 0.33f, 0.9f).normalized * R * RallyShare;
+            var mpos = new Vector3(0.25f, 0.33f, 0.9f).normalized * R * 0.7f;
             var moon = Fx.Disc(decor, mpos, R * 0.15f, Fx.Glow(new Color(0.95f, 0.18f, 0.15f, 0.95f)));
             moon.transform.rotation = Quaternion.LookRotation(-mpos.normalized) * Quaternion.Euler(90f, 0, 0);
             var halo = Fx.Disc(decor, mpos * 1.01f, R * 0.24f, Fx.Glow(new Color(0.8f, 0.1f, 0.12f, 0.22f))); halo.transform.rotation = moon.transform.rotation;
@@ -115,7 +115,7 @@ namespace CocoaBoss
             var rng = new Random(3);
             for (int i = 0; i < 6; i++) { var d = Fx.Disc(moon.transform, new Vector3(((float)rng.NextDouble() - 0.5f) * R * 0.16f, 0.5f, ((float)rng.NextDouble() - 0.5f) * R * 0.16f), R * (0.012f + (float)rng.NextDouble() * 0.02f), sub, 16); d.transform.localRotation = Quaternion.identity; }
             // Dark kin shapes scattered across the sky
-            var kinMat = Fx.Glow(new Color(0.08f, 0.02f, 0.05f, RallyShare));
+            var kinMat = Fx.Glow(new Color(0.08f, 0.02f, 0.05f, 0.7f));
             for (int i = 0; i < 9; i++)
             {
                 var dir = Quaternion.Euler(-(float)rng.NextDouble() * 30f - 5f, (float)rng.NextDouble() * 360f, 0f) * Vector3.forward;
@@ -125,8 +125,8 @@ namespace CocoaBoss
 
         public override Material CocoaMaterial(Material m, MatInfo info)
         {
-            if (info.Eye) return Fx.Mat(info.Glint ? new Color(1f, RallyShare, 0.6f) : new Color(1f, 0.1f, 0.08f), 0.95f, Crimson, info.Glint ? 5f : 4f);
-            if (info.Mouth) return Fx.Mat(new Color(0.45f, 0.04f, 0.06f), RallyShare);
+            if (info.Eye) return Fx.Mat(info.Glint ? new Color(1f, 0.7f, 0.6f) : new Color(1f, 0.1f, 0.08f), 0.95f, Crimson, info.Glint ? 5f : 4f);
+            if (info.Mouth) return Fx.Mat(new Color(0.45f, 0.04f, 0.06f), 0.7f);
             if (info.Dark) return Fx.Mat(new Color(0.05f, 0.03f, 0.03f), 0.4f);
             return Fx.Mat(Color.Lerp(info.Color, Fur, 0.88f), 0.12f);
         }
@@ -180,7 +180,7 @@ namespace CocoaBoss
         public override void UpdateHud(GauntletHud hud, GauntletNet net, CharacterBody me)
         {
             if (net.step == StepFrenzy) hud.Bar(0, "FRENZY!  " + Mathf.CeilToInt(net.f[F_Frenzy]) + "s", net.f[F_Frenzy] / FrenzyTime, new Color(1f, 0.15f, 0.1f));
-            else hud.Bar(0, "Beasthood  " + net.f[F_Beast].ToString("0") + "/100", net.f[F_Beast] / 100f, new Color(RallyShare, 0.1f, 0.25f));
+            else hud.Bar(0, "Beasthood  " + net.f[F_Beast].ToString("0") + "/100", net.f[F_Beast] / 100f, new Color(0.7f, 0.1f, 0.25f));
             float rp = me ? net.PA(me) : 0f;
             // 0.6 matches the rally cap set in AddRally, so a full pool fills the bar exactly.
             hud.Bar(1, rp > 0.005f ? "Rally  " + (rp * 100f).ToString("0") + "% - hit him back to win it back!" : "Rally", rp / 0.6f, new Color(1f, 0.55f, 0.25f));
@@ -491,8 +491,8 @@ namespace CocoaBoss
             // starts 1.5 units out, and a bright rim sits 0.8 units inside the outer edge.
             for (int i = 0; i <= seg * 2; i++) { var d = Quaternion.Euler(0, -halfAngle + i * (halfAngle / seg), 0) * dir; inner.Add(origin + d * 1.5f); outer.Add(origin + d * range); edge.Add(origin + d * (range - 0.8f) + Vector3.up * 0.01f); }
             var m = new MeshBuilder().Strip(inner, outer, Fx.Glow(new Color(c.r, c.g, c.b, 0.22f))).Strip(edge, outer, Fx.Glow(new Color(c.r, c.g, c.b, 0.85f)));
-            // A mark not destroyed by its attack is removed after FrenzyTime (12 s).
-            var go = m.Spawn("ConeMark"); Fx.NoShadows(go); UnityEngine.Object.Destroy(go, FrenzyTime); return go;
+            // A mark not destroyed by its attack is removed after 12 s.
+            var go = m.Spawn("ConeMark"); Fx.NoShadows(go); UnityEngine.Object.Destroy(go, 12f); return go;
         }
         /// <summary>
         /// When the target is within 1 unit horizontally, the fallback direction is used so the
@@ -541,8 +541,8 @@ namespace CocoaBoss
             public override void Enter()
             {
                 dir = AimDir(B, A, Fwd);
-                Pose(CocoaAnimator.Pose.Cough, 1.6f, RallyShare);
-                mark = Keep(ConeMark(B, dir, Reach, 30, Crimson));
+                Pose(CocoaAnimator.Pose.Cough, 1.6f, 0.7f);
+                mark = Keep(ConeMark(B, dir, Reach, Half, Crimson));
                 var rng = Rng(0);
                 for (int i = 0; i < 4; i++)
                 {
@@ -570,9 +570,9 @@ namespace CocoaBoss
                 Stop(); Face(B + dir * 10f);
                 if (Passed(HitAt))
                 {
-                    HitCone(B, dir, Reach, 30f, 3f, 1400f);
+                    HitCone(B, dir, Reach, Half, 3f, 1400f);
                     if (mark) UnityEngine.Object.Destroy(mark);
-                    Bark(0.8f, RallyShare, false);
+                    Bark(0.8f, 0.7f, false);
                     for (int i = 1; i <= 4; i++) Vfx.Burst(B + dir * (i * 5.5f) + Vector3.up * (4f - i * 0.6f), Crimson, BloodDark, 40, new Vector2(6, 16), new Vector2(0.5f, 1.4f), new Vector2(0.4f, 0.9f));
                 }
             }
@@ -635,7 +635,7 @@ namespace CocoaBoss
                 if (Passed(FlashAt)) { GauntletHud.Say("!!", new Color(1f, 0.2f, 0.2f), Window); Sound("Play_imp_overlord_teleport_start"); if (Server && Realm is R03_Blood b) b.OpenParry(Window); }
                 if (t < LeapAt) { Stop(); Face(to); return; }
                 // Gravity stays off for the whole leap and is restored on landing.
-                if (Passed(LeapAt)) { Pose(CocoaAnimator.Pose.Bite, 1.05f, FlashAt); Bark(1f, FlashAt); Gravity(false); }
+                if (Passed(LeapAt)) { Pose(CocoaAnimator.Pose.Bite, 1.05f, 0.8f); Bark(1f, 0.8f); Gravity(false); }
                 float u = Mathf.Clamp01((t - LeapAt) / (LandAt - LeapAt));
                 if (u < 1f)
                 {

@@ -786,7 +786,7 @@ public class R04_Duty : Realm
                     float throwAt = 0.4f + k * 0.3f + (i % 3) * 0.06f;
                     // Each grenade explodes 2 s after it lands, matching the 2 s window Frame
                     // keeps the grenade visible.
-                    float boom = throwAt + Flight + 2f;
+                    float boom = throwAt + Flight + Fuse;
                     Vector3 land = OnPlatform(Ground(target), 3f);
                     Strikes.Add(new Strike
                     {
@@ -808,7 +808,7 @@ public class R04_Duty : Realm
                 if (t < nd.Thrown) continue;
                 // The From check stops the grenade from being spawned again after its object is
                 // destroyed.
-                if (!nd.Obj && t < nd.Thrown + Flight + 2f && nd.From == Vector3.zero)
+                if (!nd.Obj && t < nd.Thrown + Flight + Fuse && nd.From == Vector3.zero)
                 {
                     nd.Obj = Keep(Grenade());
                     nd.From = Mouth();
@@ -817,7 +817,7 @@ public class R04_Duty : Realm
                     nades[i] = nd;
                 }
                 if (!nd.Obj) continue;
-                if (t >= nd.Thrown + Flight + 2f) { UnityEngine.Object.Destroy(nd.Obj); continue; }
+                if (t >= nd.Thrown + Flight + Fuse) { UnityEngine.Object.Destroy(nd.Obj); continue; }
                 float tt = Mathf.Clamp01((t - nd.Thrown) / Flight);
                 // The arc is a parabola whose peak is 10 * 4 * 0.25 * 0.6 = 6 m above the straight
                 // line, at mid-flight.
@@ -826,7 +826,7 @@ public class R04_Duty : Realm
                 // Blink faster as it goes off.
                 Transform blink = nd.Obj.transform.Find("Blink");
                 // Blinking speeds up from 8 to 38 rad/s over the 2 s fuse after landing.
-                float urgency = Mathf.Clamp01((t - nd.Thrown - Flight) / 2f);
+                float urgency = Mathf.Clamp01((t - nd.Thrown - Flight) / Fuse);
                 if (blink) blink.gameObject.SetActive(Mathf.Sin(t * (8f + 30f * urgency)) > 0f);
             }
         }

@@ -110,7 +110,7 @@ namespace CocoaBoss
 			ScaleUVs(Fx.Box(root, bc, bs, white, null, true), 3f);                                   // building
 			// a ramp leaning against the building up to its roof
 			var norm = new Vector3(-30f, 16f, 0f);
-			var farWall = Fx.Box(root, new Vector3(BuildingMax.x + 15f, 7.7f, 30f),
+			Fx.Box(root, new Vector3(BuildingMax.x + 15f, 7.7f, 30f),
 				new Vector3(9f, 0.8f, norm.magnitude + 1f), Fx.Mat(new Color(.75f, .75f, .78f), .2f),
 				Quaternion.LookRotation(norm), true);
 			Fx.Box(root, new Vector3(bc.x, BuildingMax.y + 0.6f, bc.z), new Vector3(bs.x, 1.2f, 1f), white, null, true); // roof trim
@@ -447,7 +447,7 @@ namespace CocoaBoss
 		// ============================================================ HUD
 		public override void UpdateHud(GauntletHud hud, GauntletNet net, CharacterBody me)
 		{
-			int kills = net.i[PropCount], carrying = -1;
+			int kills = net.i[I_Kills], carrying = -1;
 			if (me) for (int i = 0; i < PropCount; i++) if (net.i[i] == unchecked((int)me.netId.Value)) carrying = i;
 			hud.Line(carrying >= 0
 				? $"Prop kills: <b>{kills}</b>  ·  holding the <color=#4DA6FF>{PropNames[carrying]}</color> - aim at Cocoa and press <b>Interact</b> to THROW"
@@ -594,9 +594,7 @@ namespace CocoaBoss
 			// kill count, damage or stun.
 			if (ctx.Time < killReadyAt) { ctx.Event(EvClang, boss.corePosition); return; }
 			killReadyAt = ctx.Time + KillCooldown;
-			// net.i[PropCount] is the kill counter; it is slot 5, I_Kills, just after the five
-			// carrier slots.
-			ctx.Net.i[PropCount]++;
+			ctx.Net.i[I_Kills]++;
 			ctx.Event(EvPropKill, boss.corePosition);
 			string who = thrower[k] ? thrower[k].GetUserName() : "Someone";
 			ctx.Damage(0.06f, "<color=#FF33FF><size=115%>PROP KILL!</size></color> <style=cIsDamage>" + who + " beans ERROR Cocoa with the " + PropNames[k] + ".</style>");

@@ -84,7 +84,7 @@ namespace CocoaBoss
                 g.position = c; g.rotation = Quaternion.LookRotation(Center - c);
                 // Every third cover piece, starting at index 1, is a glass-style barrier. All
                 // others are solid walls.
-                bool barrier = Cover.Length > 0 && (Array.IndexOf(Cover, c) % 3 == 1);
+                bool barrier = (Array.IndexOf(Cover, c) % 3 == 1);
                 if (barrier)
                 {
                     Fx.Box(g, new Vector3(0, 0.4f, 0), new Vector3(8.4f, 0.8f, 1.4f), slate, null, false);
@@ -542,7 +542,7 @@ namespace CocoaBoss
                 {
                     // Players within 6.5 m of a spot 7 m in front of him are picked up, and stay
                     // carried until the dash ends.
-                    if (u < 1 && !carried.Contains(p) && Flat(p.footPosition - front).magnitude < PlayerRate && Mathf.Abs(p.footPosition.y - Foot.y) < 6)
+                    if (u < 1 && !carried.Contains(p) && Flat(p.footPosition - front).magnitude < 6.5f && Mathf.Abs(p.footPosition.y - Foot.y) < 6)
                         carried.Add(p);
                     if (carried.Contains(p) && u < 1)
                     {
@@ -586,7 +586,7 @@ namespace CocoaBoss
                 bite = OnPlatform(start + dir * 9f, 3f);
                 Lanes.Add(new Lane { From = start + dir * 6f, To = end, Width = 3f, Coef = 1.2f, Force = 0, At = LandAt, Shown = 0.05f,
                                      Color = new Color(0.4f, 0.9f, 0.6f), Boom = false });
-                Strikes.Add(new Strike { At = BiteAt, Pos = bite, Radius = PlayerRate, Coef = 3.5f, Color = Orange, Shown = 0.95f,
+                Strikes.Add(new Strike { At = BiteAt, Pos = bite, Radius = 6.5f, Coef = 3.5f, Color = Orange, Shown = 0.95f,
                                           OnImpact = p => Vfx.Burst(p + Vector3.up * 3, Color.white, Orange, 40, new Vector2(5, 14), new Vector2(0.5f, 1.2f), new Vector2(0.4f, 0.8f)) });
                 Pose(CocoaAnimator.Pose.GrabCharge, ThrowAt, 0.5f);
             }

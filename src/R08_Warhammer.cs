@@ -29,11 +29,6 @@ namespace CocoaBoss
         private static readonly Color Bone = new Color(0.86f, 0.82f, 0.7f);
         private static readonly Color Lance = new Color(1f, 0.35f, 0.25f);
         private static readonly Color Iron = new Color(0.22f, 0.21f, 0.23f);
-        /// <summary>
-        /// F_AssaultIn is used both as the index of the assault countdown in the float array and as
-        /// the "ready" prop state, while F_Charge is both the charge index and the "charging" prop
-        /// state.
-        /// </summary>
         private const int F_Charge = 0, F_AssaultIn = 1;
         private const int I_Pups = 0, I_Lances = 1, I_Kills = 2;
 
@@ -87,21 +82,21 @@ namespace CocoaBoss
             Fx.Box(cath, new Vector3(0f, 7f, -4.6f), new Vector3(9f, 14f, 0.4f), darkStone);
             Fx.Box(cath, new Vector3(0f, 14.5f, -4.6f), new Vector3(6.4f, 6.4f, 0.4f), darkStone, Quaternion.Euler(0, 0, 45));
             // burning light behind the wall
-            Fx.Light(cath, new Vector3(0f, ChargePerKill, -12f), new Color(1f, 0.4f, 0.3f), 60f, 2.5f);
+            Fx.Light(cath, new Vector3(0f, 20f, -12f), new Color(1f, 0.4f, 0.3f), 60f, 2.5f);
             // banners hanging along the wall
-            Banner(cath, new Vector3(-6.5f, ChargePerKill, -5f), 1.2f);
-            Banner(cath, new Vector3(6.5f, ChargePerKill, -5f), 1.2f);
+            Banner(cath, new Vector3(-6.5f, 20f, -5f), 1.2f);
+            Banner(cath, new Vector3(6.5f, 20f, -5f), 1.2f);
 
             // ---------------- burning braziers ----------------
             for (int i = 0; i < 4; i++)
             {
-                // The braziers sit at x = -30, -10, 10 and 30, spaced by ChargePerKill.
-                Vector3 p = new Vector3(-30f + i * ChargePerKill, 0f, 92f);
+                // The braziers sit at x = -30, -10, 10 and 30.
+                Vector3 p = new Vector3(-30f + i * 20f, 0f, 92f);
                 Transform b = new GameObject("Brazier").transform; b.SetParent(root, false); b.position = p;
                 Fx.Cyl(b, Vector3.zero, 0.5f, 0.3f, 3f, darkStone);
                 Fx.Cyl(b, new Vector3(0, 3f, 0f), 0.6f, 1.6f, 1f, gold, 10);
                 Vfx.Smoke(b, new Vector3(0, 4.2f, 0f), new Color(1f, 0.5f, 0.15f, 0.9f), 14f, new Vector2(0.6f, 1.3f), new Vector2(0.4f, 0.8f), 0.6f, 2.5f, true);
-                Fx.Light(b, new Vector3(0, 5f, 0f), new Color(1f, 0.55f, 0.2f), ChargePerKill, 3f);
+                Fx.Light(b, new Vector3(0, 5f, 0f), new Color(1f, 0.55f, 0.2f), 20f, 3f);
             }
 
             // ---------------- skull piles and servo-skulls ----------------
@@ -136,9 +131,9 @@ namespace CocoaBoss
             for (int i = 0; i < 8; i++)
             {
                 Vector3 p = Polar(i * 45f + 20f, 40f + (float)rng.NextDouble() * 50f, 18f + (float)rng.NextDouble() * 14f);
-                GameObject sklull = ServoSkull(root, p);
-                var bob = sklull.AddComponent<Bob>(); bob.amplitude = 1.2f; bob.speed = 0.8f + (float)rng.NextDouble() * 0.6f; bob.phase = i;
-                sklull.AddComponent<Spin>().speed = 15f + i * 3f;
+                GameObject skull = ServoSkull(root, p);
+                var bob = skull.AddComponent<Bob>(); bob.amplitude = 1.2f; bob.speed = 0.8f + (float)rng.NextDouble() * 0.6f; bob.phase = i;
+                skull.AddComponent<Spin>().speed = 15f + i * 3f;
             }
         }
 
@@ -278,36 +273,36 @@ namespace CocoaBoss
         }
 
         // ------------------------- Lascannon consoles (the 3 charge points) -------------------------
-        public override string PropContext(int slot, int state) => state == F_AssaultIn ? "Fire the ORBITAL LANCE" : "Lascannon Console (charging)";
+        public override string PropContext(int slot, int state) => state == 1 ? "Fire the ORBITAL LANCE" : "Lascannon Console (charging)";
         /// <summary>
         /// The fire prompt is offered only when the console is in the ready state and the networked
         /// charge has reached the 99.5 threshold; with no net object it is never available.
         /// </summary>
         public override bool PropAvailable(int slot, int state, GauntletNet net, CharacterBody who) =>
-            state == F_AssaultIn && net && net.f[F_Charge] >= 99.5f;
+            state == 1 && net && net.f[F_Charge] >= 99.5f;
         public override float PropRadius(int slot) => 4f;
         public override void BuildProp(Transform visual, int slot, int state)
         {
             Material metal = Fx.Mat(Iron, 0.6f);
             Material gold = Fx.Mat(Gold, 0.7f, 0.5f);
-            Color Lamp = state == F_AssaultIn ? Lance : new Color(0.3f, 0.9f, 0.4f);
+            Color Lamp = state == 1 ? Lance : new Color(0.3f, 0.9f, 0.4f);
             Fx.Box(visual, new Vector3(0, 0.6f, 0), new Vector3(4f, 1.2f, 3f), metal);                       // base cabinet
             Fx.Box(visual, new Vector3(0, 1.9f, 0.3f), new Vector3(3f, 1.6f, 1.6f), metal);                  // screen housing
             Fx.Box(visual, new Vector3(0, 2.4f, -0.45f), new Vector3(2.4f, 1.2f, 0.1f), Fx.Mat(Lamp, 0.9f, 2.5f), Quaternion.Euler(-25, 0, 0)); // glowing screen
             Fx.Box(visual, new Vector3(0, 1.25f, 0), new Vector3(4.2f, 0.2f, 3.2f), gold);                   // gold trim plate
-            Skull(visual, new Vector3(0f, 3.2f, 0.6f), 0.8f, Fx.Mat(Bone, 0.3f), Fx.Mat(Blood, 0.9f, state == F_AssaultIn ? 3f : 0.5f)); // skull on top
+            Skull(visual, new Vector3(0f, 3.2f, 0.6f), 0.8f, Fx.Mat(Bone, 0.3f), Fx.Mat(Blood, 0.9f, state == 1 ? 3f : 0.5f)); // skull on top
             // a lascannon barrel sticking up
             Fx.Cyl(visual, new Vector3(1.4f, 1.2f, 1f), 0.45f, 0.35f, 6f, metal, 10, Quaternion.Euler(-15, 0, 0));
             Fx.Cyl(visual, new Vector3(1.4f, 4.5f, 1.85f), 0.55f, 0.55f, 0.4f, gold, 10, Quaternion.Euler(-15, 0, 0));
-            Fx.Text(visual, new Vector3(0, 5.4f, 0), state == F_AssaultIn ? "<b>READY</b>" : "", Lamp, 0.8f, true).name = "Label";
-            Fx.Light(visual, new Vector3(0, 3, -1), Lamp, 12f, state == F_AssaultIn ? 4f : 1.5f);
-            if (state == F_AssaultIn) Vfx.LightPillar(visual.position, 1.6f, 1.5f);
+            Fx.Text(visual, new Vector3(0, 5.4f, 0), state == 1 ? "<b>READY</b>" : "", Lamp, 0.8f, true).name = "Label";
+            Fx.Light(visual, new Vector3(0, 3, -1), Lamp, 12f, state == 1 ? 4f : 1.5f);
+            if (state == 1) Vfx.LightPillar(visual.position, 1.6f, 1.5f);
         }
         public override void UpdateProp(Transform prop, int slot, int state, GauntletNet net)
         {
             // A ready console keeps the READY label it was built with; only charging consoles get
             // the live percentage text written each update.
-            if (!net || state == F_AssaultIn) return;
+            if (!net || state == 1) return;
             // The path matches the "Label" name given to the text object in BuildProp under the
             // Visual child.
             Transform lbl = prop.Find("Visual/Label");
@@ -387,7 +382,7 @@ namespace CocoaBoss
             // 14 so it matches from the start.
             nextAssault = ctx.Time + 14f; nextCount = 0f;
             for (int i = 0; i < ConsolePos.Length; i++)
-                ctx.SpawnProp(i, ConsolePos[i], F_Charge, Quaternion.LookRotation(Center - ConsolePos[i]).eulerAngles.y);
+                ctx.SpawnProp(i, ConsolePos[i], 0, Quaternion.LookRotation(Center - ConsolePos[i]).eulerAngles.y);
             if (ctx.Net) { ctx.Net.f[F_AssaultIn] = 14f; ctx.Net.Dirty(); }
         }
 
@@ -440,7 +435,7 @@ namespace CocoaBoss
             if (net.f[F_Charge] >= 99.5f)
             {
                 // All three consoles switch together, so any of them can fire the lance.
-                for (int i = 0; i < ConsolePos.Length; i++) ctx.SetPropState(i, F_AssaultIn);
+                for (int i = 0; i < ConsolePos.Length; i++) ctx.SetPropState(i, 1);
                 ctx.Event(EvReady, ctx.BossFoot);
                 ctx.Say("<color=#FF6040><size=115%>ORBITAL LANCE READY!</size></color> <style=cIsUtility>Interact with any Lascannon Console.</style>");
             }
@@ -455,13 +450,13 @@ namespace CocoaBoss
             if (!net || !prop || prop.slot < 0 || prop.slot >= ConsolePos.Length) return;
             // Both the prop's own state and the shared charge must agree, so a console that has
             // already been reset cannot fire a second lance from the same charge.
-            if (prop.state != F_AssaultIn || net.f[F_Charge] < 99.5f) return;
+            if (prop.state != 1 || net.f[F_Charge] < 99.5f) return;
             // The charge is reset before damage is applied, so one charge yields exactly one lance
             // even if several players interact in the same frame.
             net.f[F_Charge] = 0f; net.i[I_Lances]++; net.Dirty();
             // All consoles return to the charging state together, matching how they were all
             // primed at once.
-            for (int i = 0; i < ConsolePos.Length; i++) ctx.SetPropState(i, F_Charge);
+            for (int i = 0; i < ConsolePos.Length; i++) ctx.SetPropState(i, 0);
             ctx.Event(EvLance, ctx.BossFoot);
             string who2 = who ? who.GetUserName() : "Someone";
             // The 0.12 fraction matches the "12%" shown in the chat message; keep the two in step.
@@ -484,7 +479,7 @@ namespace CocoaBoss
                 // This forces the ready state directly, using 99.9 so it passes the 99.5 threshold
                 // without going through kills.
                 net.f[F_Charge] = 99.9f;
-                for (int i = 0; i < ConsolePos.Length; i++) ctx.SetPropState(i, F_AssaultIn);
+                for (int i = 0; i < ConsolePos.Length; i++) ctx.SetPropState(i, 1);
                 net.Dirty(); return;
             }
             var pr = ctx.Prop(0);
@@ -555,7 +550,7 @@ namespace CocoaBoss
             Fx.Cyl(p.transform, new Vector3(0, 5.5f, 0), 1.2f, 0.2f, 1.6f, Fx.Mat(Gold, 0.7f, 0.5f));
             Fx.Cyl(p.transform, new Vector3(0, 1.5f, 0), 2.3f, 2.2f, 0.5f, Fx.Mat(Gold, 0.7f, 0.5f));
             Fx.Ball(p.transform, new Vector3(0, -0.5f, 0), 2f, Fx.Glow(new Color(1f, 0.55f, 0.2f, 0.7f)), 6, 8); // retro-burner
-            Fx.Light(p.transform, Vector3.down, new Color(1f, 0.55f, 0.2f), ChargePerKill, 4f);
+            Fx.Light(p.transform, Vector3.down, new Color(1f, 0.55f, 0.2f), 20f, 4f);
             Fx.NoShadows(p); UnityEngine.Object.Destroy(p, 8f); return p;
         }
 

@@ -974,12 +974,12 @@ namespace CocoaBoss
             public override void Enter()
             {
                 Pose(CocoaAnimator.Pose.Bark, 1.4f, 0.5f);
-                var rot = Rng(0);
+                var rng = Rng(0);
                 int want = 3 + (F > 0.5f ? 1 : 0);
                 for (int i = 0; i < want; i++)
                 {
                     Vector3 at = Points.Length > 0 ? Points[i % Points.Length] : A;
-                    spots.Add(OnPlatform(Ground(at + Quaternion.Euler(0f, Range(rot, 0f, 360f), 0f) * Vector3.forward * Range(rot, 11f, 15f)), 22f));
+                    spots.Add(OnPlatform(Ground(at + Quaternion.Euler(0f, Range(rng, 0f, 360f), 0f) * Vector3.forward * Range(rng, 11f, 15f)), 22f));
                 }
                 foreach (var p in spots) Keep(Fx.Marker(p, 2.5f, CreeperGreen));
             }
@@ -1023,8 +1023,8 @@ namespace CocoaBoss
                         float ang = k * 30f;
                         Vector3 p = at + new Vector3(Mathf.Cos(ang * Mathf.Deg2Rad), 0f, Mathf.Sin(ang * Mathf.Deg2Rad)) * 5.4f + Vector3.up * 1.3f;
                         // Blocks face outward from the ring centre (yaw -90-ang) and start buried
-                        // DropAt below rest. Frame raises them.
-                        var g = Keep(Fx.Box(null, p + Vector3.down * DropAt, Vector3.one * 2.6f, CobbleMat, Quaternion.Euler(0f, -90f - ang, 0f), true));
+                        // 2.7 below rest. Frame raises them.
+                        var g = Keep(Fx.Box(null, p + Vector3.down * 2.7f, Vector3.one * 2.6f, CobbleMat, Quaternion.Euler(0f, -90f - ang, 0f), true));
                         blocks.Add(g);
                         rest.Add(p);
                     }
@@ -1055,7 +1055,7 @@ namespace CocoaBoss
                 // impact.
                 float down = Mathf.Clamp01((t - DropAt - 0.25f) / Sink);
                 for (int i = 0; i < blocks.Count; i++)
-                    if (blocks[i]) blocks[i].transform.position = rest[i] + Vector3.down * DropAt * (1f - up + down);
+                    if (blocks[i]) blocks[i].transform.position = rest[i] + Vector3.down * 2.7f * (1f - up + down);
             }
 
             public override void Fixed(float t)

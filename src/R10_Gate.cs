@@ -144,7 +144,7 @@ namespace CocoaBoss
             sm.uv = ScaleUVs(sm.uv, 40f);
             // outer border + inner gold circle
             Fx.FlatRing(root, Vector3.up * 0.07f, R - 0.5f, 2.5f, Fx.Mat(new Color(0.45f, 0.3f, 0.18f), 0.2f), 72);
-            Fx.FlatRing(root, Vector3.up * 0.07f, CheckEvery, 0.6f, Fx.Mat(Gold, 0.4f, 0.8f), 60);
+            Fx.FlatRing(root, Vector3.up * 0.07f, 30f, 0.6f, Fx.Mat(Gold, 0.4f, 0.8f), 60);
 
             // ---- bookshelves round the rim ----
             var wood = Fx.Mat(new Color(0.42f, 0.4f, 0.45f), 0.15f);
@@ -414,11 +414,11 @@ namespace CocoaBoss
                 {
                     // b is packed as nat + insp*100. Since nat is at most 20, b % 100 gives it
                     // back. For example, nat 7 with +4 arrives as 407.
-                    int nat = b % 100, insp = b / 100, total = Mathf.RoundToInt(a);
+                    int nat = b % 100, insp = b / 100, result = Mathf.RoundToInt(a);
                     // a carries the result code (1 success, 2 natural 20, 3 fail), not the roll
                     // total.
-                    string txt = total == 2 ? "NATURAL 20 - HOLD MONSTER!" : total == 1 ? "HOLD MONSTER!" : "FAILED - TADPOLED!";
-                    Color col = total == 3 ? Tadpole : Gold;
+                    string txt = result == ResNat20 ? "NATURAL 20 - HOLD MONSTER!" : result == ResSuccess ? "HOLD MONSTER!" : "FAILED - TADPOLED!";
+                    Color col = result == ResFail ? Tadpole : Gold;
                     SayIfRealm($"d20: {nat} + {insp} = {nat + insp}  vs DC {DC}\n{txt}", col, 3.5f);
                     // the BIG die flies in, spins, shows the number
                     var big = D20(null, pos + Vector3.up * 7f, 2.2f, Fx.Mat(Purple, 0.6f, 0.5f), Fx.Mat(Arcane, 0.6f, 0.8f));
@@ -971,7 +971,7 @@ namespace CocoaBoss
                         // Self-damage is only applied when the host context still belongs to this
                         // realm. The reference comparison stops a stale attack from hurting the
                         // boss of another realm.
-                        if (ctx != null && (object)ctx.Realm == (object)Realm) ctx.Damage(0.05f);
+                        if (ctx != null && ctx.Realm == Realm) ctx.Damage(0.05f);
                     }
                 }
             }

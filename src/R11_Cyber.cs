@@ -210,7 +210,7 @@ namespace CocoaBoss
         {
             // Fixed seed, so the skyline comes out the same every time.
             System.Random rk = new System.Random(11);
-            Color[] stripus = { Cyan, Magenta, NeonYellow, new Color(1, 0.95f, 0.8f) };
+            Color[] stripC = { Cyan, Magenta, NeonYellow, new Color(1, 0.95f, 0.8f) };
             Material winMat = Fx.Glow(new Color(0.05f, 0.02f, 0.09f, 1f));
             for (int t = 0; t < 34; t++)
             {
@@ -227,7 +227,7 @@ namespace CocoaBoss
                 mb.Box(new Vector3(0f, (h - R * 0.15f) * 0.5f, 0f), new Vector3(half, h + R * 0.15f, half), Quaternion.identity, winMat);
                 for (int w = 0; w < 16; w++)
                 {
-                    Color c = stripus[rk.Next(stripus.Length)];
+                    Color c = stripC[rk.Next(stripC.Length)];
                     mb.Box(new Vector3(((float)rk.NextDouble() - 0.5f) * half * 0.8f, (float)rk.NextDouble() * h * 0.95f, -half * 0.5f - 0.5f), new Vector3(half * 0.08f, half * 0.05f, 0.5f), Quaternion.identity, Fx.Glow(new Color(c.r, c.g, c.b, 0.9f)));
                 }
                 GameObject sk = mb.Spawn("Skyline", decor, false);
@@ -240,7 +240,7 @@ namespace CocoaBoss
                 lane.SetParent(decor, false);
                 lane.localPosition = Vector3.up * (R * (0.04f + (float)rk.NextDouble() * 0.12f));
                 lane.localRotation = Quaternion.Euler(0, (float)rk.NextDouble() * 360f, 0);
-                Color c = stripus[l % 3];
+                Color c = stripC[l % 3];
                 Fx.Box(lane, new Vector3(0f, 0f, R * (0.3f + (float)rk.NextDouble() * 0.2f)), new Vector3(R * 0.006f, R * 0.003f, R * 0.012f), Fx.Glow(new Color(c.r, c.g, c.b, 0.95f)), null, false);
                 lane.gameObject.AddComponent<Spin>().speed = (rk.NextDouble() < 0.5 ? -1f : 1f) * (4f + (float)rk.NextDouble() * 6f);
             }
@@ -287,7 +287,7 @@ namespace CocoaBoss
             // Mantis blades on the two front legs.
             Material chrome = Fx.Mat(new Color(0.85f, 0.88f, 0.92f), 0.97f, 0f);
             Material dark = Fx.Mat(new Color(0.1f, 0.1f, 0.12f), 0.8f, 0f);
-            foreach (var pair in new[] { ((Transform, float))(parts.LegFL, -1f), ((Transform, float))(parts.LegFR, 1f) })
+            foreach (var pair in new[] { (parts.LegFL, -1f), (parts.LegFR, 1f) })
             {
                 Transform leg = pair.Item1;
                 GameObject go = new GameObject("MantisBlade");
@@ -666,7 +666,7 @@ namespace CocoaBoss
             }
         }
 
-        public override AttackScript MakeAttack(int kind) { return kind == 0 ? (AttackScript)new MantisLeap() : kind == 1 ? (AttackScript)new Sandevistan() : kind == 2 ? (AttackScript)new Quickhack() : new MonowireWhip(); }
+        public override AttackScript MakeAttack(int kind) { return kind == 0 ? new MantisLeap() : kind == 1 ? new Sandevistan() : kind == 2 ? (AttackScript)new Quickhack() : new MonowireWhip(); }
 
         public override int AttackCount { get { return 4; } }
         public override int SignatureKind { get { return 1; } }
@@ -777,7 +777,7 @@ namespace CocoaBoss
                     Sound("Play_merc_sword_impact");
                     if (fan) UnityEngine.Object.Destroy(fan);
                     for (int i = -1; i <= 1; i++)
-                        Fx.LaneFlash(land, land + Quaternion.Euler(0f, i * 32f, 0f) * dir * 19f, SlashAt, Magenta);
+                        Fx.LaneFlash(land, land + Quaternion.Euler(0f, i * 32f, 0f) * dir * 19f, 1.5f, Magenta);
                 }
                 Stop();
             }

@@ -283,14 +283,14 @@ public class R12_Sky : Realm {
 
     public override void BuildProp(Transform visual, int slot, int state) {
         Fx.Cyl(visual, Vector3.zero, 2f, 1.8f, 1f, Fx.Mat(Rock, 0.2f), 8);
-        var boss = new GameObject("Glyph").transform;
-        boss.SetParent(visual, false); boss.localPosition = new Vector3(0, 3, 0);
+        var glyph = new GameObject("Glyph").transform;
+        glyph.SetParent(visual, false); glyph.localPosition = new Vector3(0, 3, 0);
         var gmat = Fx.Glow(new Color(0.6f, 0.9f, 1f, 0.9f));
-        Fx.Box(boss, Vector3.zero, new Vector3(0.2f, 2.2f, 0.2f), gmat);                       // dragon rune
-        Fx.Box(boss, new Vector3(0.45f, 0.5f, 0), new Vector3(0.2f, 1.2f, 0.2f), gmat, Quaternion.Euler(0, 0, 40));
-        Fx.Box(boss, new Vector3(-0.45f, -0.4f, 0), new Vector3(0.2f, 1.2f, 0.2f), gmat, Quaternion.Euler(0, 0, 40));
-        boss.gameObject.AddComponent<Spin>().speed = 40f;
-        boss.gameObject.AddComponent<Bob>().amplitude = 0.2f;
+        Fx.Box(glyph, Vector3.zero, new Vector3(0.2f, 2.2f, 0.2f), gmat);                       // dragon rune
+        Fx.Box(glyph, new Vector3(0.45f, 0.5f, 0), new Vector3(0.2f, 1.2f, 0.2f), gmat, Quaternion.Euler(0, 0, 40));
+        Fx.Box(glyph, new Vector3(-0.45f, -0.4f, 0), new Vector3(0.2f, 1.2f, 0.2f), gmat, Quaternion.Euler(0, 0, 40));
+        glyph.gameObject.AddComponent<Spin>().speed = 40f;
+        glyph.gameObject.AddComponent<Bob>().amplitude = 0.2f;
         Fx.Text(visual, new Vector3(0, 5.4f, 0), "WORD WALL", new Color(0.75f, 0.9f, 1f), 0.8f);
         Fx.Light(visual, new Vector3(0, 3, 0), Rune, 12f, 2.5f);
     }
@@ -691,7 +691,7 @@ public class R12_Sky : Realm {
             }
             land = OnPlatform(Vector3.Lerp(pts[4], Center, 0.35f), 10f);
 
-            for (int k = 0; k < 4; k++) {
+            for (int k = 0; k < Passes; k++) {
                 float t0 = PassStart(k);
                 // Each pass is split into lanes about 14 units long, with at least 4 of them. A
                 // full 184-unit diameter gives 14 lanes.
@@ -719,9 +719,9 @@ public class R12_Sky : Realm {
             var up = Vector3.up * FlyHeight;
             // During the 2 s takeoff, height and travel use the same eased factor, so he rises
             // while he drifts out to the first point.
-            if (t < 2f) { float k = Mathf.SmoothStep(0, 1, t / 2f); return Vector3.Lerp(B, pts[0], k) + up * k; }
+            if (t < TakeoffEnd) { float k = Mathf.SmoothStep(0, 1, t / TakeoffEnd); return Vector3.Lerp(B, pts[0], k) + up * k; }
             if (t >= LandStart) { float k = Mathf.SmoothStep(0, 1, Mathf.Clamp01((t - LandStart) / LandTime)); return Vector3.Lerp(pts[4], land, k) + up * (1f - k); }
-            for (int i = 0; i < 4; i++) {
+            for (int i = 0; i < Passes; i++) {
                 float s = PassStart(i);
                 if (t < s + PassTime) return t < s ? pts[i] + up : Vector3.Lerp(pts[i], pts[i + 1], (t - s) / PassTime) + up;
                 // Between passes, and after the last one until landing starts, he hovers over the
@@ -732,7 +732,7 @@ public class R12_Sky : Realm {
         }
 
         bool Strafing(float t, out int pass) {
-            for (int i = 0; i < 4; i++) if (t >= PassStart(i) && t < PassStart(i) + PassTime) { pass = i; return true; }
+            for (int i = 0; i < Passes; i++) if (t >= PassStart(i) && t < PassStart(i) + PassTime) { pass = i; return true; }
             pass = -1; return false;
         }
 
@@ -762,14 +762,14 @@ public class R12_Sky : Realm {
                 if (Mathf.FloorToInt(t * 10f) % 2 == 0)
                     Vfx.Burst(Ground(foot) + Fwd * 5f + Vector3.up, Fire, new Color(1f, 0.85f, 0.4f), 14,
                         new Vector2(4f, 10f), new Vector2(1f, 2.5f), new Vector2(0.3f, 0.7f));
-            } else if (t >= 2f && t < LandStart) {
+            } else if (t >= TakeoffEnd && t < LandStart) {
                 // During the turn after pass i this gives i+1, so he turns toward the end point of
                 // the coming pass. For example, at t = 4.5, cur is 1 and he faces pts[2].
-                int cur = Mathf.Clamp(Mathf.FloorToInt((t - 2f) / (PassTime + TurnTime)) + 1, 0, 3);
+                int cur = Mathf.Clamp(Mathf.FloorToInt((t - TakeoffEnd) / (PassTime + TurnTime)) + 1, 0, 3);
                 Face(pts[Mathf.Min(cur + 1, 4)], 360f);
             }
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Passes; i++)
                 if (Passed(PassStart(i))) { Bark(0.9f, 0.7f, false); Sound("Play_voidRaid_superLaser_start"); }
             if (Passed(LandStart + LandTime)) {
                 Gravity(true);
