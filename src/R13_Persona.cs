@@ -193,14 +193,14 @@ namespace CocoaBoss
         {
             Vector3 head = parts.HeadCenter;
             // the Phantom mask plus a tall top hat - and a trail of dark red smoke rising from him
-            GameObject hat = new GameObject("Mask"); Material lace = Fx.Mat(new Color(0.97f, 0.97f, 0.95f), 0.6f);
+            GameObject mask = new GameObject("Mask"); Material lace = Fx.Mat(new Color(0.97f, 0.97f, 0.95f), 0.6f);
             for (int s = -1; s <= 1; s += 2)
             {
-                Fx.Hoop(hat.transform, new Vector3(1.2f * s, 0.35f, 2.05f), 0.95f, 0.3f, lace, Quaternion.Euler(0, 12f * s, 0), 20);
-                Fx.Box(hat.transform, new Vector3(2.35f * s, 0.95f, 1.75f), new Vector3(1.2f, 0.45f, 0.3f), lace, Quaternion.Euler(0, 25f * s, 35f * s));
+                Fx.Hoop(mask.transform, new Vector3(1.2f * s, 0.35f, 2.05f), 0.95f, 0.3f, lace, Quaternion.Euler(0, 12f * s, 0), 20);
+                Fx.Box(mask.transform, new Vector3(2.35f * s, 0.95f, 1.75f), new Vector3(1.2f, 0.45f, 0.3f), lace, Quaternion.Euler(0, 25f * s, 35f * s));
             }
-            Fx.Box(hat.transform, new Vector3(0f, 0.6f, 2.55f), new Vector3(0.9f, 0.4f, 0.3f), lace);
-            Realm.OnPart(parts.Head, hat, head);
+            Fx.Box(mask.transform, new Vector3(0f, 0.6f, 2.55f), new Vector3(0.9f, 0.4f, 0.3f), lace);
+            Realm.OnPart(parts.Head, mask, head);
             GameObject top = new GameObject("TopHat"); Material silk = Fx.Mat(new Color(0.04f, 0.03f, 0.04f), 0.5f);
             Fx.Cyl(top.transform, Vector3.zero, 2.6f, 2.6f, 0.25f, silk, 18, null, false, true);
             Fx.Cyl(top.transform, new Vector3(0f, 0.25f, 0f), 1.7f, 1.85f, 3.3f, silk, 18, null, false, true);

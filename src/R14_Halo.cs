@@ -76,7 +76,7 @@ namespace CocoaBoss
         /// Laser events come from the gun height, which matches the gun's 3.4 local height in
         /// BuildProp.
         /// </summary>
-        static Vector3 LaserMuzzle => PropPos[2] + Vector3.up * 3.4f;
+        static Vector3 LaserMuzzle => PropPos[SlotLaser] + Vector3.up * 3.4f;
 
         // =============================================================
         //  SET: green patches on the ground, scattered crates, eight
@@ -233,7 +233,7 @@ namespace CocoaBoss
             bool recharging = net && net.realm == Index && net.i[I_Recharging] == 1;
             // Shield runs 0..100; a level of 1..4 is taken per 25 points, so 60 gives
             // ceil(60/25)=3. At 0.5 or less the shell counts as down (level 0).
-            int level = shield <= 0.5f ? 0 : Mathf.Clamp(Mathf.CeilToInt(shield / RechargeRate), 1, 4);
+            int level = shield <= 0.5f ? 0 : Mathf.Clamp(Mathf.CeilToInt(shield / 25f), 1, 4);
             // While recharging, the shell flickers at a fast sine; on the bright half it shows at
             // least level 1 even if the shield is still near empty.
             if (recharging && Mathf.Sin(t * 30f) > 0.3f) level = Mathf.Max(1, level);

@@ -24,7 +24,7 @@ namespace CocoaBoss
         const float SweepHalf = 6.5f, SweepY = 1.2f;
         const int Pads = 3;
 
-        // prop slots
+        // net state indices
         const int F_ButtonLeft = 0;   // seconds until the FINISH button rearms
         const int F_Clock = 1;        // shared course clock so sweepers are deterministic
         const int I_Runs = 0, I_Bells = 1;
@@ -56,7 +56,7 @@ namespace CocoaBoss
         static readonly float[] SweeperSpeed = { 110f, -130f, 150f };   // deg/sec, mixed directions
         static readonly int[] WallPlats = { 2, 9 };
         static readonly Transform[] sweepBars = new Transform[3];
-        static readonly Transform[] padGlows = new Transform[3];
+        static readonly Transform[] padGlows = new Transform[Pads];
         /// <summary>
         /// These fields are static and therefore shared by every instance. UpdateSet resets them
         /// when the set root changes.
@@ -127,7 +127,7 @@ namespace CocoaBoss
                 p.SetParent(root, false);
                 p.localPosition = PlatTop(i);
                 p.localRotation = PlatRot(i);
-                Fx.Box(p, new Vector3(0f, -PlatThick * 0.5f, 0f), new Vector3(9f, PlatThick, PlatLen), i % 2 == 0 ? surface : side, null, true);
+                Fx.Box(p, new Vector3(0f, -PlatThick * 0.5f, 0f), new Vector3(PlatWidth, PlatThick, PlatLen), i % 2 == 0 ? surface : side, null, true);
                 // long-axis edge stripes
                 Fx.Box(p, new Vector3(0f, 0.02f, PlatLen * 0.475f), new Vector3(PlatWidth, 0.1f, 0.6f), tape, null, false);
                 Fx.Box(p, new Vector3(0f, 0.02f, -PlatLen * 0.475f), new Vector3(PlatWidth, 0.1f, 0.6f), tape, null, false);
@@ -184,7 +184,7 @@ namespace CocoaBoss
             // Inflatable in-your-way walls
             Material wallA = Fx.Mat(Teal, 0.55f), wallB = Fx.Mat(Nacho, 0.55f);
             foreach (int p in WallPlats)
-                InflatableWall(root, PlatTop(p), PlatRot(p), 9f, p % 2 == 0 ? wallA : wallB, p % 2 == 0 ? wallB : wallA);
+                InflatableWall(root, PlatTop(p), PlatRot(p), PlatWidth, p % 2 == 0 ? wallA : wallB, p % 2 == 0 ? wallB : wallA);
             InflatableWall(root, new Vector3(-18f, 0f, -30f), Quaternion.Euler(0f, 30f, 0f), PlatLen, wallA, wallB);
             InflatableWall(root, new Vector3(30f, 0f, 22f), Quaternion.Euler(0f, -50f, 0f), PlatLen, wallB, wallA);
 
@@ -528,7 +528,7 @@ namespace CocoaBoss
                     CosmicFx.Shockwave(pos + Vector3.up * 2f, Nacho, 50f, 1.2f);
                     for (int i = 0; i < 6; i++)
                         Vfx.Burst(pos + Vector3.up * (4f + i * 3f), i % 2 == 0 ? Nacho : Teal, Color.white, 70, new Vector2(8f, 22f), new Vector2(0.5f, 1.4f), new Vector2(0.8f, 1.6f));
-                    Vfx.Flash(pos + Vector3.up * 5f, Nacho, CourseR, 9f, 1.0f);
+                    Vfx.Flash(pos + Vector3.up * 5f, Nacho, 80f, 9f, 1.0f);
                     break;
                 case EvBell:
                     GauntletHud.Say("DING! Halfway!", Cheese, 2f);
@@ -556,11 +556,11 @@ namespace CocoaBoss
             sweepCooldown.Clear();
             buttonReadyAt = 0f;
             clockDirtyAt = 0f;
-            // The field index constants double as prop slots: slot 0 is the FINISH button
-            // (starting armed, state 1) and slot 1 is the bell (starting unrung, state 0). The
-            // button is turned 180 degrees to face back along the course.
-            ctx.SpawnProp(F_ButtonLeft, FinishPos, 1, PlatRot(Platforms).eulerAngles.y + 180f);
-            ctx.SpawnProp(I_Bells, PlatTop(BellPlatform) + PlatRot(BellPlatform) * Vector3.right * 2.5f, 0, PlatRot(BellPlatform).eulerAngles.y);
+            // Prop slot 0 is the FINISH button (starting armed, state 1) and slot 1 is the bell
+            // (starting unrung, state 0). The button is turned 180 degrees to face back along the
+            // course.
+            ctx.SpawnProp(0, FinishPos, 1, PlatRot(Platforms).eulerAngles.y + 180f);
+            ctx.SpawnProp(1, PlatTop(BellPlatform) + PlatRot(BellPlatform) * Vector3.right * 2.5f, 0, PlatRot(BellPlatform).eulerAngles.y);
             if (ctx.Net)
             {
                 // The clock is seeded at start so clients have a value before the first update is
@@ -584,7 +584,7 @@ namespace CocoaBoss
             }
 
             // FINISH button rearm timer
-            RealmProp fin = ctx.Prop(F_ButtonLeft);
+            RealmProp fin = ctx.Prop(0);
             if (fin && fin.state == 0)
             {
                 float left = Mathf.Max(0f, buttonReadyAt - ctx.Time);
@@ -596,7 +596,7 @@ namespace CocoaBoss
                 {
                     // Prop state 1 means the button is armed. PropAvailable and BuildProp read the
                     // same value.
-                    ctx.SetPropState(F_ButtonLeft, 1);
+                    ctx.SetPropState(0, 1);
                     ctx.Event(EvButtonReady, FinishPos);
                 }
             }
@@ -643,7 +643,7 @@ namespace CocoaBoss
             GauntletNet net = ctx.Net;
             if (!net) return;
             string name = who ? who.GetUserName() : "Someone";
-            if (prop.slot == F_ButtonLeft && prop.state == 1)
+            if (prop.slot == 0 && prop.state == 1)
             {
                 net.i[I_Runs]++;
                 net.i[I_Bells] = 0;
@@ -651,18 +651,18 @@ namespace CocoaBoss
                 // ring the bell once.
                 buttonReadyAt = ctx.Time + ButtonRest;
                 net.f[F_ButtonLeft] = ButtonRest;
-                ctx.SetPropState(F_ButtonLeft, 0);
-                ctx.SetPropState(I_Bells, 0);
+                ctx.SetPropState(0, 0);
+                ctx.SetPropState(1, 0);
                 ctx.Event(EvFinish, FinishPos);
                 ctx.Damage(0.16f, $"<color=#FF8C1A><size=120%>COURSE COMPLETE!</size></color> <style=cIsDamage>{name} slams the FINISH button - Cool Ranch Cocoa takes 16%!</style>");
                 ctx.Stun(4f, CocoaAnimator.Pose.Dazed);
                 ctx.Expose(7f, 3f);
                 net.Dirty();
             }
-            else if (prop.slot == I_Bells && prop.state == 0)
+            else if (prop.slot == 1 && prop.state == 0)
             {
                 net.i[I_Bells] = 1;
-                ctx.SetPropState(I_Bells, 1);
+                ctx.SetPropState(1, 1);
                 ctx.Event(EvBell, prop.transform.position);
                 ctx.Damage(0.05f, $"<color=#FFB81F>DING!</color> <style=cIsDamage>{name} rings the halfway bell (5%).</style>");
                 net.Dirty();
@@ -705,8 +705,8 @@ namespace CocoaBoss
 
         public override void AutoTest(RealmContext ctx, CharacterBody player, float t)
         {
-            RealmProp bell = ctx.Prop(I_Bells);
-            RealmProp button = ctx.Prop(F_ButtonLeft);
+            RealmProp bell = ctx.Prop(1);
+            RealmProp button = ctx.Prop(0);
             if (bell && bell.state == 0) { OnInteract(ctx, bell, player); return; }
             if (button && button.state == 1) { OnInteract(ctx, button, player); return; }
             // let the button rearm early during an automated run
@@ -924,7 +924,7 @@ namespace CocoaBoss
                     HitCone(Pos, dir, Reach, Half, 2.6f, 1600f);
                     Sound("Play_beetle_queen_attack1");
                     for (int k = 0; k < 6; k++)
-                        Vfx.Burst(origin + Vector3.up * 2f + Quaternion.Euler(0f, -Half + k * Half * 0.4f, 0f) * dir * Reach * 0.6f, Salsa, new Color(1f, 0.5f, 0.3f), 30, new Vector2(4f, PlatLen), new Vector2(0.5f, 1.2f), new Vector2(0.4f, 0.9f));
+                        Vfx.Burst(origin + Vector3.up * 2f + Quaternion.Euler(0f, -Half + k * Half * 0.4f, 0f) * dir * Reach * 0.6f, Salsa, new Color(1f, 0.5f, 0.3f), 30, new Vector2(4f, 12f), new Vector2(0.5f, 1.2f), new Vector2(0.4f, 0.9f));
                     for (int p = 0; p < 3; p++)
                     {
                         // The three puddles are the center one at 20 and the two side ones at 14,

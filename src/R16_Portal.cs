@@ -77,7 +77,7 @@ namespace CocoaBoss
                 float h = 24f + (i % 2) * 4f;
                 // Each wall piece is one arc segment wide, minus 0.6, leaving a small seam between
                 // neighbours.
-                var wall = Fx.Box(root, p + Vector3.up * h * 0.5f, new(2f * Mathf.PI * (R - 3f) / segs - 0.6f, h, CubeHalf), black ? dark : panel, Quaternion.LookRotation(Center - p), true);
+                var wall = Fx.Box(root, p + Vector3.up * h * 0.5f, new(2f * Mathf.PI * (R - 3f) / segs - 0.6f, h, 1.4f), black ? dark : panel, Quaternion.LookRotation(Center - p), true);
                 if (!black) ScaleUVs(wall, 3f);
             }
             // Observation window: glass band with a dark frame
@@ -110,7 +110,7 @@ namespace CocoaBoss
             var e = new GameObject("Emitter").transform; e.SetParent(root, false); e.localPosition = Emitter; e.localRotation = Quaternion.LookRotation(Vector3.left);
             Fx.Box(e, new(0, 0, -1.5f), new(7f, 7f, 3f), Fx.Mat(Panel, 0.5f), null, true);
             Fx.Cyl(e, Vector3.zero, 2.2f, 1.6f, 2f, dark, 16, Quaternion.Euler(90, 0, 0));
-            Fx.Disc(e, new(0, 0, 2.05f), CubeHalf, Fx.Mat(Orange, 0.8f, 3f), 20, Quaternion.Euler(90, 0, 0));
+            Fx.Disc(e, new(0, 0, 2.05f), 1.4f, Fx.Mat(Orange, 0.8f, 3f), 20, Quaternion.Euler(90, 0, 0));
             Fx.Light(e, new(0, 0, 3f), Orange, 16f, 2.5f);
             Fx.Text(e, new(0f, 4.3f, 0.1f), "THERMAL DISCOURAGEMENT BEAM", new(0.2f, 0.2f, 0.2f), 0.5f).transform.localRotation = Quaternion.Euler(0, 180, 0);
             var guide = new MeshBuilder();
@@ -122,7 +122,7 @@ namespace CocoaBoss
             {
                 // Six panels at angles 30, 90, ... 330 degrees, each at a random radius from 60 to
                 // 85.
-                var p = Realm.Polar(k * ToxinRamp + PortalEvery, ToxinRamp + (float)rng.NextDouble() * 25f);
+                var p = Realm.Polar(k * 60f + 30f, 60f + (float)rng.NextDouble() * 25f);
                 Fx.Box(root, p + Vector3.up * 4f, new(6f, 8f, 1.2f), k % 2 == 0 ? dark : panel, Quaternion.LookRotation(Center - p), true);
             }
             // Persistent portals — visibility driven by UpdateSet
@@ -198,7 +198,7 @@ namespace CocoaBoss
                 var dir = Quaternion.Euler(-(float)rng.NextDouble() * 30f - 20f, k * 22.5f + (float)rng.NextDouble() * 10f, 0f) * Vector3.forward;
                 var g = new GameObject("ChamberLight").transform; g.SetParent(decor, false); g.localPosition = dir * R * 0.62f;
                 float s = R * 0.012f;
-                Fx.Box(g, Vector3.zero, new(s * 4f, s * 0.6f, s * CubeHalf), dark, Quaternion.Euler(0, k * 31f, 0), false);
+                Fx.Box(g, Vector3.zero, new(s * 4f, s * 0.6f, s * 1.4f), dark, Quaternion.Euler(0, k * 31f, 0), false);
                 Fx.Box(g, Vector3.down * s * 0.32f, new(s * 3.6f, s * 0.1f, s * 1f), m, Quaternion.Euler(0, k * 31f, 0), false);
                 Fx.Cyl(g, Vector3.zero, s * 0.05f, s * 0.05f, R * 0.3f, rod, 4, null, false);
             }
@@ -317,7 +317,7 @@ namespace CocoaBoss
             for (int a = -1; a <= 1; a += 2) for (int b = -1; b <= 1; b += 2) for (int c = -1; c <= 1; c += 2)
                         Fx.Box(g.transform, Vector3.up * h + new Vector3(a, b, c) * h * 0.82f, Vector3.one * h * 0.5f, bar);
             // Pink hearts on five faces
-            var heart = Fx.Mat(Heart, 0.5f, CubeHalf);
+            var heart = Fx.Mat(Heart, 0.5f, 1.4f);
             foreach (var n in new[] { Vector3.forward, -Vector3.forward, Vector3.left, Vector3.right, Vector3.up })
             {
                 var hf = new GameObject("Heart").transform; hf.SetParent(g.transform, false);
@@ -443,7 +443,7 @@ namespace CocoaBoss
             {
                 cubePos[k] = CubeHome(k); carrier[k] = null;
                 if (ctx.Net) ctx.Net.i[I_Carrier + k] = 0;
-                ctx.SpawnProp(k, cubePos[k], StRest, k * PortalEvery);
+                ctx.SpawnProp(k, cubePos[k], StRest, k * 30f);
             }
             ctx.SpawnProp(ButtonA, Buttons[0]);
             ctx.SpawnProp(ButtonB, Buttons[1]);
@@ -476,7 +476,7 @@ namespace CocoaBoss
                 bool ok = (p - Dispenser).magnitude > 12f && (p - Buttons[0]).magnitude > 10f && (p - Buttons[1]).magnitude > 10f;
                 // The two portals have to be at least 60 units apart. After 40 failed tries the
                 // last candidate is used even if it breaks the distance rules.
-                if (other.HasValue && (p - other.Value).magnitude < ToxinRamp) ok = false;
+                if (other.HasValue && (p - other.Value).magnitude < 60f) ok = false;
                 if (ok) break;
             }
             return p;
@@ -520,7 +520,7 @@ namespace CocoaBoss
                     var bp = ctx.Prop(ButtonA + k);
                     // State and click event are sent only when a button actually changes, not
                     // every tick.
-                    if (bp && (bp.state == StDown) != on) { ctx.SetPropState(ButtonA + k, on ? StDown : StRest); ctx.Event(EvClick, Buttons[k], on ? 1f : 0f); }
+                    if (bp && (bp.state == StDown) != on) { ctx.SetPropState(ButtonA + k, on ? StDown : StUp); ctx.Event(EvClick, Buttons[k], on ? 1f : 0f); }
                     if (on) down++;
                 }
                 if (net.i[I_Down] != down) { net.i[I_Down] = down; net.Dirty(); }
@@ -534,7 +534,7 @@ namespace CocoaBoss
                 // The reset takes cubes even from players still holding them. Both go home and
                 // both buttons pop up.
                 for (int k = 0; k < 2; k++) { carrier[k] = null; net.i[I_Carrier + k] = 0; cubePos[k] = CubeHome(k); ctx.SetPropState(CubeA + k, StRest); }
-                ctx.SetPropState(ButtonA, 0); ctx.SetPropState(ButtonB, 0);
+                ctx.SetPropState(ButtonA, StUp); ctx.SetPropState(ButtonB, StUp);
                 net.i[I_Down] = 0; ctx.Event(EvDispense, Dispenser);
             }
             // Portal relocation
@@ -823,7 +823,7 @@ namespace CocoaBoss
                 Fx.Disc(plate.transform, Vector3.up * 0.32f, 3.2f, Fx.Mat(Blue, 0.5f, 2f), 24);
                 Fx.NoShadows(plate);
                 Strikes.Add(new Strike { At = LaunchAt + Flight, Pos = to, Radius = 9f, Coef = 4.2f, Color = Blue, Shown = 0.2f });
-                Waves.Add(new RingWave { At = LaunchAt + Flight, Center = to, Speed = 30f, MaxRadius = 26f, Height = Flight, Coef = 1.8f, Color = Blue });
+                Waves.Add(new RingWave { At = LaunchAt + Flight, Center = to, Speed = 30f, MaxRadius = 26f, Height = 1.5f, Coef = 1.8f, Color = Blue });
                 Pose(CocoaAnimator.Pose.GrabCharge, LaunchAt, 0.5f);
             }
             public override void Fixed(float t)
@@ -836,7 +836,7 @@ namespace CocoaBoss
                 // 4u(1-u) rises from 0 to 1 at mid-flight, u = 0.5, and back to 0. So the arc
                 // peaks 34 units above the straight line and lands exactly on the target.
                 Teleport(Vector3.Lerp(from, to, u) + Vector3.up * Apex * 4f * u * (1f - u));
-                if (Passed(2.28f)) Bark(1f, LaunchAt, true);
+                if (Passed(2.28f)) Bark(1f, 0.8f, true);
             }
             /// <summary>
             /// Gravity is also restored here in case the attack is cut short during the flight.

@@ -139,7 +139,7 @@ namespace CocoaBoss
                 Fx.Box(room, new Vector3(-RoomHalf + 0.5f, 1.3f, 0f), new Vector3(.2f, 2.6f, RoomHalf * 2f - 1f), dark);
                 Fx.Box(room, new Vector3(RoomHalf - 0.5f, 1.3f, 0f), new Vector3(.2f, 2.6f, RoomHalf * 2f - 1f), dark);
                 Fx.Box(room, new Vector3(-3f, WallH - 0.3f, 2f), new Vector3(.6f, .6f, RoomHalf * 2f), trim, Quaternion.Euler(0f, 0f, 8f)); // dark wood coving
-                Fx.Box(room, new Vector3(5f, WallH - 0.6f, -1f), new Vector3(.6f, .6f, RoomHalf * 1.6f), trim, Quaternion.Euler(RoomHalf, 25f, 0f));
+                Fx.Box(room, new Vector3(5f, WallH - 0.6f, -1f), new Vector3(.6f, .6f, RoomHalf * 1.6f), trim, Quaternion.Euler(12f, 25f, 0f));
                 Fx.Text(room, new Vector3(0f, WallH + 1.2f, -RoomHalf), RoomNames[r], new Color(.7f, .75f, .7f, .8f), 1.3f, true);
                 FurnishRoom(room, r, trim, dark, rng);
                 StandingLamp(room, new Vector3(RoomHalf - 2.5f, 0f, RoomHalf - 2.5f), 1.6f);
@@ -178,7 +178,7 @@ namespace CocoaBoss
                 // at 270. Values between 240 and 300 land between 310 and 370, which Polar
                 // presumably wraps.
                 if (a > 240f && a < 300f) a += 70f;
-                Vector3 p = Polar(a, 100f + (float)rng.NextDouble() * RoomHalf, 0f);
+                Vector3 p = Polar(a, 100f + (float)rng.NextDouble() * 12f, 0f);
                 Fx.Box(root, p + Vector3.up, new Vector3(1.6f, 2.0f, .4f), gravestone,
                     Quaternion.Euler((float)rng.NextDouble() * 12f - 6f, a + 90f, (float)rng.NextDouble() * 10f - 5f));
             }
@@ -539,10 +539,10 @@ namespace CocoaBoss
                     break;
                 case EvWrong:
                     GauntletHud.Say("IT'S NOT A " + Types[Mathf.Clamp(b, 0, 3)].ToUpperInvariant() + "... IT'S ANGRY!", HuntRed, 3f);
-                    Vfx.Flash(pos + Vector3.up * 4f, HuntRed, RoomDist, 8f, 1f);
+                    Vfx.Flash(pos + Vector3.up * 4f, HuntRed, 80f, 8f, 1f);
                     break;
                 case EvCaught:
-                    if (IsLocalPlayer(b)) GauntletHud.Say("CAUGHT!", HuntRed, HuntWarm);
+                    if (IsLocalPlayer(b)) GauntletHud.Say("CAUGHT!", HuntRed, 1.5f);
                     Vfx.Burst(pos, HuntRed, Color.black, 60, new Vector2(5, 14), new Vector2(.4f, 1.1f), new Vector2(.4f, .9f));
                     Vfx.Flash(pos, HuntRed, 25f, 6f, .5f);
                     break;
@@ -650,12 +650,12 @@ namespace CocoaBoss
                 // This mirrors PropAvailable on the server, so a reading can't be taken twice
                 // before the reset.
                 if (prop.state != 0) return;
-                bool kind = (Evidence[ghostType] & (1 << slot)) != 0;
-                ctx.SetPropState(slot, kind ? 1 : 2);
+                bool positive = (Evidence[ghostType] & (1 << slot)) != 0;
+                ctx.SetPropState(slot, positive ? 1 : 2);
                 stationReset[slot] = ctx.Time + ShowTime;
-                net.i[I_Ev + slot] = kind ? 1 : 2;
+                net.i[I_Ev + slot] = positive ? 1 : 2;
                 net.Dirty();
-                ctx.Event(EvEvidence, StationPos(slot), slot, kind ? 1 : 0);
+                ctx.Event(EvEvidence, StationPos(slot), slot, positive ? 1 : 0);
             }
             else if (slot == 3) // Journal: cycle the guess
             {
@@ -776,9 +776,9 @@ namespace CocoaBoss
             }
             Fx.Ball(p.transform, Vector3.zero, 1.4f, Fx.Glow(new Color(GhostGreen.r, GhostGreen.g, GhostGreen.b, .16f)), 6, 10);
             Fx.NoShadows(p);
-            // Removed after HuntChase seconds as a fallback. The throw's Frame normally destroys
+            // Removed after 10 seconds as a fallback. The throw's Frame normally destroys
             // it at launch.
-            UnityEngine.Object.Destroy(p, HuntChase);
+            UnityEngine.Object.Destroy(p, 10f);
             return p;
         }
 
@@ -896,7 +896,7 @@ namespace CocoaBoss
                         p.AddTimedBuff(RoR2Content.Buffs.Slow80, 3f);
                     }
                 for (int i = 1; i <= 6; i++)                       // frost that stays
-                    Vfx.Burst(origin + dir * (i * 4.5f) + Vector3.up * 1.5f, Frost, Color.white, 30, new Vector2(3f, 9f), new Vector2(.8f, 2f), new Vector2(.6f, At));
+                    Vfx.Burst(origin + dir * (i * 4.5f) + Vector3.up * 1.5f, Frost, Color.white, 30, new Vector2(3f, 9f), new Vector2(.8f, 2f), new Vector2(.6f, 1.2f));
                 RealmZones.Add(origin + dir * 15f, 7f, 5f, Frost, 0f, true, 17, null);
                 Sound("Play_beetle_queen_attack1");
             }

@@ -71,7 +71,7 @@ namespace CocoaBoss
         /// <summary>
         /// Four columns, 90° apart on a ring of radius 58.
         /// </summary>
-        static Vector3 ColumnPos(int k) { return Polar(O2Max + k * 90f, 58f, 0f); }
+        static Vector3 ColumnPos(int k) { return Polar(45f + k * 90f, 58f, 0f); }
         /// <summary>
         /// Gives panels at x = −24, 0, 24. The middle one sits at z = 80 and the side ones at z =
         /// 77.
@@ -161,7 +161,7 @@ namespace CocoaBoss
                     Fx.Cyl(jelly, Quaternion.Euler(0f, leg * 90f, 0f) * new Vector3(0.7f, -0.3f, 0f), 0.08f, 0.02f, 3.5f,
                         Fx.Glow(new Color(c.r, c.g, c.b, 0.6f)), 5, Quaternion.Euler(180f, 0f, 0f), false, false);
                 Fx.NoShadows(jelly.gameObject);
-                Bob b = jelly.gameObject.AddComponent<Bob>(); b.amplitude = TorpedoFlight; b.speed = 0.8f; b.phase = k;
+                Bob b = jelly.gameObject.AddComponent<Bob>(); b.amplitude = 1.4f; b.speed = 0.8f; b.phase = k;
                 if (k % 2 == 0) Fx.Light(jelly, Vector3.zero, c, 14f, 1.5f);
             }
 
@@ -202,7 +202,7 @@ namespace CocoaBoss
         static void BuildWreck(Transform root)
         {
             Transform w = new GameObject("Wreck").transform; w.SetParent(root, false);
-            w.localPosition = new Vector3(0f, 0f, 97f);
+            w.localPosition = WreckPos;
             w.localRotation = Quaternion.Euler(0f, 8f, 0f);
             Material hull = Fx.Mat(new Color(0.78f, 0.78f, 0.74f), 0.45f);
             Material rustM = Fx.Mat(Rust, 0.35f);
@@ -210,13 +210,13 @@ namespace CocoaBoss
             Material metal = Fx.Mat(new Color(0.22f, 0.2f, 0.18f), 0.2f);
             // hull tube lying on its side
             Quaternion lie = Quaternion.Euler(0f, 0f, -90f);
-            Fx.Cyl(w, new Vector3(-28f, 7f, 0f), 11f, 9.5f, 56f, hull, TagTrap, lie, true, true);
-            Fx.Cyl(w, new Vector3(-12f, 7f, 0f), 11.3f, 11.3f, 3.5f, rustM, TagTrap, lie);
-            Fx.Cyl(w, new Vector3(8f, 7f, 0f), 10.6f, 10.6f, 3.5f, rustM, TagTrap, lie);
+            Fx.Cyl(w, new Vector3(-28f, 7f, 0f), 11f, 9.5f, 56f, hull, 18, lie, true, true);
+            Fx.Cyl(w, new Vector3(-12f, 7f, 0f), 11.3f, 11.3f, 3.5f, rustM, 18, lie);
+            Fx.Cyl(w, new Vector3(8f, 7f, 0f), 10.6f, 10.6f, 3.5f, rustM, 18, lie);
             // docking/loading bay: overhead gantry rails + crane arm
             for (int r = 0; r < 6; r++)
                 Fx.Box(w, new Vector3(-28.5f, 3f + r * 2.2f, -8f + r * 3f), new Vector3(1.2f, 4f, 3.5f), metal, Quaternion.Euler(r * 23f, 0f, 15f + r * 9f));
-            Fx.Disc(w, new Vector3(-28.4f, 7f, 0f), 9f, dark, TagTrap, Quaternion.Euler(0f, 0f, 90f));
+            Fx.Disc(w, new Vector3(-28.4f, 7f, 0f), 9f, dark, 18, Quaternion.Euler(0f, 0f, 90f));
             Fx.Box(w, new Vector3(24f, 20f, 0f), new Vector3(9f, 14f, 1.2f), hull, Quaternion.Euler(0f, 0f, -20f));
             // bridge/observation chamber near the nose
             Fx.Cyl(w, new Vector3(20f, 3f, 10f), 3.2f, 2.6f, 12f, dark, 12, lie, false, true);
@@ -227,8 +227,8 @@ namespace CocoaBoss
             for (int k = 0; k < 3; k++)
             {
                 Vector3 dp = new Vector3((k - 1) * 12f, 6f, -10.6f);
-                Fx.Disc(w, dp, 2f, dark, TagTrap, doorRot);
-                Fx.Cyl(w, dp + new Vector3(0f, 0f, 0.05f), 2.3f, 2.3f, 0.6f, Fx.Mat(Rust, 0.4f, Rust, 0.8f), TagTrap, doorRot, false);
+                Fx.Disc(w, dp, 2f, dark, 18, doorRot);
+                Fx.Cyl(w, dp + new Vector3(0f, 0f, 0.05f), 2.3f, 2.3f, 0.6f, Fx.Mat(Rust, 0.4f, Rust, 0.8f), 18, doorRot, false);
             }
             Light fire = Fx.Light(w, new Vector3(-24f, 6f, -8f), Rust, 30f, 2.2f);
             fire.name = "WreckFire";
@@ -296,7 +296,7 @@ namespace CocoaBoss
             Fx.Egg(body, new Vector3(0f, 0f, -R * 0.11f), new Vector3(R * 0.008f, R * 0.012f, R * 0.04f), dark, null, 5, 10);
             lev.gameObject.AddComponent<Spin>().speed = 3f;
 
-            System.Random rng = new System.Random(TagTrap);
+            System.Random rng = new System.Random(18);
             for (int k = 0; k < 6; k++)
             {
                 Transform sch = new GameObject("FishSchool").transform; sch.SetParent(decor, false);
@@ -492,7 +492,7 @@ namespace CocoaBoss
             {
                 case EvRepair:
                     Vfx.Burst(pos + Vector3.up * 2.6f, Rust, Color.white, 30, new Vector2(3f, 9f), new Vector2(0.1f, 0.3f), new Vector2(0.3f, 0.7f));
-                    if (b >= 3) GauntletHud.Say("PANEL ONLINE", new Color(0.4f, 1f, 0.55f), TorpedoFlight);
+                    if (b >= 3) GauntletHud.Say("PANEL ONLINE", new Color(0.4f, 1f, 0.55f), 1.4f);
                     break;
                 case EvTorpedo:
                     GauntletHud.Say("TORPEDO AWAY!", Rust, 2.5f);
@@ -795,7 +795,7 @@ namespace CocoaBoss
                 // target 20 units away gives 55.
                 to = OnPlatform(from + d.normalized * Mathf.Clamp(d.magnitude + 35f, 50f, 110f), 8f);
                 Lanes.Add(new Lane { From = from, To = to, Width = 7f, Coef = 4f, At = 1.55f, Shown = 0.1f, Color = BioCyan });
-                Pose(CocoaAnimator.Pose.Bark, DashAt, 0.25f); Bark(DashAt, 0.55f, true);
+                Pose(CocoaAnimator.Pose.Bark, DashAt, 0.25f); Bark(1.3f, 0.55f, true);
                 Sound("Play_beetle_queen_attack1");
                 CosmicFx.Shockwave(Head(), BioCyan, 14f, 0.6f);
             }
@@ -831,7 +831,7 @@ namespace CocoaBoss
                 land = OnPlatform(spot - dir * 7.5f, 6f);
                 Strikes.Add(new Strike { At = BiteAt, Pos = spot, Radius = Reach, Color = Danger, Shown = 0f, OnImpact = p =>
                 {
-                    Vfx.Burst(p + Vector3.up * 2f, Air, BioCyan, 40, new Vector2(4, 10), new Vector2(LungeTime, 0.8f), new Vector2(0.5f, 1f));
+                    Vfx.Burst(p + Vector3.up * 2f, Air, BioCyan, 40, new Vector2(4, 10), new Vector2(0.3f, 0.8f), new Vector2(0.5f, 1f));
                 } });
                 Pose(CocoaAnimator.Pose.GrabCharge, LungeAt, 0.5f);
                 Bark(0.8f, 0.7f, false);
@@ -929,7 +929,7 @@ namespace CocoaBoss
                     // exists.
                     Vector3 t = Points.Length == 0 ? A : Points[i] + (i < Velocities.Length ? Velocities[i] * 0.6f : Vector3.zero);
                     // Traps land 0.08 s apart, so several points give a rippling volley.
-                    Strikes.Add(new Strike { At = ShootAt + i * 0.08f, Pos = OnPlatform(Ground(t), TrapR), Radius = TrapR, Coef = TorpedoFlight, Color = TrapColor, Shown = 0.1f,
+                    Strikes.Add(new Strike { At = ShootAt + i * 0.08f, Pos = OnPlatform(Ground(t), TrapR), Radius = TrapR, Coef = 1.4f, Color = TrapColor, Shown = 0.1f,
                         OnImpact = p => { RealmZones.Add(p, TrapR, 9f, TrapColor, 0f, true, TagTrap, () => TrapVisual(p)); } });
                 }
             }

@@ -333,8 +333,7 @@ namespace CocoaBoss
                 bm.transform.localRotation = Quaternion.Euler((float)rng.NextDouble() * 360f, (float)rng.NextDouble() * 360f, 0f);
             }
             Fx.Cyl(visual, new Vector3(0, 19.2f, 0), 2.6f, 1.6f, 1.6f, gm, 14, null, false, true);
-            // PullDelay (1.8) is used here as the star's size.
-            Star(visual, new Vector3(0, 22.5f, 0), PullDelay, Fx.Mat(Gold, .8f, 2.5f)).AddComponent<Spin>().speed = 90f;
+            Star(visual, new Vector3(0, 22.5f, 0), 1.8f, Fx.Mat(Gold, .8f, 2.5f)).AddComponent<Spin>().speed = 90f;
             Fx.Light(visual, new Vector3(0, 13.5f, 0), Gold, 26f, 3f);
             Fx.Text(visual, new Vector3(0, 26f, 0), string.Format("SUMMON  ·  {0} gems", Cost), Gold, 1.3f, true);
         }
@@ -424,7 +423,7 @@ namespace CocoaBoss
                     Fx.Boom(pos + Vector3.up * 4f, 8f, Grey);
                     break;
                 case EvLogin:
-                    GauntletHud.Say(string.Format("Daily Login Bonus!  +{0} gems", LoginGems), Gold, PullDelay);
+                    GauntletHud.Say(string.Format("Daily Login Bonus!  +{0} gems", LoginGems), Gold, 1.8f);
                     Vfx.Burst(pos + Vector3.up * 20f, Gold, Color.white, 40, new Vector2(4f, 10f), new Vector2(.4f, 1f), new Vector2(.6f, 1.2f));
                     break;
             }
@@ -855,7 +854,7 @@ namespace CocoaBoss
                 if (ctx == null) return;
                 var kinds = new[] { MinionKind.Melee, MinionKind.Ranged, MinionKind.Bomber };
                 // Enemy summons are capped at 6 alive at once, so fewer than three may appear.
-                int room = 6 - ctx.SummonBodies(false).Count;
+                int room = EnemyCap - ctx.SummonBodies(false).Count;
                 for (int i = 0; i < 3 && i < room; i++) ctx.Summon(kinds[i], spots[i], false);
             }
         }

@@ -144,7 +144,7 @@ namespace CocoaBoss
             for (int i = 0; i < 8; i++)
                 Fx.Ball(fire, Quaternion.Euler(0, i * 45f, 0) * Vector3.forward * 2.2f, 0.55f, Fx.Mat(new Color(0.55f, 0.55f, 0.58f), 0.2f, 0f), 5, 7);
             for (int i = 0; i < 3; i++)
-                Fx.Cyl(fire, new Vector3(0, 0.4f, 0), 0.3f, 0.3f, 3.2f, trunk, 6, Quaternion.Euler(0, i * 60f, 90f) * Quaternion.identity, false);
+                Fx.Cyl(fire, new Vector3(0, 0.4f, 0), 0.3f, 0.3f, 3.2f, trunk, 6, Quaternion.Euler(0, i * 60f, 90f), false);
             Vfx.Smoke(fire, new Vector3(0, 0.8f, 0), new Color(1f, 0.55f, 0.15f, 0.9f), 18f, new Vector2(0.6f, 1.3f), new Vector2(0.5f, 1.0f), 0.6f, 2.2f);
             Vfx.Smoke(fire, new Vector3(0, 3f, 0), new Color(0.6f, 0.6f, 0.6f, 0.35f), 4f, new Vector2(1.5f, 3f), new Vector2(2.0f, 4.0f), 0.5f, 1.5f);
             Fx.Light(fire, new Vector3(0, 1.5f, 0), new Color(1f, 0.6f, 0.25f), 22f, 3f).name = "FireLight";
@@ -624,13 +624,13 @@ namespace CocoaBoss
         public override int PickAttack(RealmContext ctx, CharacterBody target, float dist)
         {
             float r = UnityEngine.Random.value;
-            int allies = ctx.SummonBodies(false).Count;
-            // Despite its name, this counts wild pals: with fewer than 2 wild, 40% of picks call
-            // more so there is something to capture.
-            if (allies < 2 && r < 0.4f) return 2;
-            int pick = dist < 14f ? (r < 0.5f ? 3 : (r < 0.8f ? 0 : 1)) : (r < 0.45f ? 0 : (r < CaptureChance ? 1 : (r < 0.9f ? 2 : 3)));
+            int wild = ctx.SummonBodies(false).Count;
+            // With fewer than 2 wild pals, 40% of picks call more so there is something to
+            // capture.
+            if (wild < 2 && r < 0.4f) return 2;
+            int pick = dist < 14f ? (r < 0.5f ? 3 : (r < 0.8f ? 0 : 1)) : (r < 0.45f ? 0 : (r < 0.75f ? 1 : (r < 0.9f ? 2 : 3)));
             // When 6 or more are already wild, the call is swapped for a rifle burst.
-            if (pick == 2 && allies >= 6) pick = 0;
+            if (pick == 2 && wild >= 6) pick = 0;
             return pick;
         }
 

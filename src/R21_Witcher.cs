@@ -38,7 +38,7 @@ namespace CocoaBoss
         /// <summary>
         /// Recharge is the per-stone cooldown after a cast. Drained is the cooldown imposed on
         /// every stone after a contract completes. IgniTime and YrdenTime are the burn and slow
-        /// lengths; the cast code writes the same 8 and 10 as literals.
+        /// lengths.
         /// </summary>
         private const float Recharge = 18f;
         private const float ContractTime = 40f;
@@ -431,7 +431,7 @@ namespace CocoaBoss
                     var ts = toward;
                     // The trap is placed at arena floor height under the boss, not at his core
                     // height. Its 12 m radius and 10 s life match the Yrden slow duration.
-                    RealmZones.Add(new Vector3(ts.x, Center.y, ts.z), 12f, 10f, color, 0f, false, 21, () =>
+                    RealmZones.Add(new Vector3(ts.x, Center.y, ts.z), 12f, YrdenTime, color, 0f, false, 21, () =>
                     {   // a glowing trap ring, slowly spinning
                         var root = new GameObject("YrdenTrap");
                         Fx.FlatRing(root.transform, Vector3.up * 0.15f, 12f, 0.6f, Fx.Glow(new Color(color.r, color.g, color.b, 0.85f)), 48);
@@ -453,7 +453,7 @@ namespace CocoaBoss
                         if (!pl || !CocoaCosmos.IsPlayer(pl) || !pl.healthComponent || !pl.healthComponent.alive) continue;
                         var aura = Fx.Ball(null, pl.corePosition, 2.2f, Fx.Glow(new Color(color.r, color.g, color.b, 0.25f)), 10, 14);
                         // The offset keeps the aura at the body's core, not at its feet transform.
-                        var ac = aura.AddComponent<Follow>(); ac.target = pl.transform; ac.offset = (Vector3)(pl.corePosition) - pl.transform.position;
+                        var ac = aura.AddComponent<Follow>(); ac.target = pl.transform; ac.offset = pl.corePosition - pl.transform.position;
                         aura.AddComponent<FadeAway>().delay = 2f;
                     }
                 }
@@ -474,7 +474,7 @@ namespace CocoaBoss
             {
                 GauntletHud.Say("CONTRACT COMPLETE", GoldTrim, 3f);
                 CosmicFx.Shockwave(pos, GoldTrim, 50f, 1f);
-                for (var i = 0; i < 5; i++)
+                for (var i = 0; i < SignCount; i++)
                     Vfx.Burst(pos + Vector3.up * (2f + i * 2f), SignColors[i], Color.white, 60, new Vector2(8f, 24f), new Vector2(0.5f, 1.4f), new Vector2(0.8f, 1.6f));
                 Util.PlaySound("Play_UI_item_pickup", main ? main.gameObject : null);
             }
@@ -585,13 +585,13 @@ namespace CocoaBoss
                     break;
                 case Igni:
                     // Setting nextBurn to now makes the first burn tick on the next server update.
-                    igniUntil = ctx.Time + 8f;
+                    igniUntil = ctx.Time + IgniTime;
                     nextBurn = ctx.Time;
                     ctx.Expose(8f, 1.5f);
                     ctx.Say("<color=#" + col + ">" + who_n + " casts IGNI!</color> <style=cIsDamage>Cocoa is on fire.</style>");
                     break;
                 case Yrden:
-                    yrdenUntil = ctx.Time + 10f;
+                    yrdenUntil = ctx.Time + YrdenTime;
                     // The slow is undone by the timer in ServerUpdate or by ServerEnd. A second
                     // Yrden cast only extends the timer.
                     ctx.SpeedMul = 0.5f;
@@ -624,7 +624,7 @@ namespace CocoaBoss
                 ctx.Damage(0.15f, "<color=#FFCC59><size=120%>CONTRACT COMPLETE!</size></color> <style=cIsDamage>Five Signs, one monster. Cocoa of Rivia reels.</style>");
                 // After a contract every stone goes to state 0 for at least 25 s. Max keeps any
                 // longer existing timer.
-                for (var i = 0; i < SignCount; i++) { readyAt[i] = Mathf.Max(readyAt[i], ctx.Time + 25f); ctx.SetPropState(i, 0); }
+                for (var i = 0; i < SignCount; i++) { readyAt[i] = Mathf.Max(readyAt[i], ctx.Time + Drained); ctx.SetPropState(i, 0); }
             }
             net.i[I_Used] = used;
             // No clamp is needed here, because contractEnds was set this frame to a time in the
@@ -876,8 +876,8 @@ namespace CocoaBoss
             public override void Enter()
             {
                 dir = AimDir(B, A, Fwd);
-                // The marker's 40 degrees matches Half, so the drawn cone equals the hit cone.
-                mark = Keep(ConeMark(B, dir, Reach, 40f, SignColors[Aard]));
+                // The marker uses Half, so the drawn cone equals the hit cone.
+                mark = Keep(ConeMark(B, dir, Reach, Half, SignColors[Aard]));
                 Pose(CocoaAnimator.Pose.GrabCharge, HitAt, 0.5f);
                 Vfx.Converge(Head() + dir * 3f, SignColors[Aard], Color.white, 6f, HitAt);
             }

@@ -39,7 +39,7 @@ namespace CocoaBoss
         {
             var brick = Fx.Mat(Brick, 0.15f, 0f);
             var white = Fx.Mat(Color.white, 0.4f, 0f);
-            var bladeMat = Fx.Mat(new Color(Friction, 0.38f, 0.25f), 0.15f, 0f);
+            var bladeMat = Fx.Mat(new Color(0.55f, 0.38f, 0.25f), 0.15f, 0f);
 
             // big lawn with alternating stripes so the ground reads as a fairway
             for (int i = 0; i < 6; i++)
@@ -67,7 +67,7 @@ namespace CocoaBoss
             {
                 var holder = Fx.Box(blades, Quaternion.Euler(0f, 0f, i * 90f) * new Vector3(0f, 6f, 0f),
                     new Vector3(2.4f, 11f, 0.3f), bladeMat, Quaternion.Euler(0f, 0f, i * 90f), false).transform;
-                Fx.Box(holder, Vector3.zero, new Vector3(BallR, 9f, 0.1f), white, null, false);
+                Fx.Box(holder, Vector3.zero, new Vector3(2.2f, 9f, 0.1f), white, null, false);
             }
             Fx.Ball(blades, Vector3.zero, 1f, Fx.Mat(new Color(0.3f, 0.2f, 0.15f), 0.3f, 0f));
 
@@ -78,7 +78,7 @@ namespace CocoaBoss
                     Fx.Mat(Sand, 0.05f, 0f), Quaternion.Euler(0f, (float)rng.NextDouble() * 180f, 0f));
             // water pond
             Fx.Egg(root, new Vector3(20f, 0.04f, 70f), new Vector3(14f, 0.1f, 9f),
-                Fx.Mat(new Color(0.25f, Friction, 0.85f), 0.9f, 0.2f), null);
+                Fx.Mat(new Color(0.25f, 0.55f, 0.85f), 0.9f, 0.2f), null);
 
             // ramps to hop across
             for (int k = 0; k < 3; k++)
@@ -152,8 +152,8 @@ namespace CocoaBoss
         {
             // Golf visor
             var visor = new GameObject("Visor");
-            Fx.Cyl(visor.transform, Vector3.zero, HoleR, HoleR, 0.9f, Fx.Mat(new Color(0.2f, 0.65f, 0.3f), 0.4f, 0f), 20, null, false, false);
-            Fx.Egg(visor.transform, new Vector3(0f, 0.1f, HoleR - 0.2f), new Vector3(2.8f, 0.15f, BallR), Fx.Mat(new Color(0.15f, Friction, 0.25f), 0.4f, 0f), null);
+            Fx.Cyl(visor.transform, Vector3.zero, 3.4f, 3.4f, 0.9f, Fx.Mat(new Color(0.2f, 0.65f, 0.3f), 0.4f, 0f), 20, null, false, false);
+            Fx.Egg(visor.transform, new Vector3(0f, 0.1f, 3.4f - 0.2f), new Vector3(2.8f, 0.15f, 2.2f), Fx.Mat(new Color(0.15f, 0.55f, 0.25f), 0.4f, 0f), null);
             OnPart(parts.Head, visor, parts.HeadCenter + new Vector3(0f, 1.8f, 0f), Quaternion.Euler(-8f, 0f, 0f));
 
             // small white tee on the chest
@@ -669,7 +669,7 @@ namespace CocoaBoss
                 Pose(CocoaAnimator.Pose.Spin, Duration, .5f);
                 putter = Keep(new GameObject("Putter"));
                 Fx.Cyl(putter.transform, Vector3.zero, .35f, .35f, 16f, Fx.Mat(new Color(.75f, .75f, .8f), .8f, 0), 8, Quaternion.Euler(0, 0, -90), false);
-                Fx.Box(putter.transform, new Vector3(16f, -.6f, 0f), new Vector3(1.4f, 1.6f, HoleR), Fx.Mat(new Color(.3f, .3f, .35f), .9f, 0), null, false);
+                Fx.Box(putter.transform, new Vector3(16f, -.6f, 0f), new Vector3(1.4f, 1.6f, 3.4f), Fx.Mat(new Color(.3f, .3f, .35f), .9f, 0), null, false);
                 Waves.Add(new RingWave { At = .7f, Center = B, Speed = 26f, MaxRadius = 22f, Height = 1.8f, Coef = 3f, Color = Color.white });
                 Waves.Add(new RingWave { At = 1.4f, Center = B, Speed = 26f, MaxRadius = 22f, Height = 1.8f, Coef = 3f, Color = Color.white });
             }

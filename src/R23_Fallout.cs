@@ -34,12 +34,11 @@ namespace CocoaBoss
 
         /// <summary>
         /// Zone tag for radiation; the per-tick check and the grenade's zones both rely on this
-        /// value, so the grenade's literal 2300 must match it.
+        /// value.
         /// </summary>
         public const int RadTag = 2300;
         /// <summary>
-        /// Rads gained per second while inside a RadTag zone. The nuke also reuses this value as
-        /// the damage coefficient for players caught in the blast.
+        /// Rads gained per second while inside a RadTag zone.
         /// </summary>
         const float RadPerSec = 60f;
         /// <summary>
@@ -50,8 +49,7 @@ namespace CocoaBoss
         const float RadAwayAmount = 600f;
         const float RadAwayCooldown = 25f;
         /// <summary>
-        /// Countdown from launch to impact. The same value also sets the first fragment delay, the
-        /// radiation zone lifetime and several effect ranges.
+        /// Countdown from launch to impact.
         /// </summary>
         const float NukeTime = 10f;
         const float NukeRadius = 30f;
@@ -227,9 +225,7 @@ namespace CocoaBoss
             Fx.Hoop(door, new Vector3(0, 0, -0.3f), 11f, 0.5f, warn, null, 36);
             Fx.Hoop(door, new Vector3(0, 0, -0.3f), 6f, 0.4f, hatch, null, 24);
             Fx.Text(door, new Vector3(0, 0, -0.9f), "76", new Color(0.98f, 0.82f, 0.2f), 9f, false);
-            // This light's height and range both reuse NukeRadius (30), so changing the blast
-            // radius also moves the vault light.
-            Fx.Light(vault, new Vector3(0, NukeRadius, -6f), new Color(1f, 0.9f, 0.6f), NukeRadius, 1.6f);
+            Fx.Light(vault, new Vector3(0, 30f, -6f), new Color(1f, 0.9f, 0.6f), 30f, 1.6f);
 
             // the landing marker - hidden until a nuke is in the air
             var marker = new GameObject("NukeMarker").transform;
@@ -291,7 +287,7 @@ namespace CocoaBoss
             }
             // The child is looked up twice so that a missing label leaves lab null instead of
             // throwing.
-            var lab = (bool)marker.Find("NukeLabel") ? marker.Find("NukeLabel").GetComponent<TextMesh>() : null;
+            var lab = marker.Find("NukeLabel") ? marker.Find("NukeLabel").GetComponent<TextMesh>() : null;
             // Rounds up, so the label shows 1 until the timer actually reaches 0.
             if (lab) lab.text = $"NUKE  {Mathf.CeilToInt(time)}";
         }
@@ -316,7 +312,7 @@ namespace CocoaBoss
             Fx.Egg(cloud, new Vector3(0, R * 0.225f, 0), new Vector3(R * 0.07f, R * 0.030f, R * 0.07f), fire, null, 6, 12, 0f, 0);
             Fx.Egg(cloud, Vector3.zero, new Vector3(R * 0.08f, R * 0.015f, R * 0.08f), smoke, null, 6, 16, 0.2f, 7);
             for (int i = 0; i < 5; i++)
-                Vfx.Smoke(decor, Quaternion.Euler(-4f, i * 72f, 0) * Vector3.forward * R * 0.60f, new Color(0.75f, 0.8f, 0.4f, 0.25f), 3f, new Vector2(R * 0.05f,R * 0.1f), new Vector2(6,NukeTime), R * 0.10f, 0.4f, false);
+                Vfx.Smoke(decor, Quaternion.Euler(-4f, i * 72f, 0) * Vector3.forward * R * 0.60f, new Color(0.75f, 0.8f, 0.4f, 0.25f), 3f, new Vector2(R * 0.05f,R * 0.1f), new Vector2(6,10f), R * 0.10f, 0.4f, false);
         }
 
         // ------------------------------------------------------ COCO: HAZMAT
@@ -460,12 +456,12 @@ namespace CocoaBoss
             {
                 // Uses the same cooldown slot mapping as PropAvailable.
                 bool ready = net.f[F_RadAway + slot - 1] <= 0f;
-                var l = (bool)prop.Find("Visual/Lamp") ? prop.Find("Visual/Lamp").GetComponent<Light>() : null;
+                var l = prop.Find("Visual/Lamp") ? prop.Find("Visual/Lamp").GetComponent<Light>() : null;
                 if (l) l.color = ready ? RadGreen : NukeRed;
             }
             else if (slot == 0 && state == 1)
             {
-                var l = (bool)prop.Find("Visual/SiloLight") ? prop.Find("Visual/SiloLight").GetComponent<Light>() : null;
+                var l = prop.Find("Visual/SiloLight") ? prop.Find("Visual/SiloLight").GetComponent<Light>() : null;
                 // Blinks 0.3 s on and 0.3 s off while the silo is armed.
                 if (l) l.intensity = Mathf.Repeat(Time.time, 0.6f) < 0.3f ? 5f : 1f;
             }
@@ -518,7 +514,7 @@ namespace CocoaBoss
                     break;
                 case EvLaunch:
                     GauntletHud.Say("NUKE LAUNCHED!  RUN FROM COCOA!", NukeRed, 3f);
-                    Vfx.Burst(pos + Vector3.up * 2f, Fire, new Color(0.7f, 0.7f, 0.7f), 120, new Vector2(NukeTime, NukeRadius), new Vector2(1f, 2.5f), new Vector2(1f, 2.0f));
+                    Vfx.Burst(pos + Vector3.up * 2f, Fire, new Color(0.7f, 0.7f, 0.7f), 120, new Vector2(10f, 30f), new Vector2(1f, 2.5f), new Vector2(1f, 2.0f));
                     Vfx.LightPillar(pos, 4f, 1.5f);
                     // The sound is attached to the active boss if one exists; otherwise no object
                     // is passed.
@@ -528,9 +524,9 @@ namespace CocoaBoss
                     GauntletHud.Say("KABOOM.", new Color(1f, 0.85f, 0.4f), 2.5f);
                     CosmicFx.Shockwave(pos + Vector3.up * 2f, Fire, 66f, 1.6f);
                     Fx.Boom(pos + Vector3.up * 4f, 22f, Fire);
-                    Vfx.Burst(pos + Vector3.up * 12f, new Color(1f, 0.9f, 0.5f), Fire, 260, new Vector2(NukeTime, 45f), new Vector2(2f, 6f), new Vector2(1.2f, 2.8f));
+                    Vfx.Burst(pos + Vector3.up * 12f, new Color(1f, 0.9f, 0.5f), Fire, 260, new Vector2(10f, 45f), new Vector2(2f, 6f), new Vector2(1.2f, 2.8f));
                     Vfx.Flash(pos + Vector3.up * 15f, new Color(1f, 0.95f, 0.75f), 220f, 14f, 2f);
-                    Vfx.LightPillar(pos, NukeTime, 2f);
+                    Vfx.LightPillar(pos, 10f, 2f);
                     Util.PlaySound("Play_vagrant_R_explode", CocoaPhaseController.Active ? CocoaPhaseController.Active.gameObject : null);
                     break;
                 case EvRadAway:
@@ -551,7 +547,7 @@ namespace CocoaBoss
             // once.
             radTick = 0; fragsOut = false;
             // The first set of fragments appears 10 s after the realm starts.
-            fragsAt = ctx.Time + NukeTime;
+            fragsAt = ctx.Time + 10f;
             // Both dispensers are ready immediately.
             radAwayReady[0] = radAwayReady[1] = 0f;
 
@@ -562,7 +558,7 @@ namespace CocoaBoss
             var net = ctx.Net;
             if (!net) return;
             net.step = StepHunt;
-            net.f[F_NextFrags] = NukeTime;
+            net.f[F_NextFrags] = 10f;
             // Clears every player's rads and second value at realm start.
             foreach (var b in ctx.Players()) net.SetP(b, 0, 0, false);
             net.Dirty();
@@ -597,8 +593,8 @@ namespace CocoaBoss
                     float rads = net.PA(b);
                     // A player counts as inside a RadTag zone with a tolerance of half the body
                     // radius. Being inside adds rads; being outside lets them decay.
-                    bool clean = RealmZones.Inside(b.footPosition, RadTag, b.radius * 0.5f);
-                    rads = Mathf.Clamp(rads + (clean ? RadPerSec : -RadDecay) * 0.5f, 0f, 1000f);
+                    bool inside = RealmZones.Inside(b.footPosition, RadTag, b.radius * 0.5f);
+                    rads = Mathf.Clamp(rads + (inside ? RadPerSec : -RadDecay) * 0.5f, 0f, 1000f);
                     // The value is written only when it changes by more than 0.01, which avoids
                     // dirtying net state for players sitting at 0.
                     if (Mathf.Abs(rads - net.PA(b)) > 0.01f) net.SetP(b, rads, net.PB(b), false);
@@ -661,12 +657,11 @@ namespace CocoaBoss
                 net.s[S_Code + i] = $"{"ABCDEFHJKLMNPRSTUVWXYZ"[ctx.Rng.Next(22)]}{ctx.Rng.Next(10)}{"ABCDEFHJKLMNPRSTUVWXYZ"[ctx.Rng.Next(22)]}";
                 // The zone centre is offset 3 m in a random direction, so the fragment sits inside
                 // but off-centre.
-                var zone = at + Quaternion.Euler(0, (float)ctx.Rng.Next(360), 0) * Vector3.forward * 3f;
-                // The zone's radius is NukeTime (10 m); the last argument is passed straight to
-                // the zone.
-                ctx.Event(EvZone, zone, NukeTime, 50);
+                var zone = at + Quaternion.Euler(0, ctx.Rng.Next(360), 0) * Vector3.forward * 3f;
+                // The zone's radius is 10 m; the last argument is passed straight to the zone.
+                ctx.Event(EvZone, zone, 10f, 50);
                 // Fragment props use slots 3, 4 and 5.
-                ctx.SpawnProp(F_NukeT + 3 + i, at, StepHunt, 0f);
+                ctx.SpawnProp(3 + i, at, StepHunt, 0f);
             }
             net.Dirty();
             ctx.Event(EvFragsOut, Realm.Center);
@@ -690,7 +685,7 @@ namespace CocoaBoss
                 near++;
                 // A player standing exactly at the centre is knocked along +Z, because the
                 // direction would otherwise be undefined.
-                ctx.HitPlayer(b, RadPerSec, (away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward) * 4000f + Vector3.up * 2000f);
+                ctx.HitPlayer(b, 60f, (away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward) * 4000f + Vector3.up * 2000f);
             }
 
             // The boss loses 20 %. The message counts players within the 30 m blast.
@@ -732,10 +727,10 @@ namespace CocoaBoss
 
             // Fragment slots are 3 to 5. Picking one up removes the prop, so each bit in the mask
             // is set only once.
-            if (prop.slot >= F_NukeT + 3 && prop.slot <= F_NukeT + 5)
+            if (prop.slot >= 3 && prop.slot <= 5)
             {
                 if (net.step != StepHunt) return;
-                int k = prop.slot - (F_NukeT + 3);
+                int k = prop.slot - 3;
                 ctx.RemoveProp(prop.slot);
                 net.i[I_Mask] |= 1 << k;
                 net.i[I_Frags]++;
@@ -746,7 +741,7 @@ namespace CocoaBoss
                 if (net.i[I_Frags] >= 3)
                 {
                     net.step = StepArmed;
-                    ctx.SetPropState(F_NukeT + 0, StepArmed);
+                    ctx.SetPropState(0, StepArmed);
                     ctx.Event(EvArmed, SiloPos);
                     ctx.Say("<color=#FF5030><size=115%>SILO ARMED.</size></color> <style=cIsUtility>Interact with the Nuke Silo to launch - then get away from Cocoa!</style>");
                 }
@@ -766,7 +761,7 @@ namespace CocoaBoss
                 var foot = ctx.BossFoot;
                 net.f[F_NukeX] = foot.x; net.f[F_NukeZ] = foot.z;
                 // The silo returns to its unarmed look once launched.
-                ctx.SetPropState(F_NukeT + 0, StepHunt);
+                ctx.SetPropState(0, StepHunt);
                 // While the nuke is in flight the boss is slowed to 55 % speed, but attacks 40 %
                 // more often.
                 ctx.SpeedMul = 0.55f; ctx.AttackRateMul = 1f / 1.4f;
@@ -803,14 +798,14 @@ namespace CocoaBoss
                 if (!fragsOut) { fragsAt = Mathf.Min(fragsAt, ctx.Time); return; }
                 for (int i = 0; i < 3; i++)
                 {
-                    var c = ctx.Prop(F_NukeT + 3 + i);
+                    var c = ctx.Prop(3 + i);
                     // Collects one fragment per call.
                     if (c) { OnInteract(ctx, c, player); return; }
                 }
             }
             else if (net.step == StepArmed)
             {
-                var silo = ctx.Prop(F_NukeT);
+                var silo = ctx.Prop(0);
                 if (silo) OnInteract(ctx, silo, player);
             }
         }
@@ -957,7 +952,7 @@ namespace CocoaBoss
                         {
                             At = at, Pos = p, Radius = Radius, Coef = 2f, Color = RadGreen, Shown = at - 1.0f, Visual = Grenade,
                             From = Mouth(), Travel = 0.95f, Arc = 9f, Spin = 500f,
-                            OnImpact = pos => { RealmZones.Add(pos, 7f, NukeTime, RadGreen, 0f, false, 2300); },
+                            OnImpact = pos => { RealmZones.Add(pos, 7f, 10f, RadGreen, 0f, false, RadTag); },
                             OnImpactServer = pos =>
                             {
                                 var r = Realm as R23_Fallout;

@@ -690,8 +690,7 @@ namespace CocoaBoss
             }
 
             Decode(state, out int colour, out int value);
-            // The cast picks the Color branch type so both sides of the conditional agree.
-            Color c = value == Wild ? Color.white : (Color)Colors[Mathf.Clamp(colour, 0, 3)];
+            Color c = value == Wild ? Color.white : Colors[Mathf.Clamp(colour, 0, 3)];
             GameObject card = Card(visual, new Vector3(0f, 4.3f, 0f), 4.4f, value == Wild ? WildColor : colour, value);
             card.name = "Card";
             // playable cards show a ring and bob
@@ -1391,8 +1390,8 @@ namespace CocoaBoss
             public override void Enter()
             {
                 Pose(CocoaAnimator.Pose.Spin, 2f);
-                // Seed & 3 picks a colour 0-3; value 11 is the REVERSE card.
-                sign = Keep(Card(null, Head() + Vector3.up * 8f, 5f, Seed & 3, 11));
+                // Seed & 3 picks a colour 0-3.
+                sign = Keep(Card(null, Head() + Vector3.up * 8f, 5f, Seed & 3, Reverse));
                 Keep(Fx.Marker(B, 8f, Colors[Seed & 3]));
                 Vfx.Converge(Pos, Colors[Seed & 3], Color.white, 30f, 1.6f);
                 // pull everyone now, blast on the reverse
