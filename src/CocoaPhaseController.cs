@@ -150,7 +150,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 	{
 		get
 		{
-			if (phase == 5 && (bool)health)
+			if (phase == 5 && health)
 			{
 				return health.combinedHealthFraction * 100f > ModConfig.UIAuraFarmAbove.Value;
 			}
@@ -208,7 +208,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 					return 6;
 				}
 				return 7;
-			case 10:
+			case GauntletPhase:
 				return 8;
 			default:
 				return 9;
@@ -273,22 +273,21 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 	{
 		get
 		{
-			int num = phase;
-			if (num == 1)
+			if (phase == 1)
 			{
 				return ModConfig.Phase2Threshold.Value / 100f;
 			}
-			if (num == 2)
+			if (phase == 2)
 			{
 				return ModConfig.Phase3Threshold.Value / 100f;
 			}
-			if (num == 3)
+			if (phase == 3)
 			{
 				return ModConfig.Phase4Threshold.Value / 100f;
 			}
-			if (num != 4)
+			if (phase != 4)
 			{
-				if (num == GauntletPhase)
+				if (phase == GauntletPhase)
 				{
 					return GauntletFloor;
 				}
@@ -322,7 +321,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			EndBarkPhase();
 			EndGrab();
 			ClearGas(Vector3.zero, float.MaxValue);
-			if ((bool)banishZone)
+			if (banishZone)
 			{
 				NetworkServer.Destroy(banishZone);
 			}
@@ -346,7 +345,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		int num = ModConfig.TestStartPhase.Value;
 		// Test start: while the stage is below the configured start stage, each idle moment in the
 		// main state queues another transition and clears the lockout, so the fight fast-forwards.
-		if (StageIndex < num && !transforming && (bool)bodyMachine && bodyMachine.state is States.CocoaMain)
+		if (StageIndex < num && !transforming && bodyMachine && bodyMachine.state is States.CocoaMain)
 		{
 			pendingTransform = true;
 			phase3UnlockTime = 0f;
@@ -410,11 +409,10 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 				2 => new States.CocoaCorruptTransform(), 
 				3 => new States.CocoaAscend(), 
 				4 => new States.CocoaFinaleState(), 
-				10 => NextRealmState(), 
+				GauntletPhase => NextRealmState(), 
 				_ => new States.CocoaBeamStruggle(), 
 			};
-			EntityState state2 = entityState;
-			bodyMachine.SetNextState(state2);
+			bodyMachine.SetNextState(entityState);
 		}
 		else if (pendingBark && IsInterruptible(state))
 		{
@@ -435,7 +433,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 	private EntityState NextRealmState()
 	{
 		GauntletHost component = GetComponent<GauntletHost>();
-		if ((bool)component && component.Running)
+		if (component && component.Running)
 		{
 			return component.NextState();
 		}
@@ -448,7 +446,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 	public void BeginFinaleResting()
 	{
 		finaleResting = true;
-		if (!banishZone && (bool)CocoaContent.BanishZonePrefab)
+		if (!banishZone && CocoaContent.BanishZonePrefab)
 		{
 			banishZone = UnityEngine.Object.Instantiate(CocoaContent.BanishZonePrefab, base.transform.position, Quaternion.identity);
 			NetworkServer.Spawn(banishZone);
@@ -461,7 +459,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		{
 			banishRequested = true;
 			banishedBy = by;
-			if ((bool)banishZone)
+			if (banishZone)
 			{
 				NetworkServer.Destroy(banishZone);
 			}
@@ -469,7 +467,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			Chat.SendBroadcastChat(new Chat.SimpleChatMessage
 			{
 				baseToken = "COCOA_BANISHED",
-				paramTokens = new string[1] { (bool)by ? by.GetUserName() : "Someone" }
+				paramTokens = new string[1] { by ? by.GetUserName() : "Someone" }
 			});
 		}
 	}
@@ -510,7 +508,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			nextGrabTime = time + 9f;
 			nextCoughTime = time + 5f;
 		}
-		if ((bool)body)
+		if (body)
 		{
 			body.MarkAllStatsDirty();
 		}
@@ -536,7 +534,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		if (phase == GauntletPhase)
 		{
 			GauntletHost instance = GauntletHost.Instance;
-			if ((bool)instance)
+			if (instance)
 			{
 				instance.OnIncomingDamage(di);
 			}
@@ -554,10 +552,10 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		// Remaining health above the floor for this phase, e.g. 10000 max at a 0.5 floor with 5300
 		// left gives 300 of headroom.
 		float num = health.fullCombinedHealth * Floor;
-		float num2 = health.combinedHealth - num;
+		float headroom = health.combinedHealth - num;
 		// Within 1 point of the floor the hit is dropped entirely and the phase change is queued,
 		// unless the phase 3 lockout is still running.
-		if (num2 <= 1f)
+		if (headroom <= 1f)
 		{
 			di.rejected = true;
 			if (!Phase3Locked)
@@ -567,15 +565,15 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		}
 		else
 		{
-			if (di.damage >= num2 && !Phase3Locked)
+			if (di.damage >= headroom && !Phase3Locked)
 			{
 				pendingTransform = true;
 			}
 			// A single hit can remove at most a quarter of the remaining headroom, so with 300
 			// left no hit deals more than 75 and burst damage cannot skip the transition.
-			if (di.damage > num2 * 0.25f)
+			if (di.damage > headroom * 0.25f)
 			{
-				di.damage = num2 * 0.25f;
+				di.damage = headroom * 0.25f;
 			}
 		}
 	}
@@ -596,7 +594,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		if (active.phase == GauntletPhase && value < hc.health)
 		{
 			GauntletHost instance = GauntletHost.Instance;
-			if ((bool)instance && instance.RealmLive)
+			if (instance && instance.RealmLive)
 			{
 				value = hc.health - instance.ConsumeBudget(hc.health - value);
 			}
@@ -618,7 +616,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 
 	private void LateUpdate()
 	{
-		if (NetworkServer.active && HasFloor && (bool)health && health.alive)
+		if (NetworkServer.active && HasFloor && health && health.alive)
 		{
 			float num = health.fullCombinedHealth * Floor;
 			// The 1-point slack keeps rounding noise from causing a heal every frame; only a real
@@ -632,26 +630,26 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 
 	private void UpdateCrawl()
 	{
-		bool flag = false;
-		if (phase == 4 && (bool)bodyMachine && bodyMachine.state is States.CocoaMain)
+		bool crawl = false;
+		if (phase == 4 && bodyMachine && bodyMachine.state is States.CocoaMain)
 		{
 			float num = float.MaxValue;
 			foreach (TeamComponent teamMember in TeamComponent.GetTeamMembers(TeamIndex.Player))
 			{
 				CharacterBody characterBody = (teamMember ? teamMember.body : null);
-				if ((bool)characterBody && (bool)characterBody.healthComponent && characterBody.healthComponent.alive)
+				if (characterBody && characterBody.healthComponent && characterBody.healthComponent.alive)
 				{
 					Vector3 vector = characterBody.corePosition - base.transform.position;
 					vector.y = 0f;
 					num = Mathf.Min(num, vector.magnitude);
 				}
 			}
-			flag = num > 26f;
+			crawl = num > CrawlDistance;
 		}
-		if (flag != crawling)
+		if (crawl != crawling)
 		{
-			crawling = flag;
-			if ((bool)body)
+			crawling = crawl;
+			if (body)
 			{
 				body.MarkAllStatsDirty();
 			}
@@ -670,21 +668,21 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		}
 		nextDodgeTime = Time.time + ModConfig.UIDodgeCooldown.Value;
 		di.rejected = true;
-		Vector3 vector = base.transform.position - di.attacker.transform.position;
-		vector.y = 0f;
-		if (vector.sqrMagnitude < 0.01f)
+		Vector3 away = base.transform.position - di.attacker.transform.position;
+		away.y = 0f;
+		if (away.sqrMagnitude < 0.01f)
 		{
-			vector = Vector3.forward;
+			away = Vector3.forward;
 		}
-		vector.Normalize();
+		away.Normalize();
 		// The dodge moves sideways (random side) 8 to 13 units, plus 3 units away from the
 		// attacker. A zero direction falls back to forward.
-		Vector3 vector2 = Vector3.Cross(Vector3.up, vector) * ((UnityEngine.Random.value < 0.5f) ? (-1f) : 1f);
-		Vector3 vector3 = CocoaCosmos.OnPlatform(base.transform.position + vector2 * UnityEngine.Random.Range(8f, 13f) + vector * 3f, 8f);
+		Vector3 side = Vector3.Cross(Vector3.up, away) * ((UnityEngine.Random.value < 0.5f) ? (-1f) : 1f);
+		Vector3 spot = CocoaCosmos.OnPlatform(base.transform.position + side * UnityEngine.Random.Range(8f, 13f) + away * 3f, 8f);
 		CharacterMotor characterMotor = (body ? body.characterMotor : null);
-		if ((bool)characterMotor)
+		if (characterMotor)
 		{
-			characterMotor.Motor.SetPosition(vector3);
+			characterMotor.Motor.SetPosition(spot);
 			characterMotor.velocity = Vector3.zero;
 		}
 		return true;
@@ -699,7 +697,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		EndBarkPhase();
 		EndGrab();
 		RemovePedestals();
-		if ((bool)CocoaContent.PedestalPrefab)
+		if (CocoaContent.PedestalPrefab)
 		{
 			for (int i = 0; i < 4; i++)
 			{
@@ -757,7 +755,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			RemovePedestals();
 			phase = 6;
 			invulnerable = true;
-			if ((bool)health)
+			if (health)
 			{
 				// Winning sets health to 5% of full and leaves the boss invulnerable for phase 6.
 				health.Networkhealth = Mathf.Max(1f, health.fullHealth * 0.05f);
@@ -766,7 +764,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			{
 				baseToken = "COCOA_BEAM_WON"
 			});
-			if ((bool)body)
+			if (body)
 			{
 				body.MarkAllStatsDirty();
 			}
@@ -777,7 +775,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 	{
 		foreach (GameObject pedestal in pedestals)
 		{
-			if ((bool)pedestal)
+			if (pedestal)
 			{
 				NetworkServer.Destroy(pedestal);
 			}
@@ -806,7 +804,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		{
 			// Turrets are spaced evenly on a 106-unit ring starting at 90 degrees, so 4 turrets
 			// sit at 90, 180, 270 and 360 degrees. The max(1, n) guards against dividing by zero.
-			float f = ((float)i * 360f / (float)Mathf.Max(1, num) + 90f) * (MathF.PI / 180f);
+			float f = (i * 360f / Mathf.Max(1, num) + 90f) * (MathF.PI / 180f);
 			Vector3 vector = CocoaArena.Center + new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * 106f;
 			vector.y = CocoaArena.Center.y + 2.3f + 0.3f;
 			CharacterMaster characterMaster = new MasterSummon
@@ -818,7 +816,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 				teamIndexOverride = TeamIndex.Monster,
 				useAmbientLevel = true
 			}.Perform();
-			if ((bool)characterMaster)
+			if (characterMaster)
 			{
 				turrets.Add(characterMaster);
 			}
@@ -847,7 +845,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			foreach (CharacterMaster turret in turrets)
 			{
 				CharacterBody characterBody = (turret ? turret.GetBody() : null);
-				if ((bool)characterBody && (bool)characterBody.healthComponent)
+				if (characterBody && characterBody.healthComponent)
 				{
 					characterBody.healthComponent.Suicide();
 				}
@@ -867,7 +865,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		foreach (CharacterMaster turret in turrets)
 		{
 			CharacterBody characterBody = (turret ? turret.GetBody() : null);
-			if ((bool)characterBody && (bool)characterBody.healthComponent && characterBody.healthComponent.alive)
+			if (characterBody && characterBody.healthComponent && characterBody.healthComponent.alive)
 			{
 				characterBody.healthComponent.Suicide();
 			}
@@ -876,16 +874,16 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		turretsActive = false;
 		foreach (CharacterMaster pup in pups)
 		{
-			CharacterBody characterBody2 = (pup ? pup.GetBody() : null);
-			if ((bool)characterBody2 && (bool)characterBody2.healthComponent && characterBody2.healthComponent.alive)
+			CharacterBody pupBody = (pup ? pup.GetBody() : null);
+			if (pupBody && pupBody.healthComponent && pupBody.healthComponent.alive)
 			{
-				characterBody2.healthComponent.Suicide();
+				pupBody.healthComponent.Suicide();
 			}
 		}
 		pups.Clear();
 		hordeActive = false;
 		GauntletHost component = GetComponent<GauntletHost>();
-		if ((bool)component)
+		if (component)
 		{
 			component.Shutdown();
 		}
@@ -896,18 +894,18 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		GauntletHost component = GetComponent<GauntletHost>();
 		// Encodes stage times 100 plus the gauntlet step, so each gauntlet step logs as its own
 		// stage.
-		int num = StageIndex * 100 + ((phase == GauntletPhase && (bool)component) ? component.Step : 0);
+		int num = StageIndex * 100 + ((phase == GauntletPhase && component) ? component.Step : 0);
 		if (num != testStage)
 		{
 			testStage = num;
 			testStageSince = Time.time;
-			Log.Info($"[autotest] stage {num} (phase {phase}, state {(((bool)bodyMachine && bodyMachine.state != null) ? bodyMachine.state.GetType().Name : "none")}, health {health.combinedHealthFraction:P0})");
+			Log.Info($"[autotest] stage {num} (phase {phase}, state {((bodyMachine && bodyMachine.state != null) ? bodyMachine.state.GetType().Name : "none")}, health {health.combinedHealthFraction:P0})");
 		}
-		float num2 = Time.time - testStageSince;
+		float sinceStage = Time.time - testStageSince;
 		foreach (PlayerCharacterMasterController instance in PlayerCharacterMasterController.instances)
 		{
-			CharacterBody characterBody = ((bool)instance && (bool)instance.master) ? instance.master.GetBody() : null;
-			if ((bool)characterBody && (bool)characterBody.healthComponent && !characterBody.healthComponent.godMode)
+			CharacterBody characterBody = (instance && instance.master) ? instance.master.GetBody() : null;
+			if (characterBody && characterBody.healthComponent && !characterBody.healthComponent.godMode)
 			{
 				characterBody.healthComponent.godMode = true;
 			}
@@ -916,10 +914,10 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		{
 			foreach (CharacterMaster pup in pups)
 			{
-				CharacterBody characterBody2 = (pup ? pup.GetBody() : null);
-				if ((bool)characterBody2 && (bool)characterBody2.healthComponent && characterBody2.healthComponent.alive)
+				CharacterBody pupBody = (pup ? pup.GetBody() : null);
+				if (pupBody && pupBody.healthComponent && pupBody.healthComponent.alive)
 				{
-					characterBody2.healthComponent.Suicide();
+					pupBody.healthComponent.Suicide();
 				}
 			}
 		}
@@ -927,10 +925,10 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		{
 			foreach (CharacterMaster turret in turrets)
 			{
-				CharacterBody characterBody3 = (turret ? turret.GetBody() : null);
-				if ((bool)characterBody3 && (bool)characterBody3.healthComponent && characterBody3.healthComponent.alive)
+				CharacterBody turretBody = (turret ? turret.GetBody() : null);
+				if (turretBody && turretBody.healthComponent && turretBody.healthComponent.alive)
 				{
-					characterBody3.healthComponent.Suicide();
+					turretBody.healthComponent.Suicide();
 				}
 			}
 		}
@@ -942,11 +940,11 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		{
 			return;
 		}
-		if (!invulnerable && !transforming && (bool)bodyMachine && !(bodyMachine.state is States.CocoaSpawn) && health.alive)
+		if (!invulnerable && !transforming && bodyMachine && !(bodyMachine.state is States.CocoaSpawn) && health.alive)
 		{
 			// Autotest skips a stage after 12 seconds, or 35 in phase 5 and 40 in phase 6. It
 			// drops health just under the threshold, or kills the boss in phase 6.
-			if (num2 > ((phase == 5) ? 35f : ((phase == 6) ? 40f : 12f)))
+			if (sinceStage > ((phase == 5) ? 35f : ((phase == 6) ? 40f : 12f)))
 			{
 				testStageSince = Time.time;
 				if (phase == 6)
@@ -978,12 +976,12 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 	{
 		if (!hordeActive)
 		{
-			int val = Mathf.Max(1, Run.instance ? Run.instance.participatingPlayerCount : 1);
+			int players = Mathf.Max(1, Run.instance ? Run.instance.participatingPlayerCount : 1);
 			// Horde size grows with each player beyond the first and is split over 3 bursts, 5
 			// seconds apart, rounded up, e.g. 10 pups gives 4 per burst.
-			int num = Mathf.Max(1, ModConfig.HordeSize.Value + ModConfig.HordePerExtraPlayer.Value * (val - 1));
+			int num = Mathf.Max(1, ModConfig.HordeSize.Value + ModConfig.HordePerExtraPlayer.Value * (players - 1));
 			hordeBurstsLeft = 3;
-			hordePerBurst = Mathf.CeilToInt((float)num / 3f);
+			hordePerBurst = Mathf.CeilToInt(num / 3f);
 			hordeNextBurst = Time.time;
 			hordeStartedAt = Time.time;
 			hordeActive = true;
@@ -1013,7 +1011,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			foreach (CharacterMaster pup in pups)
 			{
 				CharacterBody characterBody = (pup ? pup.GetBody() : null);
-				if ((bool)characterBody && (bool)characterBody.healthComponent)
+				if (characterBody && characterBody.healthComponent)
 				{
 					characterBody.healthComponent.Suicide();
 				}
@@ -1049,7 +1047,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			teamIndexOverride = TeamIndex.Monster,
 			useAmbientLevel = true
 		}.Perform();
-		if ((bool)characterMaster)
+		if (characterMaster)
 		{
 			pups.Add(characterMaster);
 		}
@@ -1066,12 +1064,12 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		// One treat per player, at least one, plus the configured extras, spread evenly around a
 		// random start angle with 15 degrees of jitter.
 		int num = Mathf.Max(1, PlayerCharacterMasterController.instances.Count) + ModConfig.ExtraTreats.Value;
-		float num2 = UnityEngine.Random.Range(0f, 360f);
+		float startAngle = UnityEngine.Random.Range(0f, 360f);
 		for (int i = 0; i < num; i++)
 		{
-			float f = (num2 + (float)i * 360f / (float)num + UnityEngine.Random.Range(-15f, 15f)) * (MathF.PI / 180f);
-			float num3 = UnityEngine.Random.Range(22f, 45f);
-			Vector3 pos = center + new Vector3(Mathf.Cos(f) * num3, 1.8f, Mathf.Sin(f) * num3);
+			float f = (startAngle + i * 360f / num + UnityEngine.Random.Range(-15f, 15f)) * (MathF.PI / 180f);
+			float radius = UnityEngine.Random.Range(22f, 45f);
+			Vector3 pos = center + new Vector3(Mathf.Cos(f) * radius, 1.8f, Mathf.Sin(f) * radius);
 			pos = ArenaSplit.OffChasm(pos, 4f);
 			barkObjects.Add(SpawnNet(CocoaContent.TreatPrefab, pos));
 		}
@@ -1093,7 +1091,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 	{
 		foreach (GameObject barkObject in barkObjects)
 		{
-			if ((bool)barkObject)
+			if (barkObject)
 			{
 				NetworkServer.Destroy(barkObject);
 			}
@@ -1108,7 +1106,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		if (NetworkServer.active && isBarking && stopReason == StopReason.None)
 		{
 			stopReason = reason;
-			string text = ((bool)by ? by.GetUserName() : "Someone");
+			string text = (by ? by.GetUserName() : "Someone");
 			Chat.SimpleChatMessage simpleChatMessage = new Chat.SimpleChatMessage();
 			simpleChatMessage.baseToken = ((reason == StopReason.Pet) ? "COCOA_PET_MESSAGE" : "COCOA_TREAT_MESSAGE");
 			simpleChatMessage.paramTokens = new string[1] { text };
@@ -1132,7 +1130,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 
 	public void EndGrab()
 	{
-		if ((bool)discombobulateZone)
+		if (discombobulateZone)
 		{
 			NetworkServer.Destroy(discombobulateZone);
 		}
@@ -1147,7 +1145,7 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			discombobulatedBy = by;
 			Chat.SimpleChatMessage simpleChatMessage = new Chat.SimpleChatMessage();
 			simpleChatMessage.baseToken = "COCOA_DISCOMBOBULATED";
-			simpleChatMessage.paramTokens = new string[1] { ((bool)by ? by.GetUserName() : "Someone") };
+			simpleChatMessage.paramTokens = new string[1] { (by ? by.GetUserName() : "Someone") };
 			Chat.SendBroadcastChat(simpleChatMessage);
 			ClearGas(base.transform.position, ModConfig.DiscombobulateGasClearRadius.Value);
 		}
@@ -1170,8 +1168,8 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			return;
 		}
 		GameObject gameObject = SpawnNet(CocoaContent.GasPrefab, pos);
-		CocoaGasCloud component = (bool)gameObject ? gameObject.GetComponent<CocoaGasCloud>() : null;
-		if ((bool)component)
+		CocoaGasCloud component = gameObject ? gameObject.GetComponent<CocoaGasCloud>() : null;
+		if (component)
 		{
 			component.expireAt = Time.time + ModConfig.GasLifetime.Value;
 			gas.Add(component);
@@ -1211,8 +1209,8 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 				gas.RemoveAt(num);
 			}
 		}
-		float value = ModConfig.GasRadius.Value;
-		float value2 = ModConfig.InfectAfterSeconds.Value;
+		float gasRadius = ModConfig.GasRadius.Value;
+		float infectAfter = ModConfig.InfectAfterSeconds.Value;
 		foreach (TeamComponent teamMember in TeamComponent.GetTeamMembers(TeamIndex.Player))
 		{
 			CharacterBody characterBody = (teamMember ? teamMember.body : null);
@@ -1220,45 +1218,45 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			{
 				continue;
 			}
-			bool flag = false;
+			bool inGas = false;
 			foreach (CocoaGasCloud item in gas)
 			{
-				if ((bool)item)
+				if (item)
 				{
 					Vector3 vector = characterBody.footPosition - item.transform.position;
 					// A player is in gas when within 6 units vertically and within the gas radius
 					// plus their own radius horizontally.
-					if (!(Mathf.Abs(vector.y) >= 6f) && !(new Vector2(vector.x, vector.z).sqrMagnitude > (value + characterBody.radius) * (value + characterBody.radius)))
+					if (!(Mathf.Abs(vector.y) >= 6f) && !(new Vector2(vector.x, vector.z).sqrMagnitude > (gasRadius + characterBody.radius) * (gasRadius + characterBody.radius)))
 					{
-						flag = true;
+						inGas = true;
 						break;
 					}
 				}
 			}
-			exposure.TryGetValue(characterBody, out var value3);
-			outOfGas.TryGetValue(characterBody, out var value4);
-			if (flag)
+			exposure.TryGetValue(characterBody, out var exposed);
+			outOfGas.TryGetValue(characterBody, out var outside);
+			if (inGas)
 			{
-				value3 += fixedDeltaTime;
-				value4 = 0f;
+				exposed += fixedDeltaTime;
+				outside = 0f;
 			}
 			else
 			{
-				value4 += fixedDeltaTime;
+				outside += fixedDeltaTime;
 				// Exposure resets only after more than 0.4 seconds outside the gas, so briefly
 				// stepping out does not clear progress.
-				if (value4 > 0.4f)
+				if (outside > 0.4f)
 				{
-					value3 = 0f;
+					exposed = 0f;
 				}
 			}
-			if (value3 >= value2)
+			if (exposed >= infectAfter)
 			{
 				Infect(characterBody);
-				value3 = 0f;
+				exposed = 0f;
 			}
-			exposure[characterBody] = value3;
-			outOfGas[characterBody] = value4;
+			exposure[characterBody] = exposed;
+			outOfGas[characterBody] = outside;
 		}
 		infectionTick -= fixedDeltaTime;
 		if (!(infectionTick <= 0f))
@@ -1302,14 +1300,14 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		float value = ModConfig.InfectionDuration.Value;
 		// The chat message is only sent on a new infection; reinfecting just extends the end time
 		// and the buffs.
-		bool num = !infectedUntil.ContainsKey(b);
+		bool isNewInfection = !infectedUntil.ContainsKey(b);
 		infectedUntil[b] = Time.time + value;
-		if ((bool)CocoaContent.InfectionBuff)
+		if (CocoaContent.InfectionBuff)
 		{
 			b.AddTimedBuff(CocoaContent.InfectionBuff, value);
 		}
 		b.AddTimedBuff(RoR2Content.Buffs.Poisoned, value);
-		if (num)
+		if (isNewInfection)
 		{
 			Chat.SimpleChatMessage simpleChatMessage = new Chat.SimpleChatMessage();
 			simpleChatMessage.baseToken = "COCOA_INFECTED";
