@@ -155,19 +155,19 @@ namespace CocoaBoss
             float pitchFwd = Mathf.Sin(walkPhase) * 28f * moving;
             float sitAmount = 0f;
             float tongueOut = 0f;
-            float eyeWide = 0f;
+            float eyeSquint = 0f;
 
             float roll = 0f;
             float drop = 0f;
 
             if (flying)
             {
-                // Despite the name, this rises with speed: 0 when hovering still, 1 at 18 units/s,
+                // Rises with speed: 0 when hovering still, 1 at 18 units/s,
                 // which tilts the body forward into the flight.
-                float idleness = Mathf.Clamp01(speedSmoothed / 18f);
-                pitchFwd = -16f * idleness + Mathf.Sin(Time.time * 3.1f) * 4f;
-                bob = 7f * idleness + Mathf.Sin(Time.time * 2.2f) * 1.5f;
-                legWave = 10f + 22f * idleness + Mathf.Sin(Time.time * 9f) * 4f * idleness;
+                float flightSpeed = Mathf.Clamp01(speedSmoothed / 18f);
+                pitchFwd = -16f * flightSpeed + Mathf.Sin(Time.time * 3.1f) * 4f;
+                bob = 7f * flightSpeed + Mathf.Sin(Time.time * 2.2f) * 1.5f;
+                legWave = 10f + 22f * flightSpeed + Mathf.Sin(Time.time * 9f) * 4f * flightSpeed;
                 drop = Mathf.Sin(Time.time * 2.2f) * 0.35f;
                 tailFreq = 10f;
                 tailRange = 22f;
@@ -219,7 +219,7 @@ namespace CocoaBoss
                     sitAmount = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(poseTime * 3f));
                     tongueOut = sitAmount;
                     jawPose = 18f * sitAmount;
-                    eyeWide = sitAmount;
+                    eyeSquint = sitAmount;
                     headPitchPose += -8f * sitAmount + Mathf.Sin(Time.time * 6f) * 3f; // alert at his people
                     yaw = Mathf.Sin(Time.time * 2.2f) * 10f;
                     tailRange = 35f;
@@ -295,7 +295,7 @@ namespace CocoaBoss
                     sitAmount = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(poseTime * 2f));
                     yaw = Mathf.Sin(Time.time * 2.6f) * 18f;
                     headPitchPose += Mathf.Cos(Time.time * 2.6f) * 10f + 6f;
-                    eyeWide = 0.7f;
+                    eyeSquint = 0.7f;
                     tongueOut = 0.6f;
                     jawPose = 14f;
                     tailRange = 4f;
@@ -304,15 +304,13 @@ namespace CocoaBoss
                 }
                 case Pose.DeathRise:
                 {
-                    // Same as u, written out again; DeathRise ramps over the whole pose duration.
-                    float k = Mathf.Clamp01(poseTime / poseDuration);
-                    roll = Mathf.Sin(Time.time * 47f) * 6f * k;
+                    roll = Mathf.Sin(Time.time * 47f) * 6f * u;
                     // drop is subtracted later in localPosition, so a negative drop of -rise lifts
                     // the model by rise.
                     drop = -rise;
-                    headPitchPose += Mathf.Sin(Time.time * 39f) * 8f * k - 12f; // chin up toward the sky
+                    headPitchPose += Mathf.Sin(Time.time * 39f) * 8f * u - 12f; // chin up toward the sky
                     jawPose = 25f;
-                    legWave = 40f * k;
+                    legWave = 40f * u;
                     pitchFwd = 0f;
                     tailRange = 0f;
                     break;
@@ -327,7 +325,7 @@ namespace CocoaBoss
                     tailRange = 8f;
                     tailFreq = 3f;
                     sitAmount = 0f;
-                    eyeWide = 0.35f;
+                    eyeSquint = 0.35f;
                     break;
                 }
 
@@ -339,7 +337,7 @@ namespace CocoaBoss
                     headPitchPose += -16f - 14f * barkPulse;
                     yaw = Mathf.Sin(Time.time * 0.7f) * 12f * (1f - barkPulse);
                     legWave = 24f + Mathf.Sin(Time.time * 6f) * 6f + 20f * barkPulse;
-                    eyeWide = 0.45f * (1f - barkPulse);
+                    eyeSquint = 0.45f * (1f - barkPulse);
                     jawPose = 32f * barkPulse;
                     tailRange = 10f;
                     tailFreq = 2.5f;
@@ -354,7 +352,7 @@ namespace CocoaBoss
                     float k = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(poseTime / 1.2f));
                     roll = 82f * k;
                     drop = 2.6f * k;
-                    eyeWide = k;
+                    eyeSquint = k;
                     tongueOut = 0.35f * k;
                     jawPose = 8f * k;
                     tailRange = Mathf.Lerp(18f, 0f, k);
@@ -396,9 +394,8 @@ namespace CocoaBoss
                 // When the tongue is retracted, its scale is pushed toward 0.001 so it effectively
                 // disappears inside the mouth rather than resting at its rest size.
                 tongue.localScale = Vector3.Lerp(tongue.localScale, Vector3.Scale(tongueRestScale, new Vector3(1f, 1f, 1f + 3.5f * tongueOut)) * (tongueOut > 0.01f ? 1f : 0.001f), k);
-                // eyeWide actually narrows the eyes: at 1 the vertical scale is 18% of rest, for a
-                // squint or closed-eye look.
-                Vector3 eyeTarget = Vector3.Scale(eyeRestScale, new Vector3(1f, Mathf.Lerp(1f, 0.18f, eyeWide), 1f));
+                // At 1 the vertical scale is 18% of rest, for a squint or closed-eye look.
+                Vector3 eyeTarget = Vector3.Scale(eyeRestScale, new Vector3(1f, Mathf.Lerp(1f, 0.18f, eyeSquint), 1f));
                 eyeL.localScale = Vector3.Lerp(eyeL.localScale, eyeTarget, k);
                 eyeR.localScale = Vector3.Lerp(eyeR.localScale, eyeTarget, k);
                 earL.localRotation = Quaternion.Slerp(earL.localRotation, Quaternion.Euler(legWave * 0.4f, 0f, -legWave), k);
@@ -506,7 +503,7 @@ namespace CocoaBoss
                 nearest = Mathf.Min(nearest, d.magnitude);
             }
             // Crawling starts once every living player is more than 26 units away.
-            return nearest > 26f;
+            return nearest > CocoaPhaseController.CrawlDistance;
         }
 
         private float crawlS; // 0..1 current weight — eased so crouching/standing always transitions
@@ -544,11 +541,11 @@ namespace CocoaBoss
 
             float torsoPitch = -80f * extA;
             float torsoRoll = 0f;
-            float headPitch = 5.76f * extB;
+            float rootLift = 5.76f * extB;
             float legSpread = 0f;
-            float legBackA = 0f, legBackB = 0f;
-            float tailRoll = strayYaw, tailYaw = 0f, tailPitch = 0f;
-            float tailWave = 0f;
+            float legFRPitch = 0f, legBackB = 0f;
+            float headRoll = strayYaw, headYaw = 0f, headPitch = 0f;
+            float legBRPitch = 0f;
             float huddle = 0f;
             float jawOut = Mathf.Max(jawPose, 0f);
             float bulk = 0f;
@@ -556,7 +553,7 @@ namespace CocoaBoss
 
             if (!scattered)
             {
-                // the plan: outstretched run. Slow body beats and sway make a ~2-second cadence from
+                // Outstretched run. Slow body beats and sway make a ~2-second cadence from
                 // motion that reads like muscle (ring oscillator, not a strobe)
                 float cadence = walkPhase * 0.8f;
                 // Raising |sin| to the power 0.45 flattens the peaks, so limbs dwell at each
@@ -564,18 +561,18 @@ namespace CocoaBoss
                 float stride = Mathf.Sign(Mathf.Sin(cadence)) * Mathf.Pow(Mathf.Abs(Mathf.Sin(cadence)), 0.45f); // sluggish
                 float gather = Mathf.Sin(cadence - 1.1f);                                                        // trails the stride
                 legBackB = stride * 36f * speedA;
-                tailWave = -gather * 24f * speedA;
+                legBRPitch = -gather * 24f * speedA;
                 torsoRoll = Mathf.Sin(cadence) * 8f * speedA + organ * 0.5f;
                 torsoPitch = -64f + Noise(2f, 11f) * 5f; // leaning into his chase
                 backS = 0.35f;
                 legSpread = Mathf.Sin(Time.time * 2.1f + Mathf.Sin(cadence) * 0.6f) * 28f - stride * 10f * speedA;
-                legBackA = gather * 16f * speedA + Noise(1.5f, 4f) * 6f;
-                // The random tail and head pose changes about every 1.8 s. The hashed offset of up
+                legFRPitch = gather * 16f * speedA + Noise(1.5f, 4f) * 6f;
+                // The random head pose changes about every 1.8 s. The hashed offset of up
                 // to 0.5 jitters the boundaries so the changes are not evenly spaced.
                 int rnd = Mathf.FloorToInt(Time.time * 0.55f + Hash(Mathf.FloorToInt(Time.time * 0.55f), 2) * 0.5f);
-                tailRoll = Hash(rnd, 9) < 0.15f ? 168f : (Hash(rnd, 7) - 0.5f) * 210f;
-                tailYaw = (Hash(rnd, 13) - 0.5f) * 80f;
-                tailPitch = (Hash(rnd, 17) - 0.5f) * 30f;
+                headRoll = Hash(rnd, 9) < 0.15f ? 168f : (Hash(rnd, 7) - 0.5f) * 210f;
+                headYaw = (Hash(rnd, 13) - 0.5f) * 80f;
+                headPitch = (Hash(rnd, 17) - 0.5f) * 30f;
                 jawOut = Mathf.Max(jawOut, 6f + Mathf.Abs(Mathf.Sin(Time.time * 31f)) * 9f);
                 // ...and every few seconds he rears up into a threat display
                 int big = Mathf.FloorToInt(Time.time / 7f);
@@ -584,10 +581,10 @@ namespace CocoaBoss
                 float pd = Time.time - big * 7f - Hash(big, 21) * 4f;
                 float rear = pd > 0f && pd < 0.9f ? Mathf.Sin(pd / 0.9f * Mathf.PI) : 0f;
                 torsoPitch -= 38f * rear;
-                tailPitch -= 45f * rear;
+                headPitch -= 45f * rear;
                 jawOut = Mathf.Max(jawOut, 35f * rear);
                 legSpread += 60f * rear;
-                legBackA += 70f * rear;
+                legFRPitch += 70f * rear;
                 bulk = Mathf.Max(0f, Mathf.Sin(Time.time * 1.7f) + Noise(0.8f, 30f) * 0.6f);
                 // crawling on the ground: the fore limbs join the pair, he's a heavy dog again
                 if (crawlS > 0.001f)
@@ -598,12 +595,12 @@ namespace CocoaBoss
                     float amble = Mathf.Sin(walkPhase * 1.1f);
                     torsoPitch = Mathf.Lerp(torsoPitch, -14f + Mathf.Sin(walkPhase * 2.2f) * 4f, c);
                     legSpread = Mathf.Lerp(legSpread, -60f + amble * 30f * speedA, c);
-                    legBackA = Mathf.Lerp(legBackA, -60f - amble * 30f * speedA, c);
+                    legFRPitch = Mathf.Lerp(legFRPitch, -60f - amble * 30f * speedA, c);
                     legBackB = Mathf.Lerp(legBackB, 35f - amble * 28f * speedA, c);
-                    tailWave = Mathf.Lerp(tailWave, 35f + amble * 28f * speedA, c);
-                    huddle = Mathf.Lerp(huddle, headPitch * 0.45f, c);
+                    legBRPitch = Mathf.Lerp(legBRPitch, 35f + amble * 28f * speedA, c);
+                    huddle = Mathf.Lerp(huddle, rootLift * 0.45f, c);
                     torsoRoll = Mathf.Lerp(torsoRoll, Mathf.Sin(walkPhase * 1.1f) * 5f, c);
-                    tailRoll = Mathf.Lerp(tailRoll, tailRoll * 0.4f, c);
+                    headRoll = Mathf.Lerp(headRoll, headRoll * 0.4f, c);
                 }
                 switch (pose)
                 {
@@ -613,23 +610,23 @@ namespace CocoaBoss
                         torsoPitch = Mathf.Lerp(torsoPitch, -30f, k);
                         huddle = 3.6f * k;
                         torsoRoll = Noise(30f, 3f) * 4f * k;
-                        legSpread = legBackA = 75f * k + Noise(40f, 1f) * 10f * k;
-                        legBackB = tailWave = -24f * k;
+                        legSpread = legFRPitch = 75f * k + Noise(40f, 1f) * 10f * k;
+                        legBackB = legBRPitch = -24f * k;
                         jawOut = 40f * k;
-                        tailYaw = 0f;
-                        tailRoll = Noise(30f, 2f) * 14f * k;
-                        tailPitch = -25f * k;
+                        headYaw = 0f;
+                        headRoll = Noise(30f, 2f) * 14f * k;
+                        headPitch = -25f * k;
                         break;
                     }
                     case Pose.PounceFly:
                     {
                         torsoPitch = -10f;
-                        legSpread = legBackA = -100f;
+                        legSpread = legFRPitch = -100f;
                         legBackB = 40f;
-                        tailWave = 52f;
-                        tailYaw = 0f;
-                        tailRoll = 0f;
-                        tailPitch = -15f;
+                        legBRPitch = 52f;
+                        headYaw = 0f;
+                        headRoll = 0f;
+                        headPitch = -15f;
                         jawOut = 45f;
                         torsoRoll = 0f;
                         break;
@@ -642,12 +639,12 @@ namespace CocoaBoss
                         float before = t < pt ? t / pt : 1f;
                         // The strike itself completes in 15% of the pose after the hit.
                         float after = t < pt ? 0f : Mathf.Clamp01((t - pt) / 0.15f);
-                        legBackA = Mathf.Lerp(Mathf.Lerp(0f, 150f, before), -75f, after) + Noise(30f, 7f) * 8f * (1f - after);
+                        legFRPitch = Mathf.Lerp(Mathf.Lerp(0f, 150f, before), -75f, after) + Noise(30f, 7f) * 8f * (1f - after);
                         legSpread = -15f;
                         torsoPitch = -56f;
                         torsoRoll = -10f * before + 20f * after;
-                        tailYaw = -20f * before;
-                        tailRoll = 0f;
+                        headYaw = -20f * before;
+                        headRoll = 0f;
                         jawOut = 20f + 25f * after;
                         break;
                     }
@@ -655,12 +652,12 @@ namespace CocoaBoss
                     {
                         // arms thrown wide horizontally, gesturing at what he's doing
                         torsoPitch = -95f + Noise(3f, 4f) * 4f;
-                        legSpread = legBackA = -125f + Noise(18f, 5f) * 7f;
+                        legSpread = legFRPitch = -125f + Noise(18f, 5f) * 7f;
                         legBackB = 10f + Noise(2f, 8f) * 6f;
-                        tailWave = -8f + Noise(2.2f, 9f) * 6f;
-                        tailPitch = -35f;
-                        tailYaw = 0f;
-                        tailRoll = Noise(4f, 6f) * 15f;
+                        legBRPitch = -8f + Noise(2.2f, 9f) * 6f;
+                        headPitch = -35f;
+                        headYaw = 0f;
+                        headRoll = Noise(4f, 6f) * 15f;
                         torsoRoll = Noise(1.5f, 2f) * 6f;
                         jawOut = 30f;
                         break;
@@ -669,37 +666,36 @@ namespace CocoaBoss
             }
             else
             {
-                legSpread = legBackA = Mathf.Lerp(-90f, 0f, extC);      // organ splatters flat to the floor
+                legSpread = legFRPitch = Mathf.Lerp(-90f, 0f, extC);      // organ splatters flat to the floor
                 // This bump peaks mid-stage: at extB = 0.5 the value is 12.5 * 0.5 * 4 = 25.
                 legBackB = Mathf.Lerp(0f, 25f, extB) * (1f - extB) * 4f + organ * 0.5f;
-                tailWave = -legBackB * 0.7f;
-                tailPitch = organ;
+                legBRPitch = -legBackB * 0.7f;
+                headPitch = organ;
                 torsoRoll = organ * 0.3f;
                 jawOut = Mathf.Max(jawOut, twinkle > 0.75f ? 38f : 12f * Mathf.Abs(Noise(10f, 9f))); // mouths happen
             }
 
             torsoPitch += organ * 0.4f + Noise(25f, 1f) * 2f * aliveness;
-            // headPitch is reused here as a vertical offset, so the pose root rises up to 5.76 as
-            // the back limbs extend.
-            poseRoot.localPosition = new Vector3(Noise(30f, 21f) * 0.05f * aliveness, headPitch - huddle - drop, 0f);
+            // The pose root rises up to 5.76 as the back limbs extend.
+            poseRoot.localPosition = new Vector3(Noise(30f, 21f) * 0.05f * aliveness, rootLift - huddle - drop, 0f);
             torso.localRotation = Quaternion.Euler(torsoPitch, Noise(20f, 2f) * 3f * aliveness, torsoRoll + Noise(23f, 8f) * 3f * aliveness);
             torso.localScale = new Vector3(1f + bulk * 0.06f, 1f, 1f + bulk * 0.04f);
 
             // Subtracting torsoPitch counters the torso tilt, keeping the head level while the
             // body pitches.
-            head.localRotation = Quaternion.Euler(-torsoPitch + headPitchPose + tailPitch + Noise(35f, 3f) * 3f * aliveness, tailYaw, tailRoll);
+            head.localRotation = Quaternion.Euler(-torsoPitch + headPitchPose + headPitch + Noise(35f, 3f) * 3f * aliveness, headYaw, headRoll);
             // The jaw opening is capped at 48 degrees whatever the poses above request.
             jawOut = Mathf.Clamp(jawOut, 0f, 48f);
             jaw.localRotation = Quaternion.Euler(jawOut, 0f, 0f);
 
             float stable = Mathf.Lerp(1f, 0.7f, Mathf.Max(extC, extB * 0.5f));
             legFL.localRotation = Quaternion.Euler(legSpread - torsoPitch + Noise(28f, 4f) * 4f * aliveness, 0f, -8f * extC - 6f * backS);
-            legFR.localRotation = Quaternion.Euler(legBackA - torsoPitch + Noise(27f, 6f) * 4f * aliveness, 0f, 8f * extC);
+            legFR.localRotation = Quaternion.Euler(legFRPitch - torsoPitch + Noise(27f, 6f) * 4f * aliveness, 0f, 8f * extC);
             legFL.localScale = new Vector3(stable, 1f + (1.3f + backS) * extC, stable);
             legFR.localScale = new Vector3(stable, 1f + 1.3f * extC, stable);
             float backS2 = Mathf.Lerp(1f, 0.75f, extB);
             legBL.localRotation = Quaternion.Euler(legBackB, 0f, 0f);
-            legBR.localRotation = Quaternion.Euler(tailWave, 0f, 0f);
+            legBR.localRotation = Quaternion.Euler(legBRPitch, 0f, 0f);
             legBL.localScale = legBR.localScale = new Vector3(backS2, 1f + 1.6f * extB, backS2);
 
             tail.localRotation = Quaternion.Euler(Noise(9f, 40f) * 25f, Noise(7f, 41f) * 30f, 0f);

@@ -115,17 +115,17 @@ namespace CocoaBoss
 
         private static void BuildIsland(Transform root, int world)
         {
-            Transform magic = new GameObject("Island").transform;
-            magic.SetParent(root, false);
-            float sz = 13f;
+            Transform island = new GameObject("Island").transform;
+            island.SetParent(root, false);
+            float sz = ArenaSplit.ChasmHalf;
             // The ground collider is cut into three convex slabs at z = ±13. This lets the central
             // band be switched off on its own when the island splits, while each half keeps its
             // own collision.
-            northCollider = Slab(magic, world, "IslandCollisionNorth", sz, IslandRadius);
-            bandCollider = Slab(magic, world, "IslandCollisionBand", -sz, sz);
-            southCollider = Slab(magic, world, "IslandCollisionSouth", -IslandRadius, -sz);
+            northCollider = Slab(island, world, "IslandCollisionNorth", sz, IslandRadius);
+            bandCollider = Slab(island, world, "IslandCollisionBand", -sz, sz);
+            southCollider = Slab(island, world, "IslandCollisionSouth", -IslandRadius, -sz);
 
-            wholeIslandVisuals.AddRange(BuildIslandVisuals(magic, float.NegativeInfinity, float.PositiveInfinity, ""));
+            wholeIslandVisuals.AddRange(BuildIslandVisuals(island, float.NegativeInfinity, float.PositiveInfinity, ""));
         }
 
         /// <summary>
@@ -294,8 +294,8 @@ namespace CocoaBoss
         internal static void HideIslandVisuals()
         {
             foreach (var g in wholeIslandVisuals) if (g) g.SetActive(false);
-            Transform mg = Root ? Root.Find("Barrier") : null;
-            if (mg) foreach (Transform c in mg) if (c.name == "BarrierVisual") c.gameObject.SetActive(false);
+            Transform barrier = Root ? Root.Find("Barrier") : null;
+            if (barrier) foreach (Transform c in barrier) if (c.name == "BarrierVisual") c.gameObject.SetActive(false);
         }
 
         internal static void RestoreWholeIsland()
@@ -306,10 +306,10 @@ namespace CocoaBoss
             if (southCollider) southCollider.enabled = true;
             foreach (var c in barrierWalls) if (c) c.enabled = true;
 
-            Transform mg = Root ? Root.Find("Barrier") : null;
+            Transform barrier = Root ? Root.Find("Barrier") : null;
             // Removes the gapped fence built for the split halves, keeping only the original full
             // fence.
-            if (mg) foreach (Transform c in mg) if (c.name == "BarrierVisual" && c.gameObject != barrierVisual) Object.Destroy(c.gameObject);
+            if (barrier) foreach (Transform c in barrier) if (c.name == "BarrierVisual" && c.gameObject != barrierVisual) Object.Destroy(c.gameObject);
             if (barrierVisual) barrierVisual.SetActive(true);
         }
 
@@ -349,21 +349,21 @@ namespace CocoaBoss
             foreach (var g in wholeIslandVisuals) if (g) g.SetActive(false);
             if (bandCollider) bandCollider.enabled = false;
 
-            Transform magic = Root ? Root.Find("Island") : null;
+            Transform island = Root ? Root.Find("Island") : null;
             north = new GameObject("IslandNorthHalf").transform;
-            north.SetParent((bool)magic ? magic : Root, false);
+            north.SetParent(island ? island : Root, false);
             south = new GameObject("IslandSouthHalf").transform;
-            south.SetParent((bool)magic ? magic : Root, false);
+            south.SetParent(island ? island : Root, false);
             // The cuts at z = ±13 match the slab boundaries, so each half's visuals sit over its
             // collider.
-            BuildIslandVisuals(north, 13f, float.PositiveInfinity, "North");
-            BuildIslandVisuals(south, float.NegativeInfinity, -13f, "South");
+            BuildIslandVisuals(north, ArenaSplit.ChasmHalf, float.PositiveInfinity, "North");
+            BuildIslandVisuals(south, float.NegativeInfinity, -ArenaSplit.ChasmHalf, "South");
 
             if (barrierVisual) barrierVisual.SetActive(false);
-            Transform magic2 = Root ? Root.Find("Barrier") : null;
+            Transform barrier = Root ? Root.Find("Barrier") : null;
             // Fence segments with either end inside |z| ≤ 14.5 are dropped, which leaves the split
             // gap open. A post whose own end is kept still stands.
-            if (magic2) BuildBarrierVisual(magic2, (Vector3 p) => Mathf.Abs(p.z) > 14.5f);
+            if (barrier) BuildBarrierVisual(barrier, (Vector3 p) => Mathf.Abs(p.z) > 14.5f);
         }
 
         // ---- Barrier ----
@@ -374,8 +374,8 @@ namespace CocoaBoss
 
         private static void BuildBarrier(Transform root, int world)
         {
-            Transform magic = new GameObject("Barrier").transform;
-            magic.SetParent(root, false);
+            Transform barrier = new GameObject("Barrier").transform;
+            barrier.SetParent(root, false);
             barrierWalls.Clear();
 
             for (int i = 0; i < BarrierPosts; i++)
@@ -384,7 +384,7 @@ namespace CocoaBoss
                 Vector3 mid = (a + b) * 0.5f;
                 float len = (b - a).magnitude;
                 var wall = new GameObject("BarrierWall") { layer = world };
-                wall.transform.SetParent(magic, false);
+                wall.transform.SetParent(barrier, false);
                 // Scaling by 51.6 / 50.4 pushes each wall about 1.2 units outside the visible
                 // posts. The 30-unit lift centres the 64-tall box, so it spans from y = -2 to 62.
                 wall.transform.position = mid * (51.6f / BarrierPostR) + Vector3.up * 30f;
@@ -395,14 +395,12 @@ namespace CocoaBoss
                 col.size = new Vector3(2f, 64f, len + 1.2f);
                 barrierWalls.Add(col);
             }
-            barrierVisual = BuildBarrierVisual(magic, null);
+            barrierVisual = BuildBarrierVisual(barrier, null);
         }
 
         internal static void BarrierPost(int i, out Vector3 p, out Vector3 p2, out float h, out Quaternion rot)
         {
-            // The divisor 40 must stay equal to BarrierPosts. Otherwise the last segment will not
-            // close back onto post 0.
-            float a = i * Mathf.PI * 2f / 40f, b = (i + 1) * Mathf.PI * 2f / 40f;
+            float a = i * Mathf.PI * 2f / BarrierPosts, b = (i + 1) * Mathf.PI * 2f / BarrierPosts;
             p = new Vector3(Mathf.Cos(a) * BarrierPostR, 0, Mathf.Sin(a) * BarrierPostR);
             p2 = new Vector3(Mathf.Cos(b) * BarrierPostR, 0, Mathf.Sin(b) * BarrierPostR);
             // Post heights alternate between 3.4 and 4.2.
@@ -463,8 +461,8 @@ namespace CocoaBoss
 
         private static void BuildBeach(Transform root)
         {
-            Transform magic = new GameObject("CoronaDelMar").transform;
-            magic.SetParent(root, false);
+            Transform beach = new GameObject("CoronaDelMar").transform;
+            beach.SetParent(root, false);
             // One seeded stream feeds the whole backdrop in order, so reordering these sections
             // changes where every later prop lands.
             System.Random rng = new System.Random(42);
@@ -474,18 +472,18 @@ namespace CocoaBoss
             MeshBuilder sea = new MeshBuilder();
             sea.Disc(new Vector3(0, y - 1.4f, 0), Quaternion.identity, 4000f, Ocean, 64);
             sea.Box(new Vector3(0, y - 1.25f, 60f), new Vector3(3000f, 0.1f, 200f), Quaternion.identity, Shallows);
-            sea.Spawn("Ocean", magic, false);
+            sea.Spawn("Ocean", beach, false);
 
             // [1] Sand and the damp band
             MeshBuilder sand = new MeshBuilder();
             sand.Box(new Vector3(0, y - 3f, -270f), new Vector3(3000f, 6f, 460f), Quaternion.identity, Sand);
             sand.Box(new Vector3(0, y + 0.02f, -50f), new Vector3(3000f, 0.06f, 20f), Quaternion.identity, WetSand);
-            sand.Spawn("Sand", magic, false);
+            sand.Spawn("Sand", beach, false);
 
             // Foam lines
             for (int i = 0; i < 3; i++)
             {
-                var foam = new MeshBuilder().Box(Vector3.zero, new Vector3(3000f, 0.15f, 2.2f + i * 0.6f), Quaternion.identity, Foam).Spawn("Wave" + i, magic, false);
+                var foam = new MeshBuilder().Box(Vector3.zero, new Vector3(3000f, 0.15f, 2.2f + i * 0.6f), Quaternion.identity, Foam).Spawn("Wave" + i, beach, false);
                 foam.transform.localPosition = new Vector3(0, y - 1.1f, -32f + i * 16f);
                 // Each foam line gets its own offset so the waves do not move in step.
                 foam.AddComponent<WaveMover>().offset = i * 1.7f;
@@ -507,7 +505,7 @@ namespace CocoaBoss
                     bluffs.Box(hp + Vector3.up * 5f, new Vector3(s.x * 1.08f, 2f, s.z * 1.1f), Quaternion.identity, Roof);
                 }
             }
-            bluffs.Spawn("Bluffs", magic, false);
+            bluffs.Spawn("Bluffs", beach, false);
 
             // Left promontory, the back arch, and the jetty
             MeshBuilder point = new MeshBuilder();
@@ -524,7 +522,7 @@ namespace CocoaBoss
             point.Ellipsoid(arch + new Vector3(0, 38, 0), new Vector3(34, 10, 15), Quaternion.identity, Rock, 8, 12, 0.12f, 902);
             point.Ellipsoid(arch + new Vector3(70, 10, 40), new Vector3(9, 16, 9), Quaternion.identity, Rock, 7, 9, 0.2f, 903);
             point.Ellipsoid(arch + new Vector3(-80, 7, -30), new Vector3(7, 11, 8), Quaternion.identity, Rock, 7, 9, 0.2f, 904);
-            point.Spawn("JettyAndArch", magic, false);
+            point.Spawn("JettyAndArch", beach, false);
 
             // Palms
             MeshBuilder palms = new MeshBuilder();
@@ -547,7 +545,7 @@ namespace CocoaBoss
                     palms.Ellipsoid(prev + dir * 5 + Vector3.down * 1.5f, new Vector3(1.4f, 0.25f, 6), Quaternion.LookRotation(dir) * Quaternion.Euler(18, 0, 0), Palm, 4, 8);
                 }
             }
-            palms.Spawn("Palms", magic, false);
+            palms.Spawn("Palms", beach, false);
 
             // Lifeguard towers
             MeshBuilder tower = new MeshBuilder();
@@ -572,7 +570,7 @@ namespace CocoaBoss
                 tower.Cylinder(u + Vector3.up * 4.3f, Quaternion.identity, 4.2f, 0.15f, 1.4f,
                     Assets.Mat("Umbrella" + (i % 4), cols[i % 4], 0.2f), 10, caps: true);
             }
-            tower.Spawn("BeachProps", magic, false);
+            tower.Spawn("BeachProps", beach, false);
         }
 
         private static void EnsureLighting(Transform root)
@@ -703,8 +701,8 @@ namespace CocoaBoss
             if (coverRoot) Object.Destroy(coverRoot);
             coverBoxes.Clear();
             coverRoot = new GameObject(cosmic ? "CocoaCoverCosmic" : "CocoaCover");
-            GameObject magic = GameObject.Find("CocoaArena");
-            if (magic) coverRoot.transform.SetParent(magic.transform, false);
+            GameObject arena = GameObject.Find("CocoaArena");
+            if (arena) coverRoot.transform.SetParent(arena.transform, false);
             int world = LayerIndex.world.intVal;
             // The count is clamped to 0–24. Cosmic cover adds four pillars to the configured
             // count.

@@ -30,7 +30,7 @@ namespace CocoaBoss
                 // exactly one peer.
                 if (!body || !body.hasEffectiveAuthority) continue;
                 // Only bodies that fell through the floor get pulled back from the void.
-                if (body.footPosition.y > -30f) continue;
+                if (body.footPosition.y > CocoaArena.FallLimitY) continue;
                 // The summon checks run before the Cocoa check, so a summon that falls off is
                 // never given her spawn spot.
                 if (CocoaContent.PupBodyPrefab && body.bodyIndex == BodyCatalog.FindBodyIndex(CocoaContent.PupBodyPrefab)

@@ -85,8 +85,8 @@ namespace CocoaBoss
                 // Adds ±4% random pitch so repeats vary.
                 pitch *= 1f + ((float)rng.NextDouble() - 0.5f) * 0.08f;
                 // Equal-power pan.
-                float gl = Mathf.Cos((pan + 1f) * (float)Mathf.PI * 0.25f) * 1.4142f;
-                float gr = Mathf.Sin((pan + 1f) * (float)Mathf.PI * 0.25f) * 1.4142f;
+                float gl = Mathf.Cos((pan + 1f) * Mathf.PI * 0.25f) * 1.4142f;
+                float gr = Mathf.Sin((pan + 1f) * Mathf.PI * 0.25f) * 1.4142f;
                 gl = Mathf.Min(gl, 1f) * vol;
                 gr = Mathf.Min(gr, 1f) * vol;
 

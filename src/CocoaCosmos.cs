@@ -228,10 +228,10 @@ namespace CocoaBoss
             if (!bubble) return;
             var centre = body ? body.corePosition : transform.position;
             // The bubble's diameter is at least 1.4, and grows as 2.2 times the body radius.
-            float base01 = body ? Mathf.Max(1.4f, body.radius * 2.2f) : 2f;
+            float baseSize = body ? Mathf.Max(1.4f, body.radius * 2.2f) : 2f;
             float breathe = 1f + Mathf.Sin(Time.time * 3f) * 0.04f;
             bubble.transform.position = centre;
-            bubble.transform.localScale = Vector3.one * (base01 * breathe);
+            bubble.transform.localScale = Vector3.one * (baseSize * breathe);
             if (glow) glow.intensity = 1.2f + Mathf.Sin(Time.time * 4f) * 0.4f;
         }
 

@@ -261,9 +261,8 @@ namespace CocoaBoss.States
             if (!fired && fixedAge >= FireAt)
             {
                 fired = true;
-                // The orb starts 0.8 above the caster, the same number as its flight time in
-                // seconds.
-                from = transform.position + Vector3.up * Travel;
+                // The orb starts 0.8 above the caster.
+                from = transform.position + Vector3.up * 0.8f;
                 var team = teamComponent ? teamComponent.teamIndex : TeamIndex.Monster;
                 Color c = team == TeamIndex.Player ? new Color(0.4f, 1f, 0.9f) : new Color(1f, 0.45f, 0.3f);
                 try { orb = Fx.Orb(c, 0.7f, true); orb.transform.position = from; } catch { }

@@ -473,7 +473,7 @@ public class StonePlatform : MonoBehaviour
             int seg = 48;
             // The outer radius is scaled by 1/cos(pi/48) so the flat edges of the 48-gon, not its
             // corners, sit at 120 and cover the round rim.
-            float outerR = 120f / Mathf.Cos(Mathf.PI / seg);
+            float outerR = CocoaCosmos.PlatformRadius / Mathf.Cos(Mathf.PI / seg);
             for (int i = 0; i < seg; i++)
             {
                 float a = i * 2f * Mathf.PI / seg;

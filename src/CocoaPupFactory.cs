@@ -126,7 +126,7 @@ namespace CocoaBoss
                 new Vector3(0f, 4.3f, -0.4f) - CocoaModelData.Pivots[CocoaModelData.P.Torso].pos,
                 new Vector3(3.3f, 11f, 0f), true);
             var headHB = CocoaBodyFactory.MakeHurtBox("HurtboxHead", rig.parts[CocoaModelData.P.Head], healthComponent, hbGroup, 1, false,
-                new Vector3(0f, 8.4f, TurretHeight) - CocoaModelData.Pivots[CocoaModelData.P.Head].pos,
+                new Vector3(0f, 8.4f, 4.6f) - CocoaModelData.Pivots[CocoaModelData.P.Head].pos,
                 new Vector3(3.2f, 0f, 0f), false);
             hbGroup.hurtBoxes = new[] { torsoHB, headHB };
             hbGroup.mainHurtBox = torsoHB;

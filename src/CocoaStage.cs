@@ -86,12 +86,12 @@ namespace CocoaBoss
             // The flag is set before spawning, so a failed spawn still counts as this stage's
             // portal.
             portalSpawned = true;
-            var dir = (tp.transform.position + tp.transform.right * 9f)
+            var castFrom = (tp.transform.position + tp.transform.right * 9f)
                       + Vector3.up * 25f;
             Vector3 pos;
             // Casts down from 25 above a point 9 units to the teleporter's right, up to 60 units,
             // to land the portal on the ground. On a miss it uses the point at teleporter height.
-            if (Physics.Raycast(dir, Vector3.down, out var hit, 60f, LayerIndex.world.mask))
+            if (Physics.Raycast(castFrom, Vector3.down, out var hit, 60f, LayerIndex.world.mask))
                 pos = hit.point;
             else
                 pos = tp.transform.position + tp.transform.right * 9f;

@@ -122,17 +122,17 @@ namespace CocoaBoss
             Material glow = Assets.Mat("MechaNozzleGlow", new Color(1f, 0.6f, 0.25f), 0.5f, new Color(1f, 0.55f, 0.2f), 6f);
 
             // One rocket booster per leg.
-            var wheels = new[] { (legFL, CocoaModelData.P.LegFL), (legFR, CocoaModelData.P.LegFR), (legBL, CocoaModelData.P.LegBL), (legBR, CocoaModelData.P.LegBR) };
-            foreach (var (wheel, key) in wheels)
+            var legs = new[] { (legFL, CocoaModelData.P.LegFL), (legFR, CocoaModelData.P.LegFR), (legBL, CocoaModelData.P.LegBL), (legBR, CocoaModelData.P.LegBR) };
+            foreach (var (leg, key) in legs)
             {
-                if (!wheel) continue;
-                Vector3 wc = CocoaModelData.Pivots[key].pos;
-                Vector3 local = new Vector3(wc.x, 0.55f, wc.z + 0.25f);
+                if (!leg) continue;
+                Vector3 pivot = CocoaModelData.Pivots[key].pos;
+                Vector3 local = new Vector3(pivot.x, 0.55f, pivot.z + 0.25f);
                 Transform pod = new GameObject("RocketBooster").transform;
-                pod.SetParent(wheel, false);
+                pod.SetParent(leg, false);
                 // The booster's position is given in model space and then made relative to the
-                // wheel pivot, because the pod is a child of the wheel.
-                pod.localPosition = local - wc;
+                // leg pivot, because the pod is a child of the leg.
+                pod.localPosition = local - pivot;
 
                 MeshBuilder m = new MeshBuilder();
                 m.Cylinder(new Vector3(0f, -0.9f, 0f), Quaternion.identity, 1.5f, 1.4f, 2f, steel, 18, true);

@@ -89,7 +89,7 @@ namespace CocoaBoss.States
                 Safe(() =>
                 {
                     Vfx.Burst(HitPos + Vector3.up * 1.5f, CosmicFx.Pastel, Color.white, 70,
-                        new Vector2(8f, 22f), new Vector2(0.4f, EndAt), new Vector2(ArriveAt, 0.7f));
+                        new Vector2(8f, 22f), new Vector2(0.4f, 1.2f), new Vector2(0.3f, 0.7f));
                     Vfx.Flash(HitPos + Vector3.up * 2f, CosmicFx.Pastel, 30f, 6f, 0.4f);
                 });
                 Util.PlaySound("Play_merc_sword_impact", gameObject);
@@ -253,7 +253,7 @@ namespace CocoaBoss.States
                         // The short delay lets the flared beam show for a moment before it goes.
                         Destroy(lines[i].gameObject, 0.15f);
                     }
-                    Vfx.Burst(b + Vector3.down * airDrop, CosmicFx.Pastel, Color.white, 30, new Vector2(4f, 12f), new Vector2(Step, Lead), new Vector2(Step, 0.6f));
+                    Vfx.Burst(b + Vector3.down * airDrop, CosmicFx.Pastel, Color.white, 30, new Vector2(4f, 12f), new Vector2(0.3f, 0.8f), new Vector2(0.3f, 0.6f));
                 });
                 Util.PlaySound("Play_merc_m2_uppercut", gameObject);
                 // Damage runs on the server only. Authority and clients just move and draw.

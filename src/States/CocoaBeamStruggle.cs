@@ -224,13 +224,13 @@ namespace CocoaBoss.States
                     if (!charge)
                     {
                         charge = CosmicFx.Ball(mouth);
-                        Vfx.Converge(mouth, Blue, Color.white, 18f, FlyTime);
+                        Vfx.Converge(mouth, Blue, Color.white, 18f, ChargeEnd - FlyTime);
                     }
 
                     charge.transform.position = mouth;
                     // Grows from 0.5 to 4 across the FlyTime to ChargeEnd window; e.g. age 3.75
                     // gives size 2.25.
-                    charge.size = Mathf.Lerp(0.5f, 4f, (age - FlyTime) / FlyTime);
+                    charge.size = Mathf.Lerp(0.5f, 4f, (age - FlyTime) / (ChargeEnd - FlyTime));
                 }
                 return;
             }
@@ -259,7 +259,7 @@ namespace CocoaBoss.States
 
             // The clash point follows the balance read back from her health
             // fraction, smoothed toward it.
-            float target = (bool)healthComponent ? CocoaPhaseController.SFromFrac(healthComponent.combinedHealthFraction) : 0.5f;
+            float target = healthComponent ? CocoaPhaseController.SFromFrac(healthComponent.combinedHealthFraction) : 0.5f;
             if (won)
             {
                 target = 1f;

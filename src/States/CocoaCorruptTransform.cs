@@ -21,7 +21,7 @@ namespace CocoaBoss.States
         /// ReturnAt works out to 2 + 8 * 0.4 = 5.2 s, which is after the last blink and before
         /// CorruptAt (6.0), so the boss holds at the top for about 0.8 s before the switch.
         /// </summary>
-        const float ReturnAt = RiseEnd + 8 * BlinkEvery;  // back at the top, the cover sinks
+        const float ReturnAt = RiseEnd + Blinks * BlinkEvery;  // back at the top, the cover sinks
         const int Blinks = 8;
 
         static readonly Color Toxic = new Color(0.4f, 1f, 0.3f);

@@ -109,9 +109,9 @@ namespace CocoaBoss.States
                 // While charging, the aim turns at up to 160 degrees a second and almost snaps to
                 // the target. Once firing it slows to 28 degrees a second, so players can outrun
                 // the beam.
-                float rate = (firing ? 28f : Range) * Mathf.Deg2Rad * Time.fixedDeltaTime;
+                float rate = (firing ? 28f : 160f) * Mathf.Deg2Rad * Time.fixedDeltaTime;
                 aimDir = Vector3.RotateTowards(aimDir, want, rate, 0f).normalized;
-                FaceTowards(transform.position + aimDir, firing ? 28f : Range);
+                FaceTowards(transform.position + aimDir, firing ? 28f : 160f);
             }
             if (Anim) Anim.beamCharge = firing ? 1f : charge;
 

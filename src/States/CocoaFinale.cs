@@ -110,15 +110,12 @@ namespace CocoaBoss.States
             else if (t < DiveStart) pos = top + Vector3.up * Mathf.Sin(t * 2f) * 0.6f;
             else if (t < DiveEnd)
             {
-                // Dive progress is (t - DiveStart) / DiveStart, so the span is divided by 7.5 s,
-                // not by the 7.5 s dive window, and u reaches 1 exactly at DiveEnd (15 - 7.5 =
-                // 7.5). E.g. at t = 11.25, u = 0.5.
-                float u01 = (t - DiveStart) / DiveStart;
+                float u01 = (t - DiveStart) / (DiveEnd - DiveStart);
                 // Smoothstep the raw progress, then blend 35% smoothed with 65% linear so the
                 // descent eases in and out only slightly. At u = 0.5 both parts give 0.5, so the
                 // midpoint is unchanged.
                 u01 = u01 * u01 * (3f - 2f * u01);
-                u01 = u01 * 0.35f + (t - DiveStart) / DiveStart * 0.65f;
+                u01 = u01 * 0.35f + (t - DiveStart) / (DiveEnd - DiveStart) * 0.65f;
                 pos = DivePoint(u01);
                 // The heading comes from a point slightly ahead on the spiral. DivePoint clamps u,
                 // so near the end both samples can coincide, and the sqrMagnitude checks keep a
@@ -611,7 +608,7 @@ namespace CocoaBoss.States
             StopMoving();
 
             Vector3 pos;
-            if (t < 2.0f) pos = Vector3.Lerp(start, top, Mathf.SmoothStep(0, 1, t / 2.0f));
+            if (t < RiseTime) pos = Vector3.Lerp(start, top, Mathf.SmoothStep(0, 1, t / RiseTime));
             else if (t < HealedAt) pos = top + Vector3.up * Mathf.Sin(t * 3f) * 0.4f; // hover + bob
             else pos = Vector3.Lerp(top, ground, Mathf.SmoothStep(0, 1, (t - HealedAt) / DescendTime));
             if (isAuthority && characterMotor)
@@ -623,9 +620,9 @@ namespace CocoaBoss.States
 
             if (Anim)
             {
-                if (t < 2.0f) Anim.spinSpeed = Mathf.Lerp(0f, 180f, t / 2.0f);
-                else if (t < TransformAt) Anim.spinSpeed = Mathf.Lerp(180f, 1800f, Mathf.Pow((t - 2f) / SpinTime, 1.6f));
-                else if (t < HealedAt) Anim.spinSpeed = Mathf.Lerp(900f, 0f, (t - TransformAt) / 2.0f);
+                if (t < RiseTime) Anim.spinSpeed = Mathf.Lerp(0f, 180f, t / RiseTime);
+                else if (t < TransformAt) Anim.spinSpeed = Mathf.Lerp(180f, 1800f, Mathf.Pow((t - RiseTime) / SpinTime, 1.6f));
+                else if (t < HealedAt) Anim.spinSpeed = Mathf.Lerp(900f, 0f, (t - TransformAt) / HealTime);
                 else Anim.spinSpeed = 0f;
             }
 

@@ -121,9 +121,8 @@ namespace CocoaBoss.States
             if (meteor && !compressed)
             {
                 float f = Mathf.Clamp01((t - MeteorStart) / (MeteorArrive - MeteorStart));
-                // CatchTime, 2.4, is reused as the easing exponent: fast at first, slowing into
-                // the hold point.
-                float fEase = 1f - Mathf.Pow(1f - f, CatchTime);
+                // Fast at first, slowing into the hold point.
+                float fEase = 1f - Mathf.Pow(1f - f, 2.4f);
                 // The meteor shakes only once it has arrived, while it is compressing.
                 meteor.transform.position = Vector3.Lerp(meteorFrom, HoldPoint, fEase) + Random.insideUnitSphere * (f >= 1f ? 0.3f : 0f);
                 if (t >= MeteorArrive) meteor.Compress(Mathf.Clamp01((t - MeteorArrive) / (CompressEnd - MeteorArrive)));
@@ -181,7 +180,7 @@ namespace CocoaBoss.States
                     if (!caught[i]) continue;
                 }
                 float f = Mathf.Clamp01((t - t0) / CatchTime);
-                float fEase = 1f - Mathf.Pow(1f - f, CatchTime);
+                float fEase = 1f - Mathf.Pow(1f - f, 2.4f);
                 // Each piece eases from its sky point into its moving orbit slot, so it arrives
                 // already circling.
                 caught[i].transform.position = Vector3.Lerp(caughtFrom[i], OrbitPoint(top, i, t), fEase);

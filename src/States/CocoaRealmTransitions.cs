@@ -87,7 +87,7 @@ namespace CocoaBoss.States
         /// on clients.
         /// </summary>
         public override void OnSerialize(NetworkWriter w) { base.OnSerialize(w); w.Write((byte)Index); w.Write((byte)Number); w.Write((byte)Total); }
-        public override void OnDeserialize(NetworkReader r) { base.OnDeserialize(r); Index = (int)r.ReadByte(); Number = (int)r.ReadByte(); Total = (int)r.ReadByte(); }
+        public override void OnDeserialize(NetworkReader r) { base.OnDeserialize(r); Index = r.ReadByte(); Number = r.ReadByte(); Total = r.ReadByte(); }
 
         private Realm Realm => Gauntlet.Get(Index);
 

@@ -15,7 +15,7 @@ public class CocoaSpawn : CocoaBaseState
     public override void OnEnter()
     {
         base.OnEnter();
-        Anim?.SetPose(CocoaAnimator.Pose.Bark, 3f, 0.5f);
+        Anim?.SetPose(CocoaAnimator.Pose.Bark, Duration, 0.5f);
         // Only the server adds the buff. It lasts exactly Duration, so invulnerability ends when
         // the state hands off.
         if (NetworkServer.active) characterBody.AddTimedBuff(RoR2.RoR2Content.Buffs.HiddenInvincibility, Duration);

@@ -80,7 +80,7 @@ namespace CocoaBoss.States
                 absorbing = true;
                 Anim?.SetPose(CocoaAnimator.Pose.AuraFarm, 999f);
                 Safe(() => CocoaCosmos.AbsorbUniverse(transform.position, AbsorbTime));
-                Safe(() => ArenaSplit.Shake(AbsorbTime, 1f));
+                Safe(() => ArenaSplit.Shake(5f, 1f));
                 Util.PlaySound("Play_moonBrother_phase4_transition", gameObject);
             }
 
