@@ -342,19 +342,19 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			return;
 		}
 		float combinedHealthFraction = health.combinedHealthFraction;
-		int num = ModConfig.TestStartPhase.Value;
+		int startStage = ModConfig.TestStartPhase.Value;
 		// Test start: while the stage is below the configured start stage, each idle moment in the
 		// main state queues another transition and clears the lockout, so the fight fast-forwards.
-		if (StageIndex < num && !transforming && bodyMachine && bodyMachine.state is States.CocoaMain)
+		if (StageIndex < startStage && !transforming && bodyMachine && bodyMachine.state is States.CocoaMain)
 		{
 			pendingTransform = true;
 			phase3UnlockTime = 0f;
 		}
-		if (num >= 6 && finaleResting && !banishRequested)
+		if (startStage >= 6 && finaleResting && !banishRequested)
 		{
 			RequestBanish(null);
 		}
-		if (num >= 8 && struggle)
+		if (startStage >= 8 && struggle)
 		{
 			pushes.Enqueue(Time.time);
 		}
@@ -551,8 +551,8 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		}
 		// Remaining health above the floor for this phase, e.g. 10000 max at a 0.5 floor with 5300
 		// left gives 300 of headroom.
-		float num = health.fullCombinedHealth * Floor;
-		float headroom = health.combinedHealth - num;
+		float floorHealth = health.fullCombinedHealth * Floor;
+		float headroom = health.combinedHealth - floorHealth;
 		// Within 1 point of the floor the hit is dropped entirely and the phase change is queued,
 		// unless the phase 3 lockout is still running.
 		if (headroom <= 1f)
@@ -602,8 +602,8 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		// Floor expressed in raw health: shield and barrier count toward the combined floor, so
 		// they are subtracted, and the result is never below 1. With 10000 full, a 0.3 floor and
 		// 500 shield, health may not drop under 2500.
-		float num = Mathf.Max(1f, hc.fullCombinedHealth * active.Floor - hc.shield - hc.barrier);
-		if (value >= num)
+		float floorHealth = Mathf.Max(1f, hc.fullCombinedHealth * active.Floor - hc.shield - hc.barrier);
+		if (value >= floorHealth)
 		{
 			return value;
 		}
@@ -611,19 +611,19 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		{
 			active.pendingTransform = true;
 		}
-		return num;
+		return floorHealth;
 	}
 
 	private void LateUpdate()
 	{
 		if (NetworkServer.active && HasFloor && health && health.alive)
 		{
-			float num = health.fullCombinedHealth * Floor;
+			float floorHealth = health.fullCombinedHealth * Floor;
 			// The 1-point slack keeps rounding noise from causing a heal every frame; only a real
 			// breach below the floor is healed back up to it.
-			if (health.combinedHealth < num - 1f)
+			if (health.combinedHealth < floorHealth - 1f)
 			{
-				health.Heal(num - health.combinedHealth, default(ProcChainMask), nonRegen: false);
+				health.Heal(floorHealth - health.combinedHealth, default(ProcChainMask), nonRegen: false);
 			}
 		}
 	}
@@ -633,18 +633,18 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		bool crawl = false;
 		if (phase == 4 && bodyMachine && bodyMachine.state is States.CocoaMain)
 		{
-			float num = float.MaxValue;
+			float nearest = float.MaxValue;
 			foreach (TeamComponent teamMember in TeamComponent.GetTeamMembers(TeamIndex.Player))
 			{
 				CharacterBody characterBody = (teamMember ? teamMember.body : null);
 				if (characterBody && characterBody.healthComponent && characterBody.healthComponent.alive)
 				{
-					Vector3 vector = characterBody.corePosition - base.transform.position;
-					vector.y = 0f;
-					num = Mathf.Min(num, vector.magnitude);
+					Vector3 toPlayer = characterBody.corePosition - base.transform.position;
+					toPlayer.y = 0f;
+					nearest = Mathf.Min(nearest, toPlayer.magnitude);
 				}
 			}
-			crawl = num > CrawlDistance;
+			crawl = nearest > CrawlDistance;
 		}
 		if (crawl != crawling)
 		{
@@ -799,19 +799,19 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		turretsCleared = false;
 		turretsStartedAt = Time.time;
 		turrets.Clear();
-		int num = Mathf.Clamp(ModConfig.TurretCount.Value, 0, 40);
-		for (int i = 0; i < num; i++)
+		int turretCount = Mathf.Clamp(ModConfig.TurretCount.Value, 0, 40);
+		for (int i = 0; i < turretCount; i++)
 		{
 			// Turrets are spaced evenly on a 106-unit ring starting at 90 degrees, so 4 turrets
 			// sit at 90, 180, 270 and 360 degrees. The max(1, n) guards against dividing by zero.
-			float f = (i * 360f / Mathf.Max(1, num) + 90f) * (MathF.PI / 180f);
-			Vector3 vector = CocoaArena.Center + new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * 106f;
-			vector.y = CocoaArena.Center.y + 2.3f + 0.3f;
+			float f = (i * 360f / Mathf.Max(1, turretCount) + 90f) * (MathF.PI / 180f);
+			Vector3 pos = CocoaArena.Center + new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * 106f;
+			pos.y = CocoaArena.Center.y + 2.3f + 0.3f;
 			CharacterMaster characterMaster = new MasterSummon
 			{
 				masterPrefab = CocoaContent.TurretMasterPrefab,
-				position = vector,
-				rotation = Quaternion.LookRotation(new Vector3(CocoaArena.Center.x - vector.x, 0f, CocoaArena.Center.z - vector.z)),
+				position = pos,
+				rotation = Quaternion.LookRotation(new Vector3(CocoaArena.Center.x - pos.x, 0f, CocoaArena.Center.z - pos.z)),
 				ignoreTeamMemberLimit = true,
 				teamIndexOverride = TeamIndex.Monster,
 				useAmbientLevel = true
@@ -894,12 +894,12 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		GauntletHost component = GetComponent<GauntletHost>();
 		// Encodes stage times 100 plus the gauntlet step, so each gauntlet step logs as its own
 		// stage.
-		int num = StageIndex * 100 + ((phase == GauntletPhase && component) ? component.Step : 0);
-		if (num != testStage)
+		int stage = StageIndex * 100 + ((phase == GauntletPhase && component) ? component.Step : 0);
+		if (stage != testStage)
 		{
-			testStage = num;
+			testStage = stage;
 			testStageSince = Time.time;
-			Log.Info($"[autotest] stage {num} (phase {phase}, state {((bodyMachine && bodyMachine.state != null) ? bodyMachine.state.GetType().Name : "none")}, health {health.combinedHealthFraction:P0})");
+			Log.Info($"[autotest] stage {stage} (phase {phase}, state {((bodyMachine && bodyMachine.state != null) ? bodyMachine.state.GetType().Name : "none")}, health {health.combinedHealthFraction:P0})");
 		}
 		float sinceStage = Time.time - testStageSince;
 		foreach (PlayerCharacterMasterController instance in PlayerCharacterMasterController.instances)
@@ -979,9 +979,9 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			int players = Mathf.Max(1, Run.instance ? Run.instance.participatingPlayerCount : 1);
 			// Horde size grows with each player beyond the first and is split over 3 bursts, 5
 			// seconds apart, rounded up, e.g. 10 pups gives 4 per burst.
-			int num = Mathf.Max(1, ModConfig.HordeSize.Value + ModConfig.HordePerExtraPlayer.Value * (players - 1));
+			int hordeSize = Mathf.Max(1, ModConfig.HordeSize.Value + ModConfig.HordePerExtraPlayer.Value * (players - 1));
 			hordeBurstsLeft = 3;
-			hordePerBurst = Mathf.CeilToInt(num / 3f);
+			hordePerBurst = Mathf.CeilToInt(hordeSize / 3f);
 			hordeNextBurst = Time.time;
 			hordeStartedAt = Time.time;
 			hordeActive = true;
@@ -1034,15 +1034,15 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 			return;
 		}
 		float f = UnityEngine.Random.Range(0f, MathF.PI * 2f);
-		float num = UnityEngine.Random.Range(20f, 43f);
-		Vector3 vector = CocoaArena.Center + new Vector3(Mathf.Cos(f) * num, 0f, Mathf.Sin(f) * num);
-		vector = ArenaSplit.OffChasm(vector, 5f);
-		vector.y = CocoaArena.Center.y + 1.5f + 0.3f;
+		float distance = UnityEngine.Random.Range(20f, 43f);
+		Vector3 pos = CocoaArena.Center + new Vector3(Mathf.Cos(f) * distance, 0f, Mathf.Sin(f) * distance);
+		pos = ArenaSplit.OffChasm(pos, 5f);
+		pos.y = CocoaArena.Center.y + 1.5f + 0.3f;
 		CharacterMaster characterMaster = new MasterSummon
 		{
 			masterPrefab = CocoaContent.PupMasterPrefab,
-			position = vector,
-			rotation = Quaternion.LookRotation(-new Vector3(vector.x, 0f, vector.z).normalized + Vector3.forward * 0.001f),
+			position = pos,
+			rotation = Quaternion.LookRotation(-new Vector3(pos.x, 0f, pos.z).normalized + Vector3.forward * 0.001f),
 			ignoreTeamMemberLimit = true,
 			teamIndexOverride = TeamIndex.Monster,
 			useAmbientLevel = true
@@ -1063,11 +1063,11 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		});
 		// One treat per player, at least one, plus the configured extras, spread evenly around a
 		// random start angle with 15 degrees of jitter.
-		int num = Mathf.Max(1, PlayerCharacterMasterController.instances.Count) + ModConfig.ExtraTreats.Value;
+		int treats = Mathf.Max(1, PlayerCharacterMasterController.instances.Count) + ModConfig.ExtraTreats.Value;
 		float startAngle = UnityEngine.Random.Range(0f, 360f);
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < treats; i++)
 		{
-			float f = (startAngle + i * 360f / num + UnityEngine.Random.Range(-15f, 15f)) * (MathF.PI / 180f);
+			float f = (startAngle + i * 360f / treats + UnityEngine.Random.Range(-15f, 15f)) * (MathF.PI / 180f);
 			float radius = UnityEngine.Random.Range(22f, 45f);
 			Vector3 pos = center + new Vector3(Mathf.Cos(f) * radius, 1.8f, Mathf.Sin(f) * radius);
 			pos = ArenaSplit.OffChasm(pos, 4f);
@@ -1106,10 +1106,10 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		if (NetworkServer.active && isBarking && stopReason == StopReason.None)
 		{
 			stopReason = reason;
-			string text = (by ? by.GetUserName() : "Someone");
+			string byName = (by ? by.GetUserName() : "Someone");
 			Chat.SimpleChatMessage simpleChatMessage = new Chat.SimpleChatMessage();
 			simpleChatMessage.baseToken = ((reason == StopReason.Pet) ? "COCOA_PET_MESSAGE" : "COCOA_TREAT_MESSAGE");
-			simpleChatMessage.paramTokens = new string[1] { text };
+			simpleChatMessage.paramTokens = new string[1] { byName };
 			Chat.SendBroadcastChat(simpleChatMessage);
 		}
 	}
@@ -1178,17 +1178,17 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 
 	public void ClearGas(Vector3 around, float radius)
 	{
-		for (int num = gas.Count - 1; num >= 0; num--)
+		for (int i = gas.Count - 1; i >= 0; i--)
 		{
-			CocoaGasCloud cocoaGasCloud = gas[num];
+			CocoaGasCloud cocoaGasCloud = gas[i];
 			if (!cocoaGasCloud)
 			{
-				gas.RemoveAt(num);
+				gas.RemoveAt(i);
 			}
 			else if ((cocoaGasCloud.transform.position - around).sqrMagnitude <= radius * radius)
 			{
 				NetworkServer.Destroy(cocoaGasCloud.gameObject);
-				gas.RemoveAt(num);
+				gas.RemoveAt(i);
 			}
 		}
 	}
@@ -1197,16 +1197,16 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 	{
 		float time = Time.time;
 		float fixedDeltaTime = Time.fixedDeltaTime;
-		for (int num = gas.Count - 1; num >= 0; num--)
+		for (int i = gas.Count - 1; i >= 0; i--)
 		{
-			if (!gas[num])
+			if (!gas[i])
 			{
-				gas.RemoveAt(num);
+				gas.RemoveAt(i);
 			}
-			else if (time >= gas[num].expireAt)
+			else if (time >= gas[i].expireAt)
 			{
-				NetworkServer.Destroy(gas[num].gameObject);
-				gas.RemoveAt(num);
+				NetworkServer.Destroy(gas[i].gameObject);
+				gas.RemoveAt(i);
 			}
 		}
 		float gasRadius = ModConfig.GasRadius.Value;
@@ -1219,14 +1219,14 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 				continue;
 			}
 			bool inGas = false;
-			foreach (CocoaGasCloud item in gas)
+			foreach (CocoaGasCloud cloud in gas)
 			{
-				if (item)
+				if (cloud)
 				{
-					Vector3 vector = characterBody.footPosition - item.transform.position;
+					Vector3 offset = characterBody.footPosition - cloud.transform.position;
 					// A player is in gas when within 6 units vertically and within the gas radius
 					// plus their own radius horizontally.
-					if (!(Mathf.Abs(vector.y) >= 6f) && !(new Vector2(vector.x, vector.z).sqrMagnitude > (gasRadius + characterBody.radius) * (gasRadius + characterBody.radius)))
+					if (!(Mathf.Abs(offset.y) >= 6f) && !(new Vector2(offset.x, offset.z).sqrMagnitude > (gasRadius + characterBody.radius) * (gasRadius + characterBody.radius)))
 					{
 						inGas = true;
 						break;
@@ -1268,30 +1268,30 @@ public class CocoaPhaseController : MonoBehaviour, IOnIncomingDamageServerReceiv
 		infectionTick = 0.5f;
 		// Expired or dead entries are collected first and removed after the loop, because removing
 		// while enumerating the dictionary would throw.
-		List<CharacterBody> list = new List<CharacterBody>();
-		foreach (KeyValuePair<CharacterBody, float> item2 in infectedUntil)
+		List<CharacterBody> ended = new List<CharacterBody>();
+		foreach (KeyValuePair<CharacterBody, float> entry in infectedUntil)
 		{
-			CharacterBody key = item2.Key;
-			if (!key || !key.healthComponent || !key.healthComponent.alive || time >= item2.Value)
+			CharacterBody infected = entry.Key;
+			if (!infected || !infected.healthComponent || !infected.healthComponent.alive || time >= entry.Value)
 			{
-				list.Add(key);
+				ended.Add(infected);
 				continue;
 			}
-			key.healthComponent.TakeDamage(new DamageInfo
+			infected.healthComponent.TakeDamage(new DamageInfo
 			{
 				attacker = base.gameObject,
 				inflictor = base.gameObject,
-				position = key.corePosition,
+				position = infected.corePosition,
 				crit = false,
 				procCoefficient = 0f,
-				damage = key.healthComponent.fullCombinedHealth * ModConfig.InfectionDamagePercentPerSecond.Value / 100f * 0.5f,
+				damage = infected.healthComponent.fullCombinedHealth * ModConfig.InfectionDamagePercentPerSecond.Value / 100f * 0.5f,
 				damageColorIndex = DamageColorIndex.WeakPoint,
 				damageType = DamageType.BypassArmor | DamageType.BypassBlock
 			});
 		}
-		foreach (CharacterBody item3 in list)
+		foreach (CharacterBody infected in ended)
 		{
-			infectedUntil.Remove(item3);
+			infectedUntil.Remove(infected);
 		}
 	}
 
