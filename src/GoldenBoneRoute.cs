@@ -49,7 +49,7 @@ namespace CocoaBoss
             // Raised 1.6 units so the bone isn't buried in the ground at the node.
             var bone = Object.Instantiate(CocoaContent.GoldenBonePrefab, spot.Value + Vector3.up * 1.6f, Quaternion.identity);
             NetworkServer.Spawn(bone);
-            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "COCOA_GOLDEN_BONE_HINT" });
+            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = Tokens.GoldenBoneHint });
             Log.Info($"Golden Bone placed at {spot.Value}.");
         }
 
@@ -86,7 +86,7 @@ namespace CocoaBoss
             BoneFound = true;
             Chat.SendBroadcastChat(new Chat.SimpleChatMessage
             {
-                baseToken = "COCOA_GOLDEN_BONE_FOUND",
+                baseToken = Tokens.GoldenBoneFound,
                 paramTokens = new[] { by ? by.GetUserName() : "Someone" },
             });
             var tp = TeleporterInteraction.instance;
@@ -279,7 +279,7 @@ namespace CocoaBoss
             visual.localPosition = Vector3.up * (Mathf.Sin(Time.time * 2f + phase) * 0.3f);
         }
 
-        public string GetContextString(Interactor activator) => Language.GetString("COCOA_GOLDEN_BONE_CONTEXT");
+        public string GetContextString(Interactor activator) => Language.GetString(Tokens.GoldenBoneContext);
         public Interactability GetInteractability(Interactor activator)
             => taken ? Interactability.Disabled : Interactability.Available;
 

@@ -203,9 +203,9 @@ namespace CocoaBoss
             if (msPortal)
             {
                 CocoaContent.EntryPortalPrefab = PrefabAPI.InstantiateClone(msPortal, "CocoaEntryPortal");
-                SetContext(CocoaContent.EntryPortalPrefab, "COCOA_PORTAL_CONTEXT");
+                SetContext(CocoaContent.EntryPortalPrefab, Tokens.PortalContext);
                 CocoaContent.FinishPortalPrefab = PrefabAPI.InstantiateClone(msPortal, "CocoaFinishPortal");
-                SetContext(CocoaContent.FinishPortalPrefab, "COCOA_FINISH_CONTEXT");
+                SetContext(CocoaContent.FinishPortalPrefab, Tokens.FinishContext);
                 var exit = CocoaContent.FinishPortalPrefab.GetComponent<SceneExitController>();
                 // Removes the stage-exit behaviour so activating this portal ends the run through
                 // FinishRunPortal instead of changing scene. DestroyImmediate is used because the
@@ -216,7 +216,7 @@ namespace CocoaBoss
             if (shopPortal)
             {
                 CocoaContent.ContinuePortalPrefab = PrefabAPI.InstantiateClone(shopPortal, "CocoaContinuePortal");
-                SetContext(CocoaContent.ContinuePortalPrefab, "COCOA_CONTINUE_CONTEXT");
+                SetContext(CocoaContent.ContinuePortalPrefab, Tokens.ContinueContext);
                 var exit = CocoaContent.ContinuePortalPrefab.GetComponent<SceneExitController>();
                 // Setting useRunNextStageScene makes the run pick the next stage, and the fixed
                 // destination is cleared so it isn't used.
@@ -281,7 +281,7 @@ namespace CocoaBoss
     {
         private void Awake() { gameObject.AddComponent<FollowCocoa>(); }
 
-        public string GetContextString(Interactor activator) => Language.GetString("COCOA_PET_CONTEXT");
+        public string GetContextString(Interactor activator) => Language.GetString(Tokens.PetContext);
 
         public Interactability GetInteractability(Interactor activator)
         {
@@ -344,7 +344,7 @@ namespace CocoaBoss
             return (sm && sm.state is CocoaGrabHold hold) ? hold.Victim : null;
         }
 
-        public string GetContextString(Interactor activator) => Language.GetString("COCOA_DISCOMBOBULATE_CONTEXT");
+        public string GetContextString(Interactor activator) => Language.GetString(Tokens.DiscombobulateContext);
 
         public Interactability GetInteractability(Interactor activator)
         {
@@ -429,7 +429,7 @@ namespace CocoaBoss
             return sm && sm.state is CocoaBeamStruggle beam && beam.Firing;
         }
 
-        public string GetContextString(Interactor activator) => Language.GetString("COCOA_BEAM_CONTEXT");
+        public string GetContextString(Interactor activator) => Language.GetString(Tokens.BeamContext);
 
         public Interactability GetInteractability(Interactor activator)
         {

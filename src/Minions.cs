@@ -51,7 +51,7 @@ namespace CocoaBoss
 
         static GameObject Build(string name, MinionKind kind, float healthMul, float speed)
         {
-            var body = CocoaPupFactory.BuildBody(name, "COCOA_MINION_NAME", Scale, Radius, Height,
+            var body = CocoaPupFactory.BuildBody(name, Tokens.MinionName, Scale, Radius, Height,
                 ModConfig.MinionHealth.Value * healthMul, ModConfig.MinionDamage.Value, speed,
                 typeof(PupSpawn), typeof(MinionMain));
             body.AddComponent<MinionTag>().kind = kind;

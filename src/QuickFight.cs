@@ -88,7 +88,7 @@ namespace CocoaBoss
             // Label + hover description come from this mod's language files.
             LanguageTextMeshController lbl = go.GetComponentInChildren<LanguageTextMeshController>(true);
             if (lbl)
-                lbl.token = "COCOA_QUICKFIGHT_BUTTON";
+                lbl.token = Tokens.QuickFightButton;
             HGButton hg = go.GetComponent<HGButton>();
             if (hg)
             {
@@ -97,7 +97,7 @@ namespace CocoaBoss
                 System.Reflection.FieldInfo hoverToken = typeof(HGButton).GetField("hoverToken",
                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                 if (hoverToken != null && hoverToken.FieldType == typeof(string))
-                    hoverToken.SetValue(hg, "COCOA_QUICKFIGHT_DESC");
+                    hoverToken.SetValue(hg, Tokens.QuickFightDesc);
             }
 
             // Wire it directly: open the item picker; once the pick is made, press Singleplayer.
